@@ -1,0 +1,302 @@
+using System;
+using System.Collections.Generic;
+using App.FtpPlugin;
+using CloudDownloads.Transfers;
+using Files;
+using Folders;
+
+namespace App.Ftp
+{
+	/// <summary>
+	/// Folder node backed by an FTP directory. Id holds the server path, and the display name holds
+	/// the parent's Id, from which FullPath rebuilds the parent on demand.
+	/// </summary>
+	class FtpFolder : FolderEntry
+	{
+		private string extraInfo;
+		private System.Collections.Generic.List<FileEntry> cachedFiles;
+		private System.Collections.Generic.Dictionary<string, object> properties;
+		/// <summary>
+		/// Constructor used for the tree root. The "/" path gets zeroed metadata and the name
+		/// "ROOT", and no listing is fetched here.
+		/// </summary>
+		public FtpFolder(string id, string info, FtpPlugin2 plugin)
+		{
+			parentFolder = null;
+			SetTree(plugin);
+			Id = id;
+			extraInfo = info;
+			if (Id == "/")
+			{
+				SetDisplayName(null);
+				Size = 0L;
+				SetCreatedTime(System.DateTime.Now);
+				SetModifiedTime(System.DateTime.Now);
+				Name = "ROOT";
+			}
+		}
+		/// <summary>
+		/// This overload lists the directory at once, so it makes a network call. Failures are
+		/// logged and swallowed by IsReady.
+		/// </summary>
+		public FtpFolder(string id, FtpPlugin2 plugin)
+		{
+			parentFolder = null;
+			SetTree(plugin);
+			Id = id;
+			IsReady();
+		}
+		/// <summary>
+		/// The parent must be an FtpFolder, because the cast reuses its plugin as this folder's
+		/// tree.
+		/// </summary>
+		public FtpFolder(FtpListingEntry entry, FolderEntry parent)
+		{
+			parentFolder = parent;
+			SetDisplayName(parent.Id);
+			SetTree(((FtpFolder)parent).GetTree());
+			ApplyListing(entry);
+		}
+		public override string FullPath
+		{
+			get
+			{
+				// The parent is rebuilt lazily from the stored parent Id when only that Id is
+				// known. Each rebuild lists that directory on the server.
+				if (parentFolder == null && GetDisplayName() != null)
+				{
+					parentFolder = new FtpFolder(GetDisplayName(), (FtpPlugin2)GetTree());
+				}
+				if (parentFolder != null)
+				{
+					return parentFolder.FullPath + "/" + Name;
+				}
+				if (!(Name != "/"))
+				{
+					return "";
+				}
+				return Name;
+			}
+		}
+		private void ApplyListing(FtpListingEntry entry)
+		{
+			if (Id == "/")
+			{
+				SetDisplayName(null);
+				Size = 0L;
+				SetCreatedTime(System.DateTime.Now);
+				SetModifiedTime(System.DateTime.Now);
+				Name = "";
+				return;
+			}
+			Name = entry.Name;
+			SetCreatedTime(entry.GetCreated());
+			// A listing with no modified time (MinValue) falls back to the created time.
+			if (entry.GetModified() == System.DateTime.MinValue)
+			{
+				SetModifiedTime(GetCreatedTime());
+			}
+			else
+			{
+				SetModifiedTime(entry.GetModified());
+			}
+			Size = entry.Size;
+			Id = entry.GetFullName();
+		}
+		public override bool IsReady()
+		{
+			try
+			{
+				// Listing and merging run under the folder lock so that AddFile's check sees a
+				// consistent file list.
+				lock (this)
+				{
+					System.Collections.Generic.List<FileEntry> list = new System.Collections.Generic.List<FileEntry>();
+					System.Collections.Generic.List<FolderEntry> list2 = new System.Collections.Generic.List<FolderEntry>();
+					foreach (FtpListingEntry current in ((FtpPlugin2)GetTree()).GetClient().GetListing(Id, FtpListOptions.All))
+					{
+						if (current.Type == EntryKind.DIRECTORY)
+						{
+							// This skips the entry that points back at the folder itself. At the
+							// root, FullPath is "ROOT" and the server may list "/".
+							if ("ROOT" + current.GetFullName() != FullPath && (!(current.GetFullName() == "/") || !(FullPath == "ROOT")))
+							{
+								FtpFolder ftpFolder = new FtpFolder(current, this);
+								list2.Add(ftpFolder);
+							}
+						}
+						else
+						{
+							FtpFileItem fileItem = new FtpFileItem(current, this);
+							list.Add(fileItem);
+						}
+					}
+					MergeFolders(list2);
+					MergeFiles(list);
+				}
+			}
+			catch
+			{
+				// Any listing failure becomes false, so callers cannot tell a connection error
+				// from a missing path.
+				AppLog.GetInstance().Log(AppLog.LogLevel.Error, "Error refreshing FTP folder " + (Name != null ? Name : ""));
+				return false;
+			}
+			return true;
+		}
+		/// <summary>
+		/// Recomputes this Id from the parent's Id, then recurses into files and subfolders so they
+		/// all follow a rename or move.
+		/// </summary>
+		internal void RebuildPaths()
+		{
+			SetDisplayName(GetParentFolder().Id);
+			Id = GetParentFolder().Id + Name + "/";
+			if (GetFiles() != null)
+			{
+				foreach (FileEntry current in GetFiles())
+				{
+					((FtpFileItem)current).RebuildId();
+				}
+			}
+			if (GetChildren() != null)
+			{
+				foreach (FolderEntry current2 in GetChildren())
+				{
+					((FtpFolder)current2).RebuildPaths();
+				}
+			}
+		}
+		public override OperationResult MoveTo(string newName)
+		{
+			try
+			{
+				// The root has no parent and cannot be renamed.
+				if (parentFolder == null)
+				{
+					return false;
+				}
+				string text = Id;
+				// Keeps everything up to the last "/" and swaps in the new name. For example,
+				// "/a/b" with "c" becomes "/a/c".
+				text = text.Substring(0, text.LastIndexOf("/")) + "/" + newName;
+				((FtpPlugin2)GetTree()).GetClient().Rename(Id, text);
+				Name = newName;
+				Id = text + "/";
+				RebuildPaths();
+				return true;
+			}
+			catch (System.Exception ex)
+			{
+				return new OperationError(ex.Message);
+			}
+		}
+		public override OperationResult MoveInto(FolderEntry target)
+		{
+			if (parentFolder == null)
+			{
+				return false;
+			}
+			// Moving into the current parent is refused as a no-op.
+			if (target == GetParentFolder())
+			{
+				return false;
+			}
+			try
+			{
+				string text = target.Id + "/" + Name;
+				((FtpPlugin2)GetTree()).GetClient().Rename(Id, text);
+				Id = text;
+				// The local tree is updated only after the server rename succeeds, so a failed
+				// rename leaves it untouched.
+				if (parentFolder != null && parentFolder.GetChildren() != null)
+				{
+					parentFolder.GetChildren().Remove(this);
+				}
+				parentFolder = target;
+				SetDisplayName(target.Id);
+				if (target.GetChildren() != null)
+				{
+					target.GetChildren().Add(this);
+				}
+				RebuildPaths();
+				return true;
+			}
+			catch (System.Exception ex)
+			{
+				return new OperationError(ex.Message);
+			}
+		}
+		public override OperationResult GetOrCreateChild(string name)
+		{
+			// An existing child counts as success, and no server call is made.
+			if (FindFolder(name) != null)
+			{
+				return true;
+			}
+			try
+			{
+				string path = Id + "/" + name;
+				((FtpPlugin2)GetTree()).GetClient().CreateDirectory(path);
+				// Relists so the new directory appears among the children.
+				IsReady();
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+		public override OperationResult Delete()
+		{
+			if (parentFolder == null)
+			{
+				return false;
+			}
+			try
+			{
+				((FtpPlugin2)GetTree()).GetClient().DeleteDirectory(Id, true);
+				if (parentFolder != null && parentFolder.GetChildren() != null)
+				{
+					parentFolder.GetChildren().Remove(this);
+				}
+				return true;
+			}
+			catch (System.Exception ex)
+			{
+				return new OperationError(ex.Message);
+			}
+		}
+		public override OperationResult CopyTo(FolderEntry target)
+		{
+			try
+			{
+				return false;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+		public override UploadOperation AddFile(System.IO.Stream stream, string fileName, long length, System.DateTime created, System.DateTime modified, string extra = "")
+		{
+			lock (this)
+			{
+				// The first upload into a never-listed folder triggers a listing. If that listing
+				// fails, the upload returns null.
+				if (GetFiles() == null && !IsReady())
+				{
+					return null;
+				}
+			}
+			return new ChunkedDownloadTask(this, stream, fileName, length, created, modified);
+		}
+		public override void Flush()
+		{
+		}
+		public override string GetFullPath()
+		{
+			return "";
+		}
+	}
+}

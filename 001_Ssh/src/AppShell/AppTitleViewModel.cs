@@ -1,0 +1,70 @@
+using Application;
+using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
+using Licensing;
+using Licensing2;
+using Microsoft.Practices.ServiceLocation;
+using SCfptjCMyWCiLvlMyPw;
+
+namespace AppShell
+{
+    public class AppTitleViewModel : ViewModelBase
+    {
+        private string _Title;
+        private RelayCommand _HomeCommand;
+
+        public AppTitleViewModel()
+        {
+            _Title = "";
+        }
+
+        /// <summary>
+        /// The getter rebuilds the title on every read from the product name plus " Pro" when
+        /// activated, so any value assigned through the setter is overwritten on the next read.
+        /// </summary>
+        public string Title
+        {
+            get
+            {
+                _Title = AppInfo.ProductName();
+                if (LicenseManager.IsActivated())
+                {
+                    _Title += " Pro";
+                }
+                return _Title;
+            }
+
+            set
+            {
+                Set(ref _Title, value);
+            }
+        }
+
+        public RelayCommand Home
+        {
+            get
+            {
+                return _HomeCommand
+                    ?? (_HomeCommand = new RelayCommand(
+                                          () =>
+                                          {
+                                              // Each execution adds another handler, so repeated
+                                              // Home clicks make OnActivated run several times per
+                                              // activation.
+                                              LicenseManager.Activated += OnActivated;
+                                              ServiceLocator2.GetInstance().ShowHome();
+                                          }));
+            }
+        }
+
+        /// <summary>
+        /// Raised on licence activation; refreshes the title and the shared LicenseViewModel from
+        /// the service locator.
+        /// </summary>
+        private void OnActivated()
+        {
+            RaisePropertyChanged("Title");
+            Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<LicenseViewModel>().RefreshLicenseState();
+        }
+    }
+}

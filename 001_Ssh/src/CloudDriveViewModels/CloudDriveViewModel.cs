@@ -1,0 +1,386 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows.Media.Imaging;
+using Application;
+using Events;
+using GalaSoft.MvvmLight.Threading;
+using XtFZyZCsi0OvHH0fDDT;
+
+namespace CloudDriveViewModels
+{
+	/// <summary>
+	/// View model for one mounted cloud drive; every property reads live from the wrapped disk, so
+	/// nothing here caches account or state values.
+	/// </summary>
+	internal class CloudDriveViewModel : GalaSoft.MvvmLight.ViewModelBase
+	{
+		private DiskMounting.MountedDisk disk;
+
+		private ObservableCollection<string> freeDisks;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand connectCommand;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand removeCommand;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand moveDownCommand;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand moveUpCommand;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand renameCommand;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand openExplorerCommand;
+
+		public CloudDriveViewModel(DiskMounting.MountedDisk disk)
+		{
+			this.freeDisks = new ObservableCollection<string>();
+			this.disk = disk;
+			// The subscription is never removed, so the disk keeps this view model alive as long
+			// as the disk itself lives.
+			this.disk.StateChanged += this.OnDiskStateChanged;
+		}
+
+		[SpecialName]
+		public string GetAccountName()
+		{
+			return this.disk.GetCloudAccount().Name;
+		}
+
+		public string CloudAccountAlias
+		{
+			get
+			{
+				return this.disk.GetCloudAccount().DisplayName;
+			}
+			set
+			{
+				this.disk.GetCloudAccount().DisplayName = value;
+				base.RaisePropertyChanged("CloudAccountAlias");
+			}
+		}
+
+		public string CloudName
+		{
+			get
+			{
+				return this.disk.GetCloudAccount().Provider;
+			}
+		}
+
+		public BitmapImage CloudAccountIcon
+		{
+			get
+			{
+				// Only a connected or connecting disk gets the "drive48_" resource icon; any other
+				// state falls back to the provider icon.
+				if (this.disk.State() != DiskMounting.MountedDisk.DiskState.Connected && this.disk.State() != DiskMounting.MountedDisk.DiskState.Connecting)
+				{
+					return this.disk.GetProviderIcon();
+				}
+				// The resource name is built from the lowercased provider with dots and spaces
+				// turned into underscores, e.g. "Google Drive" becomes "drive48_google_drive".
+				string text = this.disk.GetCloudAccount().Provider.ToLower();
+				if (text == "onedrive for business")
+				{
+					text = "onedrive";
+				}
+				Bitmap bitmap = (Bitmap)EvteVanDrive.Properties.Resources.ResourceManager.GetObject("drive48_" + text.Replace(".", "_").Replace(" ", "_"));
+				if (bitmap != null)
+				{
+					return Helpers.ShellHelper.ToBitmapImage(bitmap);
+				}
+				// No matching resource means the lookup returned null, so the provider icon is
+				// used instead.
+				return this.disk.GetProviderIcon();
+			}
+		}
+
+		public string MountPoint
+		{
+			get
+			{
+				// MountPoint is stored as a bare letter and shown with a colon, e.g. "E" reads as
+				// "E:".
+				return this.disk.MountPoint + ":";
+			}
+			set
+			{
+				if (value == null)
+				{
+					return;
+				}
+				// The colon is stripped so the stored value stays a bare letter, e.g. "F:" is
+				// saved as "F". A null value from the binding is ignored.
+				this.disk.MountPoint = value.Replace(":", "");
+				base.RaisePropertyChanged("MountPoint");
+			}
+		}
+
+		public string ConnectButtonText
+		{
+			get
+			{
+				switch (this.disk.State())
+				{
+				// Any state other than the three handled ones shows an empty button label.
+				default:
+					return "";
+				case DiskMounting.MountedDisk.DiskState.Disconnected:
+					return Localizer.GetInstance().GetString("CONNECT");
+				case DiskMounting.MountedDisk.DiskState.Connecting:
+					return Localizer.GetInstance().GetString("CONNECTING");
+				case DiskMounting.MountedDisk.DiskState.Connected:
+					return Localizer.GetInstance().GetString("DISCONNECT");
+				}
+			}
+		}
+
+		public bool CanChangeMountPoint
+		{
+			get
+			{
+				return this.disk.State() == DiskMounting.MountedDisk.DiskState.Disconnected;
+			}
+		}
+
+		public bool CanConnectOrDisconnect
+		{
+			get
+			{
+				return this.disk.State() != DiskMounting.MountedDisk.DiskState.Connecting;
+			}
+		}
+
+		public bool CanBrowse
+		{
+			get
+			{
+				return this.disk.State() == DiskMounting.MountedDisk.DiskState.Connected;
+			}
+		}
+
+		public ObservableCollection<string> FreeDisksList
+		{
+			get
+			{
+				// The list is rebuilt on every read, and the current mount point is always put
+				// first so the selected letter stays in the list even though it is no longer free.
+				this.freeDisks.Clear();
+				this.freeDisks.Add(this.MountPoint);
+				foreach (char c in Helpers.ShellHelper.GetAvailableDriveLetters())
+				{
+					this.freeDisks.Add(c.ToString() + ":");
+				}
+				return this.freeDisks;
+			}
+		}
+
+		public bool UpButtonVisible
+		{
+			get
+			{
+				return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveUp(this.disk);
+			}
+		}
+
+		public bool DownButtonVisible
+		{
+			get
+			{
+				return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveDown(this.disk);
+			}
+		}
+
+		private void StartToggleConnection()
+		{
+			// Connecting or disconnecting runs on a worker thread so the UI stays responsive; the
+			// button state follows through OnDiskStateChanged.
+			Task.Factory.StartNew(new Action(this.ToggleConnection));
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand ConnectCommand()
+		{
+			if (this.connectCommand == null)
+			{
+				this.connectCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteConnect));
+			}
+			return this.connectCommand;
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand RemoveCommand()
+		{
+			if (this.removeCommand == null)
+			{
+				this.removeCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteRemove));
+			}
+			return this.removeCommand;
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand MoveDownCommand()
+		{
+			if (this.moveDownCommand == null)
+			{
+				this.moveDownCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteMoveDown), new Func<bool>(this.CanExecuteMoveDown));
+			}
+			return this.moveDownCommand;
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand MoveUpCommand()
+		{
+			if (this.moveUpCommand == null)
+			{
+				this.moveUpCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteMoveUp), new Func<bool>(this.CanExecuteMoveUp));
+			}
+			return this.moveUpCommand;
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand RenameCommand()
+		{
+			if (this.renameCommand == null)
+			{
+				this.renameCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteRename));
+			}
+			return this.renameCommand;
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand OpenExplorerCommand()
+		{
+			if (this.openExplorerCommand == null)
+			{
+				this.openExplorerCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteOpenExplorer));
+			}
+			return this.openExplorerCommand;
+		}
+
+		/// <summary>
+		/// This may be raised from the worker thread started by StartToggleConnection.
+		/// </summary>
+		private void OnDiskStateChanged(object sender, DataEventArgs<DiskMounting.MountedDisk> e)
+		{
+			base.RaisePropertyChanged("ConnectButtonText");
+			base.RaisePropertyChanged("CanChangeMountPoint");
+			base.RaisePropertyChanged("CanConnectOrDisconnect");
+			base.RaisePropertyChanged("CloudAccountIcon");
+			base.RaisePropertyChanged("CanBrowse");
+		}
+
+		private void ToggleConnection()
+		{
+			bool succeeded = true;
+			bool connecting = false;
+			// A disk in the Connecting state matches neither branch, leaves succeeded true, and
+			// nothing happens.
+			if (this.disk.State() == DiskMounting.MountedDisk.DiskState.Connected)
+			{
+				succeeded = this.disk.Disconnect();
+			}
+			else if (this.disk.State() == DiskMounting.MountedDisk.DiskState.Disconnected)
+			{
+				connecting = true;
+				succeeded = this.disk.Connect();
+			}
+			if (!succeeded)
+			{
+				// This runs on a worker thread, so the error dialog is marshalled to the UI
+				// thread.
+				DispatcherHelper.CheckBeginInvokeOnUI(new Action(this.ShowConnectionError));
+				return;
+			}
+			// Explorer is opened only after a successful connect, never after a disconnect, and
+			// only when the OpenExplorer setting is on.
+			if (connecting && FileTransferApp.AppSettings.GetInstance().SettingsFile.GetBool("OpenExplorer"))
+			{
+				Process.Start("explorer.exe", this.disk.MountPoint + ":\"");
+			}
+		}
+
+		private void ShowConnectionError()
+		{
+			Helpers.ShellHelper.ShowMessage(Localizer.GetInstance().GetFormattedString("ERRORCONNECTING", new object[]
+			{
+				this.disk.GetCloudAccount().Provider,
+				this.disk.MountPoint
+			}), AppInfo.ProductName(), false, true);
+		}
+
+		private void ExecuteConnect()
+		{
+			if (this.disk.State() == DiskMounting.MountedDisk.DiskState.Connected)
+			{
+				string msg = Localizer.GetInstance().GetFormattedString("DISKDISCONNECTMSG", new object[]
+				{
+					this.disk.MountPoint + " (" + this.disk.GetCloudAccount().Provider + ")"
+				});
+				// Disconnecting asks for confirmation first; declining leaves the drive connected.
+				if (!Helpers.ShellHelper.ShowMessage(msg, AppInfo.ProductName(), true, true))
+				{
+					return;
+				}
+			}
+			else if (!Licensing2.LicenseManager.IsActivated() && SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.Count > 3)
+			{
+				CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localizer.GetInstance().GetString("PRODISKSLIMIT"));
+				Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(proNotice, null);
+				return;
+			}
+			this.StartToggleConnection();
+		}
+
+		private void ExecuteRemove()
+		{
+			if (Helpers.ShellHelper.ShowMessage(Localizer.GetInstance().GetString("REMOVESURE"), AppInfo.ProductName(), true, true))
+			{
+				SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().RemoveDisk(this.disk);
+				base.RaisePropertyChanged("DownButtonVisible");
+				base.RaisePropertyChanged("UpButtonVisible");
+			}
+		}
+
+		private void ExecuteMoveDown()
+		{
+			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().MoveDown(this.disk);
+			base.RaisePropertyChanged("DownButtonVisible");
+			base.RaisePropertyChanged("UpButtonVisible");
+		}
+
+		private bool CanExecuteMoveDown()
+		{
+			return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveDown(this.disk);
+		}
+
+		private void ExecuteMoveUp()
+		{
+			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().MoveUp(this.disk);
+			base.RaisePropertyChanged("DownButtonVisible");
+			base.RaisePropertyChanged("UpButtonVisible");
+		}
+
+		private bool CanExecuteMoveUp()
+		{
+			return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveUp(this.disk);
+		}
+
+		private void ExecuteRename()
+		{
+			// The rename dialog is driven through the message bus. The alias is re-raised and
+			// saved right after, so the send is expected to finish the edit before it returns.
+			Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(new V5phvSN5BTqQ4ODkx40.CacheViewModel(this.disk), null);
+			base.RaisePropertyChanged("CloudAccountAlias");
+			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().Save();
+		}
+
+		private void ExecuteOpenExplorer()
+		{
+			Process.Start("explorer.exe", this.disk.MountPoint + ":\"");
+		}
+	}
+}

@@ -1,0 +1,72 @@
+using System;
+using CloudWebDav.Properties;
+using System.Windows.Forms;
+
+namespace DattodrivePlugin
+{
+    /// <summary>
+    /// WebDAV provider whose server is built from a subdomain the user types into the settings
+    /// dialog.
+    /// </summary>
+    [CloudDescription("Dattodrive plugin")]
+    [CloudClient("Dattodrive")]
+    public class DattodriveProvider : WebDavProviderBase
+    {
+        public DattodriveProvider()
+            : base()
+        {
+            Name = "Dattodrive";
+
+            SetIcon(Resources.FaviconDattoDriveIcon());
+            SetThumbnail(Resources.Favicon32DattoDriveIcon());
+            SetPreview(Resources.Favicon48DattoDriveIcon());
+
+            Server = "";
+            EnableChunkUpload = false;
+            AllowCheckExistenceBeforeUpload = false;
+            SetTooLowExpectTimeoutForPreAuthenticate(false);
+        }
+
+        /// <summary>
+        /// Returns false when the dialog is cancelled, the subdomain is empty, or the URL cannot be
+        /// built.
+        /// </summary>
+        protected override bool ShowLoginDialog()
+        {
+            using (ServerSettingsDialog loginForm = new ServerSettingsDialog(Server, Username, Password, EnableChunkUpload, Name, ".dattodrive.com"))
+            {
+                loginForm.Icon = Resources.FaviconDattoDriveAppIcon();
+
+                if (loginForm.ShowDialog() == DialogResult.OK)
+                {
+                    Server = loginForm.Server;
+                    if (Server.Length == 0)
+                        return false;
+
+                    try
+                    {
+                        Server += ".dattodrive.com/remote.php/webdav";
+                        if (!Server.StartsWith("http"))
+                        {
+                            Server = "https://" + Server;
+                        }
+
+                        Uri uri = new Uri(Server);
+                        // The path part "/remote.php/webdav" becomes the filesystem root.
+                        SetFilesystemUrl(uri.AbsolutePath);
+
+                        Username = loginForm.Username;
+                        Password = loginForm.Password;
+
+                        return Analyze();
+                    }
+                    catch
+                    {
+                        return false;
+                    }
+                }
+                return false;
+            }
+        }
+    }
+}

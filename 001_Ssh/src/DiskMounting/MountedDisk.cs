@@ -1,0 +1,844 @@
+namespace DiskMounting
+{
+    using EvteVanDrive;
+    using AkvkoENl6IloEyV0aZF;
+    using Application;
+    using CloudFileCache;
+    using DokanNet;
+    using DriveCache;
+    using DriveIcons;
+    using Events;
+    using FileTransferApp;
+    using Helpers;
+    using LocalFileCaching;
+    using Model;
+    using nJvbjnXv1sOcmlkekx0;
+    using SCfptjCMyWCiLvlMyPw;
+    using Storage.Common;
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Drawing;
+    using System.IO;
+    using System.Threading;
+    using System.Windows.Media.Imaging;
+    using System.Xml;
+    using VOxHZoCgDX7GJAt4k9B;
+    using xqYXBFXYM4OVJtB8r1e;
+
+    internal partial class MountedDisk
+    {
+        private DriveFileSystem fileSystem;
+        private CloudAccount account;
+        private DiskOperations operations;
+        private FileCache cacheManager;
+        private DiskState state;
+        private string mountPoint;
+        private TimeSpan folderCacheTime;
+        private bool backgroundUploads;
+        private uint? id;
+        private string cacheFolder;
+        private bool autoconnect;
+        private bool limitCacheSize;
+        private long cacheSizeLimit;
+        private int folderCacheTimeValue;
+        private AppInfo.TimeUnit folderCacheTimeUnits;
+        private bool readOnly;
+        internal static readonly TimeSpan MountTimeout;
+
+        public event EventHandler<DataEventArgs<MountedDisk>> StateChanged;
+
+        static MountedDisk()
+        {
+            // The mount timeout is one minute.
+            MountTimeout = new TimeSpan(0, 1, 0);
+        }
+
+        public CloudAccount Account()
+        {
+            return this.account;
+        }
+
+        private void SetAccount(CloudAccount value)
+        {
+            this.account = value;
+        }
+
+        public DiskOperations Operations()
+        {
+            return this.operations;
+        }
+
+        private void SetOperations(DiskOperations value)
+        {
+            this.operations = value;
+        }
+
+        public FileCache CacheManager()
+        {
+            return this.cacheManager;
+        }
+
+        private void SetCacheManager(FileCache value)
+        {
+            this.cacheManager = value;
+        }
+
+        public DiskState State()
+        {
+            return this.state;
+        }
+
+        public void SetState(DiskState value)
+        {
+            if (this.state != value)
+            {
+                this.state = value;
+                EventHandler<DataEventArgs<MountedDisk>> handler = this.StateChanged;
+                if (handler != null)
+                {
+                    handler(this, new DataEventArgs<MountedDisk>(this));
+                }
+            }
+        }
+
+        /// <summary>
+        /// This builds a disk from saved XML. It starts disconnected, and defaults fill in any
+        /// attribute the XML leaves out.
+        /// </summary>
+        public MountedDisk(XmlElement element)
+        {
+            this.SetState(DiskState.Disconnected);
+            this.SetDefaults();
+            if (!this.Load(element))
+            {
+                throw new Exception("Load Disk error");
+            }
+        }
+
+        /// <summary>
+        /// A new disk takes the first free drive letter. Its Id stays null until it is assigned.
+        /// </summary>
+        public MountedDisk(CloudAccount account)
+        {
+            this.SetState(DiskState.Disconnected);
+            this.SetAccount(account);
+            this.MountPoint = ShellHelper.GetFirstAvailableDriveLetter();
+            this.SetDefaults();
+        }
+
+        public bool Connect()
+        {
+            string cacheDir = this.GetDiskCachePath();
+            // The file system and the cache manager are both rebuilt on every connect and share
+            // the same per-disk cache directory, CacheFolder\Id.
+            this.fileSystem = new DriveFileSystem(cacheDir);
+            this.SetCacheManager(new FileCache(cacheDir, this.CacheSizeLimit, this.LimitCacheSize));
+            this.SetState(DiskState.Connecting);
+            if (!this.fileSystem.Mount(this.Account(), this))
+            {
+                this.SetState(DiskState.Disconnected);
+                AppLog.GetInstance().Write(AppLog.LogLevel.Important, "Unable to connecto to: " + this.Account().Provider);
+                return false;
+            }
+            // Each Connect call gets its own context, so a late callback from an earlier attempt
+            // can only change the flags of that earlier attempt.
+            MountContext context = new MountContext();
+            context.Disk = this;
+            this.SetOperations(new DiskOperations(this));
+            // The flags start out false. The mount worker writes them and this thread only reads
+            // them, so the roles never overlap.
+            context.mounted = false;
+            context.error = false;
+            // The callback has to be registered before the worker is queued, or a fast mount could
+            // finish before anything is listening.
+            this.Operations().SetMountedCallback(new Action(context.OnMounted));
+            IconCache.SaveDriveIcon(this.Account().Provider, this.MountPoint);
+            // Dokan.Mount blocks for as long as the drive stays mounted, so it runs on a pool
+            // thread and reports back through the MountContext flags instead of a return value.
+            ThreadPool.QueueUserWorkItem(new WaitCallback(context.MountWorker));
+            // Connect blocks the caller until the mount worker either reports success through
+            // OnMounted or sets error. The loop polls every 2000 ms, so a successful mount is
+            // noticed up to two seconds late. If Dokan.Mount returns without throwing and without
+            // ever invoking the mounted callback, neither flag is set and this loop does not end.
+            while (!context.mounted && !context.error)
+            {
+                Thread.Sleep(0x7d0);
+            }
+            if (context.error)
+            {
+                // On a failed mount the drive icon saved a few lines above is removed again, so
+                // Explorer shows no icon for a drive that does not exist.
+                IconCache.RemoveDriveKey(this.MountPoint);
+            }
+            return context.mounted;
+        }
+
+        private void MountDrive()
+        {
+            // Every mount is a fixed drive. ReadOnly only adds write protection, and it is read at
+            // mount time, so changing it takes effect on the next connect.
+            DokanOptions options = DokanOptions.FixedDrive;
+            if (this.ReadOnly)
+            {
+                options |= DokanOptions.WriteProtection;
+            }
+            // The Dokan mount uses 14 threads and version 110, and it gives up after MountTimeout,
+            // which is one minute.
+            Dokan.Mount(this.Operations(), this.MountPoint, options, 14, 110, MountTimeout, this.Operations().Logger);
+        }
+
+        public bool Disconnect()
+        {
+            // Disconnecting a disk that is already disconnected does nothing and returns false.
+            if (this.State() == DiskState.Disconnected)
+            {
+                return false;
+            }
+            bool removed = false;
+            try
+            {
+                // When Dokan reports an unmount failure, state is still forced to Disconnected,
+                // but operations and the cache stay untouched and false is returned.
+                removed = Dokan.RemoveMountPoint(this.MountPoint);
+            }
+            catch (DokanException exception)
+            {
+                AppLog.GetInstance().Write(AppLog.LogLevel.Important, "Error unmounting the drive " + this.Account().Provider + " to " + this.MountPoint + " error:" + exception.Message);
+                this.SetState(DiskState.Disconnected);
+            }
+            catch (DllNotFoundException)
+            {
+                ShellHelper.ShowMessage("Dokan library not found, please reinstall " + AppInfo.ProductName(), AppInfo.ProductName(), false, true);
+                this.SetState(DiskState.Disconnected);
+            }
+            // The operations are released and the folder cache invalidated only when Dokan
+            // confirms the mount point was removed.
+            if (removed)
+            {
+                this.SetOperations(null);
+                this.SetState(DiskState.Disconnected);
+                this.fileSystem?.InvalidateCache();
+            }
+            // The drive icon key is removed whatever the outcome, even when the unmount failed.
+            IconCache.RemoveDriveKey(this.MountPoint);
+            return removed;
+        }
+
+        public IList<FileInformation> FindFiles(string name, string expression, out bool fileSystemError)
+        {
+            List<CacheFolder> folders;
+            List<CachedFile> files;
+            CacheFolder folder = this.fileSystem.GetFolder(name);
+            if (folder == null)
+            {
+                fileSystemError = true;
+                return new List<FileInformation>();
+            }
+            // Refresh runs under the folder lock, so concurrent listings of one folder reload it
+            // only once. A failed reload is reported as a file system error, not as an empty
+            // folder.
+            lock (folder)
+            {
+                if (folder.IsExpired(this.GetFolderCacheTime()))
+                {
+                    AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "Refreshing folder: " + folder.GetSourcePath());
+                    if (!folder.TryReload())
+                    {
+                        fileSystemError = true;
+                        return new List<FileInformation>();
+                    }
+                }
+            }
+            List<FileInformation> result = new List<FileInformation>();
+            // The sub-folder and file collections serve as their own locks. They are copied under
+            // the lock so matching and building results can run without holding it.
+            object subFoldersLock = folder.GetSubFolders();
+            lock (subFoldersLock)
+            {
+                folders = new List<CacheFolder>(folder.GetSubFolders());
+            }
+            foreach (CacheFolder current in folders)
+            {
+                if (!DokanHelper.DokanIsNameInExpression(expression, current.Name, true))
+                {
+                    continue;
+                }
+                FileInformation folderInfo = new FileInformation();
+                // Creation time comes from the item's modified time and the access and write times
+                // come from its creation time. The same mapping is used in GetFileInformation, so
+                // listing entries and single-item queries agree.
+                folderInfo.CreationTime = new DateTime?(current.GetModifiedTime());
+                folderInfo.LastAccessTime = new DateTime?(current.GetCreationTime());
+                folderInfo.LastWriteTime = new DateTime?(current.GetCreationTime());
+                folderInfo.Length = current.Size;
+                // Folders are marked only as directories and files only as not content indexed. No
+                // other attributes are ever reported.
+                folderInfo.Attributes = FileAttributes.Directory;
+                folderInfo.FileName = current.Name;
+                result.Add(folderInfo);
+            }
+            object filesLock = folder.GetFiles();
+            lock (filesLock)
+            {
+                files = new List<CachedFile>(folder.GetFiles());
+            }
+            foreach (CachedFile file in files)
+            {
+                if (!DokanHelper.DokanIsNameInExpression(expression, file.Name, true))
+                {
+                    continue;
+                }
+                FileInformation fileInfo = new FileInformation();
+                fileInfo.CreationTime = new DateTime?(file.GetModifiedTime());
+                fileInfo.LastAccessTime = new DateTime?(file.GetCreationTime());
+                fileInfo.LastWriteTime = new DateTime?(file.GetCreationTime());
+                fileInfo.Length = file.Size;
+                fileInfo.Attributes = FileAttributes.NotContentIndexed;
+                fileInfo.FileName = file.Name;
+                result.Add(fileInfo);
+            }
+            fileSystemError = false;
+            return result;
+        }
+
+        public bool IsEmptyFolder(string name)
+        {
+            FileSystemItem item = this.fileSystem.ResolveNode(name);
+            // This is true only for a folder whose source has no parent folder. A missing path or
+            // a file gives false.
+            return ((item != null) && (item is CacheFolder)) && ((item as CacheFolder).GetSource().GetParentFolder() == null);
+        }
+
+        public bool TryGetItem(string name, out bool isDirectory)
+        {
+            CacheFolder folder;
+            return this.TryGetItemFolder(name, out isDirectory, out folder);
+        }
+
+        public bool TryGetItemFolder(string name, out bool isDirectory, out CacheFolder folder)
+        {
+            FileSystemItem item = this.fileSystem.ResolveNode(name);
+            isDirectory = (item != null) && (item is CacheFolder);
+            if (isDirectory)
+            {
+                folder = item as CacheFolder;
+            }
+            else
+            {
+                folder = null;
+            }
+            return (item != null);
+        }
+
+        public OpenFileHandle GetFileHandle(string path)
+        {
+            CachedFile file = this.fileSystem.GetFile(path);
+            if (file == null)
+            {
+                return null;
+            }
+            return file.CreateHandle();
+        }
+
+        public bool HasChild(string path)
+        {
+            CacheFolder folder = this.fileSystem.GetFolder(Path.GetDirectoryName(path));
+            string fileName = Path.GetFileName(path);
+            // A true result here means a child with that name was deleted from the parent folder.
+            // It is not just a check for existence.
+            return ((folder != null) && folder.DeleteChildByName(fileName));
+        }
+
+        public string GetDisplayName()
+        {
+            return (this.Account().Provider + " " + this.Account().DisplayName);
+        }
+
+        public bool GetDiskSpace(out long totalSpace, out long freeSpace, out long usedSpace)
+        {
+            return this.fileSystem.GetSpace(out totalSpace, out freeSpace, out usedSpace);
+        }
+
+        public FileInformation GetFileInformation(string path, OpenFileHandle streamInfo, out bool fileNotFound)
+        {
+            FileSystemItem item;
+            fileNotFound = false;
+            // An open handle takes priority because its length and times can be newer than the
+            // cached node. For a missing path, fileNotFound is set and an empty FileInformation is
+            // returned.
+            if (streamInfo != null)
+            {
+                FileInformation information = new FileInformation();
+                information.FileName = path;
+                information.Length = streamInfo.GetLength();
+                information.Attributes = FileAttributes.NotContentIndexed;
+                information.CreationTime = new DateTime?(streamInfo.GetCreationTime());
+                information.LastWriteTime = new DateTime?(streamInfo.GetLastWriteTime());
+                information.LastAccessTime = new DateTime?(streamInfo.GetLastWriteTime());
+                return information;
+            }
+            if ((item = this.fileSystem.ResolveNode(path)) != null)
+            {
+                FileInformation information = new FileInformation();
+                information.FileName = path;
+                information.Length = item.Size;
+                information.Attributes = (item is CacheFolder) ? FileAttributes.Directory : FileAttributes.NotContentIndexed;
+                information.CreationTime = new DateTime?(item.GetModifiedTime());
+                information.LastWriteTime = new DateTime?(item.GetCreationTime());
+                information.LastAccessTime = new DateTime?(item.GetCreationTime());
+                return information;
+            }
+            fileNotFound = true;
+            return new FileInformation();
+        }
+
+        public bool CleanupFile(string name, DokanFileInfo info)
+        {
+            bool success = true;
+            OpenFileHandle handle = info.Context as OpenFileHandle;
+            // Delete-on-close takes the place of the handle's own cleanup. The handle's Cleanup is
+            // not called for that file.
+            if (info.DeleteOnClose)
+            {
+                // The result of Delete goes both into success and the log. ResolveNode returning
+                // null here would throw, so a delete-on-close path is expected to still resolve.
+                if (success = this.fileSystem.ResolveNode(name).Delete())
+                {
+                    AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "Deleted file: " + name + " Success: " + success.ToString());
+                }
+                else
+                {
+                    AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Delete file error: " + name);
+                }
+            }
+            else if (handle != null)
+            {
+                success = handle.Cleanup(info);
+            }
+            return success;
+        }
+
+        public int GetItemCount()
+        {
+            return this.fileSystem.GetCapabilities();
+        }
+
+        internal NtStatus MoveFile(string oldName, string newName, bool replace, DokanFileInfo info)
+        {
+            FileSystemItem item = this.fileSystem.ResolveNode(oldName);
+            if (item == null)
+            {
+                return NtStatus.ObjectNameNotFound;
+            }
+            CacheFolder destinationFolder = this.fileSystem.GetFolder(Path.GetDirectoryName(newName));
+            if (destinationFolder == null)
+            {
+                return NtStatus.ObjectPathNotFound;
+            }
+            // With replace allowed, an existing target is not removed first. The rename or move
+            // below is left to handle the clash.
+            if (!replace && (this.fileSystem.ResolveNode(newName) != null))
+            {
+                return NtStatus.ObjectNameCollision;
+            }
+            bool success = false;
+            CacheFolder originFolder = this.fileSystem.GetFolder(Path.GetDirectoryName(oldName));
+            // This compares references, so a rename happens only when both paths resolve to the
+            // very same cached folder object. A rename that also moves the item gets MoveTo, which
+            // takes only the destination folder and not the new name.
+            if ((object) originFolder == destinationFolder)
+            {
+                string newFileName = Path.GetFileName(newName);
+                success = item.Rename(newFileName);
+            }
+            else
+            {
+                success = item.MoveTo(destinationFolder);
+            }
+            AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "Moved file: " + oldName + "=> " + newName + " Success:: " + success.ToString());
+            if (success)
+            {
+                return NtStatus.Success;
+            }
+            // Any failed rename or move is reported to Windows as access denied.
+            return NtStatus.AccessDenied;
+        }
+
+        public void ClearCache()
+        {
+            // When the disk has never been connected there is no cache manager, so the whole
+            // per-disk cache directory is deleted instead. Errors are ignored on purpose.
+            if (this.CacheManager() != null)
+            {
+                this.CacheManager().RemoveUnprotectedFiles();
+            }
+            else
+            {
+                try
+                {
+                    Directory.Delete(this.GetDiskCachePath(), true);
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        public string MountPoint
+        {
+            get
+            {
+                return this.mountPoint;
+            }
+            set
+            {
+                this.mountPoint = value;
+            }
+        }
+
+        public TimeSpan GetFolderCacheTime()
+        {
+            return this.folderCacheTime;
+        }
+
+        private void SetFolderCacheTime(TimeSpan value)
+        {
+            this.folderCacheTime = value;
+        }
+
+        public bool BackgroundUploads
+        {
+            get
+            {
+                return this.backgroundUploads;
+            }
+            set
+            {
+                this.backgroundUploads = value;
+            }
+        }
+
+        public uint? Id
+        {
+            get
+            {
+                return this.id;
+            }
+            set
+            {
+                // The id is copied to the account too, so the disk and its account keep the same
+                // id.
+                if (this.Account() != null)
+                {
+                    this.Account().Id = value;
+                }
+                this.id = value;
+            }
+        }
+
+        private string GetDiskCachePath()
+        {
+            // When Id is null, ToString gives an empty string, and the path becomes the cache root
+            // itself.
+            return Path.Combine(this.CacheFolder, this.Id.ToString());
+        }
+
+        public string CacheFolder
+        {
+            get
+            {
+                return this.cacheFolder;
+            }
+            set
+            {
+                // When the folder changes, the cache under the old location is deleted before
+                // switching. This does not happen the first time a value is set, because no old
+                // folder exists yet.
+                if ((this.cacheFolder != value) && !string.IsNullOrEmpty(this.cacheFolder))
+                {
+                    try
+                    {
+                        Directory.Delete(this.GetDiskCachePath(), true);
+                    }
+                    catch
+                    {
+                    }
+                }
+                this.cacheFolder = value;
+            }
+        }
+
+        public bool Autoconnect
+        {
+            get
+            {
+                return this.autoconnect;
+            }
+            set
+            {
+                this.autoconnect = value;
+            }
+        }
+
+        public bool LimitCacheSize
+        {
+            get
+            {
+                return this.limitCacheSize;
+            }
+            set
+            {
+                this.limitCacheSize = value;
+                if (this.CacheManager() != null)
+                {
+                    this.CacheManager().SetLimitEnabled(value);
+                }
+            }
+        }
+
+        public long CacheSizeLimit
+        {
+            get
+            {
+                return this.cacheSizeLimit;
+            }
+            set
+            {
+                this.cacheSizeLimit = value;
+                if (this.CacheManager() != null)
+                {
+                    this.CacheManager().SetSizeLimit(value);
+                }
+            }
+        }
+
+        public int FolderCacheTimeValue
+        {
+            get
+            {
+                return this.folderCacheTimeValue;
+            }
+            set
+            {
+                this.folderCacheTimeValue = value;
+                // The folder cache time is rebuilt from both unit and value, so the two setters
+                // work in either order.
+                this.SetFolderCacheTime(AppInfo.ToTimeSpan(this.folderCacheTimeUnits, this.folderCacheTimeValue));
+            }
+        }
+
+        public AppInfo.TimeUnit FolderCacheTimeUnits
+        {
+            get
+            {
+                return this.folderCacheTimeUnits;
+            }
+            set
+            {
+                this.folderCacheTimeUnits = value;
+                this.SetFolderCacheTime(AppInfo.ToTimeSpan(this.folderCacheTimeUnits, this.folderCacheTimeValue));
+            }
+        }
+
+        public bool ReadOnly
+        {
+            get
+            {
+                return this.readOnly;
+            }
+            set
+            {
+                this.readOnly = value;
+            }
+        }
+
+        private void SetDefaults()
+        {
+            // Units are set before value, so the TimeSpan ends up as four minutes.
+            this.FolderCacheTimeUnits = AppInfo.TimeUnit.Minutes;
+            this.FolderCacheTimeValue = 4;
+            this.BackgroundUploads = false;
+            this.Autoconnect = false;
+            this.ReadOnly = false;
+            // During construction CacheFolder is set from null, so no existing cache directory is
+            // deleted. A cache folder saved in the XML, set later in Load, does replace this
+            // default and deletes the default location's cache for this Id.
+            this.CacheFolder = Path.Combine(AppSettings.GetInstance().SettingsFile.GetDirectory(), "DisksCache", AppInfo.ProductName());
+            this.LimitCacheSize = true;
+            // The default cache limit is 0xC0000000 bytes, which is 3 GiB (3 × 1024³).
+            this.CacheSizeLimit = 0xc0000000L;
+        }
+
+        private bool Load(XmlElement element)
+        {
+            try
+            {
+                // Id and MountPoint are required. The other attributes fall back to SetDefaults
+                // when they are absent. Any parse error makes Load return false, and the
+                // constructor then throws.
+                this.Id = new uint?(uint.Parse(element.GetAttribute("Id")));
+                this.MountPoint = element.GetAttribute("MountPoint");
+                if (element.HasAttribute("BackgroundUploads"))
+                {
+                    this.BackgroundUploads = bool.Parse(element.GetAttribute("BackgroundUploads"));
+                }
+                if (element.HasAttribute("Autoconnect"))
+                {
+                    this.Autoconnect = bool.Parse(element.GetAttribute("Autoconnect"));
+                }
+                if (element.HasAttribute("ReadOnly"))
+                {
+                    this.ReadOnly = bool.Parse(element.GetAttribute("ReadOnly"));
+                }
+                if (element.HasAttribute("FolderCacheTimeUnits"))
+                {
+                    // The units are stored as a number, which is why ToXml writes them with the
+                    // "D" format.
+                    this.FolderCacheTimeUnits = (AppInfo.TimeUnit) int.Parse(element.GetAttribute("FolderCacheTimeUnits"));
+                }
+                if (element.HasAttribute("FolderCacheTimeValue"))
+                {
+                    this.FolderCacheTimeValue = int.Parse(element.GetAttribute("FolderCacheTimeValue"));
+                }
+                if (element.HasAttribute("CacheFolder"))
+                {
+                    this.CacheFolder = element.GetAttribute("CacheFolder");
+                }
+                if (element.HasAttribute("CacheSizeLimit"))
+                {
+                    this.CacheSizeLimit = long.Parse(element.GetAttribute("CacheSizeLimit"));
+                }
+                if (element.HasAttribute("LimitCacheSize"))
+                {
+                    this.LimitCacheSize = bool.Parse(element.GetAttribute("LimitCacheSize"));
+                }
+                // The account is read from the first child of the first child,
+                // disk/accounts/account, which mirrors ToXml.
+                XmlElement accountElement = (XmlElement) element.FirstChild.FirstChild;
+                this.SetAccount(new CloudAccount());
+                this.Account().Load(accountElement);
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+        }
+
+        internal XmlElement ToXml(XmlElement parent)
+        {
+            XmlElement diskElement = parent.OwnerDocument.CreateElement("disk");
+            XmlAttribute attribute = parent.OwnerDocument.CreateAttribute("Id");
+            // Id.Value throws for a disk that has no Id yet, so an id must be set before saving.
+            attribute.Value = this.Id.Value.ToString();
+            diskElement.Attributes.Append(attribute);
+            XmlAttribute attribute2 = parent.OwnerDocument.CreateAttribute("MountPoint");
+            attribute2.Value = this.MountPoint;
+            diskElement.Attributes.Append(attribute2);
+            XmlAttribute attribute3 = parent.OwnerDocument.CreateAttribute("BackgroundUploads");
+            attribute3.Value = this.BackgroundUploads.ToString();
+            diskElement.Attributes.Append(attribute3);
+            XmlAttribute attribute4 = parent.OwnerDocument.CreateAttribute("Autoconnect");
+            attribute4.Value = this.Autoconnect.ToString();
+            diskElement.Attributes.Append(attribute4);
+            XmlAttribute attribute5 = parent.OwnerDocument.CreateAttribute("ReadOnly");
+            attribute5.Value = this.ReadOnly.ToString();
+            diskElement.Attributes.Append(attribute5);
+            XmlAttribute attribute6 = parent.OwnerDocument.CreateAttribute("FolderCacheTimeUnits");
+            attribute6.Value = this.FolderCacheTimeUnits.ToString("D");
+            diskElement.Attributes.Append(attribute6);
+            XmlAttribute attribute7 = parent.OwnerDocument.CreateAttribute("FolderCacheTimeValue");
+            attribute7.Value = this.FolderCacheTimeValue.ToString();
+            diskElement.Attributes.Append(attribute7);
+            XmlAttribute attribute8 = parent.OwnerDocument.CreateAttribute("CacheFolder");
+            attribute8.Value = this.CacheFolder;
+            diskElement.Attributes.Append(attribute8);
+            XmlAttribute attribute9 = parent.OwnerDocument.CreateAttribute("CacheSizeLimit");
+            attribute9.Value = this.CacheSizeLimit.ToString();
+            diskElement.Attributes.Append(attribute9);
+            XmlAttribute attribute10 = parent.OwnerDocument.CreateAttribute("LimitCacheSize");
+            attribute10.Value = this.LimitCacheSize.ToString();
+            diskElement.Attributes.Append(attribute10);
+            XmlElement accountsElement = parent.OwnerDocument.CreateElement("accounts");
+            XmlElement accountElement = this.Account().ToXml(accountsElement);
+            if (accountElement != null)
+            {
+                accountsElement.AppendChild(accountElement);
+            }
+            diskElement.AppendChild(accountsElement);
+            return diskElement;
+        }
+
+        internal BitmapImage GetProviderIcon()
+        {
+            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.GetInstance().GetProviders().FindProvider(this.Account().Provider)?.GetIcon());
+        }
+
+        internal BitmapImage GetProviderBadge()
+        {
+            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.GetInstance().GetProviders().FindProvider(this.Account().Provider)?.GetBadgeIcon());
+        }
+
+        internal string GetCachedPath(string path)
+        {
+            return this.fileSystem.GetItemDescription(path);
+        }
+
+        internal FsItem GetFileMetadata(string path)
+        {
+            return this.fileSystem.GetItem(path);
+        }
+
+        internal FileSystemItem GetNodeByPath(string path)
+        {
+            // The first two characters are dropped, which assumes a drive prefix such as "X:".
+            return this.fileSystem.ResolveNode(path.Substring(2));
+        }
+
+        private sealed class MountContext
+        {
+            public bool mounted;
+            public bool error;
+            public MountedDisk Disk;
+
+            internal void OnMounted()
+            {
+                this.mounted = true;
+                AppLog.GetInstance().Write(AppLog.LogLevel.Important, this.Disk.Account().Provider + " mounted in " + this.Disk.MountPoint);
+                this.Disk.SetState(DiskState.Connected);
+            }
+
+            internal void MountWorker(object state)
+            {
+                try
+                {
+                    this.Disk.MountDrive();
+                }
+                catch (DokanException exception)
+                {
+                    this.error = true;
+                    AppLog.GetInstance().Write(AppLog.LogLevel.Important, string.Concat(new string[] { "Error mounting the drive ", this.Disk.Account().Provider, " to ", this.Disk.MountPoint, " error:", exception.Message }));
+                    this.Disk.SetState(DiskState.Disconnected);
+                }
+                catch (DllNotFoundException exception2)
+                {
+                    this.error = true;
+                    AppLog.GetInstance().Write(AppLog.LogLevel.Important, string.Concat(new string[] { "Error mounting the drive ", this.Disk.Account().Provider, " to ", this.Disk.MountPoint, " error:", exception2.Message }));
+                    ShellHelper.ShowMessage("Dokan library not found, please reinstall " + AppInfo.ProductName(), AppInfo.ProductName(), false, true);
+                    if (ShellHelper.ShowMessage("Do you want to download and install the Dokan library now?", AppInfo.ProductName(), true, true))
+                    {
+                        try
+                        {
+                            Process.Start(AppInfo.DokanUrl());
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    this.Disk.SetState(DiskState.Disconnected);
+                }
+            }
+        }
+    }
+}

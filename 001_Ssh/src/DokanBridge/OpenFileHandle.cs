@@ -1,0 +1,93 @@
+using System;
+using DokanNet;
+
+namespace DokanBridge
+{
+	/// <summary>
+	/// One handle per open file on the mounted drive. Every call goes to the shared cached file, so
+	/// handles on the same file see the same data.
+	/// </summary>
+	internal class OpenFileHandle
+	{
+		public OpenFileHandle(CloudFileCache.CachedFile cachedFile)
+		{
+			this.cachedFile = cachedFile;
+		}
+
+		public CloudFileCache.CachedFile Entry
+		{
+			get
+			{
+				return this.cachedFile;
+			}
+		}
+
+		public long GetSize()
+		{
+			return this.cachedFile.Size;
+		}
+
+		public DateTime GetCreationTime()
+		{
+			return this.cachedFile.GetModifiedTime();
+		}
+
+		public DateTime GetLastWriteTime()
+		{
+			return this.cachedFile.GetCreationTime();
+		}
+
+		public void CreateHandle()
+		{
+			this.cachedFile.CreateHandle();
+		}
+
+		public bool ReadFile(byte[] buffer, out int bytesRead, long offset, DokanFileInfo info)
+		{
+			return this.cachedFile.ReadFile(buffer, out bytesRead, offset, info);
+		}
+
+		public bool WriteFile(byte[] buffer, out int bytesWritten, long offset, DokanFileInfo info)
+		{
+			return this.cachedFile.WriteFile(buffer, out bytesWritten, offset, info);
+		}
+
+		/// <summary>
+		/// The result is whatever ReleaseHandle returns for this handle.
+		/// </summary>
+		public bool HasAccess(DokanFileInfo info)
+		{
+			return this.cachedFile.ReleaseHandle(info, this);
+		}
+
+		public bool HasDeleteAccess(DokanFileInfo info)
+		{
+			return this.cachedFile.ReleaseHandle(info, this);
+		}
+
+		internal void Cleanup()
+		{
+			this.cachedFile.Truncate();
+		}
+
+		internal void Disconnect()
+		{
+			this.cachedFile.Flush();
+		}
+
+		internal bool SetEndOfFile(long size, DokanFileInfo info)
+		{
+			return this.cachedFile.SetFileLength(size, info);
+		}
+
+		internal bool DeleteFile(DokanFileInfo info)
+		{
+			// Delete runs on the cached file before HasAccess, so it happens whatever HasAccess
+			// returns.
+			this.cachedFile.Delete();
+			return this.HasAccess(info);
+		}
+
+		private CloudFileCache.CachedFile cachedFile;
+	}
+}

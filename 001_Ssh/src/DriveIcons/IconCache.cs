@@ -1,0 +1,80 @@
+using Application;
+using Microsoft.Win32;
+using System.Drawing;
+using System.IO;
+
+namespace DriveIcons
+{
+    /// <summary>
+    /// Writes per-drive icon files to a temp folder and points the drive's DefaultIcon registry key
+    /// at them; every failure is swallowed so icon problems never stop a mount.
+    /// </summary>
+    internal class IconCache
+    {
+        public static void SaveDriveIcon(string providerName, string driveLetter)
+        {
+            try
+            {
+                var text = System.IO.Path.Combine(System.IO.Path.GetTempPath(), AppInfo.ProductName(), "Icons");
+                if (!System.IO.Directory.Exists(text))
+                {
+                    System.IO.Directory.CreateDirectory(text);
+                }
+                // Both providers share one icon file, so the business name is folded onto the
+                // plain one before building file and resource names.
+                if (providerName == "OneDrive For Business")
+                {
+                    providerName = "OneDrive";
+                }
+                var text2 = System.IO.Path.Combine(text, providerName.ToLower() + "_disk.ico");
+                // An icon already in the cache is reused as is; delete the folder through
+                // ClearIconCache to force a rewrite.
+                if (!System.IO.File.Exists(text2))
+                {
+                    // Resource names swap dots for underscores, unlike the cached file name, which
+                    // keeps them.
+                    var text3 = providerName.ToLower().Replace(".", "_") + "_disk";
+                    var sourceIcon = (Icon)EvteVanDrive.Properties.Resources.ResourceManager.GetObject(text3);
+                    using (FileStream fileStream = new FileStream(text2, FileMode.Create))
+                    {
+                        sourceIcon.Save(fileStream);
+                    }
+                }
+                // The default value of the key holds the icon file path, so the file must exist
+                // before Explorer reads it.
+                Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\Explorer.exe\\Drives\\" + driveLetter + "\\DefaultIcon").SetValue("", text2);
+            }
+            catch
+            {
+            }
+        }
+
+        public static void RemoveDriveKey(string driveLetter)
+        {
+            try
+            {
+                // Deletes the whole drive-letter key, including DefaultIcon, not just the icon
+                // value.
+                Registry.CurrentUser.DeleteSubKeyTree("Software\\Classes\\Applications\\Explorer.exe\\Drives\\" + driveLetter);
+            }
+            catch
+            {
+            }
+        }
+
+        public static void ClearIconCache()
+        {
+            try
+            {
+                var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), AppInfo.ProductName(), "Icons");
+                if (System.IO.Directory.Exists(tempPath))
+                {
+                    System.IO.Directory.Delete(tempPath, true);
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.Windows;
+using System.Windows.Controls;
+using l0rlaFNMmfwRGSwXu4H;
+
+namespace EvteVanDrive.Views
+{
+    public partial class DisksControl : UserControl
+    {
+
+        public DisksControl()
+        {
+            InitializeComponent();
+        }
+
+        #region Event Handler
+
+        /// <summary>
+        /// Requires a DisksViewModel DataContext; despite its name, this button adds an account.
+        /// </summary>
+        private void btnHome_Click(object sender, RoutedEventArgs e)
+        {
+            (this.DataContext as DisksViewModel).AddAccountCommand.Execute(null);
+        }
+        #endregion
+    }
+
+}

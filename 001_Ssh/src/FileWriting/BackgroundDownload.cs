@@ -1,0 +1,120 @@
+using System.ComponentModel;
+using System.IO;
+
+namespace FileWriting
+{
+	/// <summary>
+	/// Downloads one entry into a local cache file and raises Completed once the transfer has ended
+	/// and the file is closed.
+	/// </summary>
+	internal class BackgroundDownload
+	{
+		internal BackgroundDownload(string path, Files.FileEntry entry)
+		{
+			this.filePath = path;
+			this.HasError = false;
+			this.IsRunning = false;
+			this.IsCompleted = false;
+			// FileMode.Create empties any existing cache file. FileShare.ReadWrite lets other
+			// handles read the file while it downloads. The synchronized wrapper serializes Flush
+			// and Position in the progress handler with writes through this stream.
+			this.stream = Stream.Synchronized(new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite));
+			string resolvedPath = path;
+			// Resolve gets a copy of the path, so any change it makes through ref never reaches
+			// filePath.
+			this.transfer = entry.Resolve(ref resolvedPath);
+			this.transfer.Completed += this.OnTransferCompleted;
+			this.transfer.ProgressChanged += this.OnTransferProgress;
+		}
+
+		public event AsyncCompletedEventHandler Completed;
+
+		public event Ssh.Handlers.ProgressHandler ProgressChanged;
+
+		private void OnTransferProgress(object sender, TransferEvents.DownloadProgressEventArgs e)
+		{
+			// Flushing before reading Position makes the bytes counted in BytesWritten visible to
+			// other handles on the cache file.
+			this.stream.Flush();
+			this.BytesWritten = this.stream.Position;
+			bool flag = this.ProgressChanged != null;
+			if (flag)
+			{
+				this.ProgressChanged(sender, e);
+			}
+		}
+
+		private void OnTransferCompleted(object sender, AsyncCompletedEventArgs e)
+		{
+			try
+			{
+				Stream stream = this.stream;
+				if (stream != null)
+				{
+					// The file is closed before Completed fires, so subscribers can reopen it. An
+					// IOException while closing is reported through HasError, not thrown.
+					stream.Close();
+				}
+				this.stream = null;
+				bool flag = e.Error != null;
+				if (flag)
+				{
+					this.HasError = true;
+				}
+			}
+			catch (IOException)
+			{
+				this.HasError = true;
+			}
+			this.IsRunning = false;
+			this.IsCompleted = true;
+			bool flag2 = this.Completed != null;
+			if (flag2)
+			{
+				// The transfer's own event args are passed on, so e.Error can be null while
+				// HasError is true.
+				this.Completed(this, e);
+			}
+		}
+
+		public bool HasError { get; private set; }
+
+		public bool IsRunning { get; private set; }
+
+		public bool IsCompleted { get; private set; }
+
+		public long BytesWritten { get; private set; }
+
+		internal bool Start()
+		{
+			this.IsRunning = true;
+			// Always writes from offset 0, so each start fills the file from the beginning.
+			return this.transfer.WriteChunk(this.stream, 0L);
+		}
+
+		internal void Stop()
+		{
+			// Does nothing once the transfer has completed, because completion clears IsRunning.
+			bool flag = this.IsRunning;
+			if (flag)
+			{
+				if (this.transfer != null)
+				{
+					this.transfer.Finish();
+				}
+				Stream stream = this.stream;
+				if (stream != null)
+				{
+					stream.Close();
+				}
+				this.stream = null;
+			}
+		}
+
+		private Transfers.TransferBase transfer;
+
+		private string filePath;
+
+		private Stream stream;
+	}
+}

@@ -1,0 +1,31 @@
+using System;
+using Model;
+using Transfers;
+using TxqZuCXeyZc6o4L6fcS;
+using UXaM5PXgOb4012JHR8Z;
+using VMd49MXMPbygrhVbfrc;
+
+namespace Files
+{
+
+    /// <summary>
+    /// Represents a file
+    /// </summary>
+    public abstract class FileEntry : FsItem, IContentSource
+    {
+        /// <summary>
+        /// Gets the checksum of the given kind
+        /// </summary>
+        public virtual FileChecksum Lookup(ChecksumKind kind)
+        {
+            // Returns null when no checksum of that kind is known, so callers have to handle a
+            // missing checksum.
+            return null;
+        }
+
+        public abstract bool IsModifiedBetween(DateTime file, DateTime oldDate);
+        public abstract byte[] ReadSync();
+        public abstract TransferBase Resolve(ref string nullablePath);
+        public abstract string GetPath();
+    }
+}

@@ -1,0 +1,1 @@
+namespace Ftp.Options{using System;[Flags]public enum FtpListOptions{Size=2,}}

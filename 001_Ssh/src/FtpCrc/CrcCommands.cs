@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Authentication;
+namespace FtpCrc
+{
+    /// <summary>
+    /// Extension methods that send the XCRC command and wrap it in the Begin/End asynchronous
+    /// pattern.
+    /// </summary>
+    public static class CrcCommands
+    {
+        public static string ComputeCrc(this FtpClient client, string path)
+        {
+            // The checksum text comes back as the reply message; nothing here parses or checks its
+            // format.
+            var reply = client.Execute("XCRC {0}", path);
+            if (!reply.Success)
+                throw new FtpCommandException(reply);
+            return reply.Message;
+        }
+
+        /// <summary>
+        /// Maps each pending IAsyncResult to the delegate that started it, since EndInvoke must be
+        /// called on that same delegate instance.
+        /// </summary>
+        private static Dictionary<IAsyncResult, CrcHasher>
+            pendingCalls =
+                new Dictionary<IAsyncResult, CrcHasher>();
+
+        public static IAsyncResult BeginComputeCrc(this FtpClient client, string path,
+            AsyncCallback asyncCallback, object state)
+        {
+            CrcHasher method = new CrcHasher(client.ComputeCrc);
+            IAsyncResult ar = method.BeginInvoke(path, asyncCallback, state);
+            // Locked because callers on different threads can begin and end calls at the same
+            // time.
+            lock (pendingCalls)
+                pendingCalls.Add(ar, method);
+            return ar;
+        }
+
+        public static string EndComputeCrc(IAsyncResult asyncResult)
+        {
+            CrcHasher method = null;
+            lock (pendingCalls)
+            {
+                // An unknown or already ended result is rejected, so End may be called only once
+                // per Begin.
+                if (!pendingCalls.ContainsKey(asyncResult))
+                    throw new InvalidOperationException("The specified IAsyncResult was not found in the collection.");
+                method = pendingCalls[asyncResult];
+                pendingCalls.Remove(asyncResult);
+            }
+
+            // Rethrows any FtpCommandException raised on the worker thread.
+            return method.EndInvoke(asyncResult);
+        }
+
+        private delegate string CrcHasher(string path);
+    }
+}

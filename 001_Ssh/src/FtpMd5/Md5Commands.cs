@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Authentication;
+namespace FtpMd5
+{
+    /// <summary>
+    /// Extension methods that send the XMD5 command and wrap it in the Begin/End asynchronous
+    /// pattern.
+    /// </summary>
+    public static class Md5Commands
+    {
+        public static string ComputeMd5(this FtpClient client, string path)
+        {
+            // The hash text comes back as the reply message; nothing here parses or checks its
+            // format.
+            var reply = client.Execute("XMD5 {0}", path);
+            if (!reply.Success)
+                throw new FtpCommandException(reply);
+            return reply.Message;
+        }
+
+        /// <summary>
+        /// Maps each pending IAsyncResult to the delegate that started it, since EndInvoke must be
+        /// called on that same delegate instance.
+        /// </summary>
+        private static Dictionary<IAsyncResult, Md5Hasher>
+            pendingCalls =
+                new Dictionary<IAsyncResult, Md5Hasher>();
+
+        public static IAsyncResult BeginComputeMd5(this FtpClient client, string path,
+            AsyncCallback asyncCallback,
+            object state)
+        {
+            Md5Hasher method = new Md5Hasher(client.ComputeMd5);
+            IAsyncResult ar = method.BeginInvoke(path, asyncCallback, state);
+            // Locked because callers on different threads can begin and end calls at the same
+            // time.
+            lock (pendingCalls)
+                pendingCalls.Add(ar, method);
+            return ar;
+        }
+
+        public static string EndComputeMd5(IAsyncResult asyncResult)
+        {
+            Md5Hasher method = null;
+            lock (pendingCalls)
+            {
+                // An unknown or already ended result is rejected, so End may be called only once
+                // per Begin.
+                if (!pendingCalls.ContainsKey(asyncResult))
+                    throw new InvalidOperationException("The specified IAsyncResult was not found in the collection.");
+                method = pendingCalls[asyncResult];
+                pendingCalls.Remove(asyncResult);
+            }
+
+            // Rethrows any FtpCommandException raised on the worker thread.
+            return method.EndInvoke(asyncResult);
+        }
+
+        private delegate string Md5Hasher(string path);
+    }
+}

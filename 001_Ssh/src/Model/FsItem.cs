@@ -1,0 +1,179 @@
+using System.Collections.Generic;
+using CloudStorage;
+using Folders;
+using IOutF7XPf4GCBjs80Kd;
+using IufeQhXi97Ub840wC8L;
+
+namespace Model
+{
+    /// <summary>
+    /// Represents a file/folder abstract class
+    /// </summary>
+    public abstract class FsItem : IStorageNode
+    {
+        #region attributes
+        /// <summary>
+        /// Who is parent
+        /// </summary>
+        protected FolderEntry parentFolder;
+
+        /// <summary>
+        /// The file/folder display name
+        /// </summary>
+        private string _displayName;
+
+        /// <summary>
+        /// The file/folder Id
+        /// </summary>
+        private string _id;
+
+        /// <summary>
+        /// The storage the file/folder belongs to
+        /// </summary>
+        private CloudStorage2 _tree;
+
+        /// <summary>
+        /// A free-form label; nothing here reads it.
+        /// </summary>
+        private string _label;
+        #endregion attributes
+
+        #region properties
+        /// <summary>
+        /// Gets the file/folder display name
+        /// </summary>
+        public string GetDisplayName() {
+            return _displayName;
+        }
+
+        /// <summary>
+        /// Sets the file/folder display name
+        /// </summary>
+        protected void SetDisplayName(string path) {
+            _displayName = path;
+        }
+
+        /// <summary>
+        /// Gets the file/folder Id
+        /// </summary>
+        public string Id
+        {
+            get
+            {
+                return _id;
+            }
+            protected set
+            {
+                _id = value;
+            }
+        }
+
+        /// <summary>
+        /// The file/folder Parent
+        /// </summary>
+        public FolderEntry GetParentFolder() {
+            return parentFolder;
+        }
+
+        public CloudStorage2 GetTree() {
+            return _tree;
+        }
+
+        protected void SetTree(CloudStorage2 tree) {
+            _tree = tree;
+        }
+
+        /// <summary>
+        /// Gets the label of the file/folder
+        /// </summary>
+        public string GetLabel()
+        {
+            return _label;
+        }
+
+        /// <summary>
+        /// Sets the label of the file/folder
+        /// </summary>
+        public void SetLabel(string label)
+        {
+            _label = label;
+        }
+        #endregion properties
+
+        #region methods
+        #region abstract methods
+        /// <summary>
+        /// Moves the file/folder
+        /// </summary>
+        /// <param name="name">The destination</param>
+        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult MoveTo(string name);
+
+        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult Delete();
+
+        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult MoveInto(FolderEntry target);
+
+        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult Copy(FolderEntry target);
+
+        public abstract void Flush();
+
+        public abstract string GetFullPath();
+        #endregion abstract methods
+
+        #region methods
+
+        /// <returns>The file/folder data</returns>
+        public virtual Dictionary<string, object> JsonData()
+        {
+            // Null by default; subclasses that serialize their data override this.
+            return null;
+        }
+
+        /// <returns>The file/folder kind</returns>
+        public virtual ItemKind GetItemKind()
+        {
+            // Returns the enum's zero value unless a subclass overrides it.
+            return default(ItemKind);
+        }
+
+        /// <summary>
+        /// Does nothing by default, so the kind stays at the value GetItemKind reports.
+        /// </summary>
+        protected virtual void SetItemKind(ItemKind a)
+        {
+        }
+
+        public virtual string GetComment()
+        {
+            // No comment by default; SetComment does nothing here, so only subclasses can store
+            // one.
+            return null;
+        }
+
+        protected virtual void SetComment(string a)
+        {
+        }
+
+        /// <summary>
+        /// Updates the content with another file/folder one
+        /// /!\ same file/folder (name + path)
+        /// </summary>
+        /// <param name="file">The file/folder we are updating with</param>
+        public virtual void Update(FsItem file)
+        {
+            // The Id is taken from the other item, so an entry kept by a merge takes on the
+            // server's current identity.
+            Id = file.Id;
+            // The parent reference is copied as well, so the kept entry points at the parent the
+            // other item was built with.
+            parentFolder = file.GetParentFolder();
+            SetDisplayName(file.GetDisplayName());
+            // Size, DateCreated and the date setters come from IStorageNode and not from this
+            // class.
+            Size = file.Size;
+            SetDateCreated(file.DateCreated());
+            SetDateModified(file.DateModified());
+        }
+        #endregion methods
+        #endregion methods
+    }
+}

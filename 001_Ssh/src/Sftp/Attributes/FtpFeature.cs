@@ -1,0 +1,1 @@
+namespace Sftp.Attributes{using System;[Flags]public enum FtpFeature{SIZE=2,}}

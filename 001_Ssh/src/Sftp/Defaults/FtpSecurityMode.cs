@@ -1,0 +1,1 @@
+namespace Sftp.Defaults{public enum FtpSecurityMode{PORT=5,}}

@@ -1,0 +1,119 @@
+using System;
+using System.Diagnostics;
+using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
+using Application;
+using Helpers;
+using Localization;
+using Model;
+
+
+namespace Sharing
+{
+    internal class ShareLinkViewModel : ViewModelBase
+    {
+        private FsItem _ad;
+        private string _link="";
+        private bool _gettingLink = true;
+
+        public ShareLinkViewModel(FsItem ad)
+        {
+            _ad = ad;
+            GettingLink = true;
+            System.Threading.Tasks.Task.Factory.StartNew(()=>GetLink());
+        }
+
+        public string Link
+        {
+            get
+            {
+                return _link;
+            }
+
+            set
+            {
+                Set("Link", ref _link, value);
+            }
+        }
+
+        public string FileName
+        {
+            get
+            {
+                return _ad.Name;
+            }
+        }
+
+        public bool GettingLink
+        {
+            get
+            {
+                return _gettingLink;
+            }
+
+            set
+            {
+                Set("GettingLink", ref _gettingLink, value);
+            }
+        }
+
+        public String BuildStatusText(){return  "Getting link for "+_ad.Name; }
+
+        public System.Windows.Media.Imaging.BitmapImage CloudAccountIcon
+        {
+            get
+            {
+                return ((System.Drawing.Bitmap)_ad.GetTree()?.Icon()).ToBitmapImage();
+            }
+        }
+
+
+
+        private RelayCommand _copyCommand;
+        public RelayCommand GetCopyCommand()
+        {
+            if (_copyCommand == null)
+                _copyCommand = new RelayCommand(() =>
+                {
+                    try
+                    {
+                        System.Windows.Forms.Clipboard.SetText(Link);
+                    }
+                    catch { }
+
+                },()=>!GettingLink);
+            return _copyCommand;
+        }
+
+        private RelayCommand _sharebymail;
+        public RelayCommand GetMailCommand()
+        {
+            if (_sharebymail == null)
+                _sharebymail = new RelayCommand(() =>
+                {
+                    try
+                    {
+                        Process.Start("mailto:?subject=" + _ad.Name + "&body=" + Localizer.GetInstance().GetString("IHAVESHARED") + ":%0D%0A" + _ad.Name + "%0D%0A%0D%0A" + Localizer.GetInstance().GetString("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.GetInstance().GetString("SHAREDUSING"));
+                    }
+                    catch {
+
+                        ShellHelper.ShowMessage("Email could not be sent", AppInfo.ProductName(), false, true);
+
+                    }
+                },()=>!GettingLink);
+            return _sharebymail;
+        }
+
+        void GetLink()
+        {
+            var l = _ad.GetFullPath();
+            if (!String.IsNullOrEmpty(l))
+            {
+                Link = l;
+                GettingLink = false;
+            }               
+            else
+                ShellHelper.ShowMessage("Shared link could not be generated", AppInfo.ProductName(), false, true); 
+        }
+    }
+}

@@ -1,0 +1,1 @@
+namespace Ssh.Auth{using System.Collections.Generic;using Ssh.KeyExchange;using Ssh.Context;interface IAuthenticationMethod{Ssh.Authentication.AuthenticationResult Authenticate(SessionContext p0);IList<string>GetSupportedMethods();string Name{get;}}}

@@ -1,0 +1,1 @@
+namespace Ssh.Callbacks{using System;public delegate void ConnectionCallback();}

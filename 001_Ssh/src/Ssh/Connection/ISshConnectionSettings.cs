@@ -1,0 +1,1 @@
+namespace Ssh.Connection{using System;using System.Text;using System.Collections.Generic;using Ssh.Algorithms;using Ssh.Banners;interface ISshConnectionSettings{IDictionary<string,AlgorithmInfo>Algorithms();Encoding TextEncoding();int RetryCount();TimeSpan Timeout();event EventHandler<AuthenticationBannerEventArgs>AuthenticationBanner;}}

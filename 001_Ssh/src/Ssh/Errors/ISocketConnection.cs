@@ -1,0 +1,1 @@
+namespace Ssh.Errors{using System;using System.Net.Sockets;using Ssh.Exceptions;using Ssh.Lifecycle;interface ISocketConnection:IDisposable{event EventHandler<ExceptionEventArgs>Exception;bool IsOpen();uint GetChannelId();void Open(string p0,uint p1,IClosingNotifier p2,Socket p3);void Close();}}

@@ -1,0 +1,1 @@
+namespace Ssh.Input{using System;interface IStreamReader:IDisposable{byte[]Read();}}

@@ -1,0 +1,1 @@
+namespace Ssh.Lifecycle{using System;public interface IClosingNotifier{event EventHandler Closing;}}

@@ -1,0 +1,1 @@
+namespace Ssh.Notifications{using System;public delegate void TextReceivedHandler(string NewString);}

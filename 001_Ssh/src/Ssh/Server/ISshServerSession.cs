@@ -1,0 +1,1 @@
+namespace Ssh.Server{using System.Collections.Generic;using Ssh.Connection;using Ssh.Auth;using Ssh.KeyExchange;using Ssh.Events;using Ssh.ServerMessages;interface ISshServerSession:ISshConnectionSettings{void HandleEvent(object p0,MessageEventArgs<ServerMessage>e);IList<IAuthenticationMethod>GetSessions();IAuthenticationMethod GetDefaultAuthMethod();}}

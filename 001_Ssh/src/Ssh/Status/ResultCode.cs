@@ -1,0 +1,1 @@
+namespace Ssh.Status{internal enum ResultCode:uint{Ok=0,}}

@@ -1,0 +1,1 @@
+namespace Ssh.Tunnels{using System;using System.Net;using Ssh.Lifecycle;using Ssh.Exceptions;interface IPortForwarder:IDisposable{event EventHandler<ExceptionEventArgs>Exception;void Listen(IPEndPoint p0,IClosingNotifier p1);}}

@@ -1,0 +1,1 @@
+namespace Ssh.XmlDocuments{using System;using System.Xml;using Ssh.Synchronization;interface IXmlSerializer:IDisposable,IConnectionWaiter{XmlDocument GetDocument();XmlDocument GetSchemaDocument();XmlDocument Transform(XmlDocument p0,bool p1);}}

@@ -1,0 +1,136 @@
+using Microsoft.Practices.ServiceLocation;
+using System;
+using System.Text;
+using System.Net;
+using System.Web;
+using Microsoft.WindowsAPICodePack.Dialogs;
+using System.Windows.Forms;
+using System.Diagnostics;
+using xqYXBFXYM4OVJtB8r1e;
+using System.Windows;
+using AboutViewModels;
+
+
+namespace Updates
+{
+    internal class UpdateChecker
+    {
+        private WebClient _client;
+        private string _updateUrl;
+
+        public string UpdateUrl()
+        {
+            return _updateUrl;
+        }
+
+        private void SetUpdateUrl(string value)
+        {
+            _updateUrl = value;
+        }
+
+        public UpdateChecker()
+        {
+            SetUpdateUrl("");
+        }
+
+        public bool HasUpdate()
+        {
+            return !String.IsNullOrEmpty(UpdateUrl());
+        }
+
+        public void Stop()
+        {
+        }
+
+        /// <summary>
+        /// Called when the version check has finished.
+        /// When the server reports a new version, it is logged, the check time is stored,
+        /// the update address is kept only when it points to the product's own sites,
+        /// and the user is told to restart to install it.
+        /// Finally the about view refreshes its version state.
+        /// </summary>
+        private void OnVersionCheckCompleted(Object sender, System.Net.DownloadStringCompletedEventArgs e)
+        {
+            _client.DownloadStringCompleted -= this.OnVersionCheckCompleted;
+            _client.Dispose();
+            _client = null;
+
+            if (!e.Cancelled && e.Error == null)
+            {
+                string curStr = e.Result;
+                if (curStr != "ok")
+                {
+                    string lastVersioncheck = FileTransferApp.AppSettings.GetInstance().SettingsFile.GetValue("LastVersioncheck");
+                    DateTime lastVersionDate = DateTime.MinValue;
+                    try
+                    {
+                        lastVersionDate = DateTime.Parse(lastVersioncheck);
+                    }
+                    catch
+                    {
+
+                    }
+
+                    xqYXBFXYM4OVJtB8r1e.AppLog.GetInstance().Log(xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel.Warning, XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NEWVERSION"));
+
+                    FileTransferApp.AppSettings.GetInstance().SettingsFile.SetValue("LastVersioncheck", DateTime.Now.ToString());
+                    FileTransferApp.AppSettings.GetInstance().SettingsFile.Save();
+
+                    if (curStr.StartsWith(Application.AppInfo.WebsiteUrl())
+                    || curStr.StartsWith(Application.AppInfo.DownloadUrl()))
+                    {
+                        SetUpdateUrl(curStr);
+                    }
+                    string restart = XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NEWVERSION") + Environment.NewLine + XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("RESTARTTOINSTALL");
+
+                    Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowMessage(restart, Application.AppInfo.ProductName(), false, false);
+                }
+                else
+                {
+
+                    xqYXBFXYM4OVJtB8r1e.AppLog.GetInstance().Log(xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel.Info, XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NONEWVERSION"));
+                }
+            }
+
+            Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<AboutViewModel>().RefreshVersionState();
+        }
+
+        public void PromptUpdate()
+        {
+            try
+            {
+                if (!String.IsNullOrEmpty(UpdateUrl()))
+                {
+                    if (Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowMessage(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NEWVERSION") + ". " + XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("UPGRADENOW"),
+                    Application.AppInfo.ProductName(),
+                    true,
+                    true))
+                    {
+                        Uri uri = new Uri(this.UpdateUrl());
+                        string filename = System.IO.Path.GetFileName(uri.LocalPath);
+                        if (!filename.EndsWith("exe") && !filename.EndsWith("zip"))
+                        {
+                            try
+                            {
+                                System.Diagnostics.Process.Start(this.UpdateUrl());
+                            }
+                            catch
+                            {
+                                //ignore
+                            }
+                            return;
+                        }
+
+                        Updates2.UpdateDownloadViewModel manager = new Updates2.UpdateDownloadViewModel(
+                            this.UpdateUrl(), "");
+                        Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowDialog(manager, null);
+                    }
+                }
+            }
+            catch
+            {
+                //ignore
+            }
+        }
+    }
+}

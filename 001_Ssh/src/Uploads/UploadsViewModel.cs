@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using GalaSoft.MvvmLight.Command;
+using CloudUploads;
+using CustomCollections;
+using Services;
+
+namespace Uploads
+{
+    internal class UploadsViewModel
+    {
+        public ObservableList<UploadTask> UploadsList
+        {
+            get
+            {
+                return ServiceLocator2.GetInstance().GetUploads().List;
+            }
+        }
+
+
+        private RelayCommand _clearCommand;
+
+        
+        public RelayCommand GetActionCommand()
+        {
+            if (_clearCommand == null)
+                _clearCommand = new RelayCommand(() => ServiceLocator2.GetInstance().GetUploads().ClearAll());
+            return _clearCommand;
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+using System.Windows.Interop;
+using UcWFUud3mJL0BhCF9Mc;
+
+namespace l0rlaFNMmfwRGSwXu4H
+{
+	/// <summary>
+	/// View model for the account list; it keeps one CloudDriveViewModel per disk in the disk
+	/// manager's list.
+	/// </summary>
+	internal class CloudAccountsViewModel : GalaSoft.MvvmLight.ViewModelBase
+	{
+		private ObservableList<CloudDriveViewModels.CloudDriveViewModel> disksList;
+
+		private GalaSoft.MvvmLight.Command.RelayCommand addAccountCommand;
+
+		public CloudAccountsViewModel()
+		{
+			this.disksList = new ObservableList<CloudDriveViewModels.CloudDriveViewModel>();
+			// The list is filled before the handler is attached, so disks added in between would
+			// not be seen until the next reload.
+			this.ReloadDisks();
+			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.CollectionChanged += this.OnDisksCollectionChanged;
+		}
+
+		private void ReloadDisks()
+		{
+			lock (DisksList)
+			{
+				this.DisksList.Clear();
+				foreach (DiskMounting.MountedDisk disk in SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List)
+				{
+					CloudDriveViewModels.CloudDriveViewModel cloudDriveViewModel = new CloudDriveViewModels.CloudDriveViewModel(disk);
+					this.DisksList.Add(cloudDriveViewModel);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Adds are appended one at a time. Every other change (remove, move, reset) rebuilds the
+		/// whole list, so it always matches the manager's order.
+		/// </summary>
+		private void OnDisksCollectionChanged(object sender, NotifyCollectionChangedEventArgs b)
+		{
+			if (b.Action == NotifyCollectionChangedAction.Add)
+			{
+				lock (DisksList)
+				{
+					foreach (object obj in b.NewItems)
+					{
+						CloudDriveViewModels.CloudDriveViewModel cloudDriveViewModel = new CloudDriveViewModels.CloudDriveViewModel((DiskMounting.MountedDisk)obj);
+						this.DisksList.Add(cloudDriveViewModel);
+					}
+					return;
+				}
+			}
+			this.ReloadDisks();
+		}
+
+		public ObservableList<CloudDriveViewModels.CloudDriveViewModel> DisksList
+		{
+			get
+			{
+				return this.disksList;
+			}
+			set
+			{
+				this.Set<ObservableList<CloudDriveViewModels.CloudDriveViewModel>>("DisksList", ref this.disksList, value, false);
+			}
+		}
+
+		[SpecialName]
+		public GalaSoft.MvvmLight.Command.RelayCommand AddAccountCommand()
+		{
+			if (this.addAccountCommand == null)
+			{
+				this.addAccountCommand = new GalaSoft.MvvmLight.Command.RelayCommand(delegate
+				{
+					NativeWindow nativeWindow = new NativeWindow();
+					// Wrapping the WPF main window handle lets the Windows Forms dialog be modal
+					// over it.
+					nativeWindow.AssignHandle(new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle);
+					B8xuJppllqI0S1gXc1M.AddAccountForm formAddAccount = new B8xuJppllqI0S1gXc1M.AddAccountForm();
+					formAddAccount.ShowDialog(nativeWindow);
+					// A cancelled dialog leaves no provider selected, and nothing is created.
+					if (string.IsNullOrEmpty(formAddAccount.GetSelectedProvider()))
+					{
+						return;
+					}
+					nJvbjnXv1sOcmlkekx0.CloudAccount cloudAccount;
+					if (!Licensing2.LicenseManager.IsActivated())
+					{
+						CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = null;
+						// Free edition: the 3-account cap is checked first; if the selected
+						// provider is already in use, the per-provider notice replaces the cap
+						// notice.
+						if (SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.Count >= 3)
+						{
+							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("ADDMOREACCOUNTSPRO"));
+						}
+						if (SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.Count((DiskMounting.MountedDisk d) => d.GetCloudAccount().Provider == formAddAccount.GetSelectedProvider()) >= 1)
+						{
+							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetFormattedString("ADDACCOUNTSPRO", new object[]
+							{
+								formAddAccount.GetSelectedProvider()
+							}));
+						}
+						if (proNotice != null)
+						{
+							Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(proNotice, null);
+							return;
+						}
+					}
+					// CreateAccount returning null is treated as a failed or abandoned sign-in.
+					cloudAccount = SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetProviderManager().GetProvider(formAddAccount.GetSelectedProvider()).CreateAccount();
+					if (cloudAccount == null)
+					{
+						System.Windows.MessageBox.Show(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("ERRORADDINGACCOUNT"));
+					}
+					else
+					{
+						// The alias starts out as the account name and can be renamed later.
+						cloudAccount.DisplayName = cloudAccount.Name;
+						SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().AddAccount(cloudAccount);
+					}
+					formAddAccount.Dispose();
+				});
+			}
+			return this.addAccountCommand;
+		}
+	}
+}
