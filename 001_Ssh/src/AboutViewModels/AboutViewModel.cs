@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Web;
 using Application;
 using GalaSoft.MvvmLight.Command;
-using XtFZyZCsi0OvHH0fDDT;
+using Localization;
 
 namespace AboutViewModels
 {
@@ -49,7 +49,7 @@ namespace AboutViewModels
 			{
 				// Asked live on every read; bindings change only when RefreshVersionState is
 				// called.
-				return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetUpdater().IsUpdateAvailable();
+				return ViewModels.ServiceLocator2.Instance().NavigationService().IsUpdateAvailable();
 			}
 		}
 
@@ -71,9 +71,9 @@ namespace AboutViewModels
 			{
 				if (this.UpToDate)
 				{
-					return Localizer.GetInstance().GetString("ISUPTODATE");
+					return Localizer.Instance.GetResource("ISUPTODATE");
 				}
-				return Localizer.GetInstance().GetString("NEWVERSION");
+				return Localizer.Instance.GetResource("NEWVERSION");
 			}
 		}
 
@@ -85,7 +85,7 @@ namespace AboutViewModels
 				{
 					return "";
 				}
-				return Localizer.GetInstance().GetString("RESTARTTOINSTALL");
+				return Localizer.Instance.GetResource("RESTARTTOINSTALL");
 			}
 		}
 
@@ -163,7 +163,7 @@ namespace AboutViewModels
 					webClient.UploadString(AppInfo.ContactFormUrl(), "msg=" + HttpUtility.UrlEncode(this.ErrorMsg));
 				}
 				this.ErrorMsg = "";
-				Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowMessage(Localizer.GetInstance().GetString("MESSAGESENT"), AppInfo.ProductName(), false, false);
+				Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetResource("MESSAGESENT"), AppInfo.ProductName(), false, false);
 			}
 			catch
 			{

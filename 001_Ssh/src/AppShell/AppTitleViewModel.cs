@@ -3,8 +3,8 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Licensing;
 using Licensing2;
-using Microsoft.Practices.ServiceLocation;
-using SCfptjCMyWCiLvlMyPw;
+using CommonServiceLocator;
+using ViewModels;
 
 namespace AppShell
 {
@@ -52,7 +52,7 @@ namespace AppShell
                                               // Home clicks make OnActivated run several times per
                                               // activation.
                                               LicenseManager.Activated += OnActivated;
-                                              ServiceLocator2.GetInstance().ShowHome();
+                                              ServiceLocator2.Instance().Initialize();
                                           }));
             }
         }
@@ -64,7 +64,7 @@ namespace AppShell
         private void OnActivated()
         {
             RaisePropertyChanged("Title");
-            Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<LicenseViewModel>().RefreshLicenseState();
+            CommonServiceLocator.ServiceLocator.Current.GetInstance<LicenseViewModel>().RefreshLicenseState();
         }
     }
 }

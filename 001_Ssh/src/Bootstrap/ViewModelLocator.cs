@@ -1,6 +1,6 @@
 using System.Windows;
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
 using AppShell;
 using l0rlaFNMmfwRGSwXu4H;

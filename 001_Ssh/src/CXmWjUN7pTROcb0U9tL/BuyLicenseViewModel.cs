@@ -8,7 +8,7 @@ using System;
 using System.ComponentModel;
 using System.Text;
 using System.Threading.Tasks;
-using XtFZyZCsi0OvHH0fDDT;
+using Localization;
 
 namespace CXmWjUN7pTROcb0U9tL
 {
@@ -34,7 +34,7 @@ namespace CXmWjUN7pTROcb0U9tL
             }
             else
             {
-                this.ProInfoText = Localizer.GetInstance().GetString("ONLYPRO");
+                this.ProInfoText = Localizer.Instance.GetResource("ONLYPRO");
             }
         }
 
@@ -129,11 +129,11 @@ namespace CXmWjUN7pTROcb0U9tL
                                                               // another code can be entered.
                                                               if (LicenseManager.LicenseExpiration < DateTime.Now)
                                                               {
-                                                                  WindowManager.MessageBus.ShowMessage(Localizer.GetInstance().GetFormattedString("LICENSEEXPIRED", new string[] { LicenseManager.LicenseExpiration.ToShortDateString() }), AppInfo.ProductName(), false, false);
+                                                                  Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetFormattedResource("LICENSEEXPIRED", new string[] { LicenseManager.LicenseExpiration.ToShortDateString() }), AppInfo.ProductName(), false, false);
                                                                   IsActivating = false;
                                                                   return;
                                                               }
-                                                              WindowManager.MessageBus.ShowMessage(Localizer.GetInstance().GetString("ACTIVATESUCCESS"), AppInfo.ProductName(), false, false);
+                                                              Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetResource("ACTIVATESUCCESS"), AppInfo.ProductName(), false, false);
                                                               // Closing the window is the only success path;
                                                               // IsActivating is left true because the dialog is
                                                               // gone.
@@ -143,7 +143,7 @@ namespace CXmWjUN7pTROcb0U9tL
                                                           {
                                                               // Any reply other than "OK" is shown verbatim as the
                                                               // error text, and the inputs are re-enabled.
-                                                              WindowManager.MessageBus.ShowMessage(res, AppInfo.ProductName(), false, false);
+                                                              Helpers.ShellHelper.ShowMessage(res, AppInfo.ProductName(), false, false);
                                                               IsActivating = false;
                                                           }
                                                       });

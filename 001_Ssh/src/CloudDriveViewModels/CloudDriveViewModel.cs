@@ -8,7 +8,7 @@ using System.Windows.Media.Imaging;
 using Application;
 using Events;
 using GalaSoft.MvvmLight.Threading;
-using XtFZyZCsi0OvHH0fDDT;
+using Localization;
 
 namespace CloudDriveViewModels
 {
@@ -129,11 +129,11 @@ namespace CloudDriveViewModels
 				default:
 					return "";
 				case DiskMounting.MountedDisk.DiskState.Disconnected:
-					return Localizer.GetInstance().GetString("CONNECT");
+					return Localizer.Instance.GetResource("CONNECT");
 				case DiskMounting.MountedDisk.DiskState.Connecting:
-					return Localizer.GetInstance().GetString("CONNECTING");
+					return Localizer.Instance.GetResource("CONNECTING");
 				case DiskMounting.MountedDisk.DiskState.Connected:
-					return Localizer.GetInstance().GetString("DISCONNECT");
+					return Localizer.Instance.GetResource("DISCONNECT");
 				}
 			}
 		}
@@ -182,7 +182,7 @@ namespace CloudDriveViewModels
 		{
 			get
 			{
-				return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveUp(this.disk);
+				return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveUp(this.disk);
 			}
 		}
 
@@ -190,7 +190,7 @@ namespace CloudDriveViewModels
 		{
 			get
 			{
-				return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveDown(this.disk);
+				return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveDown(this.disk);
 			}
 		}
 
@@ -305,7 +305,7 @@ namespace CloudDriveViewModels
 
 		private void ShowConnectionError()
 		{
-			Helpers.ShellHelper.ShowMessage(Localizer.GetInstance().GetFormattedString("ERRORCONNECTING", new object[]
+			Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetFormattedResource("ERRORCONNECTING", new object[]
 			{
 				this.disk.GetCloudAccount().Provider,
 				this.disk.MountPoint
@@ -316,7 +316,7 @@ namespace CloudDriveViewModels
 		{
 			if (this.disk.State() == DiskMounting.MountedDisk.DiskState.Connected)
 			{
-				string msg = Localizer.GetInstance().GetFormattedString("DISKDISCONNECTMSG", new object[]
+				string msg = Localizer.Instance.GetFormattedResource("DISKDISCONNECTMSG", new object[]
 				{
 					this.disk.MountPoint + " (" + this.disk.GetCloudAccount().Provider + ")"
 				});
@@ -326,10 +326,10 @@ namespace CloudDriveViewModels
 					return;
 				}
 			}
-			else if (!Licensing2.LicenseManager.IsActivated() && SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.Count > 3)
+			else if (!Licensing2.LicenseManager.IsActivated() && ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count > 3)
 			{
-				CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localizer.GetInstance().GetString("PRODISKSLIMIT"));
-				Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(proNotice, null);
+				CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localizer.Instance.GetResource("PRODISKSLIMIT"));
+				WindowManager.MessageBus.ShowWindowByViewModel(proNotice, null);
 				return;
 			}
 			this.StartToggleConnection();
@@ -337,9 +337,9 @@ namespace CloudDriveViewModels
 
 		private void ExecuteRemove()
 		{
-			if (Helpers.ShellHelper.ShowMessage(Localizer.GetInstance().GetString("REMOVESURE"), AppInfo.ProductName(), true, true))
+			if (Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetResource("REMOVESURE"), AppInfo.ProductName(), true, true))
 			{
-				SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().RemoveDisk(this.disk);
+				ViewModels.ServiceLocator2.Instance().MainViewModel().RemoveDisk(this.disk);
 				base.RaisePropertyChanged("DownButtonVisible");
 				base.RaisePropertyChanged("UpButtonVisible");
 			}
@@ -347,35 +347,35 @@ namespace CloudDriveViewModels
 
 		private void ExecuteMoveDown()
 		{
-			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().MoveDown(this.disk);
+			ViewModels.ServiceLocator2.Instance().MainViewModel().MoveDown(this.disk);
 			base.RaisePropertyChanged("DownButtonVisible");
 			base.RaisePropertyChanged("UpButtonVisible");
 		}
 
 		private bool CanExecuteMoveDown()
 		{
-			return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveDown(this.disk);
+			return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveDown(this.disk);
 		}
 
 		private void ExecuteMoveUp()
 		{
-			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().MoveUp(this.disk);
+			ViewModels.ServiceLocator2.Instance().MainViewModel().MoveUp(this.disk);
 			base.RaisePropertyChanged("DownButtonVisible");
 			base.RaisePropertyChanged("UpButtonVisible");
 		}
 
 		private bool CanExecuteMoveUp()
 		{
-			return SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().CanMoveUp(this.disk);
+			return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveUp(this.disk);
 		}
 
 		private void ExecuteRename()
 		{
 			// The rename dialog is driven through the message bus. The alias is re-raised and
 			// saved right after, so the send is expected to finish the edit before it returns.
-			Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(new V5phvSN5BTqQ4ODkx40.CacheViewModel(this.disk), null);
+			WindowManager.MessageBus.ShowWindowByViewModel(new V5phvSN5BTqQ4ODkx40.CacheViewModel(this.disk), null);
 			base.RaisePropertyChanged("CloudAccountAlias");
-			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().Save();
+			ViewModels.ServiceLocator2.Instance().MainViewModel().Save();
 		}
 
 		private void ExecuteOpenExplorer()

@@ -6,17 +6,17 @@ using System.IO;
 using System.Threading;
 using System.Timers;
 using Application;
-using CLwXwGX2seafIlsxdS0;
+using Providers;
 using CloudUploads;
 using DiskMounting;
 using DokanNet;
 using Files;
 using NQmfHaXzii5nkhVQVfr;
-using SCfptjCMyWCiLvlMyPw;
+using ViewModels;
 using SG7DMOC5YVy6fEI0rAA;
 using Storage.Common;
-using VOxHZoCgDX7GJAt4k9B;
-using xqYXBFXYM4OVJtB8r1e;
+using DokanBridge;
+using Logging2;
 using yQU2Wndv6qG9LFTE7Y1;
 
 namespace CloudFileCache
@@ -207,7 +207,7 @@ namespace CloudFileCache
             {
                 // The calls at the start and in finally bracket the whole delete, and the closing
                 // call also runs if the delete throws.
-                ServiceLocator2.sTETDgLClW().nshTNT9O85().GomL9Vskfp();
+                ServiceLocator2.Instance().DataService().GomL9Vskfp();
                 this.modified = false;
                 this.deleted = true;
                 this.CancelUpload();
@@ -229,7 +229,7 @@ namespace CloudFileCache
             }
             finally
             {
-                ServiceLocator2.sTETDgLClW().nshTNT9O85().exZLkNQ5cZ();
+                ServiceLocator2.Instance().DataService().exZLkNQ5cZ();
             }
         }
 
@@ -840,7 +840,7 @@ namespace CloudFileCache
                         this.download = null;
                         return false;
                     }
-                    ServiceLocator2.sTETDgLClW().CQZTE26D6y().fheTrZexMp();
+                    ServiceLocator2.Instance().DialogService().fheTrZexMp();
                 }
                 catch
                 {
@@ -875,7 +875,7 @@ namespace CloudFileCache
 
         private void OnDownloadCompleted(object a, AsyncCompletedEventArgs b)
         {
-            ServiceLocator2.sTETDgLClW().CQZTE26D6y().Ky1T1mTS4X();
+            ServiceLocator2.Instance().DialogService().Ky1T1mTS4X();
             if (b.Error == null && !b.Cancelled)
             {
                 this.fullyCached = true;
@@ -909,15 +909,15 @@ namespace CloudFileCache
             }
             if (b.Error == null)
             {
-                AppLog.EGKydNt7FeM().WHayd4xWeuq(AppLog.LogLevel.Normal, "File downloaded: " + this.remoteFile.B7nIGgaoLfI());
+                AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "File downloaded: " + this.remoteFile.B7nIGgaoLfI());
                 return;
             }
             if (!b.Cancelled)
             {
-                AppLog.EGKydNt7FeM().WHayd4xWeuq(AppLog.LogLevel.Error, "Error downloading: " + this.remoteFile.B7nIGgaoLfI() + " " + b.Error.Message);
+                AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error downloading: " + this.remoteFile.B7nIGgaoLfI() + " " + b.Error.Message);
                 return;
             }
-            AppLog.EGKydNt7FeM().WHayd4xWeuq(AppLog.LogLevel.Debug, "Download cancelled: " + this.remoteFile.B7nIGgaoLfI());
+            AppLog.GetInstance().Write(AppLog.LogLevel.Debug, "Download cancelled: " + this.remoteFile.B7nIGgaoLfI());
         }
 
         private void CancelUpload()
@@ -944,7 +944,7 @@ namespace CloudFileCache
 
         private void StartUpload()
         {
-            this.upload = ServiceLocator2.sTETDgLClW().nshTNT9O85().Ji3LfkmyJc(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
+            this.upload = ServiceLocator2.Instance().DataService().Ji3LfkmyJc(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
         }
 
         private void DeleteLocalFile()

@@ -434,7 +434,7 @@ namespace CloudStorage
                     if (result = Authenticate(a))
                     {
                         result = Initialize();
-                        ServiceLocator2.GetInstance().GetProvider().CreateConfig();
+                        ServiceLocator2.Instance().MainViewModel().Save();
                     }
 
                     if (result)

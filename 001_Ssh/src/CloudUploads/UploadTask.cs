@@ -4,12 +4,12 @@ using System.ComponentModel;
 using EvteVanDrive;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using xqYXBFXYM4OVJtB8r1e;
+using Logging2;
 using NQmfHaXzii5nkhVQVfr;
 using GalaSoft.MvvmLight;
 using FileTransferApp;
-using SCfptjCMyWCiLvlMyPw;
-using SLe1JWXNxTXwe7IclZN;
+using ViewModels;
+using Downloads;
 
 namespace CloudUploads
 {
@@ -325,7 +325,7 @@ namespace CloudUploads
 
 		private void OnUploadCompleted(object sender, AsyncCompletedEventArgs e)
 		{
-			ServiceLocator2.GetInstance().GetTransferMonitor().EndTransfer();
+			ServiceLocator2.Instance().DialogService().EndTransfer();
 
 			if (speedTimer != null)
 			{
@@ -451,7 +451,7 @@ namespace CloudUploads
 							// Only a started transfer gets a speed timer and a transfer-monitor
 							// entry. Both are released again in OnUploadCompleted.
 							speedTimer = new System.Threading.Timer(OnSpeedTimer, null, 333, 333);
-							ServiceLocator2.GetInstance().GetTransferMonitor().BeginTransfer();
+							ServiceLocator2.Instance().DialogService().BeginTransfer();
 						}
 						else
 						{

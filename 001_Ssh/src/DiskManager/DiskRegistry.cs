@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DiskMounting;
-using Provisioning;
+using Accounts;
 using Helpers;
 using Logging2;
 using Application;
@@ -121,7 +121,7 @@ namespace DiskManager {
           doc.Save(Path.Combine(DataFolder, DataFileName + ".backup"));
           File.Copy(Path.Combine(DataFolder, DataFileName + ".backup"), Path.Combine(DataFolder, DataFileName), true);
         } catch (Exception er) {
-          AppLog.GetInstance().Write(AppLog.LogLevel.ERROR, "Could not save accounts.xml: " + er.Message);
+          AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Could not save accounts.xml: " + er.Message);
         }
       }
     }

@@ -1,7 +1,7 @@
 namespace DiskMounting
 {
     using EvteVanDrive;
-    using AkvkoENl6IloEyV0aZF;
+    using GalbeTor.FileSystem;
     using Application;
     using CloudFileCache;
     using DokanNet;
@@ -12,8 +12,8 @@ namespace DiskMounting
     using Helpers;
     using LocalFileCaching;
     using Model;
-    using nJvbjnXv1sOcmlkekx0;
-    using SCfptjCMyWCiLvlMyPw;
+    using Accounts;
+    using ViewModels;
     using Storage.Common;
     using System;
     using System.Collections.Generic;
@@ -23,8 +23,8 @@ namespace DiskMounting
     using System.Threading;
     using System.Windows.Media.Imaging;
     using System.Xml;
-    using VOxHZoCgDX7GJAt4k9B;
-    using xqYXBFXYM4OVJtB8r1e;
+    using DokanBridge;
+    using Logging2;
 
     internal partial class MountedDisk
     {
@@ -772,12 +772,12 @@ namespace DiskMounting
 
         internal BitmapImage GetProviderIcon()
         {
-            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.GetInstance().GetProviders().FindProvider(this.Account().Provider)?.GetIcon());
+            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetIcon());
         }
 
         internal BitmapImage GetProviderBadge()
         {
-            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.GetInstance().GetProviders().FindProvider(this.Account().Provider)?.GetBadgeIcon());
+            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetBadgeIcon());
         }
 
         internal string GetCachedPath(string path)

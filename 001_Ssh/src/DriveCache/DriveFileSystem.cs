@@ -8,7 +8,7 @@ using FileTransferApp;
 using Folders;
 using Model;
 using Providers;
-using Services;
+using ViewModels;
 using SharedDrives;
 using Storage.Common;
 using System;
@@ -35,7 +35,7 @@ namespace DriveCache
         public bool Mount(CloudAccount account, MountedDisk disk)
         {
             // Returns false without connecting when no storage exists for the provider.
-            storage = ServiceLocator2.Current().GetStorageManager().GetStorage(account.Provider);
+            storage = ServiceLocator2.Instance().GetProviders().GetProvider(account.Provider);
             if (storage == null)
             {
                 return false;

@@ -81,7 +81,7 @@ namespace ErrorReporting
                                               // failure, shows nothing.
                                               if (!String.IsNullOrEmpty(resp))
                                               {
-                                                  WindowManager.MessageBus.ShowMessage(resp, AppInfo.ProductName(), false, false);
+                                                  Helpers.ShellHelper.ShowMessage(resp, AppInfo.ProductName(), false, false);
                                               }
                                           }));
             }

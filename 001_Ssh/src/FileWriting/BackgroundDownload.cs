@@ -31,7 +31,7 @@ namespace FileWriting
 
 		public event Ssh.Handlers.ProgressHandler ProgressChanged;
 
-		private void OnTransferProgress(object sender, TransferEvents.DownloadProgressEventArgs e)
+		private void OnTransferProgress(object sender, Downloads.DownloadProgressEventArgs e)
 		{
 			// Flushing before reading Position makes the bytes counted in BytesWritten visible to
 			// other handles on the cache file.

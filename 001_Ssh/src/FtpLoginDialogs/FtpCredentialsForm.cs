@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Drawing;
-using PyCn5xXRXQtoRU5NtuI;
+using Utilities;
 
 
 
@@ -63,19 +63,19 @@ namespace FtpLoginDialogs
             this.usePassiveMode = passive;
             this.useSslTls = sslTls;
             this.charsetMode = encodingMode;
-            this.buttonOK.Text = CryptoAndJsonHelper.GetString("OK");
-            this.buttonCancel.Text = CryptoAndJsonHelper.GetString("CANCEL");
-            this.labelUser.Text = CryptoAndJsonHelper.GetString("USER");
-            this.labelPassword.Text = CryptoAndJsonHelper.GetString("PASSWORD");
-            this.labelServer.Text = CryptoAndJsonHelper.GetString("SERVER");
-            this.labelPort.Text = CryptoAndJsonHelper.GetString("PORT");
-            this.checkBoxPassive.Text = CryptoAndJsonHelper.GetString("PASSIVEMODE");
-            this.checkBoxSsl.Text = CryptoAndJsonHelper.GetString("USESSLTLS");
-            this.Text = CryptoAndJsonHelper.GetString("FTPCREDENTIALS");
-            this.groupBoxEncoding.Text = CryptoAndJsonHelper.GetString("CHARACTERENCODING");
-            this.radioButtonAutodetect.Text = CryptoAndJsonHelper.GetString("AUTODETECT");
-            this.radioButtonForceUtf8.Text = CryptoAndJsonHelper.GetString("FORCEUTF8");
-            this.radioButtonLocalCharset.Text = CryptoAndJsonHelper.GetString("LOCALCHARSET");
+            this.buttonOK.Text = Localization.Localizer.Instance.GetResource("OK");
+            this.buttonCancel.Text = Localization.Localizer.Instance.GetResource("CANCEL");
+            this.labelUser.Text = Localization.Localizer.Instance.GetResource("USER");
+            this.labelPassword.Text = Localization.Localizer.Instance.GetResource("PASSWORD");
+            this.labelServer.Text = Localization.Localizer.Instance.GetResource("SERVER");
+            this.labelPort.Text = Localization.Localizer.Instance.GetResource("PORT");
+            this.checkBoxPassive.Text = Localization.Localizer.Instance.GetResource("PASSIVEMODE");
+            this.checkBoxSsl.Text = Localization.Localizer.Instance.GetResource("USESSLTLS");
+            this.Text = Localization.Localizer.Instance.GetResource("FTPCREDENTIALS");
+            this.groupBoxEncoding.Text = Localization.Localizer.Instance.GetResource("CHARACTERENCODING");
+            this.radioButtonAutodetect.Text = Localization.Localizer.Instance.GetResource("AUTODETECT");
+            this.radioButtonForceUtf8.Text = Localization.Localizer.Instance.GetResource("FORCEUTF8");
+            this.radioButtonLocalCharset.Text = Localization.Localizer.Instance.GetResource("LOCALCHARSET");
             this.textBoxUser.Text = this.userName;
             this.checkBoxPassive.Checked = this.usePassiveMode;
             this.textBoxPassword.Text = this.password;

@@ -13,17 +13,17 @@ namespace GalbeTor
 
     using FileTransferApp;
 
-    using SCfptjCMyWCiLvlMyPw;
+    using ViewModels;
 
     using Application;
 
     using VmCGSpdjOJFuJlQDgR7;
 
-    using XtFZyZCsi0OvHH0fDDT;
+    using Localization;
 
     using Logging2;
 
-    using PyCn5xXRXQtoRU5NtuI;
+    using Utilities;
 
     using Helpers;
 
@@ -113,7 +113,7 @@ namespace GalbeTor
                     if(!string.IsNullOrEmpty(p) && LicenseManager.CheckLicense(out licenseFlag, out dt))
                     {
                         AppLog.GetInstance()
-                              .Write(AppLog.LogLevel.Info, ServiceLocator2.GetInstance().GetSettings().CurrentLanguage);
+                              .Write(AppLog.LogLevel.Info, ServiceLocator2.Instance().LanguageService().CurrentLanguage);
                         p = CryptoAndJsonHelper.Decrypt(p);
 
                         string pc = "";
@@ -123,14 +123,14 @@ namespace GalbeTor
                         {
                             if(!
                                  BrowserLoginDialog.PromptForPassword(
-                                     Localizer.GetInstance().GetString("PASSPROTECTED"), AppInfo.ProductName(), ref pc, true))
+                                     Localizer.Instance.GetResource("PASSPROTECTED"), AppInfo.ProductName(), ref pc, true))
                             {
                                 Environment.Exit(0);
                             }
 
                             if(p != pc)
                             {
-                                MessageBox.Show(Localizer.GetInstance().GetString("WRONGPASSWORD"), AppInfo.ProductName(), MessageBoxButton.OK, MessageBoxImage.Warning);
+                                MessageBox.Show(Localizer.Instance.GetResource("WRONGPASSWORD"), AppInfo.ProductName(), MessageBoxButton.OK, MessageBoxImage.Warning);
                             }
                         }
                     }
@@ -202,7 +202,7 @@ namespace GalbeTor
                             .Invoke(
                                  () =>
                                  {
-                                     Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(vm, null);
+                                     WindowManager.MessageBus.ShowWindowByViewModel(vm, null);
                                  });
             isReporting = false;
         }

@@ -19,7 +19,7 @@ using System.Reflection;
 using GalaSoft.MvvmLight.Messaging;
 using Application;
 using Native;
-using Services;
+using ViewModels;
 using Transfers;
 
 
@@ -103,7 +103,7 @@ namespace Helpers
                 letras.Remove(dd[0]);
             }
 
-            foreach (var dd in ServiceLocator2.GetInstance().GetAccounts().GetUsedDriveLetters())
+            foreach (var dd in ServiceLocator2.Instance().MainViewModel().GetUsedDriveLetters())
             {
                 if (dd.Length > 0)
                     letras.Remove(dd[0]);

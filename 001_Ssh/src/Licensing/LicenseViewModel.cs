@@ -3,13 +3,13 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Hv8ZMBdHAEEROJ6bfop;
 using Licensing2;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;
-using XtFZyZCsi0OvHH0fDDT;
+using Localization;
 
 namespace Licensing
 {
@@ -186,15 +186,15 @@ namespace Licensing
                                                               // refreshed above; only the message differs.
                                                               if (LicenseManager.LicenseExpiration < DateTime.Now)
                                                               {
-                                                                  WindowManager.MessageBus.ShowMessage(Localizer.GetInstance().GetFormattedString("LICENSEEXPIRED", new string[] { LicenseManager.LicenseExpiration.ToShortDateString() }), AppInfo.ProductName(), false, false);
+                                                                  Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetFormattedResource("LICENSEEXPIRED", new string[] { LicenseManager.LicenseExpiration.ToShortDateString() }), AppInfo.ProductName(), false, false);
                                                                   return;
                                                               }
-                                                              WindowManager.MessageBus.ShowMessage(Localizer.GetInstance().GetString("ACTIVATESUCCESS"), AppInfo.ProductName(), false, false);
+                                                              Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetResource("ACTIVATESUCCESS"), AppInfo.ProductName(), false, false);
                                                           }
                                                           else
                                                           {
                                                               // A non-"OK" result is the error text to display.
-                                                              WindowManager.MessageBus.ShowMessage(res, AppInfo.ProductName(), false, false);
+                                                              Helpers.ShellHelper.ShowMessage(res, AppInfo.ProductName(), false, false);
                                                           }
                                                       });
                                                   }
@@ -218,7 +218,7 @@ namespace Licensing
                                               {
                                                   // Removal happens only if the user confirms in the
                                                   // yes/no prompt, which names the current licensee.
-                                                  if (WindowManager.MessageBus.ShowMessage(Localizer.GetInstance().GetFormattedString("REMOVELICENSESURE", new string[] { LicensedTo }), AppInfo.ProductName(), true, true))
+                                                  if (Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetFormattedResource("REMOVELICENSESURE", new string[] { LicensedTo }), AppInfo.ProductName(), true, true))
                                                   {
                                                       LicenseManager.Deactivate();
                                                       RefreshLicenseState();
@@ -241,7 +241,7 @@ namespace Licensing
             if (IsActivated)
             {
                 LicensedTo = LicenseManager.Licensee;
-                LicenseType = Localizer.GetInstance().GetString("UNLIMITEDTIMEPRO");
+                LicenseType = Localizer.Instance.GetResource("UNLIMITEDTIMEPRO");
             }
             else
             {

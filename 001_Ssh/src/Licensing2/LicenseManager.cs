@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Security.Cryptography;
 
 using System.Web;
@@ -157,8 +157,8 @@ namespace Licensing2
                     LicenseManager.LicenseExpiration = license.Expiration;
                     if (result is DNda9Ne5O8yf43Ilp8.LicenseExpiredFailure)
                     {
-                        xqYXBFXYM4OVJtB8r1e.AppLog main = xqYXBFXYM4OVJtB8r1e.AppLog.GetInstance();
-                        xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel type = xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel.Warning;
+                        Logging2.AppLog main = Logging2.AppLog.GetInstance();
+                        Logging2.AppLog.LogLevel type = Logging2.AppLog.LogLevel.Warning;
                         String id = "LICENSEEXPIRED";
                         object[] param = new String[] { 
                             license.Expiration.ToString()
@@ -224,12 +224,12 @@ namespace Licensing2
                 else if (contents == "3")
                 {
                     //already used
-                    validationstatus = XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("ALREADYACTIVATED");
+                    validationstatus = Localization.Localizer.Instance.GetResource("ALREADYACTIVATED");
                 }
                 else if (contents == "4")
                 {
                     //wrong
-                    validationstatus = XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("WRONGACTIVATION");
+                    validationstatus = Localization.Localizer.Instance.GetResource("WRONGACTIVATION");
                 }
                 else if (contents == "5")
                 {
@@ -255,13 +255,13 @@ namespace Licensing2
                     {
                         if (result is DNda9Ne5O8yf43Ilp8.LicenseExpiredFailure)
                         {
-                            xqYXBFXYM4OVJtB8r1e.AppLog.GetInstance().Log(xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel.Warning, XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().FormatString("LICENSEEXPIRED", new object[] {
+                            Logging2.AppLog.GetInstance().Write(Logging2.AppLog.LogLevel.Warning, Localization.Localizer.Instance.GetFormattedResource("LICENSEEXPIRED", new object[] {
                                     license.Expiration.ToShortDateString()                                    })
                                 );
                         }
                         else
                         {
-                            validationstatus = XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("INVALIDLICENSE");
+                            validationstatus = Localization.Localizer.Instance.GetResource("INVALIDLICENSE");
                         }
                     }
                     if (validationstatus.Length == 0)

@@ -8,8 +8,8 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Hv8ZMBdHAEEROJ6bfop;
 using Licensing2;
-using PyCn5xXRXQtoRU5NtuI;
-using SCfptjCMyWCiLvlMyPw;
+using Utilities;
+using ViewModels;
 using System.Windows.Media.Imaging;
 
 namespace Settings
@@ -24,7 +24,7 @@ namespace Settings
         {
             get
             {
-                return ServiceLocator2.GetInstance().GetLocalizer().GetLanguages(true, null, null);
+                return ServiceLocator2.Instance().LanguageService().GetLanguages(true, null, null);
             }
         }
 
@@ -32,11 +32,11 @@ namespace Settings
         {
             get
             {
-                return ServiceLocator2.GetInstance().GetLocalizer().GetCurrentLanguage();
+                return ServiceLocator2.Instance().LanguageService().GetCurrentLanguage();
             }
             set
             {
-                ServiceLocator2.GetInstance().GetLocalizer().SetLanguage(value, false);
+                ServiceLocator2.Instance().LanguageService().SetLanguage(value, false);
                 AppSettings.GetInstance().SettingsFile.Save();
             }
         }

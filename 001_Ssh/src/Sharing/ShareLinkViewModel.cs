@@ -93,7 +93,7 @@ namespace Sharing
                 {
                     try
                     {
-                        Process.Start("mailto:?subject=" + _ad.Name + "&body=" + Localizer.GetInstance().GetString("IHAVESHARED") + ":%0D%0A" + _ad.Name + "%0D%0A%0D%0A" + Localizer.GetInstance().GetString("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.GetInstance().GetString("SHAREDUSING"));
+                        Process.Start("mailto:?subject=" + _ad.Name + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _ad.Name + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
                     }
                     catch {
 

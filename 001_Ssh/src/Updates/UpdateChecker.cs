@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Text;
 using System.Net;
@@ -6,7 +6,7 @@ using System.Web;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows.Forms;
 using System.Diagnostics;
-using xqYXBFXYM4OVJtB8r1e;
+using Logging2;
 using System.Windows;
 using AboutViewModels;
 
@@ -71,7 +71,7 @@ namespace Updates
 
                     }
 
-                    xqYXBFXYM4OVJtB8r1e.AppLog.GetInstance().Log(xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel.Warning, XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NEWVERSION"));
+                    Logging2.AppLog.GetInstance().Write(Logging2.AppLog.LogLevel.Warning, Localization.Localizer.Instance.GetResource("NEWVERSION"));
 
                     FileTransferApp.AppSettings.GetInstance().SettingsFile.SetValue("LastVersioncheck", DateTime.Now.ToString());
                     FileTransferApp.AppSettings.GetInstance().SettingsFile.Save();
@@ -81,18 +81,18 @@ namespace Updates
                     {
                         SetUpdateUrl(curStr);
                     }
-                    string restart = XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NEWVERSION") + Environment.NewLine + XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("RESTARTTOINSTALL");
+                    string restart = Localization.Localizer.Instance.GetResource("NEWVERSION") + Environment.NewLine + Localization.Localizer.Instance.GetResource("RESTARTTOINSTALL");
 
-                    Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowMessage(restart, Application.AppInfo.ProductName(), false, false);
+                    Helpers.ShellHelper.ShowMessage(restart, Application.AppInfo.ProductName(), false, false);
                 }
                 else
                 {
 
-                    xqYXBFXYM4OVJtB8r1e.AppLog.GetInstance().Log(xqYXBFXYM4OVJtB8r1e.AppLog.LogLevel.Info, XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NONEWVERSION"));
+                    Logging2.AppLog.GetInstance().Write(Logging2.AppLog.LogLevel.Info, Localization.Localizer.Instance.GetResource("NONEWVERSION"));
                 }
             }
 
-            Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<AboutViewModel>().RefreshVersionState();
+            CommonServiceLocator.ServiceLocator.Current.GetInstance<AboutViewModel>().RefreshVersionState();
         }
 
         public void PromptUpdate()
@@ -101,7 +101,7 @@ namespace Updates
             {
                 if (!String.IsNullOrEmpty(UpdateUrl()))
                 {
-                    if (Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowMessage(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("NEWVERSION") + ". " + XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("UPGRADENOW"),
+                    if (Helpers.ShellHelper.ShowMessage(Localization.Localizer.Instance.GetResource("NEWVERSION") + ". " + Localization.Localizer.Instance.GetResource("UPGRADENOW"),
                     Application.AppInfo.ProductName(),
                     true,
                     true))
@@ -123,7 +123,7 @@ namespace Updates
 
                         Updates2.UpdateDownloadViewModel manager = new Updates2.UpdateDownloadViewModel(
                             this.UpdateUrl(), "");
-                        Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.ShowDialog(manager, null);
+                        WindowManager.MessageBus.ShowWindowByViewModel(manager, null);
                     }
                 }
             }

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Application;
-using AppMessaging;
+using WindowManager;
 using FileTransferApp;
 
 namespace Updates2
@@ -111,7 +111,7 @@ namespace Updates2
             {
                 if (e.Error != null)
                 {
-                    MessageBus.ShowMessage("Error downloading the newer version: " + e.Error.Message, AppInfo.ProductName(), false, false);
+                    Helpers.ShellHelper.ShowMessage("Error downloading the newer version: " + e.Error.Message, AppInfo.ProductName(), false, false);
                 }
                 else if (!e.Cancelled && e.Error == null)
                 {
@@ -123,7 +123,7 @@ namespace Updates2
                 }
             }
 
-            MessageBus.CloseDialog(this, false);
+            MessageBus.CloseWindowByViewModel(this, false);
         }
 
         private void _wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)

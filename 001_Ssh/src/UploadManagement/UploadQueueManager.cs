@@ -1,9 +1,9 @@
 using System;
 using EvteVanDrive;
 using System.Threading;
-using xqYXBFXYM4OVJtB8r1e;
+using Logging2;
 using System.Collections.Generic;
-using UcWFUud3mJL0BhCF9Mc;
+using CustomCollections;
 using System.ComponentModel;
 using System.Linq;
 using CloudUploads;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using GalaSoft.MvvmLight.Command;
 using CloudUploads;
 using CustomCollections;
-using Services;
+using ViewModels;
 
 namespace Uploads
 {
@@ -12,7 +12,7 @@ namespace Uploads
         {
             get
             {
-                return ServiceLocator2.GetInstance().GetUploads().List;
+                return ServiceLocator2.Instance().DataService().List;
             }
         }
 
@@ -23,7 +23,7 @@ namespace Uploads
         public RelayCommand GetActionCommand()
         {
             if (_clearCommand == null)
-                _clearCommand = new RelayCommand(() => ServiceLocator2.GetInstance().GetUploads().ClearAll());
+                _clearCommand = new RelayCommand(() => ServiceLocator2.Instance().DataService().ClearAll());
             return _clearCommand;
         }
     }

@@ -4,12 +4,12 @@ using System.Net;
 using System.Xml;
 using System.Windows.Forms;
 using AIntk3GzHXFJHZGI80n;
-using CLwXwGX2seafIlsxdS0;
+using Providers;
 using CloudStorage;
 using Folders;
 using Model;
-using Provisioning;
-using PyCn5xXRXQtoRU5NtuI;
+using Accounts;
+using Utilities;
 using QjtUXpd7PH1I0xD3dV3;
 using vKUmcBXncWSPbfaZDaA;
 using WebDavUi;
@@ -174,12 +174,12 @@ namespace WebDavPlugin
 
                     // These values are written only after the PROPFIND response has parsed, so a
                     // failed login never overwrites stored credentials.
-                    GetAccount().WriteValue(Name + ".Login", CryptoAndJsonHelper.EncryptStringAES(userName), false);
-                    GetAccount().WriteValue(Name + ".Password", CryptoAndJsonHelper.EncryptStringAES(password), false);
+                    GetAccount().WriteValue(Name + ".Login", CryptoAndJsonHelper.Encrypt(userName), false);
+                    GetAccount().WriteValue(Name + ".Password", CryptoAndJsonHelper.Encrypt(password), false);
                     // An overridden server address is not persisted.
                     if (!fieldServerOverride)
                     {
-                        GetAccount().WriteValue(Name + ".Server", CryptoAndJsonHelper.EncryptStringAES(server), false);
+                        GetAccount().WriteValue(Name + ".Server", CryptoAndJsonHelper.Encrypt(server), false);
                     }
                 }
                 return true;
@@ -193,11 +193,11 @@ namespace WebDavPlugin
         public override bool Authenticate(CloudAccount account)
         {
             SetAccount(account);
-            userName = CryptoAndJsonHelper.DecryptStringAES(account.ReadValue(Name + ".Login", ""));
-            password = CryptoAndJsonHelper.DecryptStringAES(account.ReadValue(Name + ".Password", ""));
+            userName = CryptoAndJsonHelper.Decrypt(account.ReadValue(Name + ".Login", ""));
+            password = CryptoAndJsonHelper.Decrypt(account.ReadValue(Name + ".Password", ""));
             if (!fieldServerOverride)
             {
-                server = CryptoAndJsonHelper.DecryptStringAES(account.ReadValue(Name + ".Server", ""));
+                server = CryptoAndJsonHelper.Decrypt(account.ReadValue(Name + ".Server", ""));
             }
 
             bool ret = false;
@@ -218,7 +218,7 @@ namespace WebDavPlugin
                 bool res = true;
                 // The dialog is run through the main thread because Windows Forms controls belong
                 // to the UI thread.
-                CryptoAndJsonHelper.InvokeMethodOnMainThread(
+                CryptoAndJsonHelper.InvokeOnUiThread(
                 new System.Windows.Forms.MethodInvoker(delegate
                 {
                     res = ShowLoginDialog();

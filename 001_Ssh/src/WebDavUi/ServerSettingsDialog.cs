@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using PyCn5xXRXQtoRU5NtuI;
+using Utilities;
 
 namespace WebDavUi
 {
@@ -30,11 +30,11 @@ namespace WebDavUi
 
             Text = providerName + " login";
             // Translated captions replace the designer texts.
-            buttonOK.Text = CryptoAndJsonHelper.Translate("OK");
-            buttonCancel.Text = CryptoAndJsonHelper.Translate("CANCEL");
-            labelUser.Text = CryptoAndJsonHelper.Translate("USER");
-            labelPassword.Text = CryptoAndJsonHelper.Translate("PASSWORD");
-            labelServer.Text = CryptoAndJsonHelper.Translate("SERVER");
+            buttonOK.Text = Localization.Localizer.Instance.GetResource("OK");
+            buttonCancel.Text = Localization.Localizer.Instance.GetResource("CANCEL");
+            labelUser.Text = Localization.Localizer.Instance.GetResource("USER");
+            labelPassword.Text = Localization.Localizer.Instance.GetResource("PASSWORD");
+            labelServer.Text = Localization.Localizer.Instance.GetResource("SERVER");
 
             if (!string.IsNullOrEmpty(server))
             {

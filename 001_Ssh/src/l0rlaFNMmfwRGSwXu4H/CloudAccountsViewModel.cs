@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Interop;
-using UcWFUud3mJL0BhCF9Mc;
+using CustomCollections;
 
 namespace l0rlaFNMmfwRGSwXu4H
 {
@@ -29,7 +29,7 @@ namespace l0rlaFNMmfwRGSwXu4H
 			// The list is filled before the handler is attached, so disks added in between would
 			// not be seen until the next reload.
 			this.ReloadDisks();
-			SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.CollectionChanged += this.OnDisksCollectionChanged;
+			ViewModels.ServiceLocator2.Instance().MainViewModel().List.CollectionChanged += this.OnDisksCollectionChanged;
 		}
 
 		private void ReloadDisks()
@@ -37,7 +37,7 @@ namespace l0rlaFNMmfwRGSwXu4H
 			lock (DisksList)
 			{
 				this.DisksList.Clear();
-				foreach (DiskMounting.MountedDisk disk in SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List)
+				foreach (DiskMounting.MountedDisk disk in ViewModels.ServiceLocator2.Instance().MainViewModel().List)
 				{
 					CloudDriveViewModels.CloudDriveViewModel cloudDriveViewModel = new CloudDriveViewModels.CloudDriveViewModel(disk);
 					this.DisksList.Add(cloudDriveViewModel);
@@ -96,41 +96,41 @@ namespace l0rlaFNMmfwRGSwXu4H
 					{
 						return;
 					}
-					nJvbjnXv1sOcmlkekx0.CloudAccount cloudAccount;
+					Accounts.CloudAccount cloudAccount;
 					if (!Licensing2.LicenseManager.IsActivated())
 					{
 						CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = null;
 						// Free edition: the 3-account cap is checked first; if the selected
 						// provider is already in use, the per-provider notice replaces the cap
 						// notice.
-						if (SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.Count >= 3)
+						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count >= 3)
 						{
-							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("ADDMOREACCOUNTSPRO"));
+							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localization.Localizer.Instance.GetResource("ADDMOREACCOUNTSPRO"));
 						}
-						if (SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().List.Count((DiskMounting.MountedDisk d) => d.GetCloudAccount().Provider == formAddAccount.GetSelectedProvider()) >= 1)
+						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count((DiskMounting.MountedDisk d) => d.GetCloudAccount().Provider == formAddAccount.GetSelectedProvider()) >= 1)
 						{
-							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetFormattedString("ADDACCOUNTSPRO", new object[]
+							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localization.Localizer.Instance.GetFormattedResource("ADDACCOUNTSPRO", new object[]
 							{
 								formAddAccount.GetSelectedProvider()
 							}));
 						}
 						if (proNotice != null)
 						{
-							Hv8ZMBdHAEEROJ6bfop.Gv4ny8dJY4Yajk4hZRE.MessageBus.Send(proNotice, null);
+							WindowManager.MessageBus.ShowWindowByViewModel(proNotice, null);
 							return;
 						}
 					}
 					// CreateAccount returning null is treated as a failed or abandoned sign-in.
-					cloudAccount = SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetProviderManager().GetProvider(formAddAccount.GetSelectedProvider()).CreateAccount();
+					cloudAccount = ViewModels.ServiceLocator2.Instance().GetProviders().GetProvider(formAddAccount.GetSelectedProvider()).CreateAccount();
 					if (cloudAccount == null)
 					{
-						System.Windows.MessageBox.Show(XtFZyZCsi0OvHH0fDDT.Localizer.GetInstance().GetString("ERRORADDINGACCOUNT"));
+						System.Windows.MessageBox.Show(Localization.Localizer.Instance.GetResource("ERRORADDINGACCOUNT"));
 					}
 					else
 					{
 						// The alias starts out as the account name and can be renamed later.
 						cloudAccount.DisplayName = cloudAccount.Name;
-						SCfptjCMyWCiLvlMyPw.ServiceLocator2.GetInstance().GetDiskManager().AddAccount(cloudAccount);
+						ViewModels.ServiceLocator2.Instance().MainViewModel().AddAccount(cloudAccount);
 					}
 					formAddAccount.Dispose();
 				});

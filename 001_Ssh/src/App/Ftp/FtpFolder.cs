@@ -139,7 +139,7 @@ namespace App.Ftp
 			{
 				// Any listing failure becomes false, so callers cannot tell a connection error
 				// from a missing path.
-				AppLog.GetInstance().Log(AppLog.LogLevel.Error, "Error refreshing FTP folder " + (Name != null ? Name : ""));
+				AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error refreshing FTP folder " + (Name != null ? Name : ""));
 				return false;
 			}
 			return true;

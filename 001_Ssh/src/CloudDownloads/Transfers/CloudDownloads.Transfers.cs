@@ -6,7 +6,7 @@ using NQmfHaXzii5nkhVQVfr;
 using qH2Q9BhVHeJIwa4qkm5;
 using HpkVLlh20rerNyaCmRi;
 using System.Threading;
-using SLe1JWXNxTXwe7IclZN;
+using Downloads;
 using Folders;
 using System.ComponentModel;
 namespace CloudDownloads.Transfers

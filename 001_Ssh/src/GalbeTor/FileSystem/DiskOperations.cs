@@ -5,7 +5,7 @@ namespace GalbeTor.FileSystem
     using System.Globalization;
     using System.IO;
     using System.Security.AccessControl;
-    using VOxHZoCgDX7GJAt4k9B;
+    using DokanBridge;
     using DiskMounting;
     using Application;
     using Helpers;

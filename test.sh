@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds the solution and runs all tests under Mono (xvfb-run gives WinForms a display).
+# Extra arguments go to the xunit console runner, e.g. ./test.sh -class GalbeTor.Tests.AppInfoTests
+set -eo pipefail
+cd "$(dirname "$0")"
+dotnet build GalbeTor.sln -nologo -v q -clp:ErrorsOnly
+export MONO_IOMAP=all
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+xvfb-run -a mono "$runner" tests/GalbeTor.Tests/bin/Debug/net48/GalbeTor.Tests.dll -noshadow -parallel none "$@"
