@@ -77,6 +77,15 @@ namespace MahApps.Metro.Controls
         }
     }
 
+    /// <summary>The item list that XAML gives to ItemsSource and OptionsItemsSource.</summary>
+    public class HamburgerMenuItemCollection : FreezableCollection<HamburgerMenuIconItem>
+    {
+        protected override Freezable CreateInstanceCore()
+        {
+            return new HamburgerMenuItemCollection();
+        }
+    }
+
     /// <summary>An item of the hamburger menu: a label, an icon and the page it shows in Tag.</summary>
     public class HamburgerMenuIconItem : Freezable
     {

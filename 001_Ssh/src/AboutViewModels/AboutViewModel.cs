@@ -49,7 +49,7 @@ namespace AboutViewModels
 			{
 				// Asked live on every read; bindings change only when RefreshVersionState is
 				// called.
-				return ViewModels.ServiceLocator2.Instance().NavigationService().IsUpdateAvailable();
+				return ViewModels.ServiceLocator2.Instance().NavigationService().HasUpdate();
 			}
 		}
 
@@ -110,9 +110,10 @@ namespace AboutViewModels
 			}
 		}
 
-		[SpecialName]
-		public RelayCommand NoOpCommand()
+		public RelayCommand NoOpCommand
 		{
+			get
+			{
 			if (this.noOpCommand == null)
 			{
 				this.noOpCommand = new RelayCommand(delegate
@@ -120,16 +121,19 @@ namespace AboutViewModels
 				});
 			}
 			return this.noOpCommand;
+			}
 		}
 
-		[SpecialName]
-		public RelayCommand SendErrorCommand()
+		public RelayCommand SendErrorCommand
 		{
+			get
+			{
 			if (this.sendErrorCommand == null)
 			{
 				this.sendErrorCommand = new RelayCommand(new Action(this.SendErrorMessage));
 			}
 			return this.sendErrorCommand;
+			}
 		}
 
 		/// <summary>

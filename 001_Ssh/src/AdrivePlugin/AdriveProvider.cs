@@ -1,4 +1,6 @@
 using CloudWebDav.Properties;
+using CloudStorage;
+using WebDavPlugin;
 
 namespace AdrivePlugin
 {
@@ -15,11 +17,12 @@ namespace AdrivePlugin
         {
             Name = "Adrive";
 
-            SetIcon(Resources.FaviconAdriveIcon());
-            SetThumbnail(Resources.Favicon32AdriveIcon());
-            SetPreview(Resources.Favicon48AdriveIcon());
+            SetIcon(Resources.FaviconAdriveIcon);
+            SetThumbnail(Resources.Favicon32AdriveIcon);
+            SetPreview(Resources.Favicon48AdriveIcon);
 
             Server = "https://www.adrive.com/webDAV.php";
+            fieldServerOverride = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;
             SetTooLowExpectTimeoutForPreAuthenticate(true);

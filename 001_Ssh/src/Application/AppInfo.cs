@@ -10,8 +10,6 @@ using System.Text;
 using System.Web;
 using System.Windows;
 using System.Runtime.Serialization.Json;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using IOPath = System.IO.Path;
 
 

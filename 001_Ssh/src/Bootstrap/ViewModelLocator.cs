@@ -18,7 +18,7 @@ namespace Bootstrap
 
             ServiceLocator.SetLocatorProvider(() => SimpleIoc.Default);
             SimpleIoc.Default.Register<AppTitleViewModel>();
-            SimpleIoc.Default.Register<DisksViewModel>();
+            SimpleIoc.Default.Register<CloudAccountsViewModel>();
             SimpleIoc.Default.Register<UploadsViewModel>();
             SimpleIoc.Default.Register<SettingsViewModel>();
             SimpleIoc.Default.Register<AboutViewModel>();
@@ -34,11 +34,11 @@ namespace Bootstrap
             }
         }
 
-        public DisksViewModel DisksControl
+        public CloudAccountsViewModel DisksControl
         {
             get
             {
-                return ServiceLocator.Current.GetInstance<DisksViewModel>();
+                return ServiceLocator.Current.GetInstance<CloudAccountsViewModel>();
             }
         }
 

@@ -43,21 +43,23 @@ namespace CloudDriveViewModels
 			this.disk.StateChanged += this.OnDiskStateChanged;
 		}
 
-		[SpecialName]
-		public string GetAccountName()
+		public string AccountName
 		{
-			return this.disk.GetCloudAccount().Name;
+			get
+			{
+				return this.disk.Account().Name;
+			}
 		}
 
 		public string CloudAccountAlias
 		{
 			get
 			{
-				return this.disk.GetCloudAccount().DisplayName;
+				return this.disk.Account().DisplayName;
 			}
 			set
 			{
-				this.disk.GetCloudAccount().DisplayName = value;
+				this.disk.Account().DisplayName = value;
 				base.RaisePropertyChanged("CloudAccountAlias");
 			}
 		}
@@ -66,7 +68,7 @@ namespace CloudDriveViewModels
 		{
 			get
 			{
-				return this.disk.GetCloudAccount().Provider;
+				return this.disk.Account().Provider;
 			}
 		}
 
@@ -82,7 +84,7 @@ namespace CloudDriveViewModels
 				}
 				// The resource name is built from the lowercased provider with dots and spaces
 				// turned into underscores, e.g. "Google Drive" becomes "drive48_google_drive".
-				string text = this.disk.GetCloudAccount().Provider.ToLower();
+				string text = this.disk.Account().Provider.ToLower();
 				if (text == "onedrive for business")
 				{
 					text = "onedrive";
@@ -201,64 +203,76 @@ namespace CloudDriveViewModels
 			Task.Factory.StartNew(new Action(this.ToggleConnection));
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand ConnectCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand ConnectCommand
 		{
+			get
+			{
 			if (this.connectCommand == null)
 			{
 				this.connectCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteConnect));
 			}
 			return this.connectCommand;
+			}
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand RemoveCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand RemoveCommand
 		{
+			get
+			{
 			if (this.removeCommand == null)
 			{
 				this.removeCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteRemove));
 			}
 			return this.removeCommand;
+			}
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand MoveDownCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand MoveDownCommand
 		{
+			get
+			{
 			if (this.moveDownCommand == null)
 			{
 				this.moveDownCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteMoveDown), new Func<bool>(this.CanExecuteMoveDown));
 			}
 			return this.moveDownCommand;
+			}
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand MoveUpCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand MoveUpCommand
 		{
+			get
+			{
 			if (this.moveUpCommand == null)
 			{
 				this.moveUpCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteMoveUp), new Func<bool>(this.CanExecuteMoveUp));
 			}
 			return this.moveUpCommand;
+			}
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand RenameCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand RenameCommand
 		{
+			get
+			{
 			if (this.renameCommand == null)
 			{
 				this.renameCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteRename));
 			}
 			return this.renameCommand;
+			}
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand OpenExplorerCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand OpenExplorerCommand
 		{
+			get
+			{
 			if (this.openExplorerCommand == null)
 			{
 				this.openExplorerCommand = new GalaSoft.MvvmLight.Command.RelayCommand(new Action(this.ExecuteOpenExplorer));
 			}
 			return this.openExplorerCommand;
+			}
 		}
 
 		/// <summary>
@@ -299,7 +313,7 @@ namespace CloudDriveViewModels
 			// only when the OpenExplorer setting is on.
 			if (connecting && FileTransferApp.AppSettings.GetInstance().SettingsFile.GetBool("OpenExplorer"))
 			{
-				Process.Start("explorer.exe", this.disk.MountPoint + ":\"");
+				Process.Start("explorer.exe", this.disk.MountPoint + ":\\");
 			}
 		}
 
@@ -307,7 +321,7 @@ namespace CloudDriveViewModels
 		{
 			Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetFormattedResource("ERRORCONNECTING", new object[]
 			{
-				this.disk.GetCloudAccount().Provider,
+				this.disk.Account().Provider,
 				this.disk.MountPoint
 			}), AppInfo.ProductName(), false, true);
 		}
@@ -318,7 +332,7 @@ namespace CloudDriveViewModels
 			{
 				string msg = Localizer.Instance.GetFormattedResource("DISKDISCONNECTMSG", new object[]
 				{
-					this.disk.MountPoint + " (" + this.disk.GetCloudAccount().Provider + ")"
+					this.disk.MountPoint + " (" + this.disk.Account().Provider + ")"
 				});
 				// Disconnecting asks for confirmation first; declining leaves the drive connected.
 				if (!Helpers.ShellHelper.ShowMessage(msg, AppInfo.ProductName(), true, true))
@@ -328,7 +342,7 @@ namespace CloudDriveViewModels
 			}
 			else if (!Licensing2.LicenseManager.IsActivated() && ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count > 3)
 			{
-				CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localizer.Instance.GetResource("PRODISKSLIMIT"));
+				CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel proNotice = new CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel(Localizer.Instance.GetResource("PRODISKSLIMIT"));
 				WindowManager.MessageBus.ShowWindowByViewModel(proNotice, null);
 				return;
 			}
@@ -339,7 +353,7 @@ namespace CloudDriveViewModels
 		{
 			if (Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetResource("REMOVESURE"), AppInfo.ProductName(), true, true))
 			{
-				ViewModels.ServiceLocator2.Instance().MainViewModel().RemoveDisk(this.disk);
+				ViewModels.ServiceLocator2.Instance().MainViewModel().Remove(this.disk);
 				base.RaisePropertyChanged("DownButtonVisible");
 				base.RaisePropertyChanged("UpButtonVisible");
 			}
@@ -373,14 +387,14 @@ namespace CloudDriveViewModels
 		{
 			// The rename dialog is driven through the message bus. The alias is re-raised and
 			// saved right after, so the send is expected to finish the edit before it returns.
-			WindowManager.MessageBus.ShowWindowByViewModel(new V5phvSN5BTqQ4ODkx40.CacheViewModel(this.disk), null);
+			WindowManager.MessageBus.ShowWindowByViewModel(new ViewModels.CacheViewModel(this.disk), null);
 			base.RaisePropertyChanged("CloudAccountAlias");
 			ViewModels.ServiceLocator2.Instance().MainViewModel().Save();
 		}
 
 		private void ExecuteOpenExplorer()
 		{
-			Process.Start("explorer.exe", this.disk.MountPoint + ":\"");
+			Process.Start("explorer.exe", this.disk.MountPoint + ":\\");
 		}
 	}
 }

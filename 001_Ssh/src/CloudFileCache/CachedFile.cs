@@ -11,13 +11,13 @@ using CloudUploads;
 using DiskMounting;
 using DokanNet;
 using Files;
-using NQmfHaXzii5nkhVQVfr;
+using Transfers;
 using ViewModels;
-using SG7DMOC5YVy6fEI0rAA;
+using FileWriting;
 using Storage.Common;
 using DokanBridge;
 using Logging2;
-using yQU2Wndv6qG9LFTE7Y1;
+using Native;
 
 namespace CloudFileCache
 {
@@ -160,8 +160,8 @@ namespace CloudFileCache
         {
             this.remoteFile = a;
             this.Name = this.remoteFile.Name;
-            this.creationTime = this.remoteFile.KyhyhTmw4a3();
-            this.lastWriteTime = this.remoteFile.QVNyhaa3kY5();
+            this.creationTime = this.remoteFile.DateCreated();
+            this.lastWriteTime = this.remoteFile.DateModified();
         }
 
         internal OpenFileHandle CreateHandle()
@@ -207,7 +207,7 @@ namespace CloudFileCache
             {
                 // The calls at the start and in finally bracket the whole delete, and the closing
                 // call also runs if the delete throws.
-                ServiceLocator2.Instance().DataService().GomL9Vskfp();
+                ServiceLocator2.Instance().DataService().Pause();
                 this.modified = false;
                 this.deleted = true;
                 this.CancelUpload();
@@ -229,11 +229,11 @@ namespace CloudFileCache
             }
             finally
             {
-                ServiceLocator2.Instance().DataService().exZLkNQ5cZ();
+                ServiceLocator2.Instance().DataService().Resume();
             }
         }
 
-        internal bool SetFileLength(long a, DokanFileInfo b)
+        internal bool SetFileLength(long a, IDokanFileInfo b)
         {
             object obj;
             obj = this;
@@ -241,8 +241,8 @@ namespace CloudFileCache
             {
                 if (this.stream == null)
                 {
-                    // Setting the length to zero needs no download, so the open keeps the file
-                    // content as is and skips the cache check.
+                    // Setting the length to zero needs no download, so the open starts from an
+                    // empty file and skips the cache check.
                     if (a == 0L)
                     {
                         this.truncatePending = true;
@@ -265,7 +265,7 @@ namespace CloudFileCache
             }
         }
 
-        public DokanNet.NtStatus SetFileTime(System.Nullable<System.DateTime> creationTime, System.Nullable<System.DateTime> lastAccessTime, System.Nullable<System.DateTime> lastWriteTime, DokanNet.DokanFileInfo a)
+        public DokanNet.NtStatus SetFileTime(System.Nullable<System.DateTime> creationTime, System.Nullable<System.DateTime> lastAccessTime, System.Nullable<System.DateTime> lastWriteTime, DokanNet.IDokanFileInfo a)
         {
             if (lastWriteTime.HasValue)
             {
@@ -282,7 +282,7 @@ namespace CloudFileCache
             return NtStatus.Success;
         }
 
-        public bool ReadFile(byte[] a, out int b, long c, DokanFileInfo d)
+        public bool ReadFile(byte[] a, out int b, long c, IDokanFileInfo d)
         {
             object obj;
             obj = this;
@@ -309,7 +309,7 @@ namespace CloudFileCache
             }
         }
 
-        private bool EnsureDownloaded(long a, DokanFileInfo b)
+        private bool EnsureDownloaded(long a, IDokanFileInfo b)
         {
             var timeoutKeeper = new CachedFile.TimeoutKeeper();
             timeoutKeeper.dokanFileInfo = b;
@@ -327,7 +327,7 @@ namespace CloudFileCache
             }
         }
 
-        public bool WriteFile(byte[] a, out int b, long c, DokanFileInfo d)
+        public bool WriteFile(byte[] a, out int b, long c, IDokanFileInfo d)
         {
             TimeSpan timeSpan;
             // With background uploads, a write waits up to the mount timeout for a running upload,
@@ -384,7 +384,7 @@ namespace CloudFileCache
             return true;
         }
 
-        public void Cleanup(DokanFileInfo a)
+        public void Cleanup(IDokanFileInfo a)
         {
             lock (this)
             {
@@ -412,7 +412,7 @@ namespace CloudFileCache
             }
         }
 
-        public bool ReleaseHandle(DokanFileInfo a, OpenFileHandle b)
+        public bool ReleaseHandle(IDokanFileInfo a, OpenFileHandle b)
         {
             lock (this)
             {
@@ -437,12 +437,12 @@ namespace CloudFileCache
                     System.IO.File.SetLastAccessTime(this.GetLocalPath(), System.DateTime.Now);
                     if (!downloadStopped)
                     {
-                        this.cacheFolder.GetAccount().CacheManager().CxSkD53pQw(this.GetLocalPath(), false);
+                        this.cacheFolder.GetAccount().CacheManager().AddOrUpdateFile(this.GetLocalPath(), false);
                     }
                 }
                 else
                 {
-                    this.cacheFolder.GetAccount().CacheManager().TgSkHeEUx3(this.GetLocalPath());
+                    this.cacheFolder.GetAccount().CacheManager().RemoveFile(this.GetLocalPath());
                 }
                 if (!this.modified)
                 {
@@ -476,7 +476,7 @@ namespace CloudFileCache
                             }
                             // A null upload counts as success, because the completion handler
                             // clears it after an error-free finish.
-                            if (upload?.GetState() != UploadTask.UploadState.Failed)
+                            if (upload?.GetState() != UploadTask.UploadState.Error)
                             {
                                 c = true;
                                 break;
@@ -525,7 +525,7 @@ namespace CloudFileCache
             string text2 = System.IO.Path.Combine(this.cacheFolder.GetLocalPath(), a);
             try
             {
-                if (System.IO.File.Exists(text) && !FileOperations.mpEyr4eGFxR(text, text2, 11))
+                if (System.IO.File.Exists(text) && !FileOperations.MoveFileEx(text, text2, 11))
                 {
                     throw new Exception("Error moving file");
                 }
@@ -550,14 +550,14 @@ namespace CloudFileCache
             {
                 if (System.IO.File.Exists(text2))
                 {
-                    FileOperations.mpEyr4eGFxR(text2, text, 11);
+                    FileOperations.MoveFileEx(text2, text, 11);
                     return c;
                 }
             }
             else
             {
                 this.Name = a;
-                this.lastWriteTime = this.remoteFile.QVNyhaa3kY5();
+                this.lastWriteTime = this.remoteFile.DateModified();
                 if (System.IO.File.Exists(text2))
                 {
                     System.IO.File.SetCreationTime(text2, this.lastWriteTime);
@@ -594,7 +594,7 @@ namespace CloudFileCache
                 {
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(text2));
                 }
-                if (System.IO.File.Exists(text) && !FileOperations.mpEyr4eGFxR(text, text2, 11))
+                if (System.IO.File.Exists(text) && !FileOperations.MoveFileEx(text, text2, 11))
                 {
                     throw new Exception("Error moving file");
                 }
@@ -627,7 +627,7 @@ namespace CloudFileCache
             {
                 if (System.IO.File.Exists(text2))
                 {
-                    FileOperations.mpEyr4eGFxR(text2, text, 11);
+                    FileOperations.MoveFileEx(text2, text, 11);
                 }
             }
             else
@@ -641,7 +641,7 @@ namespace CloudFileCache
                 {
                     a.GetFiles().Add(this);
                 }
-                this.lastWriteTime = this.remoteFile.QVNyhaa3kY5();
+                this.lastWriteTime = this.remoteFile.DateModified();
                 if (System.IO.File.Exists(text2))
                 {
                     System.IO.File.SetCreationTime(text2, this.lastWriteTime);
@@ -655,16 +655,16 @@ namespace CloudFileCache
             var uploadWaiter = new CachedFile.UploadWaiter();
             // Uploads an empty stream under this name, creating a zero-length remote file, then
             // waits for it and reloads the folder.
-            UploadOperation uploadOperation = this.cacheFolder.GetSource().cdKIGOyTIdC(new System.IO.MemoryStream(), this.Name, 0L, System.DateTime.Now, System.DateTime.Now, string.Empty);
+            UploadOperation uploadOperation = this.cacheFolder.GetSource().AddFile(new System.IO.MemoryStream(), this.Name, 0L, System.DateTime.Now, System.DateTime.Now, string.Empty);
             uploadWaiter.uploading = true;
             uploadWaiter.error = false;
             // The completion handler clears the uploading flag; without it the wait loop below
             // would spin forever once the upload has started.
-            uploadOperation.hOcy5ngNlHw += uploadWaiter.OnUploadFinished;
+            uploadOperation.Completed += uploadWaiter.OnUploadFinished;
             bool started = false;
             try
             {
-                started = uploadOperation.B4iIG3WlgnV();
+                started = uploadOperation.Start();
             }
             catch
             {
@@ -678,7 +678,7 @@ namespace CloudFileCache
             }
             if (!uploadWaiter.error && started)
             {
-                if (uploadOperation.HJgy5xyImCc())
+                if (uploadOperation.Success())
                 {
                     this.cacheFolder.TryReload();
                 }
@@ -720,22 +720,22 @@ namespace CloudFileCache
                     // If the parent folder listing is younger than the folder cache time, its
                     // remote timestamp is trusted as is; otherwise the folder is refreshed first
                     // so the comparison uses a fresh value.
-                    if (System.DateTime.Now - this.remoteFile.GetParentFolder().NsByVdVLaZw() < this.cacheFolder.GetAccount().GetFolderCacheTime())
+                    if (System.DateTime.Now - this.remoteFile.GetParentFolder().GetLastModified() < this.cacheFolder.GetAccount().GetFolderCacheTime())
                     {
-                        dateTime = this.remoteFile.QVNyhaa3kY5();
+                        dateTime = this.remoteFile.DateModified();
                         // Both times are cut to whole seconds (10,000,000 ticks) before comparing,
                         // so 12:00:05.7 and 12:00:05.2 count as equal. The local file's creation
                         // time holds the remote modified time stamped after a download or upload.
-                        dateTime = dateTime.AddTicks(-this.remoteFile.QVNyhaa3kY5().Ticks % 10000000L);
+                        dateTime = dateTime.AddTicks(-this.remoteFile.DateModified().Ticks % 10000000L);
                         DateTime dateTime3 = dateTime.ToLocalTime();
                         dateTime = minValue.AddTicks(-minValue.Ticks % 10000000L);
                         keepContent = (dateTime3 == dateTime.ToLocalTime());
                     }
                     else
                     {
-                        this.remoteFile.GetParentFolder().q5OIGMc5G6c();
-                        dateTime = this.remoteFile.QVNyhaa3kY5();
-                        dateTime = dateTime.AddTicks(-this.remoteFile.QVNyhaa3kY5().Ticks % 10000000L);
+                        this.remoteFile.GetParentFolder().TryReload();
+                        dateTime = this.remoteFile.DateModified();
+                        dateTime = dateTime.AddTicks(-this.remoteFile.DateModified().Ticks % 10000000L);
                         dateTime2 = dateTime.ToLocalTime();
                         dateTime = minValue.AddTicks(-minValue.Ticks % 10000000L);
                         keepContent = (dateTime2 == dateTime.ToLocalTime());
@@ -747,7 +747,7 @@ namespace CloudFileCache
                 // dropped so a new one can start.
                 if (this.download != null)
                 {
-                    if (this.download.iIpSPw7H6G())
+                    if (this.download.IsRunning)
                     {
                         keepContent = true;
                         this.fullyCached = false;
@@ -760,9 +760,10 @@ namespace CloudFileCache
             }
             else
             {
+                // A pending truncate starts from an empty file; a local-only file keeps its bytes.
+                keepContent = !this.truncatePending;
                 this.truncatePending = false;
                 this.fullyCached = true;
-                keepContent = true;
             }
             this.cacheInvalidated = false;
             if (System.IO.File.Exists(this.GetLocalPath()))
@@ -772,12 +773,12 @@ namespace CloudFileCache
             lock (this)
             {
                 // OpenOrCreate keeps the cached bytes; Create empties the file when the cache is
-                // stale. The synchronized wrapper and shared access let the background download
-                // write to the same file while this stream reads it.
+                // stale or a truncate is pending. The synchronized wrapper and shared access let the
+                // background download write to the same file while this stream reads it.
                 this.stream = System.IO.Stream.Synchronized(new System.IO.FileStream(this.GetLocalPath(), keepContent ? System.IO.FileMode.OpenOrCreate : System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite));
             }
             // Registers the local file with the cache manager as in use while the stream is open.
-            this.cacheFolder.GetAccount().CacheManager().CxSkD53pQw(this.GetLocalPath(), true);
+            this.cacheFolder.GetAccount().CacheManager().AddOrUpdateFile(this.GetLocalPath(), true);
         }
 
         private void CloseStream()
@@ -799,9 +800,9 @@ namespace CloudFileCache
                 // A caller-forced stop, or a file with no remote copy, always cancels. Otherwise
                 // the download is kept only when 2 MB or less remains, e.g. 10 MB total with 9 MB
                 // fetched leaves 1 MB and it continues.
-                if (a || this.IsLocalOnly() || remoteFile.Size - download.Iu8S6T9pAS() > 2097152L)
+                if (a || this.IsLocalOnly() || remoteFile.Size - download.BytesWritten > 2097152L)
                 {
-                    this.download.vdRSvTh8pB();
+                    this.download.Stop();
                     this.download = null;
                     return true;
                 }
@@ -819,28 +820,28 @@ namespace CloudFileCache
             {
                 return true;
             }
-            if (this.download != null && download.I7ZSYOecXD())
+            if (this.download != null && download.HasError)
             {
                 this.download = null;
             }
             // Providers without partial downloads must finish the whole file before any read, so
             // the wait target becomes long.MaxValue.
-            if (this.remoteFile.GetTree().w0XIG1Pymg5(ProviderCapability.NoPartialDownload))
+            if (this.remoteFile.GetTree().Login(ProviderCapability.NoPartialDownload))
             {
                 downloadWaiter.position = 9223372036854775807L;
             }
             if (this.download == null)
             {
                 this.download = new BackgroundDownload(this.GetLocalPath(), this.remoteFile);
-                this.download.yOnSWO11Rc += new System.ComponentModel.AsyncCompletedEventHandler(this.OnDownloadCompleted);
+                this.download.Completed += new System.ComponentModel.AsyncCompletedEventHandler(this.OnDownloadCompleted);
                 try
                 {
-                    if (!this.download.jjWSjQr6SW())
+                    if (!this.download.Start())
                     {
                         this.download = null;
                         return false;
                     }
-                    ServiceLocator2.Instance().DialogService().fheTrZexMp();
+                    ServiceLocator2.Instance().DialogService().BeginLoad();
                 }
                 catch
                 {
@@ -866,7 +867,7 @@ namespace CloudFileCache
             }
             // A download that has ended is reported as failure here, even if it reached the
             // requested position.
-            if (download.I7ZSYOecXD())
+            if (download.HasError)
             {
                 return false;
             }
@@ -875,7 +876,7 @@ namespace CloudFileCache
 
         private void OnDownloadCompleted(object a, AsyncCompletedEventArgs b)
         {
-            ServiceLocator2.Instance().DialogService().Ky1T1mTS4X();
+            ServiceLocator2.Instance().DialogService().EndLoad();
             if (b.Error == null && !b.Cancelled)
             {
                 this.fullyCached = true;
@@ -883,7 +884,7 @@ namespace CloudFileCache
                 {
                     // Stamping the creation time with the remote modified time is what lets the
                     // next open recognise the cached copy as current.
-                    System.IO.File.SetCreationTime(this.GetLocalPath(), this.remoteFile.QVNyhaa3kY5());
+                    System.IO.File.SetCreationTime(this.GetLocalPath(), this.remoteFile.DateModified());
                 }
                 catch
                 {
@@ -900,7 +901,7 @@ namespace CloudFileCache
                     try
                     {
                         System.IO.File.Delete(this.GetLocalPath());
-                        this.cacheFolder.GetAccount().CacheManager().TgSkHeEUx3(this.GetLocalPath());
+                        this.cacheFolder.GetAccount().CacheManager().RemoveFile(this.GetLocalPath());
                     }
                     catch
                     {
@@ -909,15 +910,15 @@ namespace CloudFileCache
             }
             if (b.Error == null)
             {
-                AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "File downloaded: " + this.remoteFile.B7nIGgaoLfI());
+                AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "File downloaded: " + this.remoteFile.Name);
                 return;
             }
             if (!b.Cancelled)
             {
-                AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error downloading: " + this.remoteFile.B7nIGgaoLfI() + " " + b.Error.Message);
+                AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error downloading: " + this.remoteFile.Name + " " + b.Error.Message);
                 return;
             }
-            AppLog.GetInstance().Write(AppLog.LogLevel.Debug, "Download cancelled: " + this.remoteFile.B7nIGgaoLfI());
+            AppLog.GetInstance().Write(AppLog.LogLevel.Debug, "Download cancelled: " + this.remoteFile.Name);
         }
 
         private void CancelUpload()
@@ -939,12 +940,12 @@ namespace CloudFileCache
 
         private bool IsDownloading()
         {
-            return this.download != null && download.iIpSPw7H6G();
+            return this.download != null && download.IsRunning;
         }
 
         private void StartUpload()
         {
-            this.upload = ServiceLocator2.Instance().DataService().Ji3LfkmyJc(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
+            this.upload = ServiceLocator2.Instance().DataService().AddUpload(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
         }
 
         private void DeleteLocalFile()
@@ -952,7 +953,7 @@ namespace CloudFileCache
             try
             {
                 System.IO.File.Delete(this.GetLocalPath());
-                this.cacheFolder.GetAccount().CacheManager().TgSkHeEUx3(this.GetLocalPath());
+                this.cacheFolder.GetAccount().CacheManager().RemoveFile(this.GetLocalPath());
             }
             catch
             {
@@ -963,15 +964,15 @@ namespace CloudFileCache
 
         private void OnUploadCompleted(object a, AsyncCompletedEventArgs b)
         {
-            // A completion with no upload object is recorded as Failed, which blocks a later
+            // A completion with no upload object is recorded as Error, which blocks a later
             // Rename or MoveTo that waits on it.
-            this.uploadState = ((this.upload != null) ? this.upload.GetState() : UploadTask.UploadState.Failed);
+            this.uploadState = ((this.upload != null) ? this.upload.GetState() : UploadTask.UploadState.Error);
             if (b.Error == null)
             {
                 this.upload = null;
                 if (System.IO.File.Exists(this.GetLocalPath()) && this.remoteFile != null)
                 {
-                    System.IO.File.SetCreationTime(this.GetLocalPath(), this.remoteFile.QVNyhaa3kY5());
+                    System.IO.File.SetCreationTime(this.GetLocalPath(), this.remoteFile.DateModified());
                 }
             }
         }
@@ -984,7 +985,7 @@ namespace CloudFileCache
                 this.dokanFileInfo.TryResetTimeout(10000);
             }
 
-            public DokanFileInfo dokanFileInfo;
+            public IDokanFileInfo dokanFileInfo;
         }
 
         private sealed class UploadWaiter
@@ -1009,12 +1010,12 @@ namespace CloudFileCache
                     // The timer is disabled while each tick runs so ticks never overlap; it is
                     // re-enabled only while the download is active and short of the target.
                     this.timer.Enabled = false;
-                    if (this.owner.download.Iu8S6T9pAS() != this.antposition)
+                    if (this.owner.download.BytesWritten != this.antposition)
                     {
                         this.action();
                     }
-                    this.antposition = this.owner.download.Iu8S6T9pAS();
-                    if (this.owner.download.iIpSPw7H6G() && owner.download.Iu8S6T9pAS() < this.position)
+                    this.antposition = this.owner.download.BytesWritten;
+                    if (this.owner.download.IsRunning && owner.download.BytesWritten < this.position)
                     {
                         this.timer.Enabled = true;
                     }

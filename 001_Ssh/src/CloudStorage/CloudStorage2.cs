@@ -6,6 +6,12 @@ using Model;
 using Files;
 using Folders;
 using FileTransferApp;
+using Accounts;
+using Providers;
+using Checksums.Kinds;
+using Transfers;
+using ViewModels;
+using Logging2;
 
 namespace CloudStorage
 {
@@ -560,7 +566,7 @@ namespace CloudStorage
                 // Upload is not missed.
                 progress.Completed += new System.ComponentModel.AsyncCompletedEventHandler(handler.OnUploadCompleted);
 
-                bool connect = progress.Upload();
+                bool connect = progress.Start();
 
                 // Blocks until the Completed event fires, polling every 100 ms. When Upload
                 // returns false, no wait takes place.

@@ -5,7 +5,7 @@ using EvteVanDrive;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Logging2;
-using NQmfHaXzii5nkhVQVfr;
+using Transfers;
 using GalaSoft.MvvmLight;
 using FileTransferApp;
 using ViewModels;
@@ -15,6 +15,15 @@ namespace CloudUploads
 {
 	partial class UploadTask : ViewModelBase
 	{
+		public enum UploadState
+		{
+			Queued,
+			Running,
+			Error,
+			Cancelled,
+			Completed
+		}
+
 		private string sourcePath;
 		private string tempFilePath;
 		private CacheFolder destinationFolder;
@@ -150,10 +159,10 @@ namespace CloudUploads
 			this.sourcePath = sourcePath;
 
 			FileName = Path.GetFileName(this.sourcePath);
-			Cloud = this.destinationFolder.GetSource().GetAccount().Name;
+			Cloud = this.destinationFolder.GetSource().GetTree().GetAccount().Name;
 
 			//Copy file to temp dir:
-			var tempDir = Path.Combine(AppSettings.GetInstance().SettingsFile.GetDirectory(), "uploadQueue");
+			var tempDir = Path.Combine(AppSettings.GetInstance().SettingsFile.GetSaveDirectory(), "uploadQueue");
 			if (!Directory.Exists(tempDir))
 			{
 				Directory.CreateDirectory(tempDir);
@@ -325,7 +334,7 @@ namespace CloudUploads
 
 		private void OnUploadCompleted(object sender, AsyncCompletedEventArgs e)
 		{
-			ServiceLocator2.Instance().DialogService().EndTransfer();
+			ServiceLocator2.Instance().DialogService().EndSave();
 
 			if (speedTimer != null)
 			{
@@ -365,7 +374,7 @@ namespace CloudUploads
 			{
 				// On success, a light reload of the folder refreshes the local cache when the
 				// operation supports it. Otherwise the folder is reloaded in full.
-				if (e.Error == null && operation.IsCacheUpdatable())
+				if (e.Error == null && operation.Success())
 				{
 					//Cheap way to reload only this folder (and hence updating the local cache)
 					destinationFolder.TryReload();
@@ -440,7 +449,7 @@ namespace CloudUploads
 					// exception.
 					uploadStream = Stream.Synchronized(new FileStream(tempFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite));
 
-					operation = destinationFolder.GetSource().UploadFile(uploadStream, fileName, uploadStream.Length, createdUtc, modifiedUtc, "");
+					operation = destinationFolder.GetSource().AddFile(uploadStream, fileName, uploadStream.Length, createdUtc, modifiedUtc, "");
 					operation.Completed += OnUploadCompleted;
 					operation.ProgressChanged += OnProgressChanged;
 
@@ -451,7 +460,7 @@ namespace CloudUploads
 							// Only a started transfer gets a speed timer and a transfer-monitor
 							// entry. Both are released again in OnUploadCompleted.
 							speedTimer = new System.Threading.Timer(OnSpeedTimer, null, 333, 333);
-							ServiceLocator2.Instance().DialogService().BeginTransfer();
+							ServiceLocator2.Instance().DialogService().BeginSave();
 						}
 						else
 						{

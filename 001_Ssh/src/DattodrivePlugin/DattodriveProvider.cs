@@ -1,6 +1,9 @@
 using System;
 using CloudWebDav.Properties;
 using System.Windows.Forms;
+using CloudStorage;
+using WebDavPlugin;
+using WebDavUi;
 
 namespace DattodrivePlugin
 {
@@ -17,9 +20,9 @@ namespace DattodrivePlugin
         {
             Name = "Dattodrive";
 
-            SetIcon(Resources.FaviconDattoDriveIcon());
-            SetThumbnail(Resources.Favicon32DattoDriveIcon());
-            SetPreview(Resources.Favicon48DattoDriveIcon());
+            SetIcon(Resources.favicon_dattodrive);
+            SetThumbnail(Resources.Favicon32DattoDriveIcon);
+            SetPreview(Resources.Favicon48DattoDriveIcon);
 
             Server = "";
             EnableChunkUpload = false;
@@ -33,9 +36,9 @@ namespace DattodrivePlugin
         /// </summary>
         protected override bool ShowLoginDialog()
         {
-            using (ServerSettingsDialog loginForm = new ServerSettingsDialog(Server, Username, Password, EnableChunkUpload, Name, ".dattodrive.com"))
+            using (ServerSettingsDialog loginForm = new ServerSettingsDialog(Server, userName, password, EnableChunkUpload, Name, ".dattodrive.com"))
             {
-                loginForm.Icon = Resources.FaviconDattoDriveAppIcon();
+                loginForm.Icon = Resources.FaviconDattoDriveAppIcon;
 
                 if (loginForm.ShowDialog() == DialogResult.OK)
                 {
@@ -45,7 +48,9 @@ namespace DattodrivePlugin
 
                     try
                     {
-                        Server += ".dattodrive.com/remote.php/webdav";
+                        // A stored server already carries the domain.
+                        if (!Server.EndsWith(".dattodrive.com/remote.php/webdav"))
+                            Server += ".dattodrive.com/remote.php/webdav";
                         if (!Server.StartsWith("http"))
                         {
                             Server = "https://" + Server;
@@ -53,12 +58,12 @@ namespace DattodrivePlugin
 
                         Uri uri = new Uri(Server);
                         // The path part "/remote.php/webdav" becomes the filesystem root.
-                        SetFilesystemUrl(uri.AbsolutePath);
+                        SetBasePath(uri.AbsolutePath);
 
-                        Username = loginForm.Username;
-                        Password = loginForm.Password;
+                        userName = loginForm.UserName;
+                        password = loginForm.Password;
 
-                        return Analyze();
+                        return Login();
                     }
                     catch
                     {

@@ -9,7 +9,6 @@ using Accounts;
 using Helpers;
 using Logging2;
 using Application;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Xml.Serialization;
 using System.Xml;
 using Model;
@@ -110,7 +109,7 @@ namespace DiskManager {
 
           XmlElement accountsnode = doc.CreateElement("disks");
           foreach (MountedDisk account in this.List) {
-            XmlElement accountNode = account.ToXmlElement(accountsnode);
+            XmlElement accountNode = account.ToXml(accountsnode);
             if (accountNode != null) {
               accountsnode.AppendChild(accountNode);
             }
@@ -179,7 +178,7 @@ namespace DiskManager {
     public void MoveDown(MountedDisk def) {
       if (!CanMoveDown(def))
         return;
-      AppInfo.MoveItem(disks, def, AppInfo.MoveDirection.Down);
+      AppInfo.MoveItem(disks, def, AppInfo.MoveDirection.Right);
       Save();
     }
     public bool CanMoveUp(MountedDisk def) {
@@ -190,7 +189,7 @@ namespace DiskManager {
     public void MoveUp(MountedDisk def) {
       if (!CanMoveUp(def))
         return;
-      AppInfo.MoveItem(disks, def, AppInfo.MoveDirection.Up);
+      AppInfo.MoveItem(disks, def, AppInfo.MoveDirection.Left);
       Save();
     }
     public void OpenFile(string location) {

@@ -28,6 +28,13 @@ namespace DiskMounting
 
     internal partial class MountedDisk
     {
+        public enum DiskState
+        {
+            Disconnected,
+            Connecting,
+            Connected
+        }
+
         private DriveFileSystem fileSystem;
         private CloudAccount account;
         private DiskOperations operations;
@@ -44,6 +51,7 @@ namespace DiskMounting
         private int folderCacheTimeValue;
         private AppInfo.TimeUnit folderCacheTimeUnits;
         private bool readOnly;
+        private Dokan dokan;
         internal static readonly TimeSpan MountTimeout;
 
         public event EventHandler<DataEventArgs<MountedDisk>> StateChanged;
@@ -154,12 +162,12 @@ namespace DiskMounting
             // finish before anything is listening.
             this.Operations().SetMountedCallback(new Action(context.OnMounted));
             IconCache.SaveDriveIcon(this.Account().Provider, this.MountPoint);
-            // Dokan.Mount blocks for as long as the drive stays mounted, so it runs on a pool
+            // MountDrive blocks for as long as the drive stays mounted, so it runs on a pool
             // thread and reports back through the MountContext flags instead of a return value.
             ThreadPool.QueueUserWorkItem(new WaitCallback(context.MountWorker));
             // Connect blocks the caller until the mount worker either reports success through
             // OnMounted or sets error. The loop polls every 2000 ms, so a successful mount is
-            // noticed up to two seconds late. If Dokan.Mount returns without throwing and without
+            // noticed up to two seconds late. If MountDrive returns without throwing and without
             // ever invoking the mounted callback, neither flag is set and this loop does not end.
             while (!context.mounted && !context.error)
             {
@@ -183,10 +191,34 @@ namespace DiskMounting
             {
                 options |= DokanOptions.WriteProtection;
             }
-            // The Dokan mount uses 14 threads and version 110, and it gives up after MountTimeout,
-            // which is one minute.
-            Dokan.Mount(this.Operations(), this.MountPoint, options, 14, 110, MountTimeout, this.Operations().Logger);
+            // The Dokan mount gives up after MountTimeout, which is one minute. Build returns once
+            // the drive is created, and the wait blocks for as long as it stays mounted. The Dokan
+            // object is kept so Disconnect can remove the mount point through it.
+            DokanVersion();
+            using (Dokan dokan = new Dokan(this.Operations().Logger))
+            {
+                this.dokan = dokan;
+                using (DokanInstance instance = new DokanInstanceBuilder(dokan)
+                    .ConfigureLogger(() => this.Operations().Logger)
+                    .ConfigureOptions(dokanOptions =>
+                    {
+                        dokanOptions.Options = options;
+                        dokanOptions.MountPoint = this.MountPoint;
+                        dokanOptions.TimeOut = MountTimeout;
+                    })
+                    .Build(this.Operations()))
+                {
+                    instance.WaitForFileSystemClosed(uint.MaxValue);
+                }
+            }
         }
+
+        /// <summary>
+        /// Dokan's finalizer calls into dokan2.dll, so a missing library is found here, before a
+        /// Dokan object exists, and reaches MountWorker as DllNotFoundException.
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("dokan2.dll")]
+        private static extern uint DokanVersion();
 
         public bool Disconnect()
         {
@@ -200,7 +232,7 @@ namespace DiskMounting
             {
                 // When Dokan reports an unmount failure, state is still forced to Disconnected,
                 // but operations and the cache stay untouched and false is returned.
-                removed = Dokan.RemoveMountPoint(this.MountPoint);
+                removed = (this.dokan != null) && this.dokan.RemoveMountPoint(this.MountPoint);
             }
             catch (DokanException exception)
             {
@@ -371,7 +403,7 @@ namespace DiskMounting
             {
                 FileInformation information = new FileInformation();
                 information.FileName = path;
-                information.Length = streamInfo.GetLength();
+                information.Length = streamInfo.GetSize();
                 information.Attributes = FileAttributes.NotContentIndexed;
                 information.CreationTime = new DateTime?(streamInfo.GetCreationTime());
                 information.LastWriteTime = new DateTime?(streamInfo.GetLastWriteTime());
@@ -393,13 +425,13 @@ namespace DiskMounting
             return new FileInformation();
         }
 
-        public bool CleanupFile(string name, DokanFileInfo info)
+        public bool CleanupFile(string name, IDokanFileInfo info)
         {
             bool success = true;
             OpenFileHandle handle = info.Context as OpenFileHandle;
-            // Delete-on-close takes the place of the handle's own cleanup. The handle's Cleanup is
-            // not called for that file.
-            if (info.DeleteOnClose)
+            // Delete-on-close takes the place of the handle's own cleanup. The handle's
+            // HasDeleteAccess is not called for that file.
+            if (info.DeletePending)
             {
                 // The result of Delete goes both into success and the log. ResolveNode returning
                 // null here would throw, so a delete-on-close path is expected to still resolve.
@@ -414,7 +446,7 @@ namespace DiskMounting
             }
             else if (handle != null)
             {
-                success = handle.Cleanup(info);
+                success = handle.HasDeleteAccess(info);
             }
             return success;
         }
@@ -424,7 +456,7 @@ namespace DiskMounting
             return this.fileSystem.GetCapabilities();
         }
 
-        internal NtStatus MoveFile(string oldName, string newName, bool replace, DokanFileInfo info)
+        internal NtStatus MoveFile(string oldName, string newName, bool replace, IDokanFileInfo info)
         {
             FileSystemItem item = this.fileSystem.ResolveNode(oldName);
             if (item == null)
@@ -664,7 +696,7 @@ namespace DiskMounting
             // During construction CacheFolder is set from null, so no existing cache directory is
             // deleted. A cache folder saved in the XML, set later in Load, does replace this
             // default and deletes the default location's cache for this Id.
-            this.CacheFolder = Path.Combine(AppSettings.GetInstance().SettingsFile.GetDirectory(), "DisksCache", AppInfo.ProductName());
+            this.CacheFolder = Path.Combine(AppSettings.GetInstance().SettingsFile.GetSaveDirectory(), "DisksCache", AppInfo.ProductName());
             this.LimitCacheSize = true;
             // The default cache limit is 0xC0000000 bytes, which is 3 GiB (3 × 1024³).
             this.CacheSizeLimit = 0xc0000000L;
@@ -777,7 +809,7 @@ namespace DiskMounting
 
         internal BitmapImage GetProviderBadge()
         {
-            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetBadgeIcon());
+            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetThumbnail());
         }
 
         internal string GetCachedPath(string path)

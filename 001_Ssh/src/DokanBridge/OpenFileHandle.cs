@@ -42,12 +42,12 @@ namespace DokanBridge
 			this.cachedFile.CreateHandle();
 		}
 
-		public bool ReadFile(byte[] buffer, out int bytesRead, long offset, DokanFileInfo info)
+		public bool ReadFile(byte[] buffer, out int bytesRead, long offset, IDokanFileInfo info)
 		{
 			return this.cachedFile.ReadFile(buffer, out bytesRead, offset, info);
 		}
 
-		public bool WriteFile(byte[] buffer, out int bytesWritten, long offset, DokanFileInfo info)
+		public bool WriteFile(byte[] buffer, out int bytesWritten, long offset, IDokanFileInfo info)
 		{
 			return this.cachedFile.WriteFile(buffer, out bytesWritten, offset, info);
 		}
@@ -55,12 +55,12 @@ namespace DokanBridge
 		/// <summary>
 		/// The result is whatever ReleaseHandle returns for this handle.
 		/// </summary>
-		public bool HasAccess(DokanFileInfo info)
+		public bool HasAccess(IDokanFileInfo info)
 		{
 			return this.cachedFile.ReleaseHandle(info, this);
 		}
 
-		public bool HasDeleteAccess(DokanFileInfo info)
+		public bool HasDeleteAccess(IDokanFileInfo info)
 		{
 			return this.cachedFile.ReleaseHandle(info, this);
 		}
@@ -75,12 +75,12 @@ namespace DokanBridge
 			this.cachedFile.Flush();
 		}
 
-		internal bool SetEndOfFile(long size, DokanFileInfo info)
+		internal bool SetEndOfFile(long size, IDokanFileInfo info)
 		{
 			return this.cachedFile.SetFileLength(size, info);
 		}
 
-		internal bool DeleteFile(DokanFileInfo info)
+		internal bool DeleteFile(IDokanFileInfo info)
 		{
 			// Delete runs on the cached file before HasAccess, so it happens whatever HasAccess
 			// returns.

@@ -9,7 +9,7 @@ using Folders;
 using Model;
 using Providers;
 using ViewModels;
-using SharedDrives;
+using FolderKinds;
 using Storage.Common;
 using System;
 using System.Collections.Generic;

@@ -32,8 +32,8 @@ namespace DriveIcons
                 if (!System.IO.File.Exists(text2))
                 {
                     // Resource names swap dots for underscores, unlike the cached file name, which
-                    // keeps them.
-                    var text3 = providerName.ToLower().Replace(".", "_") + "_disk";
+                    // keeps them; Magenta Cloud and Mail.com have the short names magenta and mailcom.
+                    var text3 = providerName.ToLower().Replace(".", "_").Replace("magenta cloud", "magenta").Replace("mail_com", "mailcom") + "_disk";
                     var sourceIcon = (Icon)EvteVanDrive.Properties.Resources.ResourceManager.GetObject(text3);
                     using (FileStream fileStream = new FileStream(text2, FileMode.Create))
                     {

@@ -6,7 +6,6 @@ using Application;
 using FileTransferApp;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight;
-using Hv8ZMBdHAEEROJ6bfop;
 
 namespace ErrorReporting
 {

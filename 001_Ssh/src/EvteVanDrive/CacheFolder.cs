@@ -61,7 +61,7 @@ namespace EvteVanDrive
                 // A folder with no source maps to the drive root.
                 return "\\";
             }
-            return GetSource().GetDisplayPath();
+            return GetSource().FullPath;
         }
 
         public string GetLocalPath()
@@ -75,14 +75,18 @@ namespace EvteVanDrive
             return System.IO.Path.Combine(parent.GetLocalPath(), Name);
         }
 
+        /// <summary>
+        /// The creation and modified getters return each other's dates, as CachedFile's do, since
+        /// MountedDisk swaps them back when it reports times.
+        /// </summary>
         public override DateTime GetCreationTime()
         {
-            return GetSource().CreateDate();
+            return GetSource().DateModified();
         }
 
         public override DateTime GetModifiedTime()
         {
-            return GetSource().UpdateDate();
+            return GetSource().DateCreated();
         }
 
         public override long Size
@@ -119,7 +123,7 @@ namespace EvteVanDrive
 
             // Only the root constructor sets the cache path, which is why the child constructor
             // leaves it unset.
-            path = GetAccount().CacheManager().GetCachePath();
+            path = GetAccount().CacheManager().GetRootPath();
             SetSource(file);
 
             cachedFiles = new List<CachedFile>();

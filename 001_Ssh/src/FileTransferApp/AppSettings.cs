@@ -1,7 +1,4 @@
 using Application;
-using IetRYKCZXg8T9qVL0HK;
-using JMVgF7Chnpb0DxlLdil;
-using KDX0QRCXuaLULJvLxb4;
 using System;
 using System.Globalization;
 namespace FileTransferApp
@@ -40,8 +37,8 @@ namespace FileTransferApp
             SettingsFile = new SettingsFile("", AppInfo.ProductName().ToLower() + ".xml");
             // Handlers are attached in the constructor, so defaults are available from the first
             // read.
-            SettingsFile.ScF86gKTE9 += OnSettingRequested;
-            SettingsFile.rHZ8wB30aB += OnSettingChanged;
+            SettingsFile.SettingRequested += OnSettingRequested;
+            SettingsFile.SettingChanged += OnSettingChanged;
         }
 
         private void OnSettingChanged(object sender, SettingChangedArgs e)
@@ -52,7 +49,7 @@ namespace FileTransferApp
         {
             // Only the names listed here get a default; any other name leaves e.Value as the
             // caller set it.
-            switch (e.FqOWcy2eZS())
+            switch (e.Name)
             {
                 case "StartMinimized":
                     e.Value = false;
@@ -83,7 +80,7 @@ namespace FileTransferApp
                 case "LogFolder":
                     // Reads from the shared instance rather than this; it works because the static
                     // constructor has assigned instance before any setting can be requested.
-                    e.Value = instance.SettingsFile.Tpk8V5oAom();
+                    e.Value = instance.SettingsFile.GetDefaultLogFolder();
                     break;
                 case "OpenExplorer":
                     e.Value = true;

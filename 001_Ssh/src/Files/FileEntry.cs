@@ -1,9 +1,9 @@
 using System;
 using Model;
 using Transfers;
-using TxqZuCXeyZc6o4L6fcS;
-using UXaM5PXgOb4012JHR8Z;
-using VMd49MXMPbygrhVbfrc;
+using Ssh.Proxy;
+using Checksums.Kinds;
+using Pairs;
 
 namespace Files
 {

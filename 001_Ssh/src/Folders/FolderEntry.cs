@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using Files;
 using Model;
-using NQmfHaXzii5nkhVQVfr;
-using Nrqne1pnKQ3GDWs1qGw;
+using Transfers;
+using CloudStorage;
 
 namespace Folders
 {
@@ -109,7 +109,7 @@ namespace Folders
         /// Creates a sub folder
         /// </summary>
         /// <param name="name">The folder name</param>
-        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult GetOrCreateChild(string name);
+        public abstract OperationResult GetOrCreateChild(string name);
 
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace Folders
         /// Copies the folder and its content into the given folder
         /// </summary>
         /// <returns></returns>
-        public override oxOSDgXH9DsxnHA4qbF.OperationResult Copy(FolderEntry folder)
+        public override OperationResult Copy(FolderEntry folder)
         {
             try
             {

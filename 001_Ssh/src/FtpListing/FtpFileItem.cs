@@ -3,7 +3,9 @@ using App.Ftp;
 using App.FtpPlugin;
 using Files;
 using Folders;
+using FluentFTP;
 using FtpTransfer;
+using Model;
 using Transfers;
 namespace FtpListing
 {
@@ -16,25 +18,25 @@ namespace FtpListing
         private byte[] md5Bytes;
 
         public FtpFileItem(
-            FtpListingEntry item,
+            FtpListItem item,
             FolderEntry f)
         {
             parentFolder = f;
 
-            SetParentId(f.Id);
+            SetDisplayName(f.Id);
 
-            SetDataSource(f.GetDataSource());
+            SetTree(f.GetTree());
 
             SetItem(item);
         }
 
         public FtpFileItem(
-            FtpListingEntry item,
+            FtpListItem item,
             FtpPlugin2 file_list)
         {
             parentFolder = null;
 
-            SetDataSource(file_list);
+            SetTree(file_list);
 
             SetItem(item);
         }
@@ -46,10 +48,10 @@ namespace FtpListing
         {
             get
             {
-                if (parentFolder == null && GetParentPath() != null)
+                if (parentFolder == null && GetDisplayName() != null)
                     parentFolder =
-                        new FtpFolder(GetParentPath(),
-                            (FtpPlugin2)GetDataSource());
+                        new FtpFolder(GetDisplayName(),
+                            (FtpPlugin2)GetTree());
                 if (parentFolder != null)
                     return parentFolder.FullPath + "/" + Name;
                 if (Name == "/")
@@ -59,18 +61,17 @@ namespace FtpListing
         }
 
         private void SetItem(
-            FtpListingEntry item)
+            FtpListItem item)
         {
             Name = item.Name;
 
-            SetIsDirectory(item.IsDirectory());
             // A listing with no modification time falls back to the creation time.
-            if (item.GetModified() == DateTime.MinValue)
-                SetModifiedTime(GetCreatedTime());
+            if (item.Modified == DateTime.MinValue)
+                SetDateModified(DateCreated());
             else
-                SetModifiedTime(item.GetModified());
+                SetDateModified(item.Modified);
             Size = item.Size;
-            Id = item.GetFullName();
+            Id = item.FullName;
         }
 
         public override OperationResult MoveTo(
@@ -86,7 +87,7 @@ namespace FtpListing
                 full_name = full_name.Substring(0, full_name.LastIndexOf("/")) + "/" + name;
 
 
-                ((FtpPlugin2)GetDataSource()).GetClient().Rename(Id, full_name);
+                ((FtpPlugin2)GetTree()).GetClient().Rename(Id, full_name);
 
                 // Local state changes only after the server rename succeeds, so a failure leaves
                 // it as it was.
@@ -106,12 +107,12 @@ namespace FtpListing
             DateTime creationTime, DateTime lastWriteTime)
         {
             // Only servers that advertise MFMT are asked; otherwise the result is false.
-            if (((FtpPlugin2)GetDataSource()).GetClient()
-                .HasFeature(FtpFeature.MFMT))
+            if (((FtpPlugin2)GetTree()).GetClient()
+                .HasFeature(FtpCapability.MFMT))
                 try
                 {
-                    var reply = ((FtpPlugin2)GetDataSource()).GetClient()
-                        .Execute("MFMT {0} {1}", lastWriteTime.ToString("yyyMMddHHmmss"), Id);
+                    var reply = ((FtpPlugin2)GetTree()).GetClient()
+                        .Execute(string.Format("MFMT {0} {1}", lastWriteTime.ToUniversalTime().ToString("yyyMMddHHmmss"), Id));
 
                     return reply.Success;
                 }
@@ -128,7 +129,7 @@ namespace FtpListing
                 return false;
             try
             {
-                ((FtpPlugin2)GetDataSource()).GetClient().DeleteFile(Id);
+                ((FtpPlugin2)GetTree()).GetClient().DeleteFile(Id);
                 // The entry leaves the cached listing only after the server delete succeeds.
                 if (parentFolder != null && parentFolder.GetFiles() != null)
                     parentFolder.GetFiles().Remove(this);
@@ -147,12 +148,12 @@ namespace FtpListing
             if (parentFolder == null)
                 return false;
             // Moving into the current parent is refused, since the rename would do nothing.
-            if (dir == GetParent())
+            if (dir == GetParentFolder())
                 return false;
             try
             {
                 var full_name = dir.Id + "/" + Name;
-                ((FtpPlugin2)GetDataSource()).GetClient().Rename(Id, full_name);
+                ((FtpPlugin2)GetTree()).GetClient().Rename(Id, full_name);
 
                 Id = full_name;
 
@@ -162,7 +163,7 @@ namespace FtpListing
                     parentFolder.GetFiles().Remove(this);
                 parentFolder = dir;
 
-                SetParentId(dir.Id);
+                SetDisplayName(dir.Id);
                 if (dir.GetFiles() != null)
                     dir.GetFiles().Add(this);
 
@@ -174,7 +175,7 @@ namespace FtpListing
             }
         }
 
-        public override OperationResult CopyTo(
+        public override OperationResult Copy(
             FolderEntry dir)
         {
             return false;
@@ -186,7 +187,7 @@ namespace FtpListing
             return new FtpDownloadTask(this);
         }
 
-        public override byte[] Md5Checksum()
+        public override byte[] ReadSync()
         {
             return null;
         }
@@ -205,9 +206,9 @@ namespace FtpListing
 
         internal void RebuildId()
         {
-            SetParentId(GetParent().Id);
-            // No separator is added, so the parent Id must already end with "/".
-            Id = GetParent().Id + Name;
+            SetDisplayName(GetParentFolder().Id);
+            // One separator is put between, whether or not the parent Id ends with "/".
+            Id = GetParentFolder().Id.TrimEnd('/') + "/" + Name;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Drawing;
-using Utilities;
 
 
 

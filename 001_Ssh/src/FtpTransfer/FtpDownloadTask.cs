@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
+using Downloads;
+using FluentFTP;
 
 namespace FtpTransfer
 {
@@ -11,7 +13,7 @@ namespace FtpTransfer
     /// </summary>
     internal class FtpDownloadTask : Transfers.TransferBase
     {
-        protected Stream remoteStream;
+        protected FtpDataStream remoteStream;
         protected byte[] buffer;
         protected long position;
         protected long bytesRead = 0;
@@ -34,11 +36,10 @@ namespace FtpTransfer
             {
                 startPosition = position;
                 targetStream = dataStream;
-                // The client is passed as async state so OnOpenRead can call EndOpenRead on it.
-                var control = ((file.GetDataSource() as App.FtpPlugin.FtpPlugin2)).GetClient();
-                ((file.GetDataSource() as App.FtpPlugin.FtpPlugin2)).GetClient()
-                    .BeginOpenRead(file.Id, position,
-                        OnOpenRead, control);
+                // The client is passed as the open's async state so OnOpenRead can check it.
+                var control = ((file.GetTree() as App.FtpPlugin.FtpPlugin2)).GetClient();
+                System.Threading.Tasks.Task.Factory.StartNew(state => ((FtpClient)state).OpenRead(file.Id, position), control)
+                    .ContinueWith(open => OnOpenRead(open));
                 return true;
             }
             catch
@@ -56,7 +57,7 @@ namespace FtpTransfer
                     throw new InvalidOperationException("The FtpControlConnection object is null!");
 
                 // The server stream already begins at startPosition.
-                remoteStream = control.EndOpenRead(result);
+                remoteStream = (FtpDataStream)((System.Threading.Tasks.Task<Stream>)result).GetAwaiter().GetResult();
 
                 buffer = new byte[4096];
                 position = 0;

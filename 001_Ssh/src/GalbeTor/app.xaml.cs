@@ -1,10 +1,7 @@
 namespace GalbeTor
 {
     using System;
-    using System.ComponentModel;
     using System.Net;
-    using System.Security.AccessControl;
-    using System.Web.Script.Serialization;
     using System.Windows;
 
     using ErrorReporting;
@@ -17,7 +14,7 @@ namespace GalbeTor
 
     using Application;
 
-    using VmCGSpdjOJFuJlQDgR7;
+    using SingleInstance;
 
     using Localization;
 
@@ -29,15 +26,11 @@ namespace GalbeTor
 
     using GalaSoft.MvvmLight.Threading;
 
-    using SGl744XXbxadqSFWnJL;
+    using LoginDialogs;
 
     using Bootstrap;
 
     using Licensing2;
-
-    using yhmjNrdXCmnt4nSnn11;
-
-    using GalaSoft.MvvmLight.Messaging;
 
     public partial class App2: System.Windows.Application
     {

@@ -20,7 +20,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Application;
 using Native;
 using ViewModels;
-using Transfers;
 
 
 namespace Helpers
@@ -103,7 +102,7 @@ namespace Helpers
                 letras.Remove(dd[0]);
             }
 
-            foreach (var dd in ServiceLocator2.Instance().MainViewModel().GetUsedDriveLetters())
+            foreach (var dd in ServiceLocator2.Instance().MainViewModel().GetMountPoints())
             {
                 if (dd.Length > 0)
                     letras.Remove(dd[0]);
@@ -396,7 +395,7 @@ namespace Helpers
 
         #region TaskbarOverlays
 
-        public static void SetTaskbarOverlay(TransferActivity ad)
+        public static void SetTaskbarOverlay(TaskbarStates.OverlayState ad)
         {
             try
             {
@@ -407,17 +406,17 @@ namespace Helpers
 
                     switch (ad)
                     {
-                        case TransferActivity.NONE:
+                        case TaskbarStates.OverlayState.None:
                             ovlIcon = "";
                             break;
-                        case TransferActivity.UP:
+                        case TaskbarStates.OverlayState.Saving:
                             ovlIcon = "window_arrow_up";
                             break;
-                        case TransferActivity.DOWN:
+                        case TaskbarStates.OverlayState.Loading:
                             ovlIcon = "window_arrow_down";
                             break;
 
-                        case TransferActivity.UPDOWN:
+                        case TaskbarStates.OverlayState.SavingAndLoading:
                             ovlIcon = "window_updown";
                             break;
                     }

@@ -1,11 +1,9 @@
 using Application;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Hv8ZMBdHAEEROJ6bfop;
 using Licensing2;
 using CommonServiceLocator;
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;

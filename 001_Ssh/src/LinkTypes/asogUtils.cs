@@ -16,10 +16,10 @@ namespace FilterContracts
     /// </summary>
     internal interface IFilterHandler
     {
-        System.Predicate<asogMCZeiA7qifm0ab.LicenseFile> GetFilterPredicate();
-        void SetFilterPredicate(System.Predicate<asogMCZeiA7qifm0ab.LicenseFile> value);
-        System.Predicate<asogMCZeiA7qifm0ab.LicenseFile> GetFilterCallback();
-        void SetFilterCallback(System.Predicate<asogMCZeiA7qifm0ab.LicenseFile> value);
+        System.Predicate<Licensing.Files.LicenseFile> GetFilterPredicate();
+        void SetFilterPredicate(System.Predicate<Licensing.Files.LicenseFile> value);
+        System.Predicate<Licensing.Files.LicenseFile> GetFilterCallback();
+        void SetFilterCallback(System.Predicate<Licensing.Files.LicenseFile> value);
         Diagnostics.LicenseItem GetFilterState();
         void SetFilterState(Diagnostics.LicenseItem p0);
     }
@@ -27,5 +27,5 @@ namespace FilterContracts
 
 namespace ControlEvents
 {
-    public delegate void ControlEventHandler(nP08DihXFc2qeJxQl92.FtpClient control, a6EHBEhOnm6J0wwqovf.ControlEventArgs e);
+    public delegate void ControlEventHandler(FluentFTP.FtpClient control, FluentFTP.FtpSslValidationEventArgs e);
 }

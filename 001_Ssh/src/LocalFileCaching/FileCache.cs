@@ -9,6 +9,13 @@ namespace LocalFileCaching
 {
     partial class FileCache
     {
+        private enum NodeMatchResult
+        {
+            Found,
+            NotFound,
+            Unloaded
+        }
+
         private class CacheEntry : IComparable<CacheEntry>
         {
             private string relativePath;

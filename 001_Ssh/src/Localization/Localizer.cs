@@ -29,7 +29,7 @@ namespace Localization
 		{
 			try
 			{
-				object obj = Application.Current.TryFindResource(key);
+				object obj = Localizer.FindResource(key);
 				bool flag = obj == null;
 				string result;
 				if (flag)
@@ -46,6 +46,15 @@ namespace Localization
 			{
 				return "";
 			}
+		}
+
+		/// <summary>
+		/// WPF is reached only here, so where it cannot load, the lookup above fails inside its try.
+		/// </summary>
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static object FindResource(string key)
+		{
+			return System.Windows.Application.Current.TryFindResource(key);
 		}
 
 		/// <summary>

@@ -1,4 +1,6 @@
 using CloudWebDav.Properties;
+using CloudStorage;
+using WebDavPlugin;
 
 namespace MagentaCloudPlugin
 {
@@ -15,11 +17,12 @@ namespace MagentaCloudPlugin
         {
             Name = "Magenta Cloud";
 
-            SetIcon(Resources.FaviconMagentaIcon());
-            SetThumbnail(Resources.Favicon32MagentaIcon());
-            SetPreview(Resources.Favicon48MagentaIcon());
+            SetIcon(Resources.FaviconMagentaIcon);
+            SetThumbnail(Resources.Favicon32MagentaIcon);
+            SetPreview(Resources.Favicon48MagentaIcon);
 
-            Server = "https://webdav.magentacloud.de/";
+            Server = "https://webdav.magentacloud.de";
+            fieldServerOverride = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;
             SetCompatibilityMode(true);

@@ -1,4 +1,6 @@
 using CloudWebDav.Properties;
+using CloudStorage;
+using WebDavPlugin;
 
 namespace MailComPlugin
 {
@@ -15,11 +17,12 @@ namespace MailComPlugin
         {
             Name = "Mail.com";
 
-            SetIcon(Resources.FaviconMailIcon());
-            SetThumbnail(Resources.Favicon32MailIcon());
-            SetPreview(Resources.Favicon48MailIcon());
+            SetIcon(Resources.FaviconMailIcon);
+            SetThumbnail(Resources.Favicon32MailIcon);
+            SetPreview(Resources.Favicon48MailIcon);
 
             Server = "https://storage-file-us.mail.com";
+            fieldServerOverride = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;
             SetTooLowExpectTimeoutForPreAuthenticate(true);

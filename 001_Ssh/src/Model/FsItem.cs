@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using CloudStorage;
 using Folders;
-using IOutF7XPf4GCBjs80Kd;
-using IufeQhXi97Ub840wC8L;
 
 namespace Model
 {
@@ -106,18 +104,26 @@ namespace Model
         /// Moves the file/folder
         /// </summary>
         /// <param name="name">The destination</param>
-        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult MoveTo(string name);
+        public abstract OperationResult MoveTo(string name);
 
-        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult Delete();
+        public abstract OperationResult Delete();
 
-        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult MoveInto(FolderEntry target);
+        public abstract OperationResult MoveInto(FolderEntry target);
 
-        public abstract oxOSDgXH9DsxnHA4qbF.OperationResult Copy(FolderEntry target);
+        public abstract OperationResult Copy(FolderEntry target);
 
         public abstract void Flush();
 
         public abstract string GetFullPath();
         #endregion abstract methods
+
+        /// <summary>
+        /// Display path of the file/folder: the parent's path, a slash and the name
+        /// </summary>
+        public virtual string FullPath
+        {
+            get { return parentFolder != null ? parentFolder.FullPath + "/" + Name : Name; }
+        }
 
         #region methods
 

@@ -2,7 +2,7 @@ namespace Pairs
 {
     public class FileChecksum
     {
-        public readonly UXaM5PXgOb4012JHR8Z.ChecksumKind Key;
+        public readonly Checksums.Kinds.ChecksumKind Key;
         public readonly string Value;
         public static bool operator ==(FileChecksum a, FileChecksum b)
         {
@@ -25,22 +25,21 @@ namespace Pairs
         {
             return !(a == b);
         }
-        public FileChecksum(UXaM5PXgOb4012JHR8Z.ChecksumKind a, string b)
+        public FileChecksum(Checksums.Kinds.ChecksumKind a, string b)
         {
-            Bootstrap2.RuntimeInitializer.EnsureInitialized();
             Key = a;
             Value = b;
         }
-        public static System.Collections.Generic.List<UXaM5PXgOb4012JHR8Z.ChecksumKind> GetKinds()
+        public static System.Collections.Generic.List<Checksums.Kinds.ChecksumKind> GetKinds()
         {
             // Built fresh per call, so callers may modify it; holds kinds 0 to 3.
-            System.Collections.Generic.List<UXaM5PXgOb4012JHR8Z.ChecksumKind>
-kinds = new System.Collections.Generic.List<UXaM5PXgOb4012JHR8Z.ChecksumKind>
+            System.Collections.Generic.List<Checksums.Kinds.ChecksumKind>
+kinds = new System.Collections.Generic.List<Checksums.Kinds.ChecksumKind>
             {
                 default,
-                (UXaM5PXgOb4012JHR8Z.ChecksumKind)1,
-                (UXaM5PXgOb4012JHR8Z.ChecksumKind)2,
-                (UXaM5PXgOb4012JHR8Z.ChecksumKind)3
+                (Checksums.Kinds.ChecksumKind)1,
+                (Checksums.Kinds.ChecksumKind)2,
+                (Checksums.Kinds.ChecksumKind)3
             };
             return kinds;
         }

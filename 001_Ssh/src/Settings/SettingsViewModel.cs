@@ -6,7 +6,6 @@ using CXmWjUN7pTROcb0U9tL;
 using FileTransferApp;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Hv8ZMBdHAEEROJ6bfop;
 using Licensing2;
 using Utilities;
 using ViewModels;
@@ -24,7 +23,7 @@ namespace Settings
         {
             get
             {
-                return ServiceLocator2.Instance().LanguageService().GetLanguages(true, null, null);
+                return ServiceLocator2.Instance().LanguageService().ListLanguages(true, null, null);
             }
         }
 
@@ -32,11 +31,11 @@ namespace Settings
         {
             get
             {
-                return ServiceLocator2.Instance().LanguageService().GetCurrentLanguage();
+                return ServiceLocator2.Instance().LanguageService().GetNativeName();
             }
             set
             {
-                ServiceLocator2.Instance().LanguageService().SetLanguage(value, false);
+                ServiceLocator2.Instance().LanguageService().ChangeLanguage(value, false);
                 AppSettings.GetInstance().SettingsFile.Save();
             }
         }

@@ -40,7 +40,7 @@ namespace Sharing
         {
             get
             {
-                return _ad.Name;
+                return _ad.GetDisplayName();
             }
         }
 
@@ -57,51 +57,57 @@ namespace Sharing
             }
         }
 
-        public String BuildStatusText(){return  "Getting link for "+_ad.Name; }
+        public String BuildStatusText{get{return  "Getting link for "+_ad.GetDisplayName(); }}
 
         public System.Windows.Media.Imaging.BitmapImage CloudAccountIcon
         {
             get
             {
-                return ((System.Drawing.Bitmap)_ad.GetTree()?.Icon()).ToBitmapImage();
+                return ((System.Drawing.Bitmap)_ad.GetTree()?.GetIcon()).ToBitmapImage();
             }
         }
 
 
 
         private RelayCommand _copyCommand;
-        public RelayCommand GetCopyCommand()
+        public RelayCommand GetCopyCommand
         {
-            if (_copyCommand == null)
-                _copyCommand = new RelayCommand(() =>
-                {
-                    try
+            get
+            {
+                if (_copyCommand == null)
+                    _copyCommand = new RelayCommand(() =>
                     {
-                        System.Windows.Forms.Clipboard.SetText(Link);
-                    }
-                    catch { }
+                        try
+                        {
+                            System.Windows.Forms.Clipboard.SetText(Link);
+                        }
+                        catch { }
 
-                },()=>!GettingLink);
-            return _copyCommand;
+                    },()=>!GettingLink);
+                return _copyCommand;
+            }
         }
 
         private RelayCommand _sharebymail;
-        public RelayCommand GetMailCommand()
+        public RelayCommand GetMailCommand
         {
-            if (_sharebymail == null)
-                _sharebymail = new RelayCommand(() =>
-                {
-                    try
+            get
+            {
+                if (_sharebymail == null)
+                    _sharebymail = new RelayCommand(() =>
                     {
-                        Process.Start("mailto:?subject=" + _ad.Name + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _ad.Name + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
-                    }
-                    catch {
+                        try
+                        {
+                            Process.Start("mailto:?subject=" + _ad.GetDisplayName() + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _ad.GetDisplayName() + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
+                        }
+                        catch {
 
-                        ShellHelper.ShowMessage("Email could not be sent", AppInfo.ProductName(), false, true);
+                            ShellHelper.ShowMessage("Email could not be sent", AppInfo.ProductName(), false, true);
 
-                    }
-                },()=>!GettingLink);
-            return _sharebymail;
+                        }
+                    },()=>!GettingLink);
+                return _sharebymail;
+            }
         }
 
         void GetLink()

@@ -1,6 +1,9 @@
 using System;
 using CloudWebDav.Properties;
 using System.Windows.Forms;
+using CloudStorage;
+using WebDavPlugin;
+using WebDavUi;
 
 namespace StackPlugin
 {
@@ -16,9 +19,9 @@ namespace StackPlugin
             : base()
         {
             Name = "Stack";
-            SetIcon(Resources.FaviconStackIcon());
-            SetThumbnail(Resources.Favicon32StackIcon());
-            SetPreview(Resources.Favicon48StackIcon());
+            SetIcon(Resources.FaviconStackIcon);
+            SetThumbnail(Resources.Favicon32StackIcon);
+            SetPreview(Resources.Favicon48StackIcon);
 
             Server = "";
             EnableChunkUpload = false;
@@ -32,9 +35,9 @@ namespace StackPlugin
         /// </summary>
         protected override bool ShowLoginDialog()
         {
-            using (ServerSettingsDialog loginForm = new ServerSettingsDialog(Server, Username, Password, EnableChunkUpload, Name, ".stackstorage.com"))
+            using (ServerSettingsDialog loginForm = new ServerSettingsDialog(Server, userName, password, EnableChunkUpload, Name, ".stackstorage.com"))
             {
-                loginForm.Icon = Resources.FaviconStackAppIcon();
+                loginForm.Icon = Resources.FaviconStackAppIcon;
 
                 if (loginForm.ShowDialog() == DialogResult.OK)
                 {
@@ -44,7 +47,9 @@ namespace StackPlugin
 
                     try
                     {
-                        Server += ".stackstorage.com/remote.php/webdav";
+                        // A stored server already carries the domain.
+                        if (!Server.EndsWith(".stackstorage.com/remote.php/webdav"))
+                            Server += ".stackstorage.com/remote.php/webdav";
                         if (!Server.StartsWith("http"))
                         {
                             Server = "https://" + Server;
@@ -52,12 +57,12 @@ namespace StackPlugin
 
                         Uri uri = new Uri(Server);
                         // The path part "/remote.php/webdav" becomes the filesystem root.
-                        SetFilesystemUrl(uri.AbsolutePath);
+                        SetBasePath(uri.AbsolutePath);
 
-                        Username = loginForm.Username;
-                        Password = loginForm.Password;
+                        userName = loginForm.UserName;
+                        password = loginForm.Password;
 
-                        return Analyze();
+                        return Login();
                     }
                     catch
                     {

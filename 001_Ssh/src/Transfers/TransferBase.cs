@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using Downloads;
+using Ssh.Handlers;
 
 namespace Transfers
 {
@@ -24,6 +26,11 @@ namespace Transfers
         /// Name of the transferred file
         /// </summary>
         protected string fileName;
+
+        /// <summary>
+        /// Offset in the file where the transfer starts
+        /// </summary>
+        protected long startPosition;
 
         /// <summary>
         /// Event handler «AsyncCompleted» will be raised when the transfer has finished.

@@ -3,7 +3,6 @@ using System;
 using System.Text;
 using System.Net;
 using System.Web;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows.Forms;
 using System.Diagnostics;
 using Logging2;
@@ -38,8 +37,15 @@ namespace Updates
             return !String.IsNullOrEmpty(UpdateUrl());
         }
 
+        /// <summary>
+        /// Starts the version check (ServiceLocator2.Initialize calls it when the services start);
+        /// the reply goes to OnVersionCheckCompleted.
+        /// </summary>
         public void Stop()
         {
+            _client = new WebClient();
+            _client.DownloadStringCompleted += this.OnVersionCheckCompleted;
+            _client.DownloadStringAsync(new Uri(Application.AppInfo.VersionCheckUrl()));
         }
 
         /// <summary>

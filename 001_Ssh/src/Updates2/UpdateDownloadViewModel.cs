@@ -68,14 +68,17 @@ namespace Updates2
 
 
         private RelayCommand _nowcommand;
-        public RelayCommand GetNowCommand()
+        public RelayCommand NowCommand
         {
-            if (_nowcommand == null)
-                _nowcommand = new RelayCommand(() =>
-                {
-                    Download();
-                });
-            return _nowcommand;
+            get
+            {
+                if (_nowcommand == null)
+                    _nowcommand = new RelayCommand(() =>
+                    {
+                        Download();
+                    });
+                return _nowcommand;
+            }
         }
 
 

@@ -20,11 +20,14 @@ namespace Uploads
         private RelayCommand _clearCommand;
 
         
-        public RelayCommand GetActionCommand()
+        public RelayCommand ClearCommand
         {
+            get
+            {
             if (_clearCommand == null)
-                _clearCommand = new RelayCommand(() => ServiceLocator2.Instance().DataService().ClearAll());
+                _clearCommand = new RelayCommand(() => ServiceLocator2.Instance().DataService().RemoveCompleted());
             return _clearCommand;
+            }
         }
     }
 }

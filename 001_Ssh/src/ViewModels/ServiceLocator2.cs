@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Threading;
-using MahApps.Metro.Controls;
 
 using DiskManager;
 using Updates;
@@ -30,6 +29,8 @@ namespace ViewModels
         private MessageHub eventAggregator;
         private BackgroundWorkerService backgroundService;
         private LanguageManager languageManager;
+        private readonly Providers.ProviderRegistry providerRegistry;
+        private readonly EvteVanDrive.MoveTracker moveTracker;
 
         public static ServiceLocator2 Instance()
         {
@@ -91,8 +92,20 @@ namespace ViewModels
             return eventAggregator;
         }
 
+        internal Providers.ProviderRegistry GetProviders()
+        {
+            return providerRegistry;
+        }
+
+        internal EvteVanDrive.MoveTracker GetMoveTracker()
+        {
+            return moveTracker;
+        }
+
         private ServiceLocator2()
         {
+            providerRegistry = new Providers.ProviderRegistry();
+            moveTracker = new EvteVanDrive.MoveTracker();
             diskRegistry = new DiskRegistry();
             eventAggregator = new MessageHub();
             backgroundService = new BackgroundWorkerService();
@@ -104,11 +117,17 @@ namespace ViewModels
             // Otherwise LanguageService() returns null.
             if (GalaSoft.MvvmLight.Threading.DispatcherHelper.UIDispatcher is System.Windows.Threading.Dispatcher)
             {
-                SetLanguageService(new LanguageManager(System.Windows.Application.Current.Resources, "en-US", null, "Language", "strings"));
-                // The saved "Language" setting is applied straight after creation, so the
-                // resources carry the user's language before any view reads them.
-                LanguageService().ChangeLanguage(AppSettings.GetInstance().SettingsFile.GetValue("Language"), true);
+                CreateLanguageService();
             }
+        }
+
+        // Kept apart from the constructor, so WPF's resources load only when there is a UI.
+        private void CreateLanguageService()
+        {
+            SetLanguageService(new LanguageManager(System.Windows.Application.Current.Resources, "en-US", null, "Language", "strings"));
+            // The saved "Language" setting is applied straight after creation, so the
+            // resources carry the user's language before any view reads them.
+            LanguageService().ChangeLanguage(AppSettings.GetInstance().SettingsFile.GetValue("Language"), true);
         }
 
         public void Initialize()

@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Net;
 using System.Xml;
 using System.Windows.Forms;
-using AIntk3GzHXFJHZGI80n;
 using Providers;
 using CloudStorage;
 using Folders;
 using Model;
 using Accounts;
 using Utilities;
-using QjtUXpd7PH1I0xD3dV3;
-using vKUmcBXncWSPbfaZDaA;
 using WebDavUi;
 
 namespace WebDavPlugin
@@ -48,6 +45,25 @@ namespace WebDavPlugin
         protected bool includeHost;
         private bool isBusy;
         private bool isReadOnly;
+        private bool tooLowExpectTimeoutForPreAuthenticate;
+        private bool compatibilityMode;
+
+        /// <summary>
+        /// Settings the presets choose. Nothing reads them.
+        /// </summary>
+        public bool EnableChunkUpload { get; set; }
+
+        public bool AllowCheckExistenceBeforeUpload { get; set; }
+
+        protected void SetTooLowExpectTimeoutForPreAuthenticate(bool value)
+        {
+            tooLowExpectTimeoutForPreAuthenticate = value;
+        }
+
+        protected void SetCompatibilityMode(bool value)
+        {
+            compatibilityMode = value;
+        }
 
         public bool GetIsBusy()
         {
@@ -174,12 +190,12 @@ namespace WebDavPlugin
 
                     // These values are written only after the PROPFIND response has parsed, so a
                     // failed login never overwrites stored credentials.
-                    GetAccount().WriteValue(Name + ".Login", CryptoAndJsonHelper.Encrypt(userName), false);
-                    GetAccount().WriteValue(Name + ".Password", CryptoAndJsonHelper.Encrypt(password), false);
+                    GetAccount().SetSetting(Name + ".Login", CryptoAndJsonHelper.Encrypt(userName), false);
+                    GetAccount().SetSetting(Name + ".Password", CryptoAndJsonHelper.Encrypt(password), false);
                     // An overridden server address is not persisted.
                     if (!fieldServerOverride)
                     {
-                        GetAccount().WriteValue(Name + ".Server", CryptoAndJsonHelper.Encrypt(server), false);
+                        GetAccount().SetSetting(Name + ".Server", CryptoAndJsonHelper.Encrypt(server), false);
                     }
                 }
                 return true;
@@ -193,11 +209,11 @@ namespace WebDavPlugin
         public override bool Authenticate(CloudAccount account)
         {
             SetAccount(account);
-            userName = CryptoAndJsonHelper.Decrypt(account.ReadValue(Name + ".Login", ""));
-            password = CryptoAndJsonHelper.Decrypt(account.ReadValue(Name + ".Password", ""));
+            userName = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Login", ""));
+            password = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Password", ""));
             if (!fieldServerOverride)
             {
-                server = CryptoAndJsonHelper.Decrypt(account.ReadValue(Name + ".Server", ""));
+                server = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Server", ""));
             }
 
             bool ret = false;

@@ -29,7 +29,7 @@ namespace l0rlaFNMmfwRGSwXu4H
 			// The list is filled before the handler is attached, so disks added in between would
 			// not be seen until the next reload.
 			this.ReloadDisks();
-			ViewModels.ServiceLocator2.Instance().MainViewModel().List.CollectionChanged += this.OnDisksCollectionChanged;
+			((INotifyCollectionChanged)ViewModels.ServiceLocator2.Instance().MainViewModel().List).CollectionChanged += this.OnDisksCollectionChanged;
 		}
 
 		private void ReloadDisks()
@@ -78,9 +78,10 @@ namespace l0rlaFNMmfwRGSwXu4H
 			}
 		}
 
-		[SpecialName]
-		public GalaSoft.MvvmLight.Command.RelayCommand AddAccountCommand()
+		public GalaSoft.MvvmLight.Command.RelayCommand AddAccountCommand
 		{
+			get
+			{
 			if (this.addAccountCommand == null)
 			{
 				this.addAccountCommand = new GalaSoft.MvvmLight.Command.RelayCommand(delegate
@@ -89,7 +90,7 @@ namespace l0rlaFNMmfwRGSwXu4H
 					// Wrapping the WPF main window handle lets the Windows Forms dialog be modal
 					// over it.
 					nativeWindow.AssignHandle(new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle);
-					B8xuJppllqI0S1gXc1M.AddAccountForm formAddAccount = new B8xuJppllqI0S1gXc1M.AddAccountForm();
+					AccountForms.AddAccountForm formAddAccount = new AccountForms.AddAccountForm();
 					formAddAccount.ShowDialog(nativeWindow);
 					// A cancelled dialog leaves no provider selected, and nothing is created.
 					if (string.IsNullOrEmpty(formAddAccount.GetSelectedProvider()))
@@ -99,17 +100,17 @@ namespace l0rlaFNMmfwRGSwXu4H
 					Accounts.CloudAccount cloudAccount;
 					if (!Licensing2.LicenseManager.IsActivated())
 					{
-						CXmWjUN7pTROcb0U9tL.ProFeatureNotice proNotice = null;
+						CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel proNotice = null;
 						// Free edition: the 3-account cap is checked first; if the selected
 						// provider is already in use, the per-provider notice replaces the cap
 						// notice.
 						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count >= 3)
 						{
-							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localization.Localizer.Instance.GetResource("ADDMOREACCOUNTSPRO"));
+							proNotice = new CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel(Localization.Localizer.Instance.GetResource("ADDMOREACCOUNTSPRO"));
 						}
-						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count((DiskMounting.MountedDisk d) => d.GetCloudAccount().Provider == formAddAccount.GetSelectedProvider()) >= 1)
+						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count((DiskMounting.MountedDisk d) => d.Account().Provider == formAddAccount.GetSelectedProvider()) >= 1)
 						{
-							proNotice = new CXmWjUN7pTROcb0U9tL.ProFeatureNotice(Localization.Localizer.Instance.GetFormattedResource("ADDACCOUNTSPRO", new object[]
+							proNotice = new CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel(Localization.Localizer.Instance.GetFormattedResource("ADDACCOUNTSPRO", new object[]
 							{
 								formAddAccount.GetSelectedProvider()
 							}));
@@ -130,12 +131,13 @@ namespace l0rlaFNMmfwRGSwXu4H
 					{
 						// The alias starts out as the account name and can be renamed later.
 						cloudAccount.DisplayName = cloudAccount.Name;
-						ViewModels.ServiceLocator2.Instance().MainViewModel().AddAccount(cloudAccount);
+						ViewModels.ServiceLocator2.Instance().MainViewModel().Create(cloudAccount);
 					}
 					formAddAccount.Dispose();
 				});
 			}
 			return this.addAccountCommand;
+			}
 		}
 	}
 }

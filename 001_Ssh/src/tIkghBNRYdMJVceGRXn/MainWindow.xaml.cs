@@ -12,7 +12,7 @@ using AppShell;
 using DiskMounting;
 using FileTransferApp;
 using Helpers;
-using o1v2dUd8ljRErgQ54ga;
+using Tray;
 using ViewModels;
 using Localization;
 
@@ -47,21 +47,21 @@ namespace tIkghBNRYdMJVceGRXn
         {
             if (!this.IsShuttingDown)
             {
-                if (ServiceLocator2.Instance().MainViewModel().List.Count(d => d.State == MountedDisk.DiskState.Mounted) > 0)
+                if (ServiceLocator2.Instance().MainViewModel().List.Count(d => d.State() == MountedDisk.DiskState.Connected) > 0)
                 {
-                    e.Cancel = !ShellHelper.ShowMessage(Localizer.Instance.GetResource("EXITSURE"), AppInfo.ProductName, true, true);
+                    e.Cancel = !ShellHelper.ShowMessage(Localizer.Instance.GetResource("EXITSURE"), AppInfo.ProductName(), true, true);
                 }
             }
             // Runs even during shutdown, so pending transfers can still cancel the close; skipped
             // if the user already declined above.
-            if (!e.Cancel && ServiceLocator2.Instance().DataService().GetWaitCount() > 0)
+            if (!e.Cancel && ServiceLocator2.Instance().DataService().CountActive() > 0)
             {
-                // Shows the options page and restores the window before asking, so the prompt
+                // Shows the uploads page and restores the window before asking, so the prompt
                 // appears over a visible window rather than from the tray.
                 this.HamburgerMenuControl.Content = this.optionsPage;
                 this.HamburgerMenuControl.IsPaneOpen = false;
                 ShellHelper.ActivateMainWindow();
-                e.Cancel = !ShellHelper.ShowMessage(Localizer.Instance.GetResource("EXITQUEUE"), AppInfo.ProductName, true, true);
+                e.Cancel = !ShellHelper.ShowMessage(Localizer.Instance.GetResource("EXITQUEUE"), AppInfo.ProductName(), true, true);
 
             }
             // Settings are saved only when the close goes ahead; a cancelled close leaves nothing
@@ -86,7 +86,7 @@ namespace tIkghBNRYdMJVceGRXn
         }
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            (this.DataContext as AppTitleViewModel).CommandLoadedCommand.Execute(null);
+            (this.DataContext as AppTitleViewModel).Home.Execute(null);
         }
 
         /// <summary>

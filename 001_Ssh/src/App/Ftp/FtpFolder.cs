@@ -4,6 +4,11 @@ using App.FtpPlugin;
 using CloudDownloads.Transfers;
 using Files;
 using Folders;
+using FluentFTP;
+using FtpListing;
+using Logging2;
+using Model;
+using Transfers;
 
 namespace App.Ftp
 {
@@ -30,8 +35,8 @@ namespace App.Ftp
 			{
 				SetDisplayName(null);
 				Size = 0L;
-				SetCreatedTime(System.DateTime.Now);
-				SetModifiedTime(System.DateTime.Now);
+				SetDateCreated(System.DateTime.Now);
+				SetDateModified(System.DateTime.Now);
 				Name = "ROOT";
 			}
 		}
@@ -50,7 +55,7 @@ namespace App.Ftp
 		/// The parent must be an FtpFolder, because the cast reuses its plugin as this folder's
 		/// tree.
 		/// </summary>
-		public FtpFolder(FtpListingEntry entry, FolderEntry parent)
+		public FtpFolder(FtpListItem entry, FolderEntry parent)
 		{
 			parentFolder = parent;
 			SetDisplayName(parent.Id);
@@ -78,30 +83,30 @@ namespace App.Ftp
 				return Name;
 			}
 		}
-		private void ApplyListing(FtpListingEntry entry)
+		private void ApplyListing(FtpListItem entry)
 		{
 			if (Id == "/")
 			{
 				SetDisplayName(null);
 				Size = 0L;
-				SetCreatedTime(System.DateTime.Now);
-				SetModifiedTime(System.DateTime.Now);
+				SetDateCreated(System.DateTime.Now);
+				SetDateModified(System.DateTime.Now);
 				Name = "";
 				return;
 			}
 			Name = entry.Name;
-			SetCreatedTime(entry.GetCreated());
+			SetDateCreated(entry.Created);
 			// A listing with no modified time (MinValue) falls back to the created time.
-			if (entry.GetModified() == System.DateTime.MinValue)
+			if (entry.Modified == System.DateTime.MinValue)
 			{
-				SetModifiedTime(GetCreatedTime());
+				SetDateModified(DateCreated());
 			}
 			else
 			{
-				SetModifiedTime(entry.GetModified());
+				SetDateModified(entry.Modified);
 			}
 			Size = entry.Size;
-			Id = entry.GetFullName();
+			Id = entry.FullName;
 		}
 		public override bool IsReady()
 		{
@@ -113,13 +118,13 @@ namespace App.Ftp
 				{
 					System.Collections.Generic.List<FileEntry> list = new System.Collections.Generic.List<FileEntry>();
 					System.Collections.Generic.List<FolderEntry> list2 = new System.Collections.Generic.List<FolderEntry>();
-					foreach (FtpListingEntry current in ((FtpPlugin2)GetTree()).GetClient().GetListing(Id, FtpListOptions.All))
+					foreach (FtpListItem current in ((FtpPlugin2)GetTree()).GetClient().GetListing(Id, FtpListOption.AllFiles))
 					{
-						if (current.Type == EntryKind.DIRECTORY)
+						if (current.Type == FtpFileSystemObjectType.Directory)
 						{
 							// This skips the entry that points back at the folder itself. At the
 							// root, FullPath is "ROOT" and the server may list "/".
-							if ("ROOT" + current.GetFullName() != FullPath && (!(current.GetFullName() == "/") || !(FullPath == "ROOT")))
+							if ("ROOT" + current.FullName != FullPath && (!(current.FullName == "/") || !(FullPath == "ROOT")))
 							{
 								FtpFolder ftpFolder = new FtpFolder(current, this);
 								list2.Add(ftpFolder);
@@ -151,7 +156,7 @@ namespace App.Ftp
 		internal void RebuildPaths()
 		{
 			SetDisplayName(GetParentFolder().Id);
-			Id = GetParentFolder().Id + Name + "/";
+			Id = GetParentFolder().Id.TrimEnd('/') + "/" + Name;
 			if (GetFiles() != null)
 			{
 				foreach (FileEntry current in GetFiles())
@@ -182,7 +187,7 @@ namespace App.Ftp
 				text = text.Substring(0, text.LastIndexOf("/")) + "/" + newName;
 				((FtpPlugin2)GetTree()).GetClient().Rename(Id, text);
 				Name = newName;
-				Id = text + "/";
+				Id = text;
 				RebuildPaths();
 				return true;
 			}
@@ -255,7 +260,7 @@ namespace App.Ftp
 			}
 			try
 			{
-				((FtpPlugin2)GetTree()).GetClient().DeleteDirectory(Id, true);
+				((FtpPlugin2)GetTree()).GetClient().DeleteDirectory(Id);
 				if (parentFolder != null && parentFolder.GetChildren() != null)
 				{
 					parentFolder.GetChildren().Remove(this);
@@ -267,7 +272,7 @@ namespace App.Ftp
 				return new OperationError(ex.Message);
 			}
 		}
-		public override OperationResult CopyTo(FolderEntry target)
+		public override OperationResult Copy(FolderEntry target)
 		{
 			try
 			{

@@ -1,8 +1,12 @@
 using System;
+using Accounts;
 using App.Ftp;
 using CloudStorage;
 using Folders;
+using FluentFTP;
 using FtpLoginDialogs;
+using Providers;
+using Utilities;
 
 namespace App.FtpPlugin
 {
@@ -22,6 +26,15 @@ namespace App.FtpPlugin
 		private bool useSsl;
 		private FtpClient client;
 		private FtpPlugin2.FtpEncodingMode encodingMode;
+		/// <summary>
+		/// Character encoding of the control connection, stored as its number (default 0).
+		/// </summary>
+		public enum FtpEncodingMode
+		{
+			AUTODETECT = 0,
+			FORCEUTF8 = 1,
+			LOCALCHARSET = 2
+		}
 		public FtpPlugin2()
 		{
 			Name = "FTP";
@@ -32,24 +45,28 @@ namespace App.FtpPlugin
 		public FtpClient GetClient()
 		{
 			// A new client is built whenever host, port, credentials or SSL mode change. Changing
-			// only the encoding or passive mode keeps the old client.
-			if (client == null || client.Port != port || client.Host != server || client.Credentials.UserName != userName || client.Credentials.Password != password || client.EncryptionMode != (useSsl ? FtpSecurityMode.Explicit : FtpSecurityMode.None))
+			// only the encoding keeps the old client; the passive mode is applied on every call.
+			if (client == null || client.Port != port || client.Host != server || client.Credentials.UserName != userName || client.Credentials.Password != password || client.EncryptionMode != (useSsl ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None))
 			{
 				client = new FtpClient();
                 // Any other encoding value keeps the client's own default encoding.
-                if (encodingMode == FtpPlugin2.FtpEncodingMode.utf8)
+                if (encodingMode == FtpPlugin2.FtpEncodingMode.FORCEUTF8)
                 {
                     client.Encoding = System.Text.Encoding.UTF8;
                 }
-                else if (encodingMode == FtpPlugin2.FtpEncodingMode.Default)
+                else if (encodingMode == FtpPlugin2.FtpEncodingMode.LOCALCHARSET)
                 {
                     client.Encoding = System.Text.Encoding.Default;
                 }
 				client.Port = port;
 				client.Host = server;
 				client.Credentials = new System.Net.NetworkCredential(userName, password);
-				client.EncryptionMode = (useSsl ? FtpSecurityMode.Explicit : FtpSecurityMode.None);
+				client.EncryptionMode = (useSsl ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None);
+				// Each download and upload stream gets its own connection, so listings and other
+				// commands can run on the shared client meanwhile.
+				client.EnableThreadSafeDataConnections = true;
 			}
+			client.DataConnectionType = (passiveMode ? FtpDataConnectionType.AutoPassive : FtpDataConnectionType.AutoActive);
 			return client;
 		}
 		/// <summary>
@@ -223,7 +240,8 @@ namespace App.FtpPlugin
 		}
 		public override bool CheckConnection()
 		{
-			return false;
+			// FTP reports no quota, so the drive shows the fixed free-space figures.
+			return true;
 		}
 		/// <summary>
 		/// Capability table: only Move and AdavanceDownload report true.

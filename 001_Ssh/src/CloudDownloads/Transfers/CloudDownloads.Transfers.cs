@@ -2,9 +2,8 @@ using System;
 using System.IO;
 using CloudDownloads.Transfers;
 using App.FtpPlugin;
-using NQmfHaXzii5nkhVQVfr;
-using qH2Q9BhVHeJIwa4qkm5;
-using HpkVLlh20rerNyaCmRi;
+using Transfers;
+using FluentFTP;
 using System.Threading;
 using Downloads;
 using Folders;
@@ -17,7 +16,7 @@ namespace CloudDownloads.Transfers
     /// </summary>
     public class ChunkedDownloadTask : UploadOperation
     {
-        protected System.IO.Stream targetStream;
+        protected FtpDataStream targetStream;
 
         protected string fileName;
 
@@ -41,13 +40,13 @@ namespace CloudDownloads.Transfers
             this.folder = folder;
         }
 
-        public override bool StartDownload()
+        protected override bool StartDownload()
         {
             try
             {
                 // The remote path is the folder id, a slash, then the target name. MFMT and
                 // deletion build the same path.
-                this.targetStream = (this.folder.GetProvider() as FtpPlugin2).GetClient().OpenFile(this.folder.Id + "/" + this.targetName, FileAccessMode.Write);
+                this.targetStream = (FtpDataStream)(this.folder.GetTree() as FtpPlugin2).GetClient().OpenWrite(this.folder.Id + "/" + this.targetName);
                 this.ReadNextChunk();
                 return true;
             }
@@ -145,15 +144,15 @@ namespace CloudDownloads.Transfers
                 this.targetStream = null;
                 // MFMT is sent only when the server advertises it. Its failure is swallowed, so a
                 // timestamp problem never turns a finished upload into an error.
-                if (((FtpPlugin2)(this.folder.GetProvider())).GetClient().HasFeature(FtpFeature.MFMT))
+                if (((FtpPlugin2)(this.folder.GetTree())).GetClient().HasFeature(FtpCapability.MFMT))
                 {
                     try
                     {
-                        ((FtpPlugin2)(this.folder.GetProvider())).GetClient().Execute("MFMT {0} {1}", new object[]
+                        ((FtpPlugin2)(this.folder.GetTree())).GetClient().Execute(string.Format("MFMT {0} {1}", new object[]
                         {
-                            this.modifiedTime.ToString("yyyMMddHHmmss"),
+                            this.modifiedTime.ToUniversalTime().ToString("yyyMMddHHmmss"),
                             this.folder.Id + "/" + this.targetName
-                        });
+                        }));
                     }
                     catch
                     {
@@ -216,7 +215,7 @@ namespace CloudDownloads.Transfers
                     this.cancelled = true;
                     this.targetStream.Close();
                     this.targetStream = null;
-                    (this.folder.GetProvider() as FtpPlugin2).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
+                    (this.folder.GetTree() as FtpPlugin2).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
                 }
             }
             catch (System.Exception ex)

@@ -15,11 +15,11 @@ namespace EvteVanDrive.Views
         #region Event Handler
 
         /// <summary>
-        /// Requires a DisksViewModel DataContext; despite its name, this button adds an account.
+        /// Requires a CloudAccountsViewModel DataContext; despite its name, this button adds an account.
         /// </summary>
         private void btnHome_Click(object sender, RoutedEventArgs e)
         {
-            (this.DataContext as DisksViewModel).AddAccountCommand.Execute(null);
+            (this.DataContext as CloudAccountsViewModel).AddAccountCommand.Execute(null);
         }
         #endregion
     }

@@ -57,12 +57,12 @@ namespace GalbeTor.FileSystem
         /// name and parameters are not recorded anywhere.
         /// </summary>
         private DokanNet.NtStatus Trace(
-            string method, string fileName, DokanNet.DokanFileInfo info, DokanNet.NtStatus result, params object[] parameters)
+            string method, string fileName, DokanNet.IDokanFileInfo info, DokanNet.NtStatus result, params object[] parameters)
         {
             return result;
         }
 
-        public void Cleanup(string fileName, DokanNet.DokanFileInfo info)
+        public void Cleanup(string fileName, DokanNet.IDokanFileInfo info)
         {
             bool bResult = this.disk.CleanupFile(fileName, info);
             // Cleanup returns void, so the status built from CleanupFile goes only to Trace and
@@ -70,7 +70,7 @@ namespace GalbeTor.FileSystem
             this.Trace("Cleanup", fileName, info, bResult ? DokanNet.NtStatus.Success : DokanNet.NtStatus.Error);
         }
 
-        public void CloseFile(string fileName, DokanNet.DokanFileInfo info)
+        public void CloseFile(string fileName, DokanNet.IDokanFileInfo info)
         {
             if(info == null)
             {
@@ -83,7 +83,7 @@ namespace GalbeTor.FileSystem
             // is simply dropped.
             if(info.Context != null && info.Context is OpenFileHandle)
             {
-                (info.Context as OpenFileHandle).GetCacheFile().Close(info);
+                (info.Context as OpenFileHandle).Entry.Cleanup(info);
             }
 
             // Clearing the context makes any later callback on this info find no handle.
@@ -97,7 +97,7 @@ namespace GalbeTor.FileSystem
             FileMode mode,
             FileOptions options,
             FileAttributes attributes,
-            DokanNet.DokanFileInfo info)
+            DokanNet.IDokanFileInfo info)
         {
             // A null or empty name is treated as the root.
             if(string.IsNullOrEmpty(fileName))
@@ -335,7 +335,7 @@ namespace GalbeTor.FileSystem
                 // the file is cut to zero length.
                 if(mode == FileMode.Truncate || mode == FileMode.Create)
                 {
-                    fileResultGuid.Truncate();
+                    fileResultGuid.Cleanup();
                 }
             }
 
@@ -352,7 +352,7 @@ namespace GalbeTor.FileSystem
             return nResult;
         }
 
-        public DokanNet.NtStatus DeleteDirectory(string fileName, DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus DeleteDirectory(string fileName, DokanNet.IDokanFileInfo info)
         {
             // Only decides whether removal is allowed. Nothing is deleted here.
             if(this.disk.TryGetItem(fileName, out bool bIsDir))
@@ -377,7 +377,7 @@ namespace GalbeTor.FileSystem
             return this.Trace("DeleteDirectory", fileName, info, DokanNet.NtStatus.ObjectNameNotFound);
         }
 
-        public DokanNet.NtStatus DeleteFile(string fileName, DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus DeleteFile(string fileName, DokanNet.IDokanFileInfo info)
         {
             // Only checks the name. A missing name gives ObjectNameNotFound, and a directory gives
             // AccessDenied.
@@ -395,7 +395,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus FindFiles(
-            string fileName, out System.Collections.Generic.IList<DokanNet.FileInformation> files, DokanNet.DokanFileInfo info)
+            string fileName, out System.Collections.Generic.IList<DokanNet.FileInformation> files, DokanNet.IDokanFileInfo info)
         {
             // The status from FindFilesWithPattern is discarded. This method returns Success with
             // whatever list the disk produced.
@@ -407,7 +407,7 @@ namespace GalbeTor.FileSystem
             string fileName,
             string searchPattern,
             out System.Collections.Generic.IList<DokanNet.FileInformation> files,
-            DokanNet.DokanFileInfo info)
+            DokanNet.IDokanFileInfo info)
         {
             files = this.disk.FindFiles(fileName, searchPattern, out bool bError);
             if(bError)
@@ -418,7 +418,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus FindStreams(
-            string fileName, out System.Collections.Generic.IList<DokanNet.FileInformation> streams, DokanNet.DokanFileInfo info)
+            string fileName, out System.Collections.Generic.IList<DokanNet.FileInformation> streams, DokanNet.IDokanFileInfo info)
         {
             // An empty array is returned with NotImplemented, so no alternate streams are ever
             // listed.
@@ -426,7 +426,7 @@ namespace GalbeTor.FileSystem
             return this.Trace("FindStreams", fileName, info, DokanNet.NtStatus.NotImplemented);
         }
 
-        public DokanNet.NtStatus FlushFileBuffers(string fileName, DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus FlushFileBuffers(string fileName, DokanNet.IDokanFileInfo info)
         {
             if(info == null)
             {
@@ -438,7 +438,7 @@ namespace GalbeTor.FileSystem
                 // Expects Context to be an OpenFileHandle. Only an IOException from Flush is
                 // mapped, and it is reported as DiskFull.
                 OpenFileHandle fileGuidInfo = (OpenFileHandle)info.Context;
-                fileGuidInfo.Flush();
+                fileGuidInfo.Disconnect();
                 return this.Trace("FlushFileBuffers", fileName, info, DokanNet.NtStatus.Success);
             }
             catch(System.IO.IOException)
@@ -448,7 +448,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus GetDiskFreeSpace(
-            out long freeBytesAvailable, out long totalNumberOfBytes, out long totalNumberOfFreeBytes, DokanNet.DokanFileInfo info)
+            out long freeBytesAvailable, out long totalNumberOfBytes, out long totalNumberOfFreeBytes, DokanNet.IDokanFileInfo info)
         {
             // The out values always come from the disk. A false result is reported as Error.
             bool bResult = this.disk.GetDiskSpace(out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
@@ -463,7 +463,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus GetFileInformation(
-            string fileName, out DokanNet.FileInformation fileInfo, DokanNet.DokanFileInfo info)
+            string fileName, out DokanNet.FileInformation fileInfo, DokanNet.IDokanFileInfo info)
         {
             if(info == null)
             {
@@ -497,7 +497,7 @@ namespace GalbeTor.FileSystem
             string fileName,
             out FileSystemSecurity security,
             AccessControlSections sections,
-            DokanNet.DokanFileInfo info)
+            DokanNet.IDokanFileInfo info)
         {
             if(info == null)
             {
@@ -520,7 +520,7 @@ namespace GalbeTor.FileSystem
             out DokanNet.FileSystemFeatures features,
             out string fileSystemName,
             out uint maximumComponentLength,
-            DokanNet.DokanFileInfo info)
+            DokanNet.IDokanFileInfo info)
         {
             // Allows names of up to 1024 characters per path component.
             maximumComponentLength = 1024;
@@ -544,7 +544,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus LockFile(
-            string fileName, long offset, long offset2, DokanNet.DokanFileInfo info)
+            string fileName, long offset, long offset2, DokanNet.IDokanFileInfo info)
         {
             if(info == null)
             {
@@ -562,7 +562,7 @@ namespace GalbeTor.FileSystem
                 offset2.ToString(CultureInfo.InvariantCulture));
         }
 
-        public DokanNet.NtStatus Mounted(DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus Mounted(string mountPoint, DokanNet.IDokanFileInfo info)
         {
             // Either callback may be unset, and the null-conditional call skips it.
             this.GetMountedCallback()?.Invoke();
@@ -570,7 +570,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus MoveFile(
-            string oldName, string newName, bool replace, DokanNet.DokanFileInfo info)
+            string oldName, string newName, bool replace, DokanNet.IDokanFileInfo info)
         {
             // The disk does the move, and its status is passed through unchanged.
             DokanNet.NtStatus nv = this.disk.MoveFile(
@@ -582,7 +582,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus ReadFile(
-            string fileName, byte[] buffer, out int bytesRead, long offset, DokanNet.DokanFileInfo info)
+            string fileName, byte[] buffer, out int bytesRead, long offset, DokanNet.IDokanFileInfo info)
         {
             if(buffer == null)
             {
@@ -620,7 +620,7 @@ namespace GalbeTor.FileSystem
 
                 try
                 {
-                    bRes = file2RelatedInfo.Read(buffer, out bytesRead, offset, info);
+                    bRes = file2RelatedInfo.ReadFile(buffer, out bytesRead, offset, info);
                 }
                 catch(Exception ex)
                 {
@@ -632,14 +632,14 @@ namespace GalbeTor.FileSystem
                 }
                 finally
                 {
-                    file2RelatedInfo.Release(info);
+                    file2RelatedInfo.HasAccess(info);
                 }
             }
             else
             {
                 try
                 {
-                    bRes = file2RelatedInfo.Read(buffer, out bytesRead, offset, info);
+                    bRes = file2RelatedInfo.ReadFile(buffer, out bytesRead, offset, info);
                 }
                 catch(Exception ex)
                 {
@@ -664,17 +664,17 @@ namespace GalbeTor.FileSystem
                 string.Format("out {0}", bytesRead).ToString(CultureInfo.InvariantCulture));
         }
 
-        public DokanNet.NtStatus SetAllocationSize(string fileName, long length, DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus SetAllocationSize(string fileName, long length, DokanNet.IDokanFileInfo info)
         {
             // Accepted with Success. The allocation is not changed.
             return DokanNet.NtStatus.Success;
         }
 
-        public DokanNet.NtStatus SetEndOfFile(string fileName, long length, DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus SetEndOfFile(string fileName, long length, DokanNet.IDokanFileInfo info)
         {
             // A null context gives a null result, which is reported as Error along with a false
             // result.
-            bool? bRes = ((OpenFileHandle)info.Context)?.SetLength(length, info);
+            bool? bRes = ((OpenFileHandle)info.Context)?.SetEndOfFile(length, info);
             return this.Trace(
                 "SetEndOfFile",
                 fileName,
@@ -684,7 +684,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus SetFileAttributes(
-            string fileName, FileAttributes attributes, DokanNet.DokanFileInfo info)
+            string fileName, FileAttributes attributes, DokanNet.IDokanFileInfo info)
         {
             // The attributes are accepted with Success but not stored.
             return this.Trace(
@@ -699,7 +699,7 @@ namespace GalbeTor.FileSystem
             string fileName,
             FileSystemSecurity security,
             AccessControlSections sections,
-            DokanNet.DokanFileInfo info)
+            DokanNet.IDokanFileInfo info)
         {
             return this.Trace(
                 "SetFileAttributes",
@@ -714,13 +714,13 @@ namespace GalbeTor.FileSystem
             DateTime? creationTime,
             DateTime? lastAccessTime,
             DateTime? lastWriteTime,
-            DokanNet.DokanFileInfo info)
+            DokanNet.IDokanFileInfo info)
         {
             // Times are forwarded only when an OpenFileHandle with a cache file exists. The result
             // is Success either way.
             if(info.Context != null && info.Context is OpenFileHandle)
             {
-                (info.Context as OpenFileHandle).GetCacheFile()?.SetFileTime(creationTime, lastAccessTime, lastWriteTime, info);
+                (info.Context as OpenFileHandle).Entry?.SetFileTime(creationTime, lastAccessTime, lastWriteTime, info);
             }
 
             return this.Trace(
@@ -734,7 +734,7 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus UnlockFile(
-            string fileName, long offset, long offset2, DokanNet.DokanFileInfo info)
+            string fileName, long offset, long offset2, DokanNet.IDokanFileInfo info)
         {
             var ccccc = (OpenFileHandle)info.Context;
             // No lock is kept, so unlocking always reports Success.
@@ -747,21 +747,21 @@ namespace GalbeTor.FileSystem
                 offset2.ToString(CultureInfo.InvariantCulture));
         }
 
-        public DokanNet.NtStatus Unmounted(DokanNet.DokanFileInfo info)
+        public DokanNet.NtStatus Unmounted(DokanNet.IDokanFileInfo info)
         {
             this.GetUnmountedCallback()?.Invoke();
             return this.Trace("Unmounted", null, info, DokanNet.NtStatus.Success);
         }
 
         public DokanNet.NtStatus WriteFile(
-            string fileName, byte[] buffer, out int bytesWritten, long offset, DokanNet.DokanFileInfo info)
+            string fileName, byte[] buffer, out int bytesWritten, long offset, DokanNet.IDokanFileInfo info)
         {
             // Writes need an OpenFileHandle from CreateFile. A placeholder or empty context gives
             // Error with zero bytes written, and it is not traced.
             OpenFileHandle FileInfoGuid = info.Context as OpenFileHandle;
             if(FileInfoGuid != null)
             {
-                bool bRes = FileInfoGuid.Write(buffer, out bytesWritten, offset, info);
+                bool bRes = FileInfoGuid.WriteFile(buffer, out bytesWritten, offset, info);
                 return this.Trace(
                     "WriteFile", fileName, info, bRes ? DokanNet.NtStatus.Success : DokanNet.NtStatus.Error,
                     offset.ToString(CultureInfo.InvariantCulture),

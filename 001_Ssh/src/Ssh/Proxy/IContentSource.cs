@@ -1,1 +1,1 @@
-namespace Ssh.Proxy{using Checksums.Kinds;using Checksums;internal interface IContentSource{FileChecksum ResolveProxy(ChecksumKind p0);}}
+namespace Ssh.Proxy{using Checksums.Kinds;using Pairs;internal interface IContentSource{FileChecksum Lookup(ChecksumKind p0);}}

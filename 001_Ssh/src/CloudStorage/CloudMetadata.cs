@@ -1,0 +1,9 @@
+namespace CloudStorage
+{
+    /// <summary>
+    /// A metadata field a provider offers (CloudStorage2.GetMetadata).
+    /// </summary>
+    public class CloudMetadata
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace CloudStorage
+{
+    /// <summary>
+    /// Options of a search, passed to the provider's validation hooks.
+    /// </summary>
+    public class SearchOptions
+    {
+    }
+}

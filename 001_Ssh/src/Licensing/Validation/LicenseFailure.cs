@@ -1,0 +1,27 @@
+using Diagnostics;
+
+namespace Licensing.Validation
+{
+    /// <summary>
+    /// A failed licence validation.
+    /// </summary>
+    internal class LicenseFailure : LicenseItem
+    {
+        public LicenseFailure(string message)
+        {
+            Message = message;
+        }
+
+        public string Message { get; set; }
+
+        public string GetMessage()
+        {
+            return Message;
+        }
+
+        public void SetMessage(string message)
+        {
+            Message = message;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace Providers
+{
+    /// <summary>
+    /// What a provider may be asked whether it supports (CloudStorage2.Login).
+    /// </summary>
+    public enum ProviderCapability
+    {
+        Read,
+        Write,
+        Delete,
+        NoPartialDownload,
+        ViewPublicLink,
+        Share,
+        DownloadChunk,
+        Append,
+        UploadChunk,
+        UploadLink,
+        Move,
+        AdavanceDownload
+    }
+}

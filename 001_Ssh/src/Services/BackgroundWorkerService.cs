@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using GalaSoft.MvvmLight.Threading;
+using Sharing;
+using ViewModels;
+using WindowManager;
+
+namespace Services
+{
+    /// <summary>
+    /// Listens on the shell extension's named pipe. Each connection carries one line:
+    /// "pl &lt;path&gt;" plays a file of a mounted drive, "sl &lt;path&gt;" shows its share link.
+    /// </summary>
+    internal class BackgroundWorkerService
+    {
+        internal const string PipeName = "6EFA1D55-DAEA-4608-A29A-D84DE18CE5E3";
+
+        private volatile bool stopped;
+
+        public BackgroundWorkerService()
+        {
+            new Thread(Listen) { IsBackground = true, Name = "Shell extension pipe" }.Start();
+        }
+
+        private void Listen()
+        {
+            while (!stopped)
+            {
+                try
+                {
+                    using (var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut))
+                    {
+                        pipe.WaitForConnection();
+                        string line = new StreamReader(pipe).ReadLine();
+                        if (line != null && !stopped)
+                            Execute(line);
+                    }
+                }
+                catch (Exception)
+                {
+                    // A failed connection ends here; the loop waits for the next one.
+                }
+            }
+        }
+
+        private void Execute(string line)
+        {
+            if (line.StartsWith("pl "))
+            {
+                ServiceLocator2.Instance().MainViewModel().OpenFile(line.Substring(3));
+            }
+            else if (line.StartsWith("sl "))
+            {
+                var item = ServiceLocator2.Instance().MainViewModel().GetAccess(line.Substring(3));
+                if (item != null)
+                    DispatcherHelper.CheckBeginInvokeOnUI(() => MessageBus.ShowWindowByViewModel(new ShareLinkViewModel(item), null));
+            }
+        }
+
+        public void Shutdown()
+        {
+            stopped = true;
+            // A connection of its own ends the wait of the listening thread.
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(PipeName))
+                    pipe.Connect(200);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using AccountForms;
+using Accounts;
+using Application;
+using CloudDriveViewModels;
+using CloudUploads;
+using DiskManager;
+using DiskMounting;
+using DokanNet;
+using GalbeTor.FileSystem;
+using FileTransferApp;
+using Localization;
+using Settings;
+using UploadManagement;
+using Uploads;
+using ViewModels;
+using Xunit;
+
+namespace GalbeTor.Tests
+{
+    /// <summary>
+    /// The view models of the pages and of the disk settings dialog, driven below their views.
+    /// Disks.xml and the settings file are put back as they were after each test (the settings
+    /// folder is removed when it was not there before).
+    /// </summary>
+    public class PagesTests : IDisposable
+    {
+        private static readonly string ConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo.ProductName());
+        private static readonly string[] KeptFiles = { "Disks.xml", "Disks.xml.backup", "galbetor.xml" };
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "PagesTests-" + Guid.NewGuid().ToString("N"));
+        private readonly List<MountedDisk> created = new List<MountedDisk>();
+        private readonly bool configExisted = Directory.Exists(ConfigDir);
+
+        private static DiskRegistry Registry
+        {
+            get { return ServiceLocator2.Instance().MainViewModel(); }
+        }
+
+        public PagesTests()
+        {
+            Directory.CreateDirectory(dir);
+            foreach (string name in KeptFiles)
+            {
+                if (File.Exists(Path.Combine(ConfigDir, name)))
+                    File.Copy(Path.Combine(ConfigDir, name), Path.Combine(dir, name));
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (MountedDisk disk in created)
+            {
+                if (Registry.List.Contains(disk))
+                    Registry.Remove(disk);
+            }
+            foreach (string name in KeptFiles)
+            {
+                if (File.Exists(Path.Combine(dir, name)))
+                    File.Copy(Path.Combine(dir, name), Path.Combine(ConfigDir, name), true);
+                else
+                    File.Delete(Path.Combine(ConfigDir, name));
+            }
+            if (!configExisted)
+                Directory.Delete(ConfigDir, true);
+            Directory.Delete(dir, true);
+        }
+
+        private MountedDisk AddDisk(string name)
+        {
+            MountedDisk disk = Registry.Create(new CloudAccount { Provider = "FTP", Name = name, DisplayName = name });
+            created.Add(disk);
+            return disk;
+        }
+
+        private static List<uint?> OrderAfterReload(params MountedDisk[] disks)
+        {
+            var ids = disks.Select(d => d.Id).ToList();
+            return new DiskRegistry().List.Select(d => d.Id).Where(ids.Contains).ToList();
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void ConnectCommandConnectsTheDiskToTheFtpServer()
+        {
+            using (var server = new FtpServer())
+            {
+                var options = new SettingsViewModel();
+                bool openExplorer = options.OpenExplorer;
+                options.OpenExplorer = false;
+                try
+                {
+                    CloudAccount account = FtpTests.Account(server);
+                    account.Name = account.DisplayName = "ftp";
+                    MountedDisk disk = Registry.Create(account);
+                    created.Add(disk);
+                    disk.CacheFolder = dir;
+                    var page = new CloudDriveViewModel(disk);
+                    var changed = new List<string>();
+                    page.PropertyChanged += (s, e) => { lock (changed) changed.Add(e.PropertyName); };
+
+                    page.ConnectCommand.Execute(null);
+                    WaitFor(() => disk.State() == MountedDisk.DiskState.Connected);
+                    Assert.Equal(Localizer.Instance.GetResource("DISCONNECT"), page.ConnectButtonText);
+                    Assert.True(page.CanBrowse);
+                    Assert.False(page.CanChangeMountPoint);
+                    lock (changed) Assert.Contains("ConnectButtonText", changed);
+
+                    // Disconnecting through the command first asks in a WPF message box, so the
+                    // page is checked following the disk's own disconnect.
+                    Assert.True(disk.Disconnect());
+                    Assert.Equal(Localizer.Instance.GetResource("CONNECT"), page.ConnectButtonText);
+                    Assert.True(page.CanChangeMountPoint);
+                    Assert.False(page.CanBrowse);
+                }
+                finally
+                {
+                    options.OpenExplorer = openExplorer;
+                }
+            }
+        }
+
+        private static void Write(DiskOperations ops, string path)
+        {
+            var info = new MockDokanFileInfo();
+            Assert.Equal(NtStatus.Success, ops.CreateFile(path, DokanNet.FileAccess.GenericWrite, FileShare.ReadWrite, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, info));
+            int written;
+            Assert.Equal(NtStatus.Success, ops.WriteFile(path, new byte[] { 1, 2, 3 }, out written, 0, info));
+            ops.Cleanup(path, info);
+            ops.CloseFile(path, info);
+        }
+
+        [Fact]
+        public void ClearCommandRemovesOnlyCompletedUploads()
+        {
+            UploadQueueManager queue = ServiceLocator2.Instance().DataService();
+            using (var server = new FtpServer())
+            {
+                MountedDisk disk = Registry.Create(FtpTests.Account(server));
+                created.Add(disk);
+                disk.CacheFolder = dir;
+                Assert.True(disk.Connect());
+                var page = new UploadsViewModel();
+                Func<string, UploadTask> upload = name => page.UploadsList.ToList().FirstOrDefault(u => u.FileName == name);
+                try
+                {
+                    // In the foreground the close returns once the upload has ended.
+                    Write(disk.Operations(), "/done.txt");
+                    Assert.Equal(UploadTask.UploadState.Completed, upload("done.txt").GetState());
+                    queue.Pause();
+                    disk.BackgroundUploads = true;
+                    Write(disk.Operations(), "/waiting.txt");
+                    Assert.Equal(UploadTask.UploadState.Queued, upload("waiting.txt").GetState());
+
+                    page.ClearCommand.Execute(null);
+                    Assert.Null(upload("done.txt"));
+                    Assert.NotNull(upload("waiting.txt"));
+                }
+                finally
+                {
+                    queue.Resume();
+                }
+                WaitFor(() => upload("waiting.txt").GetState() == UploadTask.UploadState.Completed);
+                Assert.True(File.Exists(Path.Combine(server.Root, "waiting.txt")));
+                page.ClearCommand.Execute(null);
+                Assert.Null(upload("waiting.txt"));
+                Registry.Remove(disk);
+            }
+        }
+
+        [Fact]
+        public void MovingDisksUpAndDownKeepsTheOrderAfterReload()
+        {
+            MountedDisk a = AddDisk("a"), b = AddDisk("b"), c = AddDisk("c");
+            var lastOne = new CloudDriveViewModel(c);
+            Assert.False(lastOne.MoveDownCommand.CanExecute(null));
+            Assert.False(lastOne.DownButtonVisible);
+
+            lastOne.MoveUpCommand.Execute(null);
+            Assert.Equal(new List<uint?> { a.Id, c.Id, b.Id }, OrderAfterReload(a, b, c));
+            Assert.True(lastOne.DownButtonVisible);
+
+            new CloudDriveViewModel(a).MoveDownCommand.Execute(null);
+            Assert.Equal(new List<uint?> { c.Id, a.Id, b.Id }, OrderAfterReload(a, b, c));
+        }
+
+        [Fact]
+        public void DiskSettingsDialogValuesReachTheDiskAndSurviveAReload()
+        {
+            MountedDisk disk = AddDisk("settings");
+            var dialog = new CacheViewModel(disk);
+            dialog.CloudAccountAlias = "Renamed";
+            dialog.CacheFolder = dir;
+            dialog.LimitCacheSize = false;
+            dialog.CacheSizeLimit = 1234567;
+            dialog.FolderCacheTimeUnits = AppInfo.TimeUnit.Hours;
+            dialog.FolderCacheTimeValue = 2;
+            dialog.BackgroundUploads = true;
+            dialog.Autoconnect = true;
+            dialog.ReadOnly = true;
+            Assert.Equal(TimeSpan.FromHours(2), disk.GetFolderCacheTime());
+            // What the rename command does once the dialog has closed.
+            Registry.Save();
+
+            MountedDisk reloaded = new DiskRegistry().List.Single(d => d.Id == disk.Id);
+            Assert.Equal("Renamed", reloaded.Account().DisplayName);
+            Assert.Equal(dir, reloaded.CacheFolder);
+            Assert.False(reloaded.LimitCacheSize);
+            Assert.Equal(1234567L, reloaded.CacheSizeLimit);
+            Assert.Equal(TimeSpan.FromHours(2), reloaded.GetFolderCacheTime());
+            Assert.True(reloaded.BackgroundUploads);
+            Assert.True(reloaded.Autoconnect);
+            Assert.True(reloaded.ReadOnly);
+        }
+
+        [Fact]
+        public void ClearCacheOfADiskNeverConnectedDeletesItsCacheFolder()
+        {
+            MountedDisk disk = AddDisk("cache");
+            var dialog = new CacheViewModel(disk);
+            dialog.CacheFolder = dir;
+            string diskCache = Path.Combine(dir, disk.Id.ToString());
+            Directory.CreateDirectory(diskCache);
+            File.WriteAllText(Path.Combine(diskCache, "cached.bin"), "x");
+
+            dialog.OkClearCacheCommand.Execute(null);
+
+            Assert.False(Directory.Exists(diskCache));
+            Assert.True(Directory.Exists(dir));
+        }
+
+        [Fact]
+        public void OptionsAreWrittenToTheSettingsFileAndReadBack()
+        {
+            var options = new SettingsViewModel();
+            bool minimize = options.MinimizeToTray;
+            string password = options.StartupPassword;
+            try
+            {
+                options.MinimizeToTray = !minimize;
+                options.StartupPassword = "s3cret";
+                var file = new SettingsFile("", AppInfo.ProductName().ToLower() + ".xml");
+                Assert.Equal(!minimize, file.GetBool("MinimizeToTray"));
+                // The password is kept encrypted and comes back decrypted.
+                Assert.NotEqual("s3cret", file.GetString("StartupPassword", ""));
+                Assert.Equal("s3cret", options.StartupPassword);
+
+                options.StartupPassword = "";
+                Assert.Equal("", new SettingsFile("", AppInfo.ProductName().ToLower() + ".xml").GetString("StartupPassword", "unset"));
+            }
+            finally
+            {
+                options.MinimizeToTray = minimize;
+                options.StartupPassword = password;
+            }
+        }
+
+        [Fact]
+        public void AddAccountFormListsTheProvidersAndReturnsTheChosenOne()
+        {
+            List<string> providers = ServiceLocator2.Instance().GetProviders().GetProviderNames();
+            using (var form = new AddAccountForm())
+            {
+                ListBox list = form.Controls.OfType<ListBox>().Single();
+                Assert.Equal(providers, list.Items.Cast<string>().ToList());
+                form.Shown += (s, e) =>
+                {
+                    list.SelectedItem = "WebDav";
+                    form.AcceptButton.PerformClick();
+                };
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+                Assert.Equal("WebDav", form.GetSelectedProvider());
+            }
+            using (var form = new AddAccountForm())
+            {
+                form.Shown += (s, e) => form.CancelButton.PerformClick();
+                Assert.Equal(DialogResult.Cancel, form.ShowDialog());
+                Assert.Equal("", form.GetSelectedProvider());
+            }
+        }
+    }
+}
