@@ -230,7 +230,7 @@ namespace GalbeTor.Tests
         }
 
         [Fact]
-        public void MissingNamesAreNotOpenedAndOnlyEmptyFoldersBelowTheRootAreRemoved()
+        public void MissingNamesAreNotOpenedAndOnlyEmptyListedFoldersBelowTheRootAreRemoved()
         {
             using (var drive = new Drive())
             {
@@ -240,6 +240,8 @@ namespace GalbeTor.Tests
 
                 Assert.Equal(NtStatus.ObjectNameNotFound, Open(ops, "/missing.txt", DokanFileAccess.GenericRead, FileMode.Open, new MockDokanFileInfo()));
                 Assert.Equal(NtStatus.ObjectPathNotFound, Open(ops, "/nowhere/new.txt", DokanFileAccess.GenericWrite, FileMode.CreateNew, new MockDokanFileInfo()));
+                IList<FileInformation> listed;
+                Assert.Equal(NtStatus.Success, ops.FindFiles("/sub", out listed, new MockDokanFileInfo()));
                 Assert.Equal(NtStatus.DirectoryNotEmpty, ops.DeleteDirectory("/sub", new MockDokanFileInfo { IsDirectory = true }));
                 Assert.Equal(NtStatus.AccessDenied, ops.DeleteDirectory("/", new MockDokanFileInfo { IsDirectory = true }));
                 Assert.Equal(NtStatus.AccessDenied, ops.DeleteFile("/sub", new MockDokanFileInfo()));
