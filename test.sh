@@ -6,4 +6,8 @@ cd "$(dirname "$0")"
 dotnet build GalbeTor.sln -nologo -v q -clp:ErrorsOnly
 export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+# The tests write the program's settings, disk list and registry: they get a home of their own.
+export HOME=$(mktemp -d)
+unset XDG_CONFIG_HOME
+trap 'rm -rf "$HOME"' EXIT
 xvfb-run -a mono "$runner" tests/GalbeTor.Tests/bin/Debug/net48/GalbeTor.Tests.dll -noshadow -parallel none "$@"

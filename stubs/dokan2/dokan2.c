@@ -1,8 +1,9 @@
 /*
  * Stands in for the Dokan driver's user-mode library (dokan2.dll), which DokanNet calls.
  * The driver cannot run here. This library keeps a list of mounts and nothing else: a mount
- * returns a handle and reports Mounted through the operations table it is given, and an
- * unmount ends the waits on that handle. It serves no file-system requests.
+ * returns a handle and reports Mounted through the operations table it is given (a mount point
+ * in use is refused), and an unmount ends the waits on that handle. It serves no file-system
+ * requests.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -16,6 +17,7 @@ typedef uint16_t WCHAR;
 
 #define DOKAN_SUCCESS 0
 #define DOKAN_ERROR (-1)
+#define DOKAN_MOUNT_ERROR (-5)
 #define WAIT_OBJECT_0 0u
 #define WAIT_TIMEOUT 258u
 #define INFINITE 0xFFFFFFFFu
@@ -158,6 +160,14 @@ int32_t DokanCreateFileSystem(DOKAN_OPTIONS *options, DOKAN_OPERATIONS *operatio
     m->operations = operations;
     m->running = 1;
     pthread_mutex_lock(&lock);
+    /* As the driver does, a mount point that is in use cannot be mounted again. */
+    for (mount *other = mounts; other; other = other->next) {
+        if (other->running && same_mount_point(other->mountPoint, m->mountPoint)) {
+            pthread_mutex_unlock(&lock);
+            free(m);
+            return DOKAN_MOUNT_ERROR;
+        }
+    }
     m->next = mounts;
     mounts = m;
     pthread_mutex_unlock(&lock);

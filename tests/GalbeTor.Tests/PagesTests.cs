@@ -65,7 +65,7 @@ namespace GalbeTor.Tests
                 else
                     File.Delete(Path.Combine(ConfigDir, name));
             }
-            if (!configExisted)
+            if (!configExisted && Directory.Exists(ConfigDir))
                 Directory.Delete(ConfigDir, true);
             Directory.Delete(dir, true);
         }
@@ -105,6 +105,7 @@ namespace GalbeTor.Tests
                     MountedDisk disk = Registry.Create(account);
                     created.Add(disk);
                     disk.CacheFolder = dir;
+                    Assert.True(Registry.List.Count <= 3, "The free edition connects only while there are three disks or fewer.");
                     var page = new CloudDriveViewModel(disk);
                     var changed = new List<string>();
                     page.PropertyChanged += (s, e) => { lock (changed) changed.Add(e.PropertyName); };

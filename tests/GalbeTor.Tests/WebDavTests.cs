@@ -1,17 +1,25 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Accounts;
+using DiskManager;
+using DiskMounting;
+using DokanNet;
 using Files;
 using Folders;
 using Providers;
+using GalbeTor.FileSystem;
 using Utilities;
+using ViewModels;
 using WebDavPlugin;
 using WebDavUi;
 using Xunit;
+using DokanFileAccess = DokanNet.FileAccess;
 
 namespace GalbeTor.Tests
 {
@@ -58,52 +66,111 @@ namespace GalbeTor.Tests
             return completions;
         }
 
+        private static NtStatus Open(DiskOperations ops, string path, DokanFileAccess access, FileMode mode, IDokanFileInfo info)
+        {
+            return ops.CreateFile(path, access, FileShare.ReadWrite | FileShare.Delete, mode, FileOptions.None, FileAttributes.Normal, info);
+        }
+
+        private static void Close(DiskOperations ops, string path, IDokanFileInfo info)
+        {
+            ops.Cleanup(path, info);
+            ops.CloseFile(path, info);
+        }
+
+        private static string Read(DiskOperations ops, string path, long offset)
+        {
+            var info = new MockDokanFileInfo();
+            Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.GenericRead, FileMode.Open, info));
+            var buffer = new byte[4096];
+            int read;
+            Assert.Equal(NtStatus.Success, ops.ReadFile(path, buffer, out read, offset, info));
+            Close(ops, path, info);
+            return Encoding.ASCII.GetString(buffer, 0, read);
+        }
+
+        private static void Write(DiskOperations ops, string path, string text)
+        {
+            var info = new MockDokanFileInfo();
+            Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.GenericWrite, FileMode.CreateNew, info));
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            int written;
+            Assert.Equal(NtStatus.Success, ops.WriteFile(path, bytes, out written, 0, info));
+            Close(ops, path, info);
+        }
+
+        private static void Delete(DiskOperations ops, string path, bool folder)
+        {
+            var info = new MockDokanFileInfo { IsDirectory = folder };
+            Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.Delete, FileMode.Open, info));
+            Assert.Equal(NtStatus.Success, folder ? ops.DeleteDirectory(path, info) : ops.DeleteFile(path, info));
+            info.DeletePending = true;
+            Close(ops, path, info);
+        }
+
         [Fact]
-        public void ListsReadsWritesMakesRenamesMovesAndDeletesOnTheServer()
+        public void WebDavDiskListsReadsWritesMakesRenamesMovesAndDeletes()
         {
             using (var server = new WebDavServer())
             {
                 Directory.CreateDirectory(Path.Combine(server.Root, "sub dir"));
                 File.WriteAllText(Path.Combine(server.Root, "sub dir", "a#b.txt"), "hello world");
-                FolderEntry root = Connect(server).GetRootFolders()[0];
+                DiskRegistry registry = ServiceLocator2.Instance().MainViewModel();
+                MountedDisk disk = registry.Create(server.Account());
+                disk.CacheFolder = Path.Combine(Path.GetTempPath(), "WebDavTests-" + Guid.NewGuid().ToString("N"));
+                try
+                {
+                    Assert.True(disk.Connect());
+                    DiskOperations ops = disk.Operations();
+                    IList<FileInformation> files;
+                    Assert.Equal(NtStatus.Success, ops.FindFiles("/sub dir", out files, new MockDokanFileInfo()));
+                    Assert.Equal(new[] { "a#b.txt" }, files.Select(f => f.FileName));
+                    Assert.Equal("world", Read(ops, "/sub dir/a#b.txt", 6));
+                    Assert.Equal(server.Url + "/sub%20dir/a%23b.txt", disk.GetCachedPath("X:/sub dir/a#b.txt"));
 
-                FolderEntry sub = root.FindFolder("sub dir");
-                Assert.Equal("/sub%20dir/", sub.Id);
-                FileEntry file = sub.FindFile("a#b.txt");
-                Assert.Equal(11, file.Size);
-                Assert.Equal(server.Url + "/sub%20dir/a%23b.txt", file.GetPath());
+                    Write(ops, "/new file.txt", "abc");
+                    Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "new file.txt")));
 
+                    var folder = new MockDokanFileInfo { IsDirectory = true };
+                    Assert.Equal(NtStatus.Success, ops.CreateFile("/made", DokanFileAccess.GenericRead, FileShare.ReadWrite, FileMode.CreateNew, FileOptions.None, FileAttributes.Directory, folder));
+                    Assert.True(Directory.Exists(Path.Combine(server.Root, "made")));
+
+                    Assert.Equal(NtStatus.Success, ops.MoveFile("/new file.txt", "/re named.txt", false, new MockDokanFileInfo()));
+                    Assert.Equal(NtStatus.Success, ops.MoveFile("/re named.txt", "/made/re named.txt", false, new MockDokanFileInfo()));
+                    Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "made", "re named.txt")));
+
+                    // A renamed folder's files follow it.
+                    Assert.Equal(NtStatus.Success, ops.MoveFile("/sub dir", "/moved", false, new MockDokanFileInfo { IsDirectory = true }));
+                    Delete(ops, "/moved/a#b.txt", false);
+                    Delete(ops, "/made/re named.txt", false);
+                    Delete(ops, "/made", true);
+                    Assert.Equal(new[] { "moved" }, Directory.GetFileSystemEntries(server.Root).Select(Path.GetFileName));
+                    Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(server.Root, "moved")));
+                    Assert.True(disk.Disconnect());
+                }
+                finally
+                {
+                    registry.Remove(disk);
+                    if (Directory.Exists(disk.CacheFolder))
+                        Directory.Delete(disk.CacheFolder, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void DownloadFromAnOffsetWritesFromThereWithProgressAndCompletesOnce()
+        {
+            using (var server = new WebDavServer())
+            {
+                File.WriteAllText(Path.Combine(server.Root, "a.txt"), "hello world");
+                FileEntry file = Connect(server).GetRootFolders()[0].FindFile("a.txt");
                 var target = new MemoryStream();
                 Exception error;
                 int progress;
                 Assert.Equal(1, Download(file, target, 6, out error, out progress));
                 Assert.Null(error);
                 Assert.True(progress > 0);
-                Assert.Equal("world", Encoding.ASCII.GetString(target.ToArray(), 6, 5));
-
-                bool success;
-                Assert.Equal(1, Upload(sub, "new file.txt", Encoding.ASCII.GetBytes("abc"), out success));
-                Assert.True(success);
-                Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "sub dir", "new file.txt")));
-
-                Assert.True(root.GetOrCreateChild("made"));
-                Assert.True(Directory.Exists(Path.Combine(server.Root, "made")));
-                FolderEntry made = root.FindFolder("made");
-
-                Assert.True(file.MoveTo("c d.txt"));
-                Assert.True(File.Exists(Path.Combine(server.Root, "sub dir", "c d.txt")));
-                Assert.True(file.MoveInto(made));
-                Assert.Equal("hello world", File.ReadAllText(Path.Combine(server.Root, "made", "c d.txt")));
-
-                // A renamed folder's files follow it.
-                Assert.True(sub.IsReady());
-                Assert.True(sub.MoveTo("renamed"));
-                Assert.True(sub.FindFile("new file.txt").Delete());
-                Assert.False(File.Exists(Path.Combine(server.Root, "renamed", "new file.txt")));
-
-                Assert.True(made.Delete());
-                Assert.False(Directory.Exists(Path.Combine(server.Root, "made")));
-                Assert.Null(root.FindFolder("made"));
+                // Only the range from the offset was fetched and written.
+                Assert.Equal("\0\0\0\0\0\0world", Encoding.ASCII.GetString(target.ToArray()));
             }
         }
 
@@ -134,51 +201,51 @@ namespace GalbeTor.Tests
         }
 
         /// <summary>
-        /// Answers the next login dialog from its own message loop.
+        /// Answers the next login dialog from its own message loop: notes what it shows, types the
+        /// given values (null keeps a box) and clicks OK, or Cancel.
         /// </summary>
-        private static System.Windows.Forms.Timer Answer(Action<ServerSettingsDialog> answer)
+        private sealed class Answer : IDisposable
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += delegate
+            private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+
+            public string Shown;
+
+            public Answer(string server, string user, string password, bool ok = true)
             {
-                foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                timer.Tick += delegate
                 {
-                    if (form is ServerSettingsDialog dialog && dialog.Visible)
+                    foreach (Form form in System.Windows.Forms.Application.OpenForms)
                     {
+                        if (!(form is ServerSettingsDialog) || !form.Visible)
+                            continue;
                         timer.Stop();
-                        answer(dialog);
+                        Control[] boxes = { form.Controls["textBoxServer"], form.Controls["textBoxUser"], form.Controls["textBoxPassword"] };
+                        Shown = string.Join("|", boxes.Select(b => b.Text)) + (boxes[0].Enabled ? "" : " (fixed)");
+                        string[] typed = { server, user, password };
+                        for (int i = 0; i < 3; i++)
+                            boxes[i].Text = typed[i] ?? boxes[i].Text;
+                        ((Button)form.Controls[ok ? "buttonOK" : "buttonCancel"]).PerformClick();
                         return;
                     }
-                }
-            };
-            timer.Start();
-            return timer;
-        }
+                };
+                timer.Start();
+            }
 
-        private static void Type(Form dialog, string box, string text)
-        {
-            dialog.Controls[box].Text = text;
+            public void Dispose()
+            {
+                timer.Dispose();
+            }
         }
 
         [Fact]
         public void LoginDialogShowsTheGivenValuesAndReturnsWhatWasTyped()
         {
             using (var dialog = new ServerSettingsDialog("srv", "usr", "pwd", true, "WebDav"))
-            using (Answer(d =>
-            {
-                Assert.Equal("srv", d.Controls["textBoxServer"].Text);
-                Assert.False(d.Controls["textBoxServer"].Enabled);
-                Assert.Equal("usr", d.Controls["textBoxUser"].Text);
-                Assert.Equal("pwd", d.Controls["textBoxPassword"].Text);
-                Type(d, "textBoxUser", "me");
-                Type(d, "textBoxPassword", "secret");
-                ((Button)d.Controls["buttonOK"]).PerformClick();
-            }))
+            using (var answer = new Answer(null, "me", "secret"))
             {
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-                Assert.Equal("me", dialog.UserName);
-                Assert.Equal("secret", dialog.Password);
-                Assert.Equal("srv", dialog.Server);
+                Assert.Equal("srv|usr|pwd (fixed)", answer.Shown);
+                Assert.Equal(new[] { "srv", "me", "secret" }, new[] { dialog.Server, dialog.UserName, dialog.Password });
             }
         }
 
@@ -186,13 +253,7 @@ namespace GalbeTor.Tests
         public void NewAccountTakesTheServerAndCredentialsTypedIntoTheDialog()
         {
             using (var server = new WebDavServer())
-            using (Answer(d =>
-            {
-                Type(d, "textBoxServer", server.Url + "/");
-                Type(d, "textBoxUser", WebDavServer.User);
-                Type(d, "textBoxPassword", WebDavServer.Password);
-                ((Button)d.Controls["buttonOK"]).PerformClick();
-            }))
+            using (new Answer(server.Url + "/", WebDavServer.User, WebDavServer.Password))
             {
                 CloudAccount account = new ProviderRegistry().GetProvider("WebDav").CreateAccount();
                 Assert.Equal("WebDav", account.Provider);
@@ -205,13 +266,13 @@ namespace GalbeTor.Tests
         /// <summary>
         /// Logins to the presets' hosts go to a proxy that refuses them, so they fail here.
         /// </summary>
-        private static bool FailedLogin(CloudStorage.CloudStorage2 provider, CloudAccount account, Action<ServerSettingsDialog> answer)
+        private static bool FailedLogin(WebDavProviderBase provider, CloudAccount account, Answer answer)
         {
             IWebProxy proxy = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
             try
             {
-                using (Answer(answer))
+                using (answer)
                     return provider.Authenticate(account);
             }
             finally
@@ -224,15 +285,9 @@ namespace GalbeTor.Tests
         public void FixedPresetServerIsShownAndKept()
         {
             var provider = (WebDavProviderBase)new ProviderRegistry().GetProvider("Adrive");
-            var account = new CloudAccount { Provider = "Adrive" };
-            string shown = null;
-            Assert.False(FailedLogin(provider, account, d =>
-            {
-                shown = d.Controls["textBoxServer"].Text;
-                Assert.False(d.Controls["textBoxServer"].Enabled);
-                ((Button)d.Controls["buttonCancel"]).PerformClick();
-            }));
-            Assert.Equal("https://www.adrive.com/webDAV.php", shown);
+            var answer = new Answer(null, null, null, false);
+            Assert.False(FailedLogin(provider, new CloudAccount { Provider = "Adrive" }, answer));
+            Assert.Equal("https://www.adrive.com/webDAV.php|| (fixed)", answer.Shown);
             Assert.Equal("https://www.adrive.com/webDAV.php", provider.Server);
         }
 
@@ -245,7 +300,9 @@ namespace GalbeTor.Tests
             account.SetSetting("Stack.Password", CryptoAndJsonHelper.Encrypt("p"), false);
             account.SetSetting("Stack.Server", CryptoAndJsonHelper.Encrypt(stored), false);
             var provider = (WebDavProviderBase)new ProviderRegistry().GetProvider("Stack");
-            Assert.False(FailedLogin(provider, account, d => ((Button)d.Controls["buttonOK"]).PerformClick()));
+            var answer = new Answer(null, null, null);
+            Assert.False(FailedLogin(provider, account, answer));
+            Assert.Equal(stored + "|u|p", answer.Shown);
             Assert.Equal(stored, provider.Server);
         }
     }

@@ -26,23 +26,42 @@ namespace Services
 
         private void Listen()
         {
+            NamedPipeServerStream pipe = Open();
             while (!stopped)
             {
                 try
                 {
-                    using (var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut))
+                    pipe.WaitForConnection();
+                }
+                catch (Exception)
+                {
+                    // A broken wait leaves the instance unusable: a new one takes its place.
+                    pipe.Dispose();
+                    pipe = Open();
+                    continue;
+                }
+                try
+                {
+                    // The next instance waits before this one closes, so a request sent meanwhile is kept.
+                    using (NamedPipeServerStream connected = pipe)
                     {
-                        pipe.WaitForConnection();
-                        string line = new StreamReader(pipe).ReadLine();
+                        pipe = Open();
+                        string line = new StreamReader(connected).ReadLine();
                         if (line != null && !stopped)
                             Execute(line);
                     }
                 }
                 catch (Exception)
                 {
-                    // A failed connection ends here; the loop waits for the next one.
+                    // A failed request ends here; the loop waits for the next one.
                 }
             }
+            pipe.Dispose();
+        }
+
+        private static NamedPipeServerStream Open()
+        {
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
         }
 
         private void Execute(string line)
