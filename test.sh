@@ -10,4 +10,4 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 export HOME=$(mktemp -d)
 unset XDG_CONFIG_HOME
 trap 'rm -rf "$HOME"' EXIT
-xvfb-run -a mono "$runner" tests/GalbeTor.Tests/bin/Debug/net48/GalbeTor.Tests.dll -noshadow -parallel none "$@"
+xvfb-run -a -f "$HOME/.Xauthority" mono "$runner" tests/GalbeTor.Tests/bin/Debug/net48/GalbeTor.Tests.dll -noshadow -parallel none "$@"
