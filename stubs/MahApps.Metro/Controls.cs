@@ -68,13 +68,6 @@ namespace MahApps.Metro.Controls
         public event ItemClickEventHandler ItemClick;
 
         public event ItemClickEventHandler OptionsItemClick;
-
-        /// <summary>Raises ItemClick (or OptionsItemClick) for an item, as a click in the pane does.</summary>
-        public void RaiseItemClick(object item, bool isOption)
-        {
-            var handler = isOption ? OptionsItemClick : ItemClick;
-            handler?.Invoke(this, new ItemClickEventArgs(item));
-        }
     }
 
     /// <summary>The item list that XAML gives to ItemsSource and OptionsItemsSource.</summary>
@@ -86,23 +79,16 @@ namespace MahApps.Metro.Controls
         }
     }
 
-    /// <summary>An item of the hamburger menu: a label, an icon and the page it shows in Tag.</summary>
+    /// <summary>An item of the hamburger menu: a label and the page it shows in Tag.</summary>
     public class HamburgerMenuIconItem : Freezable
     {
         public static readonly DependencyProperty LabelProperty = DependencyProperty.Register("Label", typeof(string), typeof(HamburgerMenuIconItem), new PropertyMetadata(null));
-        public static readonly DependencyProperty IconProperty = DependencyProperty.Register("Icon", typeof(object), typeof(HamburgerMenuIconItem), new PropertyMetadata(null));
         public static readonly DependencyProperty TagProperty = DependencyProperty.Register("Tag", typeof(object), typeof(HamburgerMenuIconItem), new PropertyMetadata(null));
 
         public string Label
         {
             get { return (string)GetValue(LabelProperty); }
             set { SetValue(LabelProperty, value); }
-        }
-
-        public object Icon
-        {
-            get { return GetValue(IconProperty); }
-            set { SetValue(IconProperty, value); }
         }
 
         public object Tag

@@ -1,9 +1,8 @@
 /*
  * Stands in for the Dokan driver's user-mode library (dokan2.dll), which DokanNet calls.
  * The driver cannot run here. This library keeps a list of mounts and nothing else: a mount
- * returns a handle and reports Mounted through the operations table it is given (a mount point
- * in use is refused), and an unmount ends the waits on that handle. It serves no file-system
- * requests.
+ * returns a handle and reports Mounted through the operations table it is given, and an unmount
+ * ends the waits on that handle. It serves no file-system requests.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -17,7 +16,6 @@ typedef uint16_t WCHAR;
 
 #define DOKAN_SUCCESS 0
 #define DOKAN_ERROR (-1)
-#define DOKAN_MOUNT_ERROR (-5)
 #define WAIT_OBJECT_0 0u
 #define WAIT_TIMEOUT 258u
 #define INFINITE 0xFFFFFFFFu
@@ -44,21 +42,17 @@ typedef struct {
 } DOKAN_FILE_INFO;
 
 typedef int32_t (*MountedFn)(const WCHAR *mountPoint, DOKAN_FILE_INFO *info);
-typedef int32_t (*UnmountedFn)(DOKAN_FILE_INFO *info);
 
-/* DOKAN_OPERATIONS: 25 callbacks in DokanNet's order; Mounted and Unmounted are 21st and 22nd. */
+/* DOKAN_OPERATIONS: 25 callbacks in DokanNet's order; Mounted is the 21st. */
 typedef struct {
     void *before[20];
     MountedFn Mounted;
-    UnmountedFn Unmounted;
-    void *after[3];
+    void *after[4];
 } DOKAN_OPERATIONS;
 
 typedef struct mount {
     struct mount *next;
     WCHAR mountPoint[64];
-    DOKAN_OPTIONS *options;
-    DOKAN_OPERATIONS *operations;
     int running;
     int closed;   /* DokanCloseHandle was called */
     int waiters;  /* registered waits still holding the handle */
@@ -71,29 +65,16 @@ typedef struct {
     WaitCallback callback;
     void *context;
     uint32_t milliseconds;
-    int cancelled;
 } waiter;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 static mount *mounts;
 
-/* Compares two mount points ignoring case and a trailing ":" or ":\", so "X", "X:" and "x:\"
-   name the same drive. */
 static int same_mount_point(const WCHAR *a, const WCHAR *b)
 {
-    size_t la = 0, lb = 0;
-    while (a[la]) la++;
-    while (b[lb]) lb++;
-    while (la > 0 && (a[la - 1] == '\\' || a[la - 1] == ':')) la--;
-    while (lb > 0 && (b[lb - 1] == '\\' || b[lb - 1] == ':')) lb--;
-    if (la != lb) return 0;
-    for (size_t i = 0; i < la; i++) {
-        WCHAR ca = a[i] >= 'a' && a[i] <= 'z' ? a[i] - 32 : a[i];
-        WCHAR cb = b[i] >= 'a' && b[i] <= 'z' ? b[i] - 32 : b[i];
-        if (ca != cb) return 0;
-    }
-    return 1;
+    while (*a && *a == *b) { a++; b++; }
+    return *a == *b;
 }
 
 static void free_if_unused(mount *m)
@@ -105,30 +86,15 @@ static void free_if_unused(mount *m)
     free(m);
 }
 
-/* Ends a mount: reports Unmounted through its table, then wakes every wait on it. */
-static BOOL unmount(mount *m)
-{
-    DOKAN_FILE_INFO info;
-    if (!m->running) return 0;
-    m->running = 0;
-    memset(&info, 0, sizeof info);
-    info.DokanOptions = m->options;
-    pthread_mutex_unlock(&lock);
-    if (m->operations->Unmounted) m->operations->Unmounted(&info);
-    pthread_mutex_lock(&lock);
-    pthread_cond_broadcast(&changed);
-    return 1;
-}
-
 /* Waits under the lock until the mount ends; returns WAIT_TIMEOUT when the time runs out. */
-static uint32_t wait_closed(mount *m, uint32_t milliseconds, const int *cancelled)
+static uint32_t wait_closed(mount *m, uint32_t milliseconds)
 {
     struct timespec until;
     clock_gettime(CLOCK_REALTIME, &until);
     until.tv_sec += milliseconds / 1000;
     until.tv_nsec += (long)(milliseconds % 1000) * 1000000L;
     if (until.tv_nsec >= 1000000000L) { until.tv_sec++; until.tv_nsec -= 1000000000L; }
-    while (m->running && !(cancelled && *cancelled)) {
+    while (m->running) {
         if (milliseconds == INFINITE) {
             pthread_cond_wait(&changed, &lock);
         } else if (pthread_cond_timedwait(&changed, &lock, &until) == ETIMEDOUT) {
@@ -144,8 +110,6 @@ void DokanShutdown(void) {}
 
 uint32_t DokanVersion(void) { return 200; }
 
-uint32_t DokanDriverVersion(void) { return 200; }
-
 int32_t DokanCreateFileSystem(DOKAN_OPTIONS *options, DOKAN_OPERATIONS *operations, mount **handle)
 {
     DOKAN_FILE_INFO info;
@@ -156,18 +120,8 @@ int32_t DokanCreateFileSystem(DOKAN_OPTIONS *options, DOKAN_OPERATIONS *operatio
     m = calloc(1, sizeof *m);
     if (!m) return DOKAN_ERROR;
     while (options->MountPoint[n] && n < 63) { m->mountPoint[n] = options->MountPoint[n]; n++; }
-    m->options = options;
-    m->operations = operations;
     m->running = 1;
     pthread_mutex_lock(&lock);
-    /* As the driver does, a mount point that is in use cannot be mounted again. */
-    for (mount *other = mounts; other; other = other->next) {
-        if (other->running && same_mount_point(other->mountPoint, m->mountPoint)) {
-            pthread_mutex_unlock(&lock);
-            free(m);
-            return DOKAN_MOUNT_ERROR;
-        }
-    }
     m->next = mounts;
     mounts = m;
     pthread_mutex_unlock(&lock);
@@ -180,20 +134,11 @@ int32_t DokanCreateFileSystem(DOKAN_OPTIONS *options, DOKAN_OPERATIONS *operatio
     return DOKAN_SUCCESS;
 }
 
-BOOL DokanIsFileSystemRunning(mount *handle)
-{
-    BOOL running;
-    pthread_mutex_lock(&lock);
-    running = handle && handle->running;
-    pthread_mutex_unlock(&lock);
-    return running;
-}
-
 uint32_t DokanWaitForFileSystemClosed(mount *handle, uint32_t milliseconds)
 {
     uint32_t result;
     pthread_mutex_lock(&lock);
-    result = wait_closed(handle, milliseconds, NULL);
+    result = wait_closed(handle, milliseconds);
     pthread_mutex_unlock(&lock);
     return result;
 }
@@ -203,11 +148,11 @@ static void *wait_thread(void *arg)
     waiter *w = arg;
     uint32_t result;
     pthread_mutex_lock(&lock);
-    result = wait_closed(w->handle, w->milliseconds, &w->cancelled);
+    result = wait_closed(w->handle, w->milliseconds);
     w->handle->waiters--;
     free_if_unused(w->handle);
     pthread_mutex_unlock(&lock);
-    if (!w->cancelled) w->callback(w->context, result == WAIT_TIMEOUT);
+    w->callback(w->context, result == WAIT_TIMEOUT);
     free(w);
     return NULL;
 }
@@ -251,18 +196,14 @@ BOOL DokanRemoveMountPoint(const WCHAR *mountPoint)
     pthread_mutex_lock(&lock);
     for (mount *m = mounts; m; m = m->next) {
         if (m->running && same_mount_point(m->mountPoint, mountPoint)) {
-            removed = unmount(m);
+            m->running = 0;
+            removed = 1;
+            pthread_cond_broadcast(&changed);
             break;
         }
     }
     pthread_mutex_unlock(&lock);
     return removed;
-}
-
-BOOL DokanUnmount(WCHAR driveLetter)
-{
-    WCHAR name[2] = { driveLetter, 0 };
-    return DokanRemoveMountPoint(name);
 }
 
 void DokanCloseHandle(mount *handle)
@@ -276,8 +217,3 @@ void DokanCloseHandle(mount *handle)
     pthread_mutex_unlock(&lock);
 }
 
-BOOL DokanResetTimeout(uint32_t timeout, DOKAN_FILE_INFO *info)
-{
-    (void)timeout;
-    return info != NULL;
-}

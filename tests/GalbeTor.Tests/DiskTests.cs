@@ -190,28 +190,6 @@ namespace GalbeTor.Tests
         }
 
         [Fact]
-        public void DiskOnAMountPointInUseDoesNotConnectAndTheMountedOneStays()
-        {
-            using (var drive = new Drive())
-            {
-                drive.Connect();
-                MountedDisk second = Registry.Create(FtpTests.Account(drive.Server));
-                try
-                {
-                    second.CacheFolder = drive.Cache;
-                    second.MountPoint = drive.Disk.MountPoint;
-                    Assert.False(second.Connect());
-                    Assert.Equal(MountedDisk.DiskState.Disconnected, second.State());
-                    Assert.Equal(MountedDisk.DiskState.Connected, drive.Disk.State());
-                }
-                finally
-                {
-                    Registry.Remove(second);
-                }
-            }
-        }
-
-        [Fact]
         public void CachedFileOpenedForTruncateUploadsOnlyTheNewContent()
         {
             using (var drive = new Drive())

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
 
 namespace GalbeTor.Tests
@@ -61,28 +60,8 @@ namespace GalbeTor.Tests
                 Dispose();
                 throw new InvalidOperationException("The FTP server did not start: " + Log);
             }
+            // The server listens before it prints its port.
             Port = port;
-            WaitUntilListening();
-        }
-
-        private void WaitUntilListening()
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (var client = new TcpClient())
-                    {
-                        client.Connect(Host, Port);
-                        return;
-                    }
-                }
-                catch (SocketException)
-                {
-                    System.Threading.Thread.Sleep(100);
-                }
-            }
-            throw new InvalidOperationException("The FTP server does not accept connections: " + Log);
         }
 
         public void Dispose()

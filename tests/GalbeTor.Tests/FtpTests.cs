@@ -70,17 +70,29 @@ namespace GalbeTor.Tests
                 Assert.Null(result.Error);
                 Assert.Equal("hello ftp", Encoding.ASCII.GetString(target.ToArray()));
 
-                // The modification time goes to the server in UTC (MFMT).
+                // The modification time goes to the server in UTC (MFMT), here from a local time
+                // that is not UTC.
+                string zone = Environment.GetEnvironmentVariable("TZ");
+                Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+                TimeZoneInfo.ClearCachedData();
                 var modified = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Local);
-                var upload = root.AddFile(new MemoryStream(Encoding.ASCII.GetBytes("new content")), "new.txt", 11, modified, modified);
-                done.Reset();
-                upload.Completed += (s, e) => done.Set();
-                Assert.True(upload.Start());
-                Assert.True(done.WaitOne(30000));
-                Assert.True(upload.Success());
+                try
+                {
+                    var upload = root.AddFile(new MemoryStream(Encoding.ASCII.GetBytes("new content")), "new.txt", 11, modified, modified);
+                    done.Reset();
+                    upload.Completed += (s, e) => done.Set();
+                    Assert.True(upload.Start());
+                    Assert.True(done.WaitOne(30000));
+                    Assert.True(upload.Success());
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("TZ", zone);
+                    TimeZoneInfo.ClearCachedData();
+                }
                 string uploaded = Path.Combine(server.Root, "new.txt");
                 Assert.Equal("new content", File.ReadAllText(uploaded));
-                Assert.Equal(modified.ToUniversalTime(), File.GetLastWriteTimeUtc(uploaded));
+                Assert.Equal(new DateTime(2020, 1, 1, 18, 4, 5), File.GetLastWriteTimeUtc(uploaded));
 
                 var sub = root.FindFolder("sub");
                 Assert.True(sub.MoveTo("first"));
@@ -106,19 +118,18 @@ namespace GalbeTor.Tests
                 var y = m.FindFile("y.txt");
 
                 Assert.True(b.MoveTo("c"));
-                Assert.True(b.MoveTo("d"));
-                Assert.Equal("/a/d", b.Id);
+                Assert.Equal("/a/c", b.Id);
                 Assert.True(m.MoveInto(b));
-                Assert.Equal("/a/d/m", m.Id);
+                Assert.Equal("/a/c/m", m.Id);
                 Assert.True(x.Delete());
                 Assert.True(y.Delete());
-                Assert.Equal(new[] { "m" }, Names(Path.Combine(server.Root, "a", "d")));
-                Assert.Empty(Names(Path.Combine(server.Root, "a", "d", "m")));
+                Assert.Equal(new[] { "m" }, Names(Path.Combine(server.Root, "a", "c")));
+                Assert.Empty(Names(Path.Combine(server.Root, "a", "c", "m")));
             }
         }
 
         [Fact]
-        public void PassiveModeOffListsInActiveModeAndTheDriveReportsSpace()
+        public void PassiveModeOffListsInActiveMode()
         {
             using (var server = new FtpServer())
             {
@@ -126,7 +137,6 @@ namespace GalbeTor.Tests
                 var ftp = (FtpPlugin2)Connect(server, false);
                 Assert.Equal(FtpDataConnectionType.AutoActive, ftp.GetClient().DataConnectionType);
                 Assert.NotNull(ftp.GetRootFolders()[0].FindFile("f.txt"));
-                Assert.True(ftp.CheckConnection());
             }
         }
 

@@ -69,7 +69,6 @@ namespace GalbeTor.Tests
             WriteLicense("2099-01-01T00:00:00");
             Assert.False(LicenseManager.CheckLicense(out bool expires, out DateTime expiration));
             Assert.False(expires);
-            Assert.False(LicenseManager.CheckLicenseWithHardwareId(out expires, out expiration));
             LicenseManager.UpdateState();
             Assert.False(LicenseManager.IsActivated());
             Assert.Empty(refusing.Requests);

@@ -57,7 +57,6 @@ namespace AccountForms
             this.SuspendLayout();
             this.listBoxProviders.Location = new Point(12, 12);
             this.listBoxProviders.Size = new Size(260, 160);
-            this.listBoxProviders.DoubleClick += new EventHandler(this.buttonOK_Click);
             this.buttonOK.Location = new Point(116, 182);
             this.buttonOK.Size = new Size(75, 23);
             this.buttonOK.Click += new EventHandler(this.buttonOK_Click);

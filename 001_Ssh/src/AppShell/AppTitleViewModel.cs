@@ -3,7 +3,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Licensing;
 using Licensing2;
-using CommonServiceLocator;
 using ViewModels;
 
 namespace AppShell

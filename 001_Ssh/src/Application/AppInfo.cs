@@ -1,4 +1,3 @@
-using CommonServiceLocator;
 using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;

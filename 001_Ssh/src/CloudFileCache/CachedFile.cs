@@ -865,7 +865,7 @@ namespace CloudFileCache
             {
                 return false;
             }
-            // A download that has ended is reported as failure here, even if it reached the
+            // A download that has failed is reported as failure here, even if it reached the
             // requested position.
             if (download.HasError)
             {

@@ -214,8 +214,9 @@ namespace DiskMounting
         }
 
         /// <summary>
-        /// Dokan's finalizer calls into dokan2.dll, so a missing library is found here, before a
-        /// Dokan object exists, and reaches MountWorker as DllNotFoundException.
+        /// Dokan's finalizer calls into dokan2.dll and ends the process when the library is
+        /// missing, so the library is looked up here, before a Dokan object exists; a missing one
+        /// reaches MountWorker as DllNotFoundException.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("dokan2.dll")]
         private static extern uint DokanVersion();

@@ -24,12 +24,6 @@ namespace FileTransferApp
 
     public class SettingChangedArgs : EventArgs
     {
-        public SettingChangedArgs(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; private set; }
     }
 
     /// <summary>
@@ -151,7 +145,7 @@ namespace FileTransferApp
                     return;
                 values[name] = text;
             }
-            SettingChanged?.Invoke(this, new SettingChangedArgs(name));
+            SettingChanged?.Invoke(this, new SettingChangedArgs());
         }
 
         /// <summary>

@@ -16,7 +16,6 @@ namespace FolderKinds
     {
         public ReadOnlyFolderKind(List<FolderEntry> roots)
         {
-            parentFolder = null;
             SetTree(roots[0].GetTree());
             Name = "";
             SetChildren(new List<FolderEntry>(roots));

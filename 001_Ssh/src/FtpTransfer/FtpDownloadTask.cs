@@ -13,7 +13,7 @@ namespace FtpTransfer
     /// </summary>
     internal class FtpDownloadTask : Transfers.TransferBase
     {
-        protected FtpDataStream remoteStream;
+        protected Stream remoteStream;
         protected byte[] buffer;
         protected long position;
         protected long bytesRead = 0;
@@ -57,7 +57,7 @@ namespace FtpTransfer
                     throw new InvalidOperationException("The FtpControlConnection object is null!");
 
                 // The server stream already begins at startPosition.
-                remoteStream = (FtpDataStream)((System.Threading.Tasks.Task<Stream>)result).GetAwaiter().GetResult();
+                remoteStream = ((System.Threading.Tasks.Task<Stream>)result).GetAwaiter().GetResult();
 
                 buffer = new byte[4096];
                 position = 0;

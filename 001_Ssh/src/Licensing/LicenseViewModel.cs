@@ -2,7 +2,6 @@ using Application;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Licensing2;
-using CommonServiceLocator;
 using System;
 using System.Diagnostics;
 using System.Text;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 
-using CommonServiceLocator;
 using System.Security.Cryptography;
 
 using System.Web;

@@ -21,7 +21,7 @@ namespace MagentaCloudPlugin
             SetThumbnail(Resources.Favicon32MagentaIcon);
             SetPreview(Resources.Favicon48MagentaIcon);
 
-            Server = "https://webdav.magentacloud.de";
+            Server = "https://webdav.magentacloud.de/";
             fieldServerOverride = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;

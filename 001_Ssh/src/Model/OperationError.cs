@@ -1,15 +1,12 @@
 namespace Model
 {
     /// <summary>
-    /// A failed operation with its error text.
+    /// A failed operation; the callers pass the error text, which nothing reads.
     /// </summary>
     public class OperationError : OperationResult
     {
         public OperationError(string message) : base(false)
         {
-            Message = message;
         }
-
-        public string Message { get; private set; }
     }
 }

@@ -19,8 +19,6 @@ namespace Transfers
 
         protected long totalSize;
 
-        protected DateTime createdTime;
-
         protected DateTime modifiedTime;
 
         private long transferredBytes;
@@ -34,7 +32,6 @@ namespace Transfers
             sourceStream = source;
             targetName = name;
             totalSize = size;
-            createdTime = created;
             modifiedTime = modified;
         }
 

@@ -1,4 +1,3 @@
-using CommonServiceLocator;
 using System;
 using System.Text;
 using System.Net;
@@ -38,10 +37,9 @@ namespace Updates
         }
 
         /// <summary>
-        /// Starts the version check (ServiceLocator2.Initialize calls it when the services start);
-        /// the reply goes to OnVersionCheckCompleted.
+        /// Starts the version check; the reply goes to OnVersionCheckCompleted.
         /// </summary>
-        public void Stop()
+        public void Start()
         {
             _client = new WebClient();
             _client.DownloadStringCompleted += this.OnVersionCheckCompleted;

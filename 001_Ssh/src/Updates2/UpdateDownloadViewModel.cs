@@ -72,12 +72,12 @@ namespace Updates2
         {
             get
             {
-                if (_nowcommand == null)
-                    _nowcommand = new RelayCommand(() =>
-                    {
-                        Download();
-                    });
-                return _nowcommand;
+            if (_nowcommand == null)
+                _nowcommand = new RelayCommand(() =>
+                {
+                    Download();
+                });
+            return _nowcommand;
             }
         }
 

@@ -121,7 +121,7 @@ namespace ViewModels
             }
         }
 
-        // Kept apart from the constructor, so WPF's resources load only when there is a UI.
+        // Kept out of the constructor, which then needs no WPF assembly when there is no UI.
         private void CreateLanguageService()
         {
             SetLanguageService(new LanguageManager(System.Windows.Application.Current.Resources, "en-US", null, "Language", "strings"));
@@ -140,7 +140,7 @@ namespace ViewModels
             Helpers.ShellHelper.IsShellExtensionRegistered();
             diskRegistry.AutoConnectAll();
 
-            NavigationService().Stop();
+            NavigationService().Start();
         }
 
         public void Shutdown()

@@ -18,7 +18,6 @@ namespace WebDavPlugin
         private readonly FileEntry file;
         private readonly WebDavProviderBase provider;
         private HttpWebRequest request;
-        private long startPosition;
         private volatile bool cancelRequested;
 
         public WebDavDownload(FileEntry file, WebDavProviderBase provider)
@@ -37,10 +36,6 @@ namespace WebDavPlugin
                 request.Credentials = provider.GetCredential();
                 request.PreAuthenticate = true;
                 request.Method = "GET";
-                request.KeepAlive = true;
-                // 160000 ms is 160 seconds.
-                request.ReadWriteTimeout = 160000;
-                request.Timeout = 160000;
                 if (position > 0)
                     request.AddRange(position);
                 ThreadPool.QueueUserWorkItem(delegate { Download(); });

@@ -20,14 +20,11 @@ namespace WebDavPlugin
     /// </summary>
     class WebDavFolder : FolderEntry
     {
-        private string extraInfo;
-
         public WebDavFolder(string id, string info, WebDavProviderBase provider)
         {
             parentFolder = null;
             SetTree(provider);
             Id = id;
-            extraInfo = info;
             if (Id == "/")
             {
                 Name = "ROOT";

@@ -49,7 +49,7 @@ namespace WebDavPlugin
         private bool compatibilityMode;
 
         /// <summary>
-        /// Settings the presets choose. Nothing reads them.
+        /// Settings the presets choose. No transfer reads them.
         /// </summary>
         public bool EnableChunkUpload { get; set; }
 

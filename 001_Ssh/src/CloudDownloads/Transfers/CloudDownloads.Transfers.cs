@@ -16,7 +16,7 @@ namespace CloudDownloads.Transfers
     /// </summary>
     public class ChunkedDownloadTask : UploadOperation
     {
-        protected FtpDataStream targetStream;
+        protected System.IO.Stream targetStream;
 
         protected string fileName;
 
@@ -46,7 +46,7 @@ namespace CloudDownloads.Transfers
             {
                 // The remote path is the folder id, a slash, then the target name. MFMT and
                 // deletion build the same path.
-                this.targetStream = (FtpDataStream)(this.folder.GetTree() as FtpPlugin2).GetClient().OpenWrite(this.folder.Id + "/" + this.targetName);
+                this.targetStream = (this.folder.GetTree() as FtpPlugin2).GetClient().OpenWrite(this.folder.Id + "/" + this.targetName);
                 this.ReadNextChunk();
                 return true;
             }
