@@ -10,4 +10,7 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 export HOME=$(mktemp -d)
 unset XDG_CONFIG_HOME
 trap 'rm -rf "$HOME"' EXIT
-xvfb-run -a -f "$HOME/.Xauthority" mono "$runner" tests/GalbeTor.Tests/bin/Debug/net48/GalbeTor.Tests.dll -noshadow -parallel none "$@"
+status=0
+xvfb-run -a -f "$HOME/.Xauthority" mono "$runner" tests/GalbeTor.Tests/bin/Debug/net48/GalbeTor.Tests.dll -noshadow -parallel none "$@" | tee "$HOME/tests.log" || status=$?
+awk -F'[:,] *' '/Total: [0-9]+/ { print $2 - $4 - $6 - $8 " passed, " $4 + $6 " failed, " $8 " skipped" }' "$HOME/tests.log"
+exit $status
