@@ -99,30 +99,30 @@ namespace GalbeTor.Tests
             }
         }
 
-        private static NtStatus Open(DiskOperations ops, string path, DokanFileAccess access, FileMode mode, IDokanFileInfo info)
+        internal static NtStatus Open(DiskOperations ops, string path, DokanFileAccess access, FileMode mode, IDokanFileInfo info)
         {
             return ops.CreateFile(path, access, FileShare.ReadWrite | FileShare.Delete, mode, FileOptions.None, FileAttributes.Normal, info);
         }
 
-        private static void Close(DiskOperations ops, string path, IDokanFileInfo info)
+        internal static void Close(DiskOperations ops, string path, IDokanFileInfo info)
         {
             ops.Cleanup(path, info);
             ops.CloseFile(path, info);
         }
 
-        private static string Read(DiskOperations ops, string path)
+        internal static string Read(DiskOperations ops, string path, long offset = 0)
         {
             var info = new MockDokanFileInfo();
             Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.GenericRead, FileMode.Open, info));
             var buffer = new byte[4096];
             int read;
-            Assert.Equal(NtStatus.Success, ops.ReadFile(path, buffer, out read, 0, info));
+            Assert.Equal(NtStatus.Success, ops.ReadFile(path, buffer, out read, offset, info));
             Close(ops, path, info);
             return Encoding.ASCII.GetString(buffer, 0, read);
         }
 
         /// <summary>Writes the text from offset 0; the upload ends before the close returns.</summary>
-        private static void Write(DiskOperations ops, string path, FileMode mode, string text)
+        internal static void Write(DiskOperations ops, string path, FileMode mode, string text)
         {
             var info = new MockDokanFileInfo();
             Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.GenericWrite, mode, info));
@@ -133,7 +133,7 @@ namespace GalbeTor.Tests
             Close(ops, path, info);
         }
 
-        private static void Delete(DiskOperations ops, string path, bool folder)
+        internal static void Delete(DiskOperations ops, string path, bool folder)
         {
             var info = new MockDokanFileInfo { IsDirectory = folder };
             Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.Delete, FileMode.Open, info));

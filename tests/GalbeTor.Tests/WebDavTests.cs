@@ -66,47 +66,6 @@ namespace GalbeTor.Tests
             return completions;
         }
 
-        private static NtStatus Open(DiskOperations ops, string path, DokanFileAccess access, FileMode mode, IDokanFileInfo info)
-        {
-            return ops.CreateFile(path, access, FileShare.ReadWrite | FileShare.Delete, mode, FileOptions.None, FileAttributes.Normal, info);
-        }
-
-        private static void Close(DiskOperations ops, string path, IDokanFileInfo info)
-        {
-            ops.Cleanup(path, info);
-            ops.CloseFile(path, info);
-        }
-
-        private static string Read(DiskOperations ops, string path, long offset)
-        {
-            var info = new MockDokanFileInfo();
-            Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.GenericRead, FileMode.Open, info));
-            var buffer = new byte[4096];
-            int read;
-            Assert.Equal(NtStatus.Success, ops.ReadFile(path, buffer, out read, offset, info));
-            Close(ops, path, info);
-            return Encoding.ASCII.GetString(buffer, 0, read);
-        }
-
-        private static void Write(DiskOperations ops, string path, string text)
-        {
-            var info = new MockDokanFileInfo();
-            Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.GenericWrite, FileMode.CreateNew, info));
-            byte[] bytes = Encoding.ASCII.GetBytes(text);
-            int written;
-            Assert.Equal(NtStatus.Success, ops.WriteFile(path, bytes, out written, 0, info));
-            Close(ops, path, info);
-        }
-
-        private static void Delete(DiskOperations ops, string path, bool folder)
-        {
-            var info = new MockDokanFileInfo { IsDirectory = folder };
-            Assert.Equal(NtStatus.Success, Open(ops, path, DokanFileAccess.Delete, FileMode.Open, info));
-            Assert.Equal(NtStatus.Success, folder ? ops.DeleteDirectory(path, info) : ops.DeleteFile(path, info));
-            info.DeletePending = true;
-            Close(ops, path, info);
-        }
-
         [Fact]
         public void WebDavDiskListsReadsWritesMakesRenamesMovesAndDeletes()
         {
@@ -124,10 +83,10 @@ namespace GalbeTor.Tests
                     IList<FileInformation> files;
                     Assert.Equal(NtStatus.Success, ops.FindFiles("/sub dir", out files, new MockDokanFileInfo()));
                     Assert.Equal(new[] { "a#b.txt" }, files.Select(f => f.FileName));
-                    Assert.Equal("world", Read(ops, "/sub dir/a#b.txt", 6));
+                    Assert.Equal("world", DiskTests.Read(ops, "/sub dir/a#b.txt", 6));
                     Assert.Equal(server.Url + "/sub%20dir/a%23b.txt", disk.GetCachedPath("X:/sub dir/a#b.txt"));
 
-                    Write(ops, "/new file.txt", "abc");
+                    DiskTests.Write(ops, "/new file.txt", FileMode.CreateNew, "abc");
                     Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "new file.txt")));
 
                     var folder = new MockDokanFileInfo { IsDirectory = true };
@@ -140,9 +99,9 @@ namespace GalbeTor.Tests
 
                     // A renamed folder's files follow it.
                     Assert.Equal(NtStatus.Success, ops.MoveFile("/sub dir", "/moved", false, new MockDokanFileInfo { IsDirectory = true }));
-                    Delete(ops, "/moved/a#b.txt", false);
-                    Delete(ops, "/made/re named.txt", false);
-                    Delete(ops, "/made", true);
+                    DiskTests.Delete(ops, "/moved/a#b.txt", false);
+                    DiskTests.Delete(ops, "/made/re named.txt", false);
+                    DiskTests.Delete(ops, "/made", true);
                     Assert.Equal(new[] { "moved" }, Directory.GetFileSystemEntries(server.Root).Select(Path.GetFileName));
                     Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(server.Root, "moved")));
                     Assert.True(disk.Disconnect());
