@@ -66,6 +66,12 @@ namespace GalbeTor.Tests
 
         public void Dispose()
         {
+            Stop(process, baseFolder);
+        }
+
+        /// <summary>Ends a test server's process and removes its folder.</summary>
+        internal static void Stop(Process process, string folder)
+        {
             try
             {
                 if (!process.HasExited)
@@ -80,7 +86,7 @@ namespace GalbeTor.Tests
             process.Dispose();
             try
             {
-                Directory.Delete(baseFolder, true);
+                Directory.Delete(folder, true);
             }
             catch (IOException)
             {
