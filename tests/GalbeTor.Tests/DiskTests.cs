@@ -204,6 +204,25 @@ namespace GalbeTor.Tests
         }
 
         [Fact]
+        public void MoveToAnotherFolderTakesTheNewName()
+        {
+            using (var drive = new Drive())
+            {
+                File.WriteAllText(drive.OnServer("a.txt"), "a");
+                Directory.CreateDirectory(drive.OnServer("made"));
+                DiskOperations ops = drive.Connect();
+
+                Assert.Equal(NtStatus.Success, ops.MoveFile("/a.txt", "/made/a-moved.txt", false, new MockDokanFileInfo()));
+                Assert.Equal(new[] { "made/a-moved.txt" }, Directory.GetFiles(drive.Server.Root, "*", SearchOption.AllDirectories).Select(f => f.Substring(drive.Server.Root.Length + 1)));
+                IList<FileInformation> listed;
+                Assert.Equal(NtStatus.Success, ops.FindFiles("/made", out listed, new MockDokanFileInfo()));
+                Assert.Equal(new[] { "a-moved.txt" }, listed.Select(f => f.FileName));
+                Assert.Equal(NtStatus.Success, ops.FindFiles("/", out listed, new MockDokanFileInfo()));
+                Assert.Equal(new[] { "made" }, listed.Select(f => f.FileName));
+            }
+        }
+
+        [Fact]
         public void FoldersShowTheirOwnCreatedAndModifiedTimes()
         {
             using (var drive = new Drive())

@@ -73,13 +73,8 @@ namespace GalbeTor.Tests
             {
                 Directory.CreateDirectory(Path.Combine(server.Root, "sub dir"));
                 File.WriteAllText(Path.Combine(server.Root, "sub dir", "a#b.txt"), "hello world");
-                DiskRegistry registry = ServiceLocator2.Instance().MainViewModel();
-                MountedDisk disk = registry.Create(server.Account());
-                disk.CacheFolder = Path.Combine(Path.GetTempPath(), "WebDavTests-" + Guid.NewGuid().ToString("N"));
-                try
+                OnConnectedDisk(server, (disk, ops) =>
                 {
-                    Assert.True(disk.Connect());
-                    DiskOperations ops = disk.Operations();
                     IList<FileInformation> files;
                     Assert.Equal(NtStatus.Success, ops.FindFiles("/sub dir", out files, new MockDokanFileInfo()));
                     Assert.Equal(new[] { "a#b.txt" }, files.Select(f => f.FileName));
@@ -104,14 +99,51 @@ namespace GalbeTor.Tests
                     DiskTests.Delete(ops, "/made", true);
                     Assert.Equal(new[] { "moved" }, Directory.GetFileSystemEntries(server.Root).Select(Path.GetFileName));
                     Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(server.Root, "moved")));
-                    Assert.True(disk.Disconnect());
-                }
-                finally
+                });
+            }
+        }
+
+        [Fact]
+        public void RenameOverAnExistingFileReplacesItOnlyWhenAllowed()
+        {
+            using (var server = new WebDavServer())
+            {
+                OnConnectedDisk(server, (disk, ops) =>
                 {
-                    registry.Remove(disk);
-                    if (Directory.Exists(disk.CacheFolder))
-                        Directory.Delete(disk.CacheFolder, true);
-                }
+                    DiskTests.Write(ops, "/doc.txt", FileMode.CreateNew, "version 1");
+                    DiskTests.Write(ops, "/doc.tmp", FileMode.CreateNew, "version 2");
+                    Assert.Equal(NtStatus.ObjectNameCollision, ops.MoveFile("/doc.tmp", "/doc.txt", false, new MockDokanFileInfo()));
+                    Assert.Equal(NtStatus.Success, ops.MoveFile("/doc.tmp", "/doc.txt", true, new MockDokanFileInfo()));
+                    Assert.Equal(new[] { "doc.txt" }, Directory.GetFileSystemEntries(server.Root).Select(Path.GetFileName));
+                    Assert.Equal("version 2", File.ReadAllText(Path.Combine(server.Root, "doc.txt")));
+                    Assert.Equal("version 2", DiskTests.Read(ops, "/doc.txt"));
+                    IList<FileInformation> files;
+                    Assert.Equal(NtStatus.Success, ops.FindFiles("/", out files, new MockDokanFileInfo()));
+                    Assert.Equal(new[] { "doc.txt" }, files.Select(f => f.FileName));
+                });
+            }
+        }
+
+        /// <summary>
+        /// Runs the job on a disk for the server, connected through the Dokan stand-in; the disk
+        /// is disconnected and taken off the disk list afterwards.
+        /// </summary>
+        private static void OnConnectedDisk(WebDavServer server, Action<MountedDisk, DiskOperations> job)
+        {
+            DiskRegistry registry = ServiceLocator2.Instance().MainViewModel();
+            MountedDisk disk = registry.Create(server.Account());
+            disk.CacheFolder = Path.Combine(Path.GetTempPath(), "WebDavTests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Assert.True(disk.Connect());
+                job(disk, disk.Operations());
+                Assert.True(disk.Disconnect());
+            }
+            finally
+            {
+                registry.Remove(disk);
+                if (Directory.Exists(disk.CacheFolder))
+                    Directory.Delete(disk.CacheFolder, true);
             }
         }
 

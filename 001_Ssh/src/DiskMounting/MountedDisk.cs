@@ -469,25 +469,29 @@ namespace DiskMounting
             {
                 return NtStatus.ObjectPathNotFound;
             }
-            // With replace allowed, an existing target is not removed first. The rename or move
-            // below is left to handle the clash.
-            if (!replace && (this.fileSystem.ResolveNode(newName) != null))
+            // With replace allowed, an existing target is removed first, so the rename or move
+            // below does not clash with it.
+            FileSystemItem target = this.fileSystem.ResolveNode(newName);
+            if (!replace && (target != null))
             {
                 return NtStatus.ObjectNameCollision;
+            }
+            if ((target != null) && (target != item) && !target.Delete())
+            {
+                return NtStatus.AccessDenied;
             }
             bool success = false;
             CacheFolder originFolder = this.fileSystem.GetFolder(Path.GetDirectoryName(oldName));
             // This compares references, so a rename happens only when both paths resolve to the
-            // very same cached folder object. A rename that also moves the item gets MoveTo, which
-            // takes only the destination folder and not the new name.
+            // very same cached folder object. A move that also renames gets MoveTo, then Rename.
+            string newFileName = Path.GetFileName(newName);
             if ((object) originFolder == destinationFolder)
             {
-                string newFileName = Path.GetFileName(newName);
                 success = item.Rename(newFileName);
             }
             else
             {
-                success = item.MoveTo(destinationFolder);
+                success = item.MoveTo(destinationFolder) && ((item.Name == newFileName) || item.Rename(newFileName));
             }
             AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "Moved file: " + oldName + "=> " + newName + " Success:: " + success.ToString());
             if (success)
