@@ -138,7 +138,7 @@ namespace GalbeTor.Tests
         }
 
         [Fact]
-        public void ClearCommandRemovesOnlyCompletedUploads()
+        public void ClearCompletedRemovesOnlyCompletedUploads()
         {
             UploadQueueManager queue = ServiceLocator2.Instance().DataService();
             using (var server = new FtpServer())
@@ -159,7 +159,7 @@ namespace GalbeTor.Tests
                     Write(disk.Operations(), "/waiting.txt");
                     Assert.Equal(UploadTask.UploadState.Queued, upload("waiting.txt").GetState());
 
-                    page.ClearCommand.Execute(null);
+                    page.GetActionCommand.Execute(null);
                     Assert.Null(upload("done.txt"));
                     Assert.NotNull(upload("waiting.txt"));
                 }
@@ -168,7 +168,7 @@ namespace GalbeTor.Tests
                     queue.Resume();
                 }
                 WaitFor(() => upload("waiting.txt").GetState() == UploadTask.UploadState.Completed);
-                page.ClearCommand.Execute(null);
+                page.GetActionCommand.Execute(null);
                 Assert.Null(upload("waiting.txt"));
                 Registry.Remove(disk);
             }

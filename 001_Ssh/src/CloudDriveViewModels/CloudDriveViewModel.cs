@@ -42,7 +42,7 @@ namespace CloudDriveViewModels
 			this.disk.StateChanged += this.OnDiskStateChanged;
 		}
 
-		public string AccountName
+		public string GetAccountName
 		{
 			get
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Authentication;
+using FluentFTP;
 namespace FtpCrc
 {
     /// <summary>
@@ -13,7 +14,7 @@ namespace FtpCrc
         {
             // The checksum text comes back as the reply message; nothing here parses or checks its
             // format.
-            var reply = client.Execute("XCRC {0}", path);
+            var reply = client.Execute(string.Format("XCRC {0}", path));
             if (!reply.Success)
                 throw new FtpCommandException(reply);
             return reply.Message;

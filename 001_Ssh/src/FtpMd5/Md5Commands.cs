@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Authentication;
+using FluentFTP;
 namespace FtpMd5
 {
     /// <summary>
@@ -13,7 +14,7 @@ namespace FtpMd5
         {
             // The hash text comes back as the reply message; nothing here parses or checks its
             // format.
-            var reply = client.Execute("XMD5 {0}", path);
+            var reply = client.Execute(string.Format("XMD5 {0}", path));
             if (!reply.Success)
                 throw new FtpCommandException(reply);
             return reply.Message;

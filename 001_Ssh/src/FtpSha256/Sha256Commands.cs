@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Authentication;
+using FluentFTP;
 namespace FtpSha256
 {
     /// <summary>
@@ -13,7 +14,7 @@ namespace FtpSha256
         {
             // The hash text comes back as the reply message; nothing here parses or checks its
             // format.
-            var reply = client.Execute("XSHA256 {0}", path);
+            var reply = client.Execute(string.Format("XSHA256 {0}", path));
             if (!reply.Success)
                 throw new FtpCommandException(reply);
             return reply.Message;

@@ -40,7 +40,7 @@ namespace Sharing
         {
             get
             {
-                return _ad.GetDisplayName();
+                return _ad.Name;
             }
         }
 
@@ -57,7 +57,7 @@ namespace Sharing
             }
         }
 
-        public String BuildStatusText{get{return  "Getting link for "+_ad.GetDisplayName(); }}
+        public String BuildStatusText{get{return  "Getting link for "+_ad.Name; }}
 
         public System.Windows.Media.Imaging.BitmapImage CloudAccountIcon
         {
@@ -74,17 +74,17 @@ namespace Sharing
         {
             get
             {
-                if (_copyCommand == null)
-                    _copyCommand = new RelayCommand(() =>
+            if (_copyCommand == null)
+                _copyCommand = new RelayCommand(() =>
+                {
+                    try
                     {
-                        try
-                        {
-                            System.Windows.Forms.Clipboard.SetText(Link);
-                        }
-                        catch { }
+                        System.Windows.Forms.Clipboard.SetText(Link);
+                    }
+                    catch { }
 
-                    },()=>!GettingLink);
-                return _copyCommand;
+                },()=>!GettingLink);
+            return _copyCommand;
             }
         }
 
@@ -93,20 +93,20 @@ namespace Sharing
         {
             get
             {
-                if (_sharebymail == null)
-                    _sharebymail = new RelayCommand(() =>
+            if (_sharebymail == null)
+                _sharebymail = new RelayCommand(() =>
+                {
+                    try
                     {
-                        try
-                        {
-                            Process.Start("mailto:?subject=" + _ad.GetDisplayName() + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _ad.GetDisplayName() + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
-                        }
-                        catch {
+                        Process.Start("mailto:?subject=" + _ad.Name + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _ad.Name + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
+                    }
+                    catch {
 
-                            ShellHelper.ShowMessage("Email could not be sent", AppInfo.ProductName(), false, true);
+                        ShellHelper.ShowMessage("Email could not be sent", AppInfo.ProductName(), false, true);
 
-                        }
-                    },()=>!GettingLink);
-                return _sharebymail;
+                    }
+                },()=>!GettingLink);
+            return _sharebymail;
             }
         }
 

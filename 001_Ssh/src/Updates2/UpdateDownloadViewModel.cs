@@ -68,7 +68,7 @@ namespace Updates2
 
 
         private RelayCommand _nowcommand;
-        public RelayCommand NowCommand
+        public RelayCommand GetNowCommand
         {
             get
             {

@@ -20,7 +20,7 @@ namespace Uploads
         private RelayCommand _clearCommand;
 
         
-        public RelayCommand ClearCommand
+        public RelayCommand GetActionCommand
         {
             get
             {
