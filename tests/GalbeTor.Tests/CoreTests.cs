@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.IO;
 using CustomCollections;
 using FileTransferApp;
+using IetRYKCZXg8T9qVL0HK;
 using Logging2;
 using Native;
 using Utilities;

@@ -10,6 +10,7 @@ using CommonServiceLocator;
 using ErrorReporting;
 using FileTransferApp;
 using Licensing2;
+using NyPf9UC7yJPPBWUP6IK;
 using ViewModels;
 using Xunit;
 
@@ -50,7 +51,7 @@ namespace GalbeTor.Tests
         {
             File.WriteAllText(licensePath, "<License>\n  <Expiration>" + expiration + "</Expiration>\n"
                 + "  <Customer><Name>Ann</Name><Email>ann%40example.org</Email></Customer>\n"
-                + "  <ProductFeatures><Feature name=\"uhid\">" + Licensing.Hardware.MachineId.Value() + "</Feature><Feature name=\"uacid\">CODE</Feature></ProductFeatures>\n"
+                + "  <ProductFeatures><Feature name=\"uhid\">" + xiUCL6CewRXIoiVcLSJ.MachineId.Value() + "</Feature><Feature name=\"uacid\">CODE</Feature></ProductFeatures>\n"
                 + "  <Signature>MAYCAQECAQE=</Signature>\n</License>");
         }
 

@@ -1,8 +1,9 @@
 using System;
 using System.Threading;
-using LoginDialogs;
-using SingleInstance;
-using Tray;
+using SGl744XXbxadqSFWnJL;
+using VmCGSpdjOJFuJlQDgR7;
+using yhmjNrdXCmnt4nSnn11;
+using o1v2dUd8ljRErgQ54ga;
 using Xunit;
 using Forms = System.Windows.Forms;
 

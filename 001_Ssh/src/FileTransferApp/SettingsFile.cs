@@ -4,8 +4,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Xml;
+using JMVgF7Chnpb0DxlLdil;
+using KDX0QRCXuaLULJvLxb4;
 
-namespace FileTransferApp
+namespace JMVgF7Chnpb0DxlLdil
 {
     /// <summary>
     /// Asks for the value of a setting that was never set; a handler fills Value with the default.
@@ -21,11 +23,17 @@ namespace FileTransferApp
 
         public object Value { get; set; }
     }
+}
 
+namespace KDX0QRCXuaLULJvLxb4
+{
     public class SettingChangedArgs : EventArgs
     {
     }
+}
 
+namespace IetRYKCZXg8T9qVL0HK
+{
     /// <summary>
     /// Named values kept as text in an XML file. The file is read once on construction and
     /// written by Save. A value never set comes from the SettingRequested handlers and is not

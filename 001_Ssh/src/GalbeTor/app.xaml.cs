@@ -2,6 +2,8 @@ namespace GalbeTor
 {
     using System;
     using System.Net;
+    using System.Security.AccessControl;
+    using System.Web.Script.Serialization;
     using System.Windows;
 
     using ErrorReporting;
@@ -14,7 +16,7 @@ namespace GalbeTor
 
     using Application;
 
-    using SingleInstance;
+    using VmCGSpdjOJFuJlQDgR7;
 
     using Localization;
 
@@ -26,11 +28,15 @@ namespace GalbeTor
 
     using GalaSoft.MvvmLight.Threading;
 
-    using LoginDialogs;
+    using SGl744XXbxadqSFWnJL;
 
     using Bootstrap;
 
     using Licensing2;
+
+    using yhmjNrdXCmnt4nSnn11;
+
+    using GalaSoft.MvvmLight.Messaging;
 
     public partial class App2: System.Windows.Application
     {

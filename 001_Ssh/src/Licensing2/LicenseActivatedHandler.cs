@@ -1,4 +1,4 @@
-namespace Licensing2
+namespace NyPf9UC7yJPPBWUP6IK
 {
     /// <summary>
     /// Called when LicenseManager finds the program activated.

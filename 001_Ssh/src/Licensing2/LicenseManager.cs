@@ -23,7 +23,7 @@ namespace Licensing2
         private static object _licenselocker;
         internal static string Licensee;
         internal static DateTime LicenseExpiration;
-        public static LicenseActivatedHandler Activated;
+        public static NyPf9UC7yJPPBWUP6IK.LicenseActivatedHandler Activated;
 
         private static string _activationCode;
         internal static string ActivationCode
@@ -76,12 +76,12 @@ namespace Licensing2
             }
 
             var license = Licensing.Files.LicenseFile.Load(System.IO.File.ReadAllText(System.IO.Path.Combine(FileTransferApp.AppSettings.GetInstance().SettingsFile.GetSaveDirectory(), "license.xml")));
-            var results = Licensing.Validation.LicenseValidationExtensions.Signature(Licensing.Validation.LicenseValidationExtensions.ExpirationDate(Licensing.Validation.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
+            var results = ejILFETxGsM10T82jO.LicenseValidationExtensions.Signature(ejILFETxGsM10T82jO.LicenseValidationExtensions.ExpirationDate(ejILFETxGsM10T82jO.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
             bool valid = true;
             foreach (Diagnostics.LicenseItem result in results)
             {
                 valid = false;
-                if (result is Licensing.Validation.LicenseExpiredFailure)
+                if (result is DNda9Ne5O8yf43Ilp8.LicenseExpiredFailure)
                 {
                     expires = true;
                     expiration = license.Expiration;
@@ -106,12 +106,12 @@ namespace Licensing2
             }
 
             var license = Licensing.Files.LicenseFile.Load(System.IO.File.ReadAllText(System.IO.Path.Combine(FileTransferApp.AppSettings.GetInstance().SettingsFile.GetSaveDirectory(), "license.xml")));
-            var results = Licensing.Validation.LicenseValidationExtensions.Signature(Licensing.Validation.LicenseValidationExtensions.ExpirationDate(Licensing.Validation.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
+            var results = ejILFETxGsM10T82jO.LicenseValidationExtensions.Signature(ejILFETxGsM10T82jO.LicenseValidationExtensions.ExpirationDate(ejILFETxGsM10T82jO.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
             bool valid = true;
             foreach (Diagnostics.LicenseItem result in results)
             {
                 valid = false;
-                if (result is Licensing.Validation.LicenseExpiredFailure)
+                if (result is DNda9Ne5O8yf43Ilp8.LicenseExpiredFailure)
                 {
                     expires = true;
                     expiration = license.Expiration;
@@ -119,7 +119,7 @@ namespace Licensing2
             }
             if (valid)
             {
-                string hdid = Licensing.Hardware.MachineId.Value();
+                string hdid = xiUCL6CewRXIoiVcLSJ.MachineId.Value();
                 string purchaseHDID = license.ProductFeatures.Get("uhid");
                 if (purchaseHDID != hdid)
                 {
@@ -148,13 +148,13 @@ namespace Licensing2
                 }
 
                 var license = Licensing.Files.LicenseFile.Load(System.IO.File.ReadAllText(System.IO.Path.Combine(FileTransferApp.AppSettings.GetInstance().SettingsFile.GetSaveDirectory(), "license.xml")));
-                var results = Licensing.Validation.LicenseValidationExtensions.Signature(Licensing.Validation.LicenseValidationExtensions.ExpirationDate(Licensing.Validation.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
+                var results = ejILFETxGsM10T82jO.LicenseValidationExtensions.Signature(ejILFETxGsM10T82jO.LicenseValidationExtensions.ExpirationDate(ejILFETxGsM10T82jO.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
                 bool valid = true;
                 foreach (Diagnostics.LicenseItem result in results)
                 {
                     valid = false;
                     LicenseManager.LicenseExpiration = license.Expiration;
-                    if (result is Licensing.Validation.LicenseExpiredFailure)
+                    if (result is DNda9Ne5O8yf43Ilp8.LicenseExpiredFailure)
                     {
                         Logging2.AppLog main = Logging2.AppLog.GetInstance();
                         Logging2.AppLog.LogLevel type = Logging2.AppLog.LogLevel.Warning;
@@ -167,7 +167,7 @@ namespace Licensing2
                 }
                 if (valid)
                 {
-                    string hdid = Licensing.Hardware.MachineId.Value();
+                    string hdid = xiUCL6CewRXIoiVcLSJ.MachineId.Value();
                     string purchaseHDID = license.ProductFeatures.Get("uhid");
                     if (purchaseHDID != hdid)
                     {
@@ -206,7 +206,7 @@ namespace Licensing2
         internal static string ActivateLicense(string message)
         {
             string validationstatus = "";
-            string hdid = Licensing.Hardware.MachineId.Value();
+            string hdid = xiUCL6CewRXIoiVcLSJ.MachineId.Value();
 
             String hardwareValidate = Application.AppInfo.ComputeMd5Hex(hdid + message + "{ACTIVATION-SALT}");
 
@@ -249,10 +249,10 @@ namespace Licensing2
                 {
                     //ok
                     var license = Licensing.Files.LicenseFile.Load(contents);
-                    var results = Licensing.Validation.LicenseValidationExtensions.Signature(Licensing.Validation.LicenseValidationExtensions.ExpirationDate(Licensing.Validation.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
+                    var results = ejILFETxGsM10T82jO.LicenseValidationExtensions.Signature(ejILFETxGsM10T82jO.LicenseValidationExtensions.ExpirationDate(ejILFETxGsM10T82jO.LicenseValidationExtensions.Validate(license)).And(), "MIIBKjCB4wYHKoZIzj0CAPRE8aTNAGJdKexanzbCWMZWWhTS/////fGKGRZDGDZYTPEOXYJDIQA///////////////1uXcDs/////kCAQDCWMZKISACCDBTPTDI///////////////uCYUwSVbdlThXtf+g5VJkDnnrxAAomaLYb0ioNGA3t2pHATaGXkQ55JYleIZEkTbleH23xe6ClonELWWKmY5Pv4JeHZ/x19oFdhYDmtrY0hK2dC7G8oIrE1IfPxgQyIJ////9UKEWS//////////+97mvraayyxLR0wnN0RuRTCxRJQ0TGEZE4S4NkjB1Ht2a5WjPA4X/CHZNLSUsDWx2chHprEjt1H2wcK318PM+ZRctv7J+6CLxGZDHUW+4yIU5fgmQoBFQ=").AssertValidLicense();
                     foreach (Diagnostics.LicenseItem result in results)
                     {
-                        if (result is Licensing.Validation.LicenseExpiredFailure)
+                        if (result is DNda9Ne5O8yf43Ilp8.LicenseExpiredFailure)
                         {
                             Logging2.AppLog.GetInstance().Write(Logging2.AppLog.LogLevel.Warning, Localization.Localizer.Instance.GetFormattedResource("LICENSEEXPIRED", new object[] {
                                     license.Expiration.ToShortDateString()                                    })

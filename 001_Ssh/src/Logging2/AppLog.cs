@@ -3,7 +3,8 @@ using System.IO;
 using Application;
 using FileTransferApp;
 using Localization;
-using Tray;
+using IetRYKCZXg8T9qVL0HK;
+using o1v2dUd8ljRErgQ54ga;
 
 namespace Logging2
 {

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace LoginDialogs
+namespace SGl744XXbxadqSFWnJL
 {
     /// <summary>
     /// WinForms prompts; they need no WPF window, so they can open before the main window exists.

@@ -1,6 +1,6 @@
 using System;
 
-namespace SingleInstance
+namespace yhmjNrdXCmnt4nSnn11
 {
     /// <summary>
     /// Carries one message, such as the argument a later launch hands to the first instance.

@@ -3,8 +3,9 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
+using yhmjNrdXCmnt4nSnn11;
 
-namespace SingleInstance
+namespace VmCGSpdjOJFuJlQDgR7
 {
     /// <summary>
     /// One instance per GUID: a named mutex tells whether this is the first instance, and a named

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.IO;
 using Folders;
+using jvlEkWXO30gu2FvA4f2;
 using WebDavPlugin;
 
 namespace WebDavStreams

@@ -89,7 +89,7 @@ namespace l0rlaFNMmfwRGSwXu4H
 					// Wrapping the WPF main window handle lets the Windows Forms dialog be modal
 					// over it.
 					nativeWindow.AssignHandle(new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle);
-					AccountForms.AddAccountForm formAddAccount = new AccountForms.AddAccountForm();
+					B8xuJppllqI0S1gXc1M.AddAccountForm formAddAccount = new B8xuJppllqI0S1gXc1M.AddAccountForm();
 					formAddAccount.ShowDialog(nativeWindow);
 					// A cancelled dialog leaves no provider selected, and nothing is created.
 					if (string.IsNullOrEmpty(formAddAccount.GetSelectedProvider()))

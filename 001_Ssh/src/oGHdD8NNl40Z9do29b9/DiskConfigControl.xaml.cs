@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using ViewModels;
+using V5phvSN5BTqQ4ODkx40;
 
 namespace oGHdD8NNl40Z9do29b9
 {

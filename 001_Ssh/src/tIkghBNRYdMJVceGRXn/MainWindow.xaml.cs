@@ -12,7 +12,7 @@ using AppShell;
 using DiskMounting;
 using FileTransferApp;
 using Helpers;
-using Tray;
+using o1v2dUd8ljRErgQ54ga;
 using ViewModels;
 using Localization;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 
-namespace Licensing.Hardware
+namespace xiUCL6CewRXIoiVcLSJ
 {
     /// <summary>
     /// The id of this computer that a licence is issued for.

@@ -1,4 +1,5 @@
-namespace Licensing.Validation
+using ejILFETxGsM10T82jO;
+namespace DNda9Ne5O8yf43Ilp8
 {
     /// <summary>
     /// The failure of the expiration check.

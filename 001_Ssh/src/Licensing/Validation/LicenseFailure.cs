@@ -1,6 +1,6 @@
 using Diagnostics;
 
-namespace Licensing.Validation
+namespace ejILFETxGsM10T82jO
 {
     /// <summary>
     /// A failed licence validation.

@@ -3,7 +3,7 @@ using Diagnostics;
 using FilterContracts;
 using Licensing.Files;
 
-namespace Licensing.Validation
+namespace ejILFETxGsM10T82jO
 {
     /// <summary>
     /// One validation of a licence: its test (the filter predicate), the condition it runs under

@@ -4,7 +4,7 @@ using Diagnostics;
 using FilterContracts;
 using Licensing.Files;
 
-namespace Licensing.Validation
+namespace ejILFETxGsM10T82jO
 {
     /// <summary>
     /// The validations asked of one licence, run in the order they were added.

@@ -1,7 +1,8 @@
 using System;
 using Licensing.Files;
+using DNda9Ne5O8yf43Ilp8;
 
-namespace Licensing.Validation
+namespace ejILFETxGsM10T82jO
 {
     /// <summary>
     /// Builds the validations of a licence: Validate(license), then the checks joined with And(),

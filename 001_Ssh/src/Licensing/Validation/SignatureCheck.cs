@@ -3,7 +3,7 @@ using Licensing.Files;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
 
-namespace Licensing.Validation
+namespace ejILFETxGsM10T82jO
 {
     /// <summary>
     /// Verifies a licence's signature: ECDSA with SHA-256 over the licence's canonical XML without
