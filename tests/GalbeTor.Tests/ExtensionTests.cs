@@ -26,7 +26,7 @@ namespace GalbeTor.Tests
         }
 
         [Fact]
-        public void PlayRequestOnThePipeStartsTheSystemPlayerWithTheFileAddress()
+        public void PlayRequestStartsThePlayerAndShareLinkShowsTheFileAndItsAddress()
         {
             string dir = Path.Combine(Path.GetTempPath(), "ExtensionTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -54,6 +54,13 @@ namespace GalbeTor.Tests
                     Thread.Sleep(300);
                     // Only the play request started the player, with the file's address on the server.
                     Assert.Equal(new[] { server.Url + "/clip.mp4" }, File.ReadAllLines(played));
+
+                    // A share-link request makes its page for the same file, as the pipe's "sl" does.
+                    var link = new Sharing.ShareLinkViewModel(registry.GetAccess(disk.MountPoint + ":/clip.mp4"));
+                    Assert.Equal("clip.mp4", link.FileName);
+                    for (int i = 0; i < 50 && link.GettingLink; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(server.Url + "/clip.mp4", link.Link);
                     Assert.True(disk.Disconnect());
                 }
                 finally

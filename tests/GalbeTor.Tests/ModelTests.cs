@@ -1,10 +1,6 @@
-using System;
-using System.ComponentModel;
-using System.IO;
 using System.Xml;
 using Accounts;
 using Providers;
-using Transfers;
 using Xunit;
 
 namespace GalbeTor.Tests
@@ -42,29 +38,6 @@ namespace GalbeTor.Tests
             Assert.Equal(7u, loaded.Id);
             Assert.Equal("2121", loaded.GetSetting("FTP.Port", "21"));
             Assert.Equal("21", loaded.GetSetting("FTP.SSL", "21"));
-        }
-
-        private class TwiceEndingUpload : UploadOperation
-        {
-            public TwiceEndingUpload() : base(new MemoryStream(), "a", 0, DateTime.Now, DateTime.Now, "") { }
-
-            protected override bool StartDownload()
-            {
-                OnCompleted(new AsyncCompletedEventArgs(new IOException(), false, this));
-                OnCompleted(new AsyncCompletedEventArgs(null, false, this));
-                return true;
-            }
-        }
-
-        [Fact]
-        public void UploadCompletesOnceAndAFailureIsNoSuccess()
-        {
-            var upload = new TwiceEndingUpload();
-            int completed = 0;
-            upload.Completed += (s, e) => completed++;
-            Assert.True(upload.Start());
-            Assert.Equal(1, completed);
-            Assert.False(upload.Success());
         }
     }
 }

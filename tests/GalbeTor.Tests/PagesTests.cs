@@ -15,7 +15,6 @@ using DokanNet;
 using GalbeTor.FileSystem;
 using FileTransferApp;
 using IetRYKCZXg8T9qVL0HK;
-using Localization;
 using Settings;
 using UploadManagement;
 using Uploads;
@@ -114,13 +113,13 @@ namespace GalbeTor.Tests
 
                     page.ConnectCommand.Execute(null);
                     WaitFor(() => disk.State() == MountedDisk.DiskState.Connected);
-                    Assert.Equal(Localizer.Instance.GetResource("DISCONNECT"), page.ConnectButtonText);
+                    Assert.Equal(new[] { true, false }, new[] { page.CanBrowse, page.CanChangeMountPoint });
                     lock (changed) Assert.Contains("ConnectButtonText", changed);
 
                     // Disconnecting through the command first asks in a WPF message box, so the
                     // page is checked following the disk's own disconnect.
                     Assert.True(disk.Disconnect());
-                    Assert.Equal(Localizer.Instance.GetResource("CONNECT"), page.ConnectButtonText);
+                    Assert.Equal(new[] { false, true }, new[] { page.CanBrowse, page.CanChangeMountPoint });
                 }
                 finally
                 {

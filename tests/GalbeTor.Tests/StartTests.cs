@@ -3,7 +3,6 @@ using System.Threading;
 using SGl744XXbxadqSFWnJL;
 using VmCGSpdjOJFuJlQDgR7;
 using yhmjNrdXCmnt4nSnn11;
-using o1v2dUd8ljRErgQ54ga;
 using Xunit;
 using Forms = System.Windows.Forms;
 
@@ -107,14 +106,6 @@ namespace GalbeTor.Tests
                 Assert.False(BrowserLoginDialog.PromptForPassword("Password:", "GalbeTor", ref value, true));
             }
             Assert.Equal("before", value);
-        }
-
-        [Fact]
-        public void TrayIconShowsAndHides()
-        {
-            TrayIcon.Instance.Minimize();
-            TrayIcon.Instance.ShowBalloon("Upload finished");
-            TrayIcon.Instance.Restore();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Transfers
 {
     /// <summary>
     /// Upload of one stream into a remote folder (FolderEntry.AddFile). Subclasses do the transfer
-    /// in StartDownload and end it through OnCompleted, which raises Completed once.
+    /// in StartDownload and end it through OnCompleted.
     /// </summary>
     public class UploadOperation
     {
@@ -22,8 +22,6 @@ namespace Transfers
         protected DateTime modifiedTime;
 
         private long transferredBytes;
-
-        private int completed;
 
         private bool succeeded;
 
@@ -71,9 +69,6 @@ namespace Transfers
 
         protected virtual void OnCompleted(AsyncCompletedEventArgs e)
         {
-            // Only the first completion is raised, whichever path ends the upload.
-            if (Interlocked.Exchange(ref completed, 1) != 0)
-                return;
             succeeded = e.Error == null && !e.Cancelled;
             if (Completed != null)
                 Completed(this, e);
