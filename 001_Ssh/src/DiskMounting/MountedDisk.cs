@@ -469,14 +469,14 @@ namespace DiskMounting
             {
                 return NtStatus.ObjectPathNotFound;
             }
-            // With replace allowed, an existing target is removed first, so the rename or move
-            // below does not clash with it.
+            // With replace allowed, an existing target file is removed first, so the rename or
+            // move below does not clash with it; a folder is not replaced, as on NTFS.
             FileSystemItem target = this.fileSystem.ResolveNode(newName);
             if (!replace && (target != null))
             {
                 return NtStatus.ObjectNameCollision;
             }
-            if ((target != null) && (target != item) && !target.Delete())
+            if ((target != null) && (target != item) && (!(target is CachedFile) || !target.Delete()))
             {
                 return NtStatus.AccessDenied;
             }
