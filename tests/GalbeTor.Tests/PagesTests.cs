@@ -12,6 +12,7 @@ using CloudUploads;
 using DiskManager;
 using DiskMounting;
 using DokanNet;
+using EvteVanDrive;
 using GalbeTor.FileSystem;
 using FileTransferApp;
 using IetRYKCZXg8T9qVL0HK;
@@ -158,6 +159,11 @@ namespace GalbeTor.Tests
                     queue.Pause();
                     disk.BackgroundUploads = true;
                     Write(disk.Operations(), "/waiting.txt");
+                    Assert.Equal(UploadTask.UploadState.Queued, upload("waiting.txt").GetState());
+                    // Cancelling a folder's uploads keeps the user's pause.
+                    disk.TryGetItemFolder("/", out bool isFolder, out CacheFolder root);
+                    queue.CancelForFolder(root);
+                    queue.ProcessQueue();
                     Assert.Equal(UploadTask.UploadState.Queued, upload("waiting.txt").GetState());
 
                     page.GetActionCommand.Execute(null);

@@ -277,9 +277,9 @@ namespace BaiduDrive
 
                     result = client.DownloadString("https://pcs.baidu.com/rest/2.0/pcs/quota?method=info&access_token=" + GetAccessToken());
                     jsonBmeta = serializer.Deserialize<Dictionary<string, object>>(result);
-                    SetUsedSpace(long.Parse(jsonBmeta["quota"].ToString()));
+                    SetTotalSpace(long.Parse(jsonBmeta["quota"].ToString()));
                     long used = long.Parse(jsonBmeta["used"].ToString());
-                    SetTotalSpace(GetUsedSpace() - used);
+                    SetUsedSpace(used);
                 }
                 catch (WebException)
                 {

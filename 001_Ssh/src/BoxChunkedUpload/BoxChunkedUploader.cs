@@ -485,9 +485,9 @@ namespace BoxChunkedUpload
             {
                 max_connections = (apisite.GetTree() as BoxApiClient).GetMaxConnections();
 
-                // Runs while fewer than or exactly max_connections parts are in flight, so up to
-                // max_connections + 1 parts can run at once.
-                while (handlers.Count <= max_connections)
+                // Runs while fewer than max_connections parts are in flight, so up to
+                // max_connections parts run at once.
+                while (handlers.Count < max_connections)
                 {
                     long pos = 0;
                     // Finds the lowest part offset that is neither confirmed by the service nor

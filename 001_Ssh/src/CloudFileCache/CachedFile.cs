@@ -67,15 +67,12 @@ namespace CloudFileCache
 
         public override DateTime GetCreationTime()
         {
-            return this.lastWriteTime;
+            return this.creationTime;
         }
 
-        /// <summary>
-        /// The creation and modified getters return each other's fields.
-        /// </summary>
         public override DateTime GetModifiedTime()
         {
-            return this.creationTime;
+            return this.lastWriteTime;
         }
 
         public bool IsLocalOnly()
@@ -275,7 +272,7 @@ namespace CloudFileCache
                     this.remoteFile.IsModifiedBetween(lastWriteTime.Value, lastWriteTime.Value);
                 }
             }
-            else if (creationTime.HasValue)
+            if (creationTime.HasValue)
             {
                 this.creationTime = creationTime.Value;
             }
@@ -568,9 +565,8 @@ namespace CloudFileCache
 
         internal override bool MoveTo(CacheFolder a)
         {
-            // Close cancels any upload, so the wait below usually ends at once and the result
-            // rests on the last recorded upload state.
-            this.Close();
+            // As in Rename, a running upload is waited for before Close, which would cancel it,
+            // and the move goes on only if that upload completed.
             bool wasUploading = this.IsUploading();
             TimeSpan timeSpan = new TimeSpan(0, 0, 0);
             while (this.IsUploading())
@@ -582,6 +578,7 @@ namespace CloudFileCache
                     return false;
                 }
             }
+            this.Close();
             if (wasUploading && uploadState != UploadTask.UploadState.Completed)
             {
                 return false;
@@ -908,7 +905,7 @@ namespace CloudFileCache
                     }
                 }
             }
-            if (b.Error == null)
+            if (b.Error == null && !b.Cancelled)
             {
                 AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "File downloaded: " + this.remoteFile.Name);
                 return;

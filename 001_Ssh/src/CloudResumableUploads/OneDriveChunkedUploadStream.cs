@@ -275,10 +275,12 @@ namespace CloudResumableUploads
         {
             // Reads stop at chunkEnd, so the request body never goes past the declared range. Each
             // read takes at most 40 KB.
-            long left = chunkEnd - zrdy58lVZ7N.Position + 1; 
+            long left = chunkEnd - GHpy5hV7usB + 1; 
             if(left > 0)
             {   
-                return zrdy58lVZ7N.Read(ohNy5u8uFo7, 0, left > 40*1024 ? 40*1024 : (int)left);
+                int read = zrdy58lVZ7N.Read(ohNy5u8uFo7, 0, left > 40*1024 ? 40*1024 : (int)left);
+                GHpy5hV7usB += read;
+                return read;
             }else
             {
                 return 0;
@@ -385,6 +387,13 @@ namespace CloudResumableUploads
                     }
                     catch(WebException w)
                     {
+                        // After a failed chunk, the session and the saved resume value are
+                        // cleared, so the next attempt creates a new session starting at
+                        // byte 0.
+                        sessionUrl = string.Empty;
+                        chunkStart = 0;
+                        this.Fwuy5vZNdZT(string.Empty);
+                        if (w.Response != null)
                         using (Stream stream = w.Response.GetResponseStream())
                         {
                             using (var reader = new StreamReader(stream))
@@ -392,13 +401,6 @@ namespace CloudResumableUploads
                                 string response1 = reader.ReadToEnd();
                                 HandleErrorResponse(response1, w.Response);
                                 Console.WriteLine(response1);
-
-                                // After a failed chunk, the session and the saved resume value are
-                                // cleared, so the next attempt creates a new session starting at
-                                // byte 0.
-                                sessionUrl = string.Empty;
-                                chunkStart = 0;
-                                this.Fwuy5vZNdZT(string.Empty);
                             }
                         }
 

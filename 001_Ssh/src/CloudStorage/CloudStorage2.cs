@@ -251,15 +251,17 @@ namespace CloudStorage
             searchthreads = 0;
             SearchFinish(pending, searchHandler);
 
-            // Seeded with the starting count so the wait loop is entered even when SearchFinish
-            // has already queued workers.
-            int remaining = pending.Count;
+            // Seeded with the starting count and the running workers, so the wait loop is entered
+            // even when SearchFinish has already queued workers.
+            int remaining;
+            lock (pending) { remaining = pending.Count + searchthreads; }
             // Polls every 300 ms until the stack is empty and no worker is running. Workers push
             // subfolders and call SearchFinish again, so the stack can refill after it first
-            // looked empty.
-            while (remaining > 0 || searchthreads > 0)
+            // looked empty. Both counts change only under the stack's lock, and a cancelled
+            // search drops the folders still on the stack.
+            while (remaining > 0)
             {
-                lock (pending) { remaining = pending.Count; }
+                lock (pending) { if (searchHandler.Cancelled) pending.Clear(); remaining = pending.Count + searchthreads; }
                 System.Threading.Thread.Sleep(300);
             }
 
@@ -293,8 +295,7 @@ namespace CloudStorage
 
                         if (searchHandler.Cancelled)
                         {
-                            searchthreads--;
-                            lock (pending) { pending.Clear(); }
+                            lock (pending) { searchthreads--; pending.Clear(); }
                             return;
                         }
                         Try++;
@@ -305,11 +306,11 @@ namespace CloudStorage
                         if (!finished && Try <= Retries) System.Threading.Thread.Sleep(((int)Math.Pow(3, Try)) * 300);
                     }
 
-                    // The slot is freed before SearchFinish is called, so that call can start a
-                    // new worker in its place. A folder that never became ready is skipped, and
-                    // its subtree is not searched.
-                    searchthreads--;
-                    if (searchHandler.Cancelled) return;
+                    // The slot is freed under the stack's lock together with the SearchFinish call
+                    // below, so that call can start a new worker in its place and the wait loop never
+                    // sees neither folders nor workers in between. A folder that never became ready
+                    // is skipped, and its subtree is not searched.
+                    if (searchHandler.Cancelled) { lock (pending) { searchthreads--; } return; }
 
                     if (finished)
                     {
@@ -334,7 +335,11 @@ namespace CloudStorage
 
                     // Each finished worker drains more of the stack, keeping up to 8 workers busy
                     // without a central scheduler.
-                    SearchFinish(pending, searchHandler);
+                    lock (pending)
+                    {
+                        searchthreads--;
+                        SearchFinish(pending, searchHandler);
+                    }
                 });
         }
 

@@ -344,11 +344,16 @@ namespace ResumableUploads {
                 System.DateTime.TryParse((string) session["expirationDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out expiration);
                 sessionExpiration = expiration;
                 SetResumeUrl(uploadUrl);
-                pendingSessions[folder.Id + ":/" + fileName] = uploadUrl;
+                lock (pendingSessions) pendingSessions[folder.Id + ":/" + fileName] = uploadUrl;
             }
             catch (System.Net.WebException ex) {
                 string key = folder.Id + ":/" + fileName;
-                if (!ex.Message.Contains("409") || !pendingSessions.ContainsKey(key) || !DeleteUploadSession(pendingSessions[key])) {
+                string pending;
+                lock (pendingSessions) pendingSessions.TryGetValue(key, out pending);
+                if (!ex.Message.Contains("409") || pending == null || !DeleteUploadSession(pending)) {
+                    if (ex.Response == null) {
+                        return false;
+                    }
                     using (System.IO.Stream responseStream = ex.Response.GetResponseStream()) {
                         using (new System.IO.StreamReader(responseStream)) {
                         }
@@ -464,7 +469,7 @@ namespace ResumableUploads {
             try {
                 chunkStart = chunkEnd + 1L;
                 if (chunkStart >= fileLength) {
-                    if (pendingSessions.ContainsKey(folder.Id + ":/" + fileName)) {
+                    lock (pendingSessions) {
                         pendingSessions.Remove(folder.Id + ":/" + fileName);
                     }
                     base.FinishChunk();
@@ -476,23 +481,28 @@ namespace ResumableUploads {
                         response = request.GetResponse();
                         System.IO.Stream responseStream = response.GetResponseStream();
                         System.IO.StreamReader reader = new System.IO.StreamReader(responseStream);
-                        reader.ReadToEnd();
-                        response.Close();
-                        reader.Close();
-                        responseStream.Close();
+                        try {
+                            reader.ReadToEnd();
+                        }
+                        finally {
+                            response.Close();
+                            reader.Close();
+                            responseStream.Close();
+                        }
                         if (!StartChunk()) {
                             OnUploadFailed(new System.Exception("chunk error"));
                         }
                     }
                     catch (System.Net.WebException ex) {
+                        uploadUrl = "";
+                        chunkStart = 0L;
+                        SetResumeUrl("");
+                        if (ex.Response != null)
                         using (System.IO.Stream errorStream = ex.Response.GetResponseStream()) {
                             using (System.IO.StreamReader errorReader = new System.IO.StreamReader(errorStream)) {
                                 string body = errorReader.ReadToEnd();
                                 HandleErrorResponse(body, ex.Response);
                                 System.Console.WriteLine(body);
-                                uploadUrl = "";
-                                chunkStart = 0L;
-                                SetResumeUrl("");
                             }
                         }
                         throw;
@@ -510,7 +520,7 @@ namespace ResumableUploads {
                     client.Encoding = System.Text.Encoding.UTF8;
                     client.Headers.Add("Authorization", "Bearer " + (folder.GetTree() as GraphCloudClient).GetAccessToken());
                     client.UploadString(sessionUrl, "DELETE", "");
-                    if (pendingSessions.ContainsKey(folder.Id + ":/" + fileName)) {
+                    lock (pendingSessions) {
                         pendingSessions.Remove(folder.Id + ":/" + fileName);
                     }
                     return true;

@@ -168,10 +168,9 @@ namespace CloudUploads
 				Directory.CreateDirectory(tempDir);
 			}
 
-			// The temp name is prefixed with the hash of the destination path, so the same file
-			// name queued for two folders gets two separate copies. A re-queue to the same folder
-			// overwrites the earlier copy.
-			tempFilePath = Path.Combine(tempDir, destinationFolder.GetSourcePath().GetHashCode() + "_" + FileName);
+			// The temp name is prefixed with the hash of the destination path and a name of its
+			// own, so each queued upload, also a re-queue to the same folder, gets its own copy.
+			tempFilePath = Path.Combine(tempDir, destinationFolder.GetSourcePath().GetHashCode() + "_" + Guid.NewGuid().ToString("N") + "_" + FileName);
 			// The upload reads this copy rather than the source file, so later edits, moves or
 			// renames of the source do not affect a queued upload.
 			File.Copy(this.sourcePath, tempFilePath, true);
@@ -466,6 +465,7 @@ namespace CloudUploads
 						{
 							SetState(UploadState.Error);
 							AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error uploading: " + fileName);
+							EndFailedStart(new Exception("Error uploading: " + fileName));
 						}
 					}
 					catch (Exception ex)
@@ -474,6 +474,7 @@ namespace CloudUploads
 						var target = Path.Combine(destinationFolder.GetSourcePath(), fileName);
 						SetState(UploadState.Error);
 						AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error uploading: " + target + " " + ex.Message);
+						EndFailedStart(ex);
 					}
 
 
@@ -483,8 +484,21 @@ namespace CloudUploads
 					//Local exception
 					SetState(UploadState.Error);
 					AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error uploading: " + tempFilePath + " " + ex.Message);
+					EndFailedStart(ex);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Ends a run whose upload did not start: the temp copy's stream is closed, and the
+		/// state change reaches the list and the owner, as a completion with the error.
+		/// </summary>
+		private void EndFailedStart(Exception error)
+		{
+			uploadStream?.Close();
+			uploadStream = null;
+			RaisePropertyChanged("StateStr");
+			Completed?.Invoke(this, new AsyncCompletedEventArgs(error, false, null));
 		}
 
 		private void OnSpeedTimer(Object state)

@@ -66,8 +66,8 @@ namespace DiskManager {
 
     /// <summary>
     /// Returns whatever disks were read before any error. A missing file, a missing version
-    /// attribute or a missing disks element all end with a partial or empty list instead of an
-    /// exception.
+    /// attribute or a missing disks element all end with the backup copy's disks, or else a
+    /// partial or empty list, instead of an exception.
     /// </summary>
     protected List<MountedDisk> ReadDisks(string def) {
       List<MountedDisk> er = new List<MountedDisk>();
@@ -93,6 +93,9 @@ namespace DiskManager {
           }
         }
       } catch {
+        // An unreadable file falls back to the backup copy that Save writes first, so the next
+        // save does not replace the saved disks with an empty list.
+        if (File.Exists(def + ".backup")) return ReadDisks(def + ".backup");
         return er;
       }
       return er;

@@ -298,12 +298,12 @@ namespace DiskMounting
                     continue;
                 }
                 FileInformation folderInfo = new FileInformation();
-                // Creation time comes from the item's modified time and the access and write times
-                // come from its creation time. The same mapping is used in GetFileInformation, so
+                // Creation time comes from the item's creation time and the access and write times
+                // come from its modified time. The same mapping is used in GetFileInformation, so
                 // listing entries and single-item queries agree.
-                folderInfo.CreationTime = new DateTime?(current.GetModifiedTime());
-                folderInfo.LastAccessTime = new DateTime?(current.GetCreationTime());
-                folderInfo.LastWriteTime = new DateTime?(current.GetCreationTime());
+                folderInfo.CreationTime = new DateTime?(current.GetCreationTime());
+                folderInfo.LastAccessTime = new DateTime?(current.GetModifiedTime());
+                folderInfo.LastWriteTime = new DateTime?(current.GetModifiedTime());
                 folderInfo.Length = current.Size;
                 // Folders are marked only as directories and files only as not content indexed. No
                 // other attributes are ever reported.
@@ -323,9 +323,9 @@ namespace DiskMounting
                     continue;
                 }
                 FileInformation fileInfo = new FileInformation();
-                fileInfo.CreationTime = new DateTime?(file.GetModifiedTime());
-                fileInfo.LastAccessTime = new DateTime?(file.GetCreationTime());
-                fileInfo.LastWriteTime = new DateTime?(file.GetCreationTime());
+                fileInfo.CreationTime = new DateTime?(file.GetCreationTime());
+                fileInfo.LastAccessTime = new DateTime?(file.GetModifiedTime());
+                fileInfo.LastWriteTime = new DateTime?(file.GetModifiedTime());
                 fileInfo.Length = file.Size;
                 fileInfo.Attributes = FileAttributes.NotContentIndexed;
                 fileInfo.FileName = file.Name;
@@ -390,7 +390,7 @@ namespace DiskMounting
 
         public bool GetDiskSpace(out long totalSpace, out long freeSpace, out long usedSpace)
         {
-            return this.fileSystem.GetSpace(out totalSpace, out freeSpace, out usedSpace);
+            return this.fileSystem.GetSpace(out totalSpace, out usedSpace, out freeSpace);
         }
 
         public FileInformation GetFileInformation(string path, OpenFileHandle streamInfo, out bool fileNotFound)
@@ -417,9 +417,9 @@ namespace DiskMounting
                 information.FileName = path;
                 information.Length = item.Size;
                 information.Attributes = (item is CacheFolder) ? FileAttributes.Directory : FileAttributes.NotContentIndexed;
-                information.CreationTime = new DateTime?(item.GetModifiedTime());
-                information.LastWriteTime = new DateTime?(item.GetCreationTime());
-                information.LastAccessTime = new DateTime?(item.GetCreationTime());
+                information.CreationTime = new DateTime?(item.GetCreationTime());
+                information.LastWriteTime = new DateTime?(item.GetModifiedTime());
+                information.LastAccessTime = new DateTime?(item.GetModifiedTime());
                 return information;
             }
             fileNotFound = true;
@@ -576,8 +576,6 @@ namespace DiskMounting
 
         private string GetDiskCachePath()
         {
-            // When Id is null, ToString gives an empty string, and the path becomes the cache root
-            // itself.
             return Path.Combine(this.CacheFolder, this.Id.ToString());
         }
 
@@ -592,7 +590,7 @@ namespace DiskMounting
                 // When the folder changes, the cache under the old location is deleted before
                 // switching. This does not happen the first time a value is set, because no old
                 // folder exists yet.
-                if ((this.cacheFolder != value) && !string.IsNullOrEmpty(this.cacheFolder))
+                if ((this.cacheFolder != value) && !string.IsNullOrEmpty(this.cacheFolder) && this.Id.HasValue)
                 {
                     try
                     {

@@ -29,12 +29,12 @@ namespace DokanBridge
 
 		public DateTime GetCreationTime()
 		{
-			return this.cachedFile.GetModifiedTime();
+			return this.cachedFile.GetCreationTime();
 		}
 
 		public DateTime GetLastWriteTime()
 		{
-			return this.cachedFile.GetCreationTime();
+			return this.cachedFile.GetModifiedTime();
 		}
 
 		public void CreateHandle()

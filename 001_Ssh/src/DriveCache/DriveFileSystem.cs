@@ -146,19 +146,19 @@ namespace DriveCache
         public bool GetSpace(out long totalBytes, out long usedBytes, out long availableBytes)
         {
             bool result = storage.CheckConnection();
-            // When the provider reports zero for both total and used space, fixed 100 GiB figures
-            // (107374182400 bytes) are reported for all three values.
+            // When the provider reports zero for both total and used space, a fixed 100 GiB
+            // (107374182400 bytes) is reported as total and available, with nothing used.
             if (storage.GetTotalSpace() == 0L && storage.GetUsedSpace() == 0L)
             {
                 totalBytes = 107374182400L;
-                usedBytes = 107374182400L;
+                usedBytes = 0L;
                 availableBytes = 107374182400L;
                 return result;
             }
             totalBytes = storage.GetTotalSpace();
             usedBytes = storage.GetUsedSpace();
-            // Available space is reported as the total, not total minus used.
-            availableBytes = storage.GetTotalSpace();
+            // Available space is the total minus the used space.
+            availableBytes = storage.GetTotalSpace() - storage.GetUsedSpace();
             return result;
         }
 

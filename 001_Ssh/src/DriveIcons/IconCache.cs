@@ -35,14 +35,27 @@ namespace DriveIcons
                     // keeps them; Magenta Cloud and Mail.com have the short names magenta and mailcom.
                     var text3 = providerName.ToLower().Replace(".", "_").Replace("magenta cloud", "magenta").Replace("mail_com", "mailcom") + "_disk";
                     var sourceIcon = (Icon)EvteVanDrive.Properties.Resources.ResourceManager.GetObject(text3);
-                    using (FileStream fileStream = new FileStream(text2, FileMode.Create))
+                    // A file left empty or partial by a missing icon or a failed save is removed,
+                    // so the next mount writes it again.
+                    try
                     {
-                        sourceIcon.Save(fileStream);
+                        using (FileStream fileStream = new FileStream(text2, FileMode.Create))
+                        {
+                            sourceIcon.Save(fileStream);
+                        }
+                    }
+                    catch
+                    {
+                        System.IO.File.Delete(text2);
+                        throw;
                     }
                 }
                 // The default value of the key holds the icon file path, so the file must exist
                 // before Explorer reads it.
-                Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\Explorer.exe\\Drives\\" + driveLetter + "\\DefaultIcon").SetValue("", text2);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\Explorer.exe\\Drives\\" + driveLetter + "\\DefaultIcon"))
+                {
+                    key.SetValue("", text2);
+                }
             }
             catch
             {

@@ -75,18 +75,14 @@ namespace EvteVanDrive
             return System.IO.Path.Combine(parent.GetLocalPath(), Name);
         }
 
-        /// <summary>
-        /// The creation and modified getters return each other's dates, as CachedFile's do, since
-        /// MountedDisk swaps them back when it reports times.
-        /// </summary>
         public override DateTime GetCreationTime()
         {
-            return GetSource().DateModified();
+            return GetSource().DateCreated();
         }
 
         public override DateTime GetModifiedTime()
         {
-            return GetSource().DateCreated();
+            return GetSource().DateModified();
         }
 
         public override long Size
@@ -514,9 +510,9 @@ namespace EvteVanDrive
                 {
                     // The in-memory tree is updated only after the remote move succeeds, so the
                     // local path follows the new parent.
-                    parent?.GetSubFolders().Remove(this);
+                    if (parent != null) lock (parent.GetSubFolders()) { parent.GetSubFolders().Remove(this); }
                     parent = a;
-                    a.GetSubFolders().Add(this);
+                    lock (a.GetSubFolders()) { a.GetSubFolders().Add(this); }
                 }
 
                 return f;

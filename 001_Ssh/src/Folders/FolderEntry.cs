@@ -139,11 +139,14 @@ namespace Folders
             if (!EnsureLoaded())
                 return null;
 
-            foreach (var folder in GetChildren())
+            lock (GetChildren())
             {
-                // Names are compared with ordinal equality, so the lookup is case sensitive.
-                if (folder.Name == name)
-                    return folder;
+                foreach (var folder in GetChildren())
+                {
+                    // Names are compared with ordinal equality, so the lookup is case sensitive.
+                    if (folder.Name == name)
+                        return folder;
+                }
             }
 
             return null;

@@ -33,11 +33,14 @@ namespace FtpSha256
             object state)
         {
             Sha256Hasher method = new Sha256Hasher(client.ComputeSha256);
-            IAsyncResult ar = method.BeginInvoke(path, asyncCallback, state);
+            IAsyncResult ar;
             // Locked because callers on different threads can begin and end calls at the same
-            // time.
+            // time; the call starts under the lock, so a callback that ends it waits for the entry.
             lock (pendingCalls)
+            {
+                ar = method.BeginInvoke(path, asyncCallback, state);
                 pendingCalls.Add(ar, method);
+            }
             return ar;
         }
 

@@ -33,11 +33,14 @@ namespace FtpSha512
             object state)
         {
             Sha512Hasher method = new Sha512Hasher(client.ComputeSha512);
-            IAsyncResult ar = method.BeginInvoke(path, asyncCallback, state);
+            IAsyncResult ar;
             // Locked because callers on different threads can begin and end calls at the same
-            // time.
+            // time; the call starts under the lock, so a callback that ends it waits for the entry.
             lock (pendingCalls)
+            {
+                ar = method.BeginInvoke(path, asyncCallback, state);
                 pendingCalls.Add(ar, method);
+            }
             return ar;
         }
 

@@ -76,6 +76,7 @@ namespace FtpTransfer
                 }
                 catch
                 {
+                    totalSize = 0;
                 }
 
                 if (totalSize == 0)

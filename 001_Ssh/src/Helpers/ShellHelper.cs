@@ -153,7 +153,7 @@ namespace Helpers
                 VLCReg = lm.OpenSubKey(@"SOFTWARE\VideoLAN\VLC", false);
 
             if (VLCReg != null)
-                return (string)VLCReg.GetValue("");
+                using (VLCReg) return (string)VLCReg.GetValue("");
             else return null;
         }
 
@@ -168,10 +168,10 @@ namespace Helpers
             {
                 if (ext.Substring(0, 1) != ".")
                     ext = "." + ext;
-                rootKey = rootKey.OpenSubKey(ext);
-                appName = (string)rootKey.GetValue("");
-                appKey = appKey.OpenSubKey(appName + @"\shell\open\command");
-                return Convert.ToString(appKey.GetValue(null));
+                using (rootKey = rootKey.OpenSubKey(ext))
+                    appName = (string)rootKey.GetValue("");
+                using (appKey = appKey.OpenSubKey(appName + @"\shell\open\command"))
+                    return Convert.ToString(appKey.GetValue(null));
             }
             catch
             {
@@ -387,8 +387,16 @@ namespace Helpers
 
         internal static string GetProcessName(int v)
         {
-            Process p = Process.GetProcessById(v);
-            return p == null ? null : p.ProcessName;
+            // A process that has already exited gives null.
+            try
+            {
+                Process p = Process.GetProcessById(v);
+                return p == null ? null : p.ProcessName;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         #endregion

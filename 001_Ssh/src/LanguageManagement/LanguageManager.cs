@@ -158,7 +158,11 @@ namespace LanguageManagement
 						{
 							// The old dictionary is removed only after the new file parses, so a
 							// bad file never leaves index 1 empty.
-							ResourceDictionary resourceDictionary = (ResourceDictionary)XamlReader.Load(XmlReader.Create(text));
+							ResourceDictionary resourceDictionary;
+							using (XmlReader reader = XmlReader.Create(text))
+							{
+								resourceDictionary = (ResourceDictionary)XamlReader.Load(reader);
+							}
 							bool flag7 = this.CurrentLanguage != this.DefaultLanguage;
 							if (flag7)
 							{

@@ -285,13 +285,12 @@ namespace LocalFileCaching
             if (bytesToRemove < 16120) return;
             
 
-            // The list is sorted before the lock is taken, so this sort can run while another
-            // thread holds FileList; CompareTo puts unprotected entries first, oldest access time
-            // first, which is the order trimming deletes in.
-            FileList.Sort();
-
             lock (FileList)
             {
+                // CompareTo puts unprotected entries first, oldest access time first, which is
+                // the order trimming deletes in.
+                FileList.Sort();
+
                 long bytesSum = 0;
                 var removedFiles = new List<CacheEntry>();
                 foreach (var f in FileList)

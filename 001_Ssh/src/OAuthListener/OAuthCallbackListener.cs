@@ -61,9 +61,11 @@ namespace OAuthListener
             }
             catch (Exception e)
             {                
-                // A failure here, such as the port already being in use, is only logged at Debug
-                // level. The caller gets no exception and UrlReceived never fires.
+                // A failure here, such as the port already being in use, is logged at Debug
+                // level. The caller gets no exception; UrlReceived gets the error text, as for a
+                // failed read.
                 AppLog.GetInstance().Write(AppLog.LogLevel.Debug, "Can not start listener for Oauth, error: " + e.Message);
+                UrlReceived?.Invoke(this, "Can not start listener for Oauth, error: " + e.Message);
             }
         }
 
@@ -71,10 +73,11 @@ namespace OAuthListener
         // Callback for when a connection is accepted
         private void OnClientAccepted(IAsyncResult result)
         {
+            TcpClient client = null;
             try
             {                
                 // Accept the incoming connection
-                var client = listener.EndAcceptTcpClient(result);
+                client = listener.EndAcceptTcpClient(result);
 
                 if (client != null && client.Connected)
                 {
@@ -179,6 +182,7 @@ namespace OAuthListener
                     WriteHttpResponse(htpVersion, "", bytes.Length, " 200 OK", stream);
                     if (bytes != null && bytes.Length > 0)
                         stream.Write(bytes, 0, bytes.Length);
+                    client.Close();
 
 
                     // Continue listening
@@ -187,6 +191,7 @@ namespace OAuthListener
             }
             catch (Exception e)
             {
+                client?.Close();
                 // Dispatch authorize event                
                 UrlReceived?.Invoke(this, "Can not read listener for Oauth, error: " + e.Message);
 

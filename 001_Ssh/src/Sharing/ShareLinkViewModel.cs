@@ -81,7 +81,10 @@ namespace Sharing
                     {
                         System.Windows.Forms.Clipboard.SetText(Link);
                     }
-                    catch { }
+                    catch
+                    {
+                        ShellHelper.ShowMessage("The link could not be copied", AppInfo.ProductName(), false, true);
+                    }
 
                 },()=>!GettingLink);
             return _copyCommand;

@@ -122,7 +122,10 @@ namespace Updates2
                     {
                         Process.Start(_path, _args);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Helpers.ShellHelper.ShowMessage("Error starting the newer version: " + ex.Message, AppInfo.ProductName(), false, false);
+                    }
                 }
             }
 

@@ -30,7 +30,7 @@ namespace UploadHandling
             try
             {
                 string fileName = uploadFileName;
-                String dirs = "method=upload&ondup=overwrite&path=" + HttpUtility.UrlEncode(parentFolder.Id) + "%2f" + fileName + "&access_token=" +
+                String dirs = "method=upload&ondup=overwrite&path=" + HttpUtility.UrlEncode(parentFolder.Id) + "%2f" + HttpUtility.UrlEncode(fileName) + "&access_token=" +
                 ((BaiduAccount)parentFolder.GetTree()).GetAccessToken();
 
                 String dataUrl = "https://c.pcs.baidu.com/rest/2.0/pcs/file?" + dirs;

@@ -148,6 +148,9 @@ namespace UploadManagement
 
 		public void CancelForFolder(CacheFolder folder)
 		{
+			// A queue that was paused before stays paused afterwards.
+			bool wasPaused;
+			lock (uploads) { wasPaused = paused; }
 			try
 			{
 				// The queue is paused so the timer cannot start a matching upload while this loop
@@ -172,7 +175,7 @@ namespace UploadManagement
 			}
 			finally
 			{
-				Resume();
+				if (!wasPaused) Resume();
 			}
 		}
 

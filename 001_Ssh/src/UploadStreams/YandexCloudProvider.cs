@@ -323,11 +323,10 @@ public class YandexCloudProvider : CloudStorage2
                 System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 serializer.MaxJsonLength = int.MaxValue;
                 Dictionary<string, object> dict = serializer.Deserialize<Dictionary<string, object>>(data);
-                // total_space and used_space come from the response. For example, with 10 and 3
-                // the second setter receives 10 - 3 = 7.
-                SetUsedSpace(long.Parse(dict["total_space"].ToString()));
+                // total_space and used_space come from the response.
+                SetTotalSpace(long.Parse(dict["total_space"].ToString()));
                 long usedSpace = long.Parse(dict["used_space"].ToString());
-                SetTotalSpace(GetUsedSpace() - usedSpace);
+                SetUsedSpace(usedSpace);
 
                 // The login comes from the nested "user" object of the same response.
                 dict = dict["user"] as Dictionary<string, object>;

@@ -185,7 +185,8 @@ namespace WebDavPlugin
                         long us = 0;
                         if (node.InnerText.Length > 0)
                             us = long.Parse(node.InnerText);
-                        SetUsedSpace(GetTotalSpace() + us);
+                        SetUsedSpace(us);
+                        SetTotalSpace(GetTotalSpace() + us);
                     }
 
                     // These values are written only after the PROPFIND response has parsed, so a

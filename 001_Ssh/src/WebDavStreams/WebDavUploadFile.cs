@@ -39,7 +39,7 @@ namespace WebDavStreams
             try
             {
                 // Only the file name is escaped. parent.Id is appended as it is.
-                url = (parent.GetTree() as WebDavProviderBase).Server + parent.Id + Uri.EscapeUriString(mFileName);
+                url = (parent.GetTree() as WebDavProviderBase).Server + parent.Id + Uri.EscapeDataString(mFileName);
                 try
                 {
                     // This short authenticated probe runs before the PUT. With PreAuthenticate,

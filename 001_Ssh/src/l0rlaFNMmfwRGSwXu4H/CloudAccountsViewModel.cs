@@ -89,8 +89,10 @@ namespace l0rlaFNMmfwRGSwXu4H
 					// Wrapping the WPF main window handle lets the Windows Forms dialog be modal
 					// over it.
 					nativeWindow.AssignHandle(new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle);
-					B8xuJppllqI0S1gXc1M.AddAccountForm formAddAccount = new B8xuJppllqI0S1gXc1M.AddAccountForm();
+					// The form is disposed however the command ends.
+					using B8xuJppllqI0S1gXc1M.AddAccountForm formAddAccount = new B8xuJppllqI0S1gXc1M.AddAccountForm();
 					formAddAccount.ShowDialog(nativeWindow);
+					nativeWindow.ReleaseHandle();
 					// A cancelled dialog leaves no provider selected, and nothing is created.
 					if (string.IsNullOrEmpty(formAddAccount.GetSelectedProvider()))
 					{
@@ -132,7 +134,6 @@ namespace l0rlaFNMmfwRGSwXu4H
 						cloudAccount.DisplayName = cloudAccount.Name;
 						ViewModels.ServiceLocator2.Instance().MainViewModel().Create(cloudAccount);
 					}
-					formAddAccount.Dispose();
 				});
 			}
 			return this.addAccountCommand;

@@ -53,7 +53,21 @@ namespace CloudDownloads.Transfers
             catch
             {
                 // A failure to open the remote file or to read and start writing the first chunk
-                // is reported only as false. No completion event is raised.
+                // is reported only as false, once the streams are closed and a remote file already
+                // opened is removed. No completion event is raised.
+                try
+                {
+                    this.sourceStream.Close();
+                    if (this.targetStream != null)
+                    {
+                        this.targetStream.Close();
+                        this.targetStream = null;
+                        (this.folder.GetTree() as FtpPlugin2).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
+                    }
+                }
+                catch
+                {
+                }
                 return false;
             }
         }
@@ -217,6 +231,7 @@ namespace CloudDownloads.Transfers
                     this.targetStream = null;
                     (this.folder.GetTree() as FtpPlugin2).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
                 }
+                this.sourceStream.Close();
             }
             catch (System.Exception ex)
             {

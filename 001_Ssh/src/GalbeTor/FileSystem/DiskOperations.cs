@@ -324,9 +324,9 @@ namespace GalbeTor.FileSystem
                 }
 
                 info.Context = fileResultGuid;
-                // Create always returns ObjectNameCollision. OpenOrCreate returns it only when the
-                // name exists. In both cases the handle stays in the context.
-                if((bFileExists && (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate)) || mode == FileMode.Create)
+                // Create and OpenOrCreate return ObjectNameCollision only when the name exists. In
+                // both cases the handle stays in the context.
+                if(bFileExists && (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate || mode == FileMode.Create))
                 {
                     nResult = DokanNet.NtStatus.ObjectNameCollision;
                 }
@@ -397,10 +397,9 @@ namespace GalbeTor.FileSystem
         public DokanNet.NtStatus FindFiles(
             string fileName, out System.Collections.Generic.IList<DokanNet.FileInformation> files, DokanNet.IDokanFileInfo info)
         {
-            // The status from FindFilesWithPattern is discarded. This method returns Success with
-            // whatever list the disk produced.
-            this.FindFilesWithPattern(fileName, "*", out files, info);
-            return this.Trace("FindFiles", fileName, info, DokanNet.NtStatus.Success);
+            // The status from FindFilesWithPattern is passed on with whatever list the disk
+            // produced.
+            return this.Trace("FindFiles", fileName, info, this.FindFilesWithPattern(fileName, "*", out files, info));
         }
 
         public DokanNet.NtStatus FindFilesWithPattern(
@@ -451,7 +450,8 @@ namespace GalbeTor.FileSystem
             out long freeBytesAvailable, out long totalNumberOfBytes, out long totalNumberOfFreeBytes, DokanNet.IDokanFileInfo info)
         {
             // The out values always come from the disk. A false result is reported as Error.
-            bool bResult = this.disk.GetDiskSpace(out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
+            bool bResult = this.disk.GetDiskSpace(out totalNumberOfBytes, out freeBytesAvailable, out long usedBytes);
+            totalNumberOfFreeBytes = freeBytesAvailable;
             return this.Trace(
                 "GetDiskFreeSpace",
                 null,
