@@ -287,11 +287,73 @@ namespace GalbeTor.Tests
                     List<MountedDisk> loaded = new DiskRegistry().List.ToList();
                     Assert.Contains(loaded, d => d.Id == disk.Id && d.Account().Name == "kept");
                     Assert.DoesNotContain(loaded, d => d.MountPoint == "Q");
+
+                    // A list that cannot be read at all is taken from its backup copy.
+                    File.WriteAllText(kept.DiskList, "<CloudDisks");
+                    Assert.Contains(new DiskRegistry().List, d => d.Id == disk.Id);
                 }
                 finally
                 {
                     Registry.Remove(disk);
                 }
+            }
+        }
+
+        [Fact]
+        public void ChangingTheCacheFolderOfANewDiskKeepsTheOtherDisksCaches()
+        {
+            var disk = new MountedDisk(new Accounts.CloudAccount { Provider = "FTP" });
+            string other = Path.Combine(disk.CacheFolder, "7", "kept.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(other));
+            File.WriteAllText(other, "kept");
+            try
+            {
+                disk.CacheFolder = Path.Combine(Path.GetTempPath(), "DiskTests-" + Guid.NewGuid().ToString("N"));
+                Assert.True(File.Exists(other));
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(other), true);
+            }
+        }
+
+        /// <summary>Cancels the search at its first find and notes when it has ended.</summary>
+        private sealed class CancelAtFirstFind : CloudStorage.SearchRequest
+        {
+            public bool Ended;
+
+            public override string SearchTerm()
+            {
+                return "1";
+            }
+
+            public override void RemoteFileFound(List<Model.FsItem> items, bool finished)
+            {
+                Cancelled = true;
+                Ended = finished;
+            }
+        }
+
+        [Fact]
+        public void ASearchCancelledWithLoadedFoldersStillToSearchEnds()
+        {
+            using (var drive = new Drive())
+            {
+                Directory.CreateDirectory(drive.OnServer("a1"));
+                Directory.CreateDirectory(drive.OnServer("b1"));
+                DiskOperations ops = drive.Connect();
+                IList<FileInformation> listed;
+                Assert.Equal(NtStatus.Success, ops.FindFiles("/a1", out listed, new MockDokanFileInfo()));
+                Assert.Equal(NtStatus.Success, ops.FindFiles("/b1", out listed, new MockDokanFileInfo()));
+                CacheFolder root;
+                bool isFolder;
+                Assert.True(drive.Disk.TryGetItemFolder("/", out isFolder, out root));
+
+                var search = new CancelAtFirstFind();
+                var thread = new System.Threading.Thread(() => root.GetSource().Accept(search)) { IsBackground = true };
+                thread.Start();
+                Assert.True(thread.Join(10000));
+                Assert.True(search.Ended);
             }
         }
 

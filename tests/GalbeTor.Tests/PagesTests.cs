@@ -182,6 +182,69 @@ namespace GalbeTor.Tests
         }
 
         [Fact]
+        public void EachQueuedUploadOfAFileSendsItsOwnCopy()
+        {
+            UploadQueueManager queue = ServiceLocator2.Instance().DataService();
+            using (var server = new FtpServer())
+            {
+                MountedDisk disk = Registry.Create(FtpTests.Account(server));
+                created.Add(disk);
+                disk.CacheFolder = dir;
+                Assert.True(disk.Connect());
+                CacheFolder root;
+                bool isFolder;
+                Assert.True(disk.TryGetItemFolder("/", out isFolder, out root));
+                var page = new UploadsViewModel();
+                string source = Path.Combine(dir, "twice.txt");
+                // One upload at a time: the second starts once the first has completed.
+                queue.SetMaxConcurrentUploads(1);
+                try
+                {
+                    // A file saved twice before its upload runs is queued twice, as a cached file does.
+                    queue.Pause();
+                    File.WriteAllText(source, "first");
+                    queue.AddUpload(source, root, DateTime.UtcNow, DateTime.UtcNow, false, null);
+                    File.WriteAllText(source, "second");
+                    queue.AddUpload(source, root, DateTime.UtcNow, DateTime.UtcNow, false, null);
+                    queue.Resume();
+                    WaitFor(() => page.UploadsList.Count(u => u.FileName == "twice.txt" && u.GetState() == UploadTask.UploadState.Completed) == 2);
+                }
+                finally
+                {
+                    queue.Resume();
+                    queue.SetMaxConcurrentUploads(10);
+                }
+                Assert.Equal("second", File.ReadAllText(Path.Combine(server.Root, "twice.txt")));
+            }
+        }
+
+        [Fact]
+        public void AnUploadThatCannotStartEndsWithItsError()
+        {
+            using (var server = new FtpServer())
+            {
+                MountedDisk disk = Registry.Create(FtpTests.Account(server));
+                created.Add(disk);
+                disk.CacheFolder = dir;
+                Directory.CreateDirectory(Path.Combine(server.Root, "gone"));
+                Assert.True(disk.Connect());
+                CacheFolder gone;
+                bool isFolder;
+                Assert.True(disk.TryGetItemFolder("/gone", out isFolder, out gone));
+                Directory.Delete(Path.Combine(server.Root, "gone"));
+                string source = Path.Combine(dir, "late.txt");
+                File.WriteAllText(source, "late");
+
+                var ended = new ManualResetEvent(false);
+                Exception error = null;
+                UploadTask task = ServiceLocator2.Instance().DataService().AddUpload(source, gone, DateTime.UtcNow, DateTime.UtcNow, false, (s, e) => { error = e.Error; ended.Set(); });
+                Assert.True(ended.WaitOne(10000));
+                Assert.NotNull(error);
+                Assert.Equal(UploadTask.UploadState.Error, task.GetState());
+            }
+        }
+
+        [Fact]
         public void MovingDisksUpAndDownKeepsTheOrderAfterReload()
         {
             MountedDisk a = AddDisk("a"), b = AddDisk("b"), c = AddDisk("c");

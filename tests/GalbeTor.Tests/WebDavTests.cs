@@ -73,7 +73,7 @@ namespace GalbeTor.Tests
             {
                 Directory.CreateDirectory(Path.Combine(server.Root, "sub dir"));
                 File.WriteAllText(Path.Combine(server.Root, "sub dir", "a#b.txt"), "hello world");
-                OnConnectedDisk(server, (disk, ops) =>
+                OnConnectedDisk(server.Account(), (disk, ops) =>
                 {
                     IList<FileInformation> files;
                     Assert.Equal(NtStatus.Success, ops.FindFiles("/sub dir", out files, new MockDokanFileInfo()));
@@ -81,14 +81,14 @@ namespace GalbeTor.Tests
                     Assert.Equal("world", DiskTests.Read(ops, "/sub dir/a#b.txt", 6));
                     Assert.Equal(server.Url + "/sub%20dir/a%23b.txt", disk.GetCachedPath("X:/sub dir/a#b.txt"));
 
-                    DiskTests.Write(ops, "/new file.txt", FileMode.CreateNew, "abc");
-                    Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "new file.txt")));
+                    DiskTests.Write(ops, "/new #1 file.txt", FileMode.CreateNew, "abc");
+                    Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "new #1 file.txt")));
 
                     var folder = new MockDokanFileInfo { IsDirectory = true };
                     Assert.Equal(NtStatus.Success, ops.CreateFile("/made", DokanFileAccess.GenericRead, FileShare.ReadWrite, FileMode.CreateNew, FileOptions.None, FileAttributes.Directory, folder));
                     Assert.True(Directory.Exists(Path.Combine(server.Root, "made")));
 
-                    Assert.Equal(NtStatus.Success, ops.MoveFile("/new file.txt", "/re named.txt", false, new MockDokanFileInfo()));
+                    Assert.Equal(NtStatus.Success, ops.MoveFile("/new #1 file.txt", "/re named.txt", false, new MockDokanFileInfo()));
                     Assert.Equal(NtStatus.Success, ops.MoveFile("/re named.txt", "/made/re named.txt", false, new MockDokanFileInfo()));
                     Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "made", "re named.txt")));
 
@@ -108,7 +108,7 @@ namespace GalbeTor.Tests
         {
             using (var server = new WebDavServer())
             {
-                OnConnectedDisk(server, (disk, ops) =>
+                OnConnectedDisk(server.Account(), (disk, ops) =>
                 {
                     DiskTests.Write(ops, "/doc.txt", FileMode.CreateNew, "version 1");
                     DiskTests.Write(ops, "/doc.tmp", FileMode.CreateNew, "version 2");
@@ -125,13 +125,13 @@ namespace GalbeTor.Tests
         }
 
         /// <summary>
-        /// Runs the job on a disk for the server, connected through the Dokan stand-in; the disk
+        /// Runs the job on a disk for the account, connected through the Dokan stand-in; the disk
         /// is disconnected and taken off the disk list afterwards.
         /// </summary>
-        private static void OnConnectedDisk(WebDavServer server, Action<MountedDisk, DiskOperations> job)
+        private static void OnConnectedDisk(CloudAccount account, Action<MountedDisk, DiskOperations> job)
         {
             DiskRegistry registry = ServiceLocator2.Instance().MainViewModel();
-            MountedDisk disk = registry.Create(server.Account());
+            MountedDisk disk = registry.Create(account);
             disk.CacheFolder = Path.Combine(Path.GetTempPath(), "WebDavTests-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -144,6 +144,58 @@ namespace GalbeTor.Tests
                 registry.Remove(disk);
                 if (Directory.Exists(disk.CacheFolder))
                     Directory.Delete(disk.CacheFolder, true);
+            }
+        }
+
+        [Fact]
+        public void QuotaGivesTotalAndUsedSpaceAndTheDriveFreeSpace()
+        {
+            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port;
+            port.Stop();
+            // Answers every request with an empty root holding 700 bytes free and 300 used.
+            var http = new HttpListener();
+            http.Prefixes.Add(url + "/");
+            http.Start();
+            byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><D:multistatus xmlns:D=\"DAV:\"><D:response><D:href>/</D:href><D:propstat><D:prop>" +
+                "<D:resourcetype><D:collection/></D:resourcetype><D:quota-available-bytes>700</D:quota-available-bytes><D:quota-used-bytes>300</D:quota-used-bytes>" +
+                "</D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response></D:multistatus>");
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = http.GetContext();
+                        context.Response.StatusCode = 207;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                var account = new CloudAccount { Provider = "WebDav", Name = "quota" };
+                account.SetSetting("WebDav.Login", CryptoAndJsonHelper.Encrypt("user"), false);
+                account.SetSetting("WebDav.Password", CryptoAndJsonHelper.Encrypt("secret"), false);
+                account.SetSetting("WebDav.Server", CryptoAndJsonHelper.Encrypt(url), false);
+                var provider = (WebDavProviderBase)new ProviderRegistry().GetProvider("WebDav");
+                Assert.True(provider.Authenticate(account));
+                Assert.Equal(new[] { 1000L, 300L }, new[] { provider.GetTotalSpace(), provider.GetUsedSpace() });
+                OnConnectedDisk(account, (disk, ops) =>
+                {
+                    long free, total, totalFree;
+                    Assert.Equal(NtStatus.Success, ops.GetDiskFreeSpace(out free, out total, out totalFree, new MockDokanFileInfo()));
+                    Assert.Equal(new[] { 700L, 1000L, 700L }, new[] { free, total, totalFree });
+                });
+            }
+            finally
+            {
+                http.Close();
             }
         }
 
