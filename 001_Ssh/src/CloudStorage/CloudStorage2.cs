@@ -307,9 +307,9 @@ namespace CloudStorage
                     }
 
                     // The slot is freed under the stack's lock together with the SearchFinish call
-                    // below, so that call can start a new worker in its place and the wait loop never
-                    // sees neither folders nor workers in between. A folder that never became ready
-                    // is skipped, and its subtree is not searched.
+                    // below, so that call can start a new worker in its place and the wait loop
+                    // never sees an empty stack and no worker while folders are still on their way.
+                    // A folder that never became ready is skipped, and its subtree is not searched.
                     if (searchHandler.Cancelled) { lock (pending) { searchthreads--; } return; }
 
                     if (finished)

@@ -378,8 +378,8 @@ namespace DiskMounting
         {
             CacheFolder folder = this.fileSystem.GetFolder(Path.GetDirectoryName(path));
             string fileName = Path.GetFileName(path);
-            // A true result here means a child with that name was deleted from the parent folder.
-            // It is not just a check for existence.
+            // A true result here means the parent folder has a child folder of that name, made by
+            // DeleteChildByName when missing. It is not just a check for existence.
             return ((folder != null) && folder.DeleteChildByName(fileName));
         }
 
