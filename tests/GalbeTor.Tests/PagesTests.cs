@@ -139,16 +139,23 @@ namespace GalbeTor.Tests
             ops.CloseFile(path, info);
         }
 
+        /// <summary>A disk for the server in the app's disk list, cached in this test's folder, connected.</summary>
+        private MountedDisk ConnectedDisk(FtpServer server)
+        {
+            MountedDisk disk = Registry.Create(FtpTests.Account(server));
+            created.Add(disk);
+            disk.CacheFolder = dir;
+            Assert.True(disk.Connect());
+            return disk;
+        }
+
         [Fact]
         public void ClearCompletedRemovesOnlyCompletedUploads()
         {
             UploadQueueManager queue = ServiceLocator2.Instance().DataService();
             using (var server = new FtpServer())
             {
-                MountedDisk disk = Registry.Create(FtpTests.Account(server));
-                created.Add(disk);
-                disk.CacheFolder = dir;
-                Assert.True(disk.Connect());
+                MountedDisk disk = ConnectedDisk(server);
                 var page = new UploadsViewModel();
                 Func<string, UploadTask> upload = name => page.UploadsList.ToList().FirstOrDefault(u => u.FileName == name);
                 try
@@ -187,10 +194,7 @@ namespace GalbeTor.Tests
             UploadQueueManager queue = ServiceLocator2.Instance().DataService();
             using (var server = new FtpServer())
             {
-                MountedDisk disk = Registry.Create(FtpTests.Account(server));
-                created.Add(disk);
-                disk.CacheFolder = dir;
-                Assert.True(disk.Connect());
+                MountedDisk disk = ConnectedDisk(server);
                 CacheFolder root;
                 bool isFolder;
                 Assert.True(disk.TryGetItemFolder("/", out isFolder, out root));
@@ -223,11 +227,8 @@ namespace GalbeTor.Tests
         {
             using (var server = new FtpServer())
             {
-                MountedDisk disk = Registry.Create(FtpTests.Account(server));
-                created.Add(disk);
-                disk.CacheFolder = dir;
                 Directory.CreateDirectory(Path.Combine(server.Root, "gone"));
-                Assert.True(disk.Connect());
+                MountedDisk disk = ConnectedDisk(server);
                 CacheFolder gone;
                 bool isFolder;
                 Assert.True(disk.TryGetItemFolder("/gone", out isFolder, out gone));
