@@ -43,6 +43,13 @@ namespace GalbeTor.Tests
             get { return ServiceLocator2.Instance().MainViewModel(); }
         }
 
+        static PagesTests()
+        {
+            // The upload queue's timer stops when the test domain unloads, so that no timer is
+            // due while the runtime stops its timer thread.
+            AppDomain.CurrentDomain.DomainUnload += delegate { ServiceLocator2.Instance().DataService().StopPolling(); };
+        }
+
         public PagesTests()
         {
             Directory.CreateDirectory(dir);
