@@ -28,10 +28,7 @@ namespace GalbeTor.Tests
         {
             Root = Path.Combine(Path.GetTempPath(), "webdav-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             Url = "http://127.0.0.1:" + port;
             // No directory cache, so files the tests put into Root show at once.
             var info = new ProcessStartInfo("rclone",
@@ -65,6 +62,16 @@ namespace GalbeTor.Tests
                     Thread.Sleep(100);
                 }
             }
+        }
+
+        /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         /// <summary>

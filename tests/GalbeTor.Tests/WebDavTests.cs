@@ -150,10 +150,7 @@ namespace GalbeTor.Tests
         [Fact]
         public void QuotaGivesTotalAndUsedSpaceAndTheDriveFreeSpace()
         {
-            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port;
-            port.Stop();
+            string url = "http://127.0.0.1:" + WebDavServer.FreePort();
             // Answers every request with an empty root holding 700 bytes free and 300 used.
             var http = new HttpListener();
             http.Prefixes.Add(url + "/");
