@@ -8,7 +8,7 @@ namespace GalbeTor
 
     using ErrorReporting;
 
-    using tIkghBNRYdMJVceGRXn;
+    using AppShell;
 
     using FileTransferApp;
 
@@ -155,7 +155,7 @@ namespace GalbeTor
 
         protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
         {
-            (Current.MainWindow as tIkghBNRYdMJVceGRXn.MainWindow).SetShuttingDown(true);
+            (Current.MainWindow as AppShell.MainWindow).SetShuttingDown(true);
             base.OnSessionEnding(e);
         }
 

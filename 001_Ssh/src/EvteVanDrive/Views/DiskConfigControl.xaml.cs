@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using V5phvSN5BTqQ4ODkx40;
 
-namespace oGHdD8NNl40Z9do29b9
+namespace EvteVanDrive.Views
 {
     public partial class DiskConfigControl : UserControl
     {

@@ -3,7 +3,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace shnDf6NZLvc92RhvASa
+namespace EvteVanDrive.Views
 {
     public partial class DiskConfigWindow : MetroWindow
     {

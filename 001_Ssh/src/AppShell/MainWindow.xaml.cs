@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using Application;
-using AppShell;
 using DiskMounting;
 using FileTransferApp;
 using Helpers;
@@ -16,7 +15,7 @@ using o1v2dUd8ljRErgQ54ga;
 using ViewModels;
 using Localization;
 
-namespace tIkghBNRYdMJVceGRXn
+namespace AppShell
 {
 
     public partial class MainWindow : MetroWindow
