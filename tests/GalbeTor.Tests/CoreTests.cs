@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.IO;
 using CustomCollections;
 using FileTransferApp;
-using IetRYKCZXg8T9qVL0HK;
 using Logging2;
 using Native;
 using Utilities;

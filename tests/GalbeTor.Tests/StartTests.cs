@@ -1,8 +1,7 @@
 using System;
 using System.Threading;
-using SGl744XXbxadqSFWnJL;
-using VmCGSpdjOJFuJlQDgR7;
-using yhmjNrdXCmnt4nSnn11;
+using LoginDialogs;
+using SingleInstance;
 using Xunit;
 using Forms = System.Windows.Forms;
 

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using ViewModels;
 
-namespace B8xuJppllqI0S1gXc1M
+namespace AccountForms
 {
     /// <summary>
     /// Lists the provider keys the provider registry finds. After the dialog closes,

@@ -11,7 +11,7 @@ using Application;
 using DiskMounting;
 using FileTransferApp;
 using Helpers;
-using o1v2dUd8ljRErgQ54ga;
+using Tray;
 using ViewModels;
 using Localization;
 

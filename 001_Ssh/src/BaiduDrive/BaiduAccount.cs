@@ -13,7 +13,7 @@ using BaiduCloud;
 using BaiduPan.Files;
 using Logging2;
 using PyCn5xXRXQtoRU5NtuI;
-using SGl744XXbxadqSFWnJL;
+using LoginDialogs;
 using CLwXwGX2seafIlsxdS0;
 using UXaM5PXgOb4012JHR8Z;
 using Nrqne1pnKQ3GDWs1qGw;

@@ -3,7 +3,7 @@ using GalaSoft.MvvmLight.Threading;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
 using AppShell;
-using l0rlaFNMmfwRGSwXu4H;
+using CloudDriveViewModels;
 using Uploads;
 using Settings;
 using AboutViewModels;

@@ -386,7 +386,7 @@ namespace CloudDriveViewModels
 		{
 			// The rename dialog is driven through the message bus. The alias is re-raised and
 			// saved right after, so the send is expected to finish the edit before it returns.
-			WindowManager.MessageBus.ShowWindowByViewModel(new V5phvSN5BTqQ4ODkx40.CacheViewModel(this.disk), null);
+			WindowManager.MessageBus.ShowWindowByViewModel(new ViewModels.CacheViewModel(this.disk), null);
 			base.RaisePropertyChanged("CloudAccountAlias");
 			ViewModels.ServiceLocator2.Instance().MainViewModel().Save();
 		}

@@ -15,7 +15,7 @@ using Files;
 using MhmFUWZNA0cXeWjfs1T;
 using eieLN7Zl50qsVw2wHFN;
 using gMMgHMZRr19dFpT55qd;
-using jvlEkWXO30gu2FvA4f2;
+using WebDavStreams;
 
 namespace CloudResumableUploads
 {

@@ -1,7 +1,4 @@
 using Application;
-using IetRYKCZXg8T9qVL0HK;
-using JMVgF7Chnpb0DxlLdil;
-using KDX0QRCXuaLULJvLxb4;
 using System;
 using System.Globalization;
 namespace FileTransferApp

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Xml;
-using JMVgF7Chnpb0DxlLdil;
-using KDX0QRCXuaLULJvLxb4;
 
-namespace JMVgF7Chnpb0DxlLdil
+namespace FileTransferApp
 {
     /// <summary>
     /// Asks for the value of a setting that was never set; a handler fills Value with the default.
@@ -23,17 +21,11 @@ namespace JMVgF7Chnpb0DxlLdil
 
         public object Value { get; set; }
     }
-}
 
-namespace KDX0QRCXuaLULJvLxb4
-{
     public class SettingChangedArgs : EventArgs
     {
     }
-}
 
-namespace IetRYKCZXg8T9qVL0HK
-{
     /// <summary>
     /// Named values kept as text in an XML file. The file is read once on construction and
     /// written by Save. A value never set comes from the SettingRequested handlers and is not

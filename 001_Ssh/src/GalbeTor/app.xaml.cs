@@ -16,7 +16,7 @@ namespace GalbeTor
 
     using Application;
 
-    using VmCGSpdjOJFuJlQDgR7;
+    using SingleInstance;
 
     using Localization;
 
@@ -28,13 +28,11 @@ namespace GalbeTor
 
     using GalaSoft.MvvmLight.Threading;
 
-    using SGl744XXbxadqSFWnJL;
+    using LoginDialogs;
 
     using Bootstrap;
 
     using Licensing2;
-
-    using yhmjNrdXCmnt4nSnn11;
 
     using GalaSoft.MvvmLight.Messaging;
 

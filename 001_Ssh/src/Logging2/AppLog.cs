@@ -3,8 +3,7 @@ using System.IO;
 using Application;
 using FileTransferApp;
 using Localization;
-using IetRYKCZXg8T9qVL0HK;
-using o1v2dUd8ljRErgQ54ga;
+using Tray;
 
 namespace Logging2
 {

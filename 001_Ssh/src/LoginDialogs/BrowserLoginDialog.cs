@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace SGl744XXbxadqSFWnJL
+namespace LoginDialogs
 {
     /// <summary>
     /// WinForms prompts; they need no WPF window, so they can open before the main window exists.

@@ -1,6 +1,6 @@
 using System;
 
-namespace yhmjNrdXCmnt4nSnn11
+namespace SingleInstance
 {
     /// <summary>
     /// Carries one message, such as the argument a later launch hands to the first instance.

@@ -3,9 +3,8 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
-using yhmjNrdXCmnt4nSnn11;
 
-namespace VmCGSpdjOJFuJlQDgR7
+namespace SingleInstance
 {
     /// <summary>
     /// One instance per GUID: a named mutex tells whether this is the first instance, and a named

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using Application;
 using Helpers;
 
-namespace o1v2dUd8ljRErgQ54ga
+namespace Tray
 {
     /// <summary>
     /// The notification-area icon: shown while the main window is hidden in the tray; a double

@@ -10,7 +10,7 @@ namespace UploadHandling
     /// Streams a file to the parent folder as a single multipart POST. ondup=overwrite makes an
     /// upload replace a remote file of the same name.
     /// </summary>
-    class StreamUploadTask : jvlEkWXO30gu2FvA4f2.UploadStreamBase
+    class StreamUploadTask : WebDavStreams.UploadStreamBase
     {
         Folders.FolderEntry parentFolder;
         string boundary;

@@ -5,7 +5,7 @@ using DiskMounting;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 
-namespace V5phvSN5BTqQ4ODkx40
+namespace ViewModels
 {
     /// <summary>
     /// View model of the disk settings dialog. Every setter writes straight through to the disk;

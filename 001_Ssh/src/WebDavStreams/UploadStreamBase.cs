@@ -6,7 +6,7 @@ using System.Threading;
 using Downloads;
 using Transfers;
 
-namespace jvlEkWXO30gu2FvA4f2
+namespace WebDavStreams
 {
     /// <summary>
     /// Upload sent as the body of one HTTP request. PrepareUpload opens the request and its stream

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.IO;
 using Folders;
-using jvlEkWXO30gu2FvA4f2;
 using WebDavPlugin;
 
 namespace WebDavStreams

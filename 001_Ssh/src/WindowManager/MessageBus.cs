@@ -17,7 +17,7 @@ namespace WindowManager
             { typeof(CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel), typeof(CXmWjUN7pTROcb0U9tL.BuyLicenseWindow) },
             { typeof(Updates2.UpdateDownloadViewModel), typeof(Updates2.UpdateDownloadWindow) },
             { typeof(Sharing.ShareLinkViewModel), typeof(Sharing.ShareLinkWindow) },
-            { typeof(V5phvSN5BTqQ4ODkx40.CacheViewModel), typeof(EvteVanDrive.Views.DiskConfigWindow) }
+            { typeof(ViewModels.CacheViewModel), typeof(EvteVanDrive.Views.DiskConfigWindow) }
         };
 
         /// <summary>

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using V5phvSN5BTqQ4ODkx40;
+using ViewModels;
 
 namespace EvteVanDrive.Views
 {

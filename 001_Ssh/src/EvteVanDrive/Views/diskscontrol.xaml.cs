@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using l0rlaFNMmfwRGSwXu4H;
+using CloudDriveViewModels;
 
 namespace EvteVanDrive.Views
 {

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using System.Windows.Interop;
 using CustomCollections;
 
-namespace l0rlaFNMmfwRGSwXu4H
+namespace CloudDriveViewModels
 {
 	/// <summary>
 	/// View model for the account list; it keeps one CloudDriveViewModel per disk in the disk
@@ -90,7 +90,7 @@ namespace l0rlaFNMmfwRGSwXu4H
 					// over it.
 					nativeWindow.AssignHandle(new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle);
 					// The form is disposed however the command ends.
-					using B8xuJppllqI0S1gXc1M.AddAccountForm formAddAccount = new B8xuJppllqI0S1gXc1M.AddAccountForm();
+					using AccountForms.AddAccountForm formAddAccount = new AccountForms.AddAccountForm();
 					formAddAccount.ShowDialog(nativeWindow);
 					nativeWindow.ReleaseHandle();
 					// A cancelled dialog leaves no provider selected, and nothing is created.
