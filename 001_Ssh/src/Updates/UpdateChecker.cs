@@ -125,9 +125,9 @@ namespace Updates
                             return;
                         }
 
-                        Updates2.UpdateDownloadViewModel manager = new Updates2.UpdateDownloadViewModel(
+                        UpdateDownloadViewModel viewModel = new UpdateDownloadViewModel(
                             this.UpdateUrl(), "");
-                        WindowManager.MessageBus.ShowWindowByViewModel(manager, null);
+                        WindowManager.MessageBus.ShowWindowByViewModel(viewModel, null);
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace WindowManager
         {
             { typeof(ErrorReporting.ErrorReportViewModel), typeof(ErrorReporting.ErrorReportWindow) },
             { typeof(CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel), typeof(CXmWjUN7pTROcb0U9tL.BuyLicenseWindow) },
-            { typeof(Updates2.UpdateDownloadViewModel), typeof(Updates2.UpdateDownloadWindow) },
+            { typeof(Updates.UpdateDownloadViewModel), typeof(Updates.UpdateDownloadWindow) },
             { typeof(Sharing.ShareLinkViewModel), typeof(Sharing.ShareLinkWindow) },
             { typeof(ViewModels.CacheViewModel), typeof(EvteVanDrive.Views.DiskConfigWindow) }
         };

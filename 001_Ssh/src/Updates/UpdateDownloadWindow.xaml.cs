@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace Updates2
+namespace Updates
 {
     public partial class UpdateDownloadWindow : Window
     {

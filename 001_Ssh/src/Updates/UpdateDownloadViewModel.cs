@@ -9,7 +9,7 @@ using Application;
 using WindowManager;
 using FileTransferApp;
 
-namespace Updates2
+namespace Updates
 {
     public class UpdateDownloadViewModel : ViewModelBase
     {
