@@ -36,7 +36,7 @@ namespace GalbeTor
 
     using GalaSoft.MvvmLight.Messaging;
 
-    public partial class App2: System.Windows.Application
+    public partial class GalbeTorApp: System.Windows.Application
     {
         /// <summary>
         /// One fixed GUID names the single-instance channel, so every launch of this build competes
@@ -52,10 +52,10 @@ namespace GalbeTor
         private static bool isReporting = false;
 
         /// <summary>
-        /// A static constructor runs once, before App2 is first used, so these process-wide
+        /// A static constructor runs once, before GalbeTorApp is first used, so these process-wide
         /// settings exist before any window opens or any web request is made.
         /// </summary>
-        static App2()
+        static GalbeTorApp()
         {
             DispatcherHelper.Initialize();
             System.Windows.Forms.Application.EnableVisualStyles();
