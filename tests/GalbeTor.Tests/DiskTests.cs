@@ -26,7 +26,7 @@ namespace GalbeTor.Tests
     {
         private static DiskRegistry Registry
         {
-            get { return ServiceLocator2.Instance().MainViewModel(); }
+            get { return AppServices.Instance().GetDiskRegistry(); }
         }
 
         /// <summary>Keeps Disks.xml (and its backup copy) and writes them back on Dispose.</summary>

@@ -38,7 +38,7 @@ namespace GalbeTor.Tests
                 key.SetValue("", "GalbeTorTestPlayer");
             using (var key = Registry.ClassesRoot.CreateSubKey(@"GalbeTorTestPlayer\shell\open\command"))
                 key.SetValue("", "\"" + player + "\" \"%1\"");
-            DiskRegistry registry = ServiceLocator2.Instance().MainViewModel();
+            DiskRegistry registry = AppServices.Instance().GetDiskRegistry();
             using (var server = new WebDavServer())
             {
                 File.WriteAllText(Path.Combine(server.Root, "clip.mp4"), "video");

@@ -120,7 +120,7 @@ namespace GalbeTor.Tests
             LicenseManager.Activated += onActivated;
             try
             {
-                ServiceLocator2.Instance().Initialize();
+                AppServices.Instance().Initialize();
                 Assert.True(checkedVersion.Wait(30000));
                 Assert.True(checkedLicence.Wait(30000));
             }
@@ -130,7 +130,7 @@ namespace GalbeTor.Tests
                 LicenseManager.Activated -= onActivated;
             }
             Assert.Contains("CONNECT " + new Uri(AppInfo.VersionCheckUrl()).Host + ":443", refusing.Requests[0]);
-            Assert.False(ServiceLocator2.Instance().NavigationService().HasUpdate());
+            Assert.False(AppServices.Instance().GetUpdateChecker().HasUpdate());
         }
 
         /// <summary>

@@ -38,14 +38,14 @@ namespace GalbeTor.Tests
 
         private static DiskRegistry Registry
         {
-            get { return ServiceLocator2.Instance().MainViewModel(); }
+            get { return AppServices.Instance().GetDiskRegistry(); }
         }
 
         static PagesTests()
         {
             // The upload queue's timer stops when the test domain unloads, so that no timer is
             // due while the runtime stops its timer thread.
-            AppDomain.CurrentDomain.DomainUnload += delegate { ServiceLocator2.Instance().DataService().StopPolling(); };
+            AppDomain.CurrentDomain.DomainUnload += delegate { AppServices.Instance().GetUploadQueue().StopPolling(); };
         }
 
         public PagesTests()
@@ -157,7 +157,7 @@ namespace GalbeTor.Tests
         [Fact]
         public void ClearCompletedRemovesOnlyCompletedUploads()
         {
-            UploadQueueManager queue = ServiceLocator2.Instance().DataService();
+            UploadQueueManager queue = AppServices.Instance().GetUploadQueue();
             using (var server = new FtpServer())
             {
                 MountedDisk disk = ConnectedDisk(server);
@@ -196,7 +196,7 @@ namespace GalbeTor.Tests
         [Fact]
         public void EachQueuedUploadOfAFileSendsItsOwnCopy()
         {
-            UploadQueueManager queue = ServiceLocator2.Instance().DataService();
+            UploadQueueManager queue = AppServices.Instance().GetUploadQueue();
             using (var server = new FtpServer())
             {
                 MountedDisk disk = ConnectedDisk(server);
@@ -243,7 +243,7 @@ namespace GalbeTor.Tests
 
                 var ended = new ManualResetEvent(false);
                 Exception error = null;
-                UploadTask task = ServiceLocator2.Instance().DataService().AddUpload(source, gone, DateTime.UtcNow, DateTime.UtcNow, false, (s, e) => { error = e.Error; ended.Set(); });
+                UploadTask task = AppServices.Instance().GetUploadQueue().AddUpload(source, gone, DateTime.UtcNow, DateTime.UtcNow, false, (s, e) => { error = e.Error; ended.Set(); });
                 Assert.True(ended.WaitOne(10000));
                 Assert.NotNull(error);
                 Assert.Equal(UploadTask.UploadState.Error, task.GetState());
@@ -340,7 +340,7 @@ namespace GalbeTor.Tests
         [Fact]
         public void AddAccountFormListsTheProvidersAndReturnsTheChosenOne()
         {
-            List<string> providers = ServiceLocator2.Instance().GetProviders().GetProviderNames();
+            List<string> providers = AppServices.Instance().GetProviders().GetProviderNames();
             using (var form = new AddAccountForm())
             {
                 ListBox list = form.Controls.OfType<ListBox>().Single();

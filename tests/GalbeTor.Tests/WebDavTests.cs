@@ -130,7 +130,7 @@ namespace GalbeTor.Tests
         /// </summary>
         private static void OnConnectedDisk(CloudAccount account, Action<MountedDisk, DiskOperations> job)
         {
-            DiskRegistry registry = ServiceLocator2.Instance().MainViewModel();
+            DiskRegistry registry = AppServices.Instance().GetDiskRegistry();
             MountedDisk disk = registry.Create(account);
             disk.CacheFolder = Path.Combine(Path.GetTempPath(), "WebDavTests-" + Guid.NewGuid().ToString("N"));
             try

@@ -48,7 +48,7 @@ namespace AboutViewModels
 			{
 				// Asked live on every read; bindings change only when RefreshVersionState is
 				// called.
-				return ViewModels.ServiceLocator2.Instance().NavigationService().HasUpdate();
+				return ViewModels.AppServices.Instance().GetUpdateChecker().HasUpdate();
 			}
 		}
 

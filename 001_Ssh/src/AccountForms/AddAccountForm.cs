@@ -20,7 +20,7 @@ namespace AccountForms
         public AddAccountForm()
         {
             this.InitializeComponent();
-            foreach (string name in ServiceLocator2.Instance().GetProviders().GetProviderNames())
+            foreach (string name in AppServices.Instance().GetProviders().GetProviderNames())
             {
                 this.listBoxProviders.Items.Add(name);
             }

@@ -51,7 +51,7 @@ namespace AppShell
                                               // Home clicks make OnActivated run several times per
                                               // activation.
                                               LicenseManager.Activated += OnActivated;
-                                              ServiceLocator2.Instance().Initialize();
+                                              AppServices.Instance().Initialize();
                                           }));
             }
         }

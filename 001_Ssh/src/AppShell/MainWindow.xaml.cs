@@ -46,14 +46,14 @@ namespace AppShell
         {
             if (!this.IsShuttingDown)
             {
-                if (ServiceLocator2.Instance().MainViewModel().List.Count(d => d.State() == MountedDisk.DiskState.Connected) > 0)
+                if (AppServices.Instance().GetDiskRegistry().List.Count(d => d.State() == MountedDisk.DiskState.Connected) > 0)
                 {
                     e.Cancel = !ShellHelper.ShowMessage(Localizer.Instance.GetResource("EXITSURE"), AppInfo.ProductName(), true, true);
                 }
             }
             // Runs even during shutdown, so pending transfers can still cancel the close; skipped
             // if the user already declined above.
-            if (!e.Cancel && ServiceLocator2.Instance().DataService().CountActive() > 0)
+            if (!e.Cancel && AppServices.Instance().GetUploadQueue().CountActive() > 0)
             {
                 // Shows the uploads page and restores the window before asking, so the prompt
                 // appears over a visible window rather than from the tray.
@@ -67,7 +67,7 @@ namespace AppShell
             // written.
             if (!e.Cancel)
             {
-                ServiceLocator2.Instance().Shutdown();
+                AppServices.Instance().Shutdown();
             }
 
         }

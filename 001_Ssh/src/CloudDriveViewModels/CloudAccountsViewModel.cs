@@ -28,7 +28,7 @@ namespace CloudDriveViewModels
 			// The list is filled before the handler is attached, so disks added in between would
 			// not be seen until the next reload.
 			this.ReloadDisks();
-			((INotifyCollectionChanged)ViewModels.ServiceLocator2.Instance().MainViewModel().List).CollectionChanged += this.OnDisksCollectionChanged;
+			((INotifyCollectionChanged)ViewModels.AppServices.Instance().GetDiskRegistry().List).CollectionChanged += this.OnDisksCollectionChanged;
 		}
 
 		private void ReloadDisks()
@@ -36,7 +36,7 @@ namespace CloudDriveViewModels
 			lock (DisksList)
 			{
 				this.DisksList.Clear();
-				foreach (DiskMounting.MountedDisk disk in ViewModels.ServiceLocator2.Instance().MainViewModel().List)
+				foreach (DiskMounting.MountedDisk disk in ViewModels.AppServices.Instance().GetDiskRegistry().List)
 				{
 					CloudDriveViewModels.CloudDriveViewModel cloudDriveViewModel = new CloudDriveViewModels.CloudDriveViewModel(disk);
 					this.DisksList.Add(cloudDriveViewModel);
@@ -105,11 +105,11 @@ namespace CloudDriveViewModels
 						// Free edition: the 3-account cap is checked first; if the selected
 						// provider is already in use, the per-provider notice replaces the cap
 						// notice.
-						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count >= 3)
+						if (ViewModels.AppServices.Instance().GetDiskRegistry().List.Count >= 3)
 						{
 							proNotice = new CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel(Localization.Localizer.Instance.GetResource("ADDMOREACCOUNTSPRO"));
 						}
-						if (ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count((DiskMounting.MountedDisk d) => d.Account().Provider == formAddAccount.GetSelectedProvider()) >= 1)
+						if (ViewModels.AppServices.Instance().GetDiskRegistry().List.Count((DiskMounting.MountedDisk d) => d.Account().Provider == formAddAccount.GetSelectedProvider()) >= 1)
 						{
 							proNotice = new CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel(Localization.Localizer.Instance.GetFormattedResource("ADDACCOUNTSPRO", new object[]
 							{
@@ -123,7 +123,7 @@ namespace CloudDriveViewModels
 						}
 					}
 					// CreateAccount returning null is treated as a failed or abandoned sign-in.
-					cloudAccount = ViewModels.ServiceLocator2.Instance().GetProviders().GetProvider(formAddAccount.GetSelectedProvider()).CreateAccount();
+					cloudAccount = ViewModels.AppServices.Instance().GetProviders().GetProvider(formAddAccount.GetSelectedProvider()).CreateAccount();
 					if (cloudAccount == null)
 					{
 						System.Windows.MessageBox.Show(Localization.Localizer.Instance.GetResource("ERRORADDINGACCOUNT"));
@@ -132,7 +132,7 @@ namespace CloudDriveViewModels
 					{
 						// The alias starts out as the account name and can be renamed later.
 						cloudAccount.DisplayName = cloudAccount.Name;
-						ViewModels.ServiceLocator2.Instance().MainViewModel().Create(cloudAccount);
+						ViewModels.AppServices.Instance().GetDiskRegistry().Create(cloudAccount);
 					}
 				});
 			}

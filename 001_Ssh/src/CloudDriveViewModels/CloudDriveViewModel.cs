@@ -183,7 +183,7 @@ namespace CloudDriveViewModels
 		{
 			get
 			{
-				return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveUp(this.disk);
+				return ViewModels.AppServices.Instance().GetDiskRegistry().CanMoveUp(this.disk);
 			}
 		}
 
@@ -191,7 +191,7 @@ namespace CloudDriveViewModels
 		{
 			get
 			{
-				return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveDown(this.disk);
+				return ViewModels.AppServices.Instance().GetDiskRegistry().CanMoveDown(this.disk);
 			}
 		}
 
@@ -339,7 +339,7 @@ namespace CloudDriveViewModels
 					return;
 				}
 			}
-			else if (!Licensing2.LicenseManager.IsActivated() && ViewModels.ServiceLocator2.Instance().MainViewModel().List.Count > 3)
+			else if (!Licensing2.LicenseManager.IsActivated() && ViewModels.AppServices.Instance().GetDiskRegistry().List.Count > 3)
 			{
 				CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel proNotice = new CXmWjUN7pTROcb0U9tL.BuyLicenseViewModel(Localizer.Instance.GetResource("PRODISKSLIMIT"));
 				WindowManager.MessageBus.ShowWindowByViewModel(proNotice, null);
@@ -352,7 +352,7 @@ namespace CloudDriveViewModels
 		{
 			if (Helpers.ShellHelper.ShowMessage(Localizer.Instance.GetResource("REMOVESURE"), AppInfo.ProductName(), true, true))
 			{
-				ViewModels.ServiceLocator2.Instance().MainViewModel().Remove(this.disk);
+				ViewModels.AppServices.Instance().GetDiskRegistry().Remove(this.disk);
 				base.RaisePropertyChanged("DownButtonVisible");
 				base.RaisePropertyChanged("UpButtonVisible");
 			}
@@ -360,26 +360,26 @@ namespace CloudDriveViewModels
 
 		private void ExecuteMoveDown()
 		{
-			ViewModels.ServiceLocator2.Instance().MainViewModel().MoveDown(this.disk);
+			ViewModels.AppServices.Instance().GetDiskRegistry().MoveDown(this.disk);
 			base.RaisePropertyChanged("DownButtonVisible");
 			base.RaisePropertyChanged("UpButtonVisible");
 		}
 
 		private bool CanExecuteMoveDown()
 		{
-			return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveDown(this.disk);
+			return ViewModels.AppServices.Instance().GetDiskRegistry().CanMoveDown(this.disk);
 		}
 
 		private void ExecuteMoveUp()
 		{
-			ViewModels.ServiceLocator2.Instance().MainViewModel().MoveUp(this.disk);
+			ViewModels.AppServices.Instance().GetDiskRegistry().MoveUp(this.disk);
 			base.RaisePropertyChanged("DownButtonVisible");
 			base.RaisePropertyChanged("UpButtonVisible");
 		}
 
 		private bool CanExecuteMoveUp()
 		{
-			return ViewModels.ServiceLocator2.Instance().MainViewModel().CanMoveUp(this.disk);
+			return ViewModels.AppServices.Instance().GetDiskRegistry().CanMoveUp(this.disk);
 		}
 
 		private void ExecuteRename()
@@ -388,7 +388,7 @@ namespace CloudDriveViewModels
 			// saved right after, so the send is expected to finish the edit before it returns.
 			WindowManager.MessageBus.ShowWindowByViewModel(new ViewModels.CacheViewModel(this.disk), null);
 			base.RaisePropertyChanged("CloudAccountAlias");
-			ViewModels.ServiceLocator2.Instance().MainViewModel().Save();
+			ViewModels.AppServices.Instance().GetDiskRegistry().Save();
 		}
 
 		private void ExecuteOpenExplorer()

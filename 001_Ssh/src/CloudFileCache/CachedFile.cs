@@ -204,7 +204,7 @@ namespace CloudFileCache
             {
                 // The calls at the start and in finally bracket the whole delete, and the closing
                 // call also runs if the delete throws.
-                ServiceLocator2.Instance().DataService().Pause();
+                AppServices.Instance().GetUploadQueue().Pause();
                 this.modified = false;
                 this.deleted = true;
                 this.CancelUpload();
@@ -226,7 +226,7 @@ namespace CloudFileCache
             }
             finally
             {
-                ServiceLocator2.Instance().DataService().Resume();
+                AppServices.Instance().GetUploadQueue().Resume();
             }
         }
 
@@ -838,7 +838,7 @@ namespace CloudFileCache
                         this.download = null;
                         return false;
                     }
-                    ServiceLocator2.Instance().DialogService().BeginLoad();
+                    AppServices.Instance().GetBusyStateMonitor().BeginLoad();
                 }
                 catch
                 {
@@ -873,7 +873,7 @@ namespace CloudFileCache
 
         private void OnDownloadCompleted(object a, AsyncCompletedEventArgs b)
         {
-            ServiceLocator2.Instance().DialogService().EndLoad();
+            AppServices.Instance().GetBusyStateMonitor().EndLoad();
             if (b.Error == null && !b.Cancelled)
             {
                 this.fullyCached = true;
@@ -942,7 +942,7 @@ namespace CloudFileCache
 
         private void StartUpload()
         {
-            this.upload = ServiceLocator2.Instance().DataService().AddUpload(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
+            this.upload = AppServices.Instance().GetUploadQueue().AddUpload(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
         }
 
         private void DeleteLocalFile()

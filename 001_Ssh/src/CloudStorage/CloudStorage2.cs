@@ -445,7 +445,7 @@ namespace CloudStorage
                     if (result = Authenticate(a))
                     {
                         result = Initialize();
-                        ServiceLocator2.Instance().MainViewModel().Save();
+                        AppServices.Instance().GetDiskRegistry().Save();
                     }
 
                     if (result)

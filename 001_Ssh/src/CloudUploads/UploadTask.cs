@@ -333,7 +333,7 @@ namespace CloudUploads
 
 		private void OnUploadCompleted(object sender, AsyncCompletedEventArgs e)
 		{
-			ServiceLocator2.Instance().DialogService().EndSave();
+			AppServices.Instance().GetBusyStateMonitor().EndSave();
 
 			if (speedTimer != null)
 			{
@@ -459,7 +459,7 @@ namespace CloudUploads
 							// Only a started transfer gets a speed timer and a transfer-monitor
 							// entry. Both are released again in OnUploadCompleted.
 							speedTimer = new System.Threading.Timer(OnSpeedTimer, null, 333, 333);
-							ServiceLocator2.Instance().DialogService().BeginSave();
+							AppServices.Instance().GetBusyStateMonitor().BeginSave();
 						}
 						else
 						{

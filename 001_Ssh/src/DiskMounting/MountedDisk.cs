@@ -807,12 +807,12 @@ namespace DiskMounting
 
         internal BitmapImage GetProviderIcon()
         {
-            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetIcon());
+            return ShellHelper.ToBitmapImage((Bitmap) AppServices.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetIcon());
         }
 
         internal BitmapImage GetProviderBadge()
         {
-            return ShellHelper.ToBitmapImage((Bitmap) ServiceLocator2.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetThumbnail());
+            return ShellHelper.ToBitmapImage((Bitmap) AppServices.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetThumbnail());
         }
 
         internal string GetCachedPath(string path)

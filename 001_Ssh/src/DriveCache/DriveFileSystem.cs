@@ -35,7 +35,7 @@ namespace DriveCache
         public bool Mount(CloudAccount account, MountedDisk disk)
         {
             // Returns false without connecting when no storage exists for the provider.
-            storage = ServiceLocator2.Instance().GetProviders().GetProvider(account.Provider);
+            storage = AppServices.Instance().GetProviders().GetProvider(account.Provider);
             if (storage == null)
             {
                 return false;

@@ -402,7 +402,7 @@ namespace EvteVanDrive
 
         internal override bool Delete()
         {
-            ServiceLocator2.Instance().GetMoveTracker().RegisterDeletion(this);
+            AppServices.Instance().GetMoveTracker().RegisterDeletion(this);
             bool a = GetSource().Delete();
             // The parent reload drops this folder from the parent's list, provided the remote
             // parent no longer lists it.
@@ -416,12 +416,12 @@ namespace EvteVanDrive
             {
                 // Moves are recorded in a batch so the tracker can tell this program's own disk
                 // changes from outside ones; EndBatch runs in finally on every path.
-                ServiceLocator2.Instance().GetMoveTracker().BeginBatch();
+                AppServices.Instance().GetMoveTracker().BeginBatch();
 
                 string from = GetLocalPath();
                 string to = System.IO.Path.Combine(parent.GetLocalPath(), a);
 
-                ServiceLocator2.Instance().GetMoveTracker().RegisterMove(from, to);
+                AppServices.Instance().GetMoveTracker().RegisterMove(from, to);
                 try
                 {
                     if (System.IO.Directory.Exists(from))
@@ -433,7 +433,7 @@ namespace EvteVanDrive
                 {
                     // The reverse move is registered so the tracker's record cancels out when the
                     // disk move fails.
-                    ServiceLocator2.Instance().GetMoveTracker().RegisterMove(to, from);
+                    AppServices.Instance().GetMoveTracker().RegisterMove(to, from);
                     return false;
                 }
 
@@ -447,14 +447,14 @@ namespace EvteVanDrive
                     {
                         System.IO.Directory.Move(to, from);
                     }
-                    ServiceLocator2.Instance().GetMoveTracker().RegisterMove(to, from);
+                    AppServices.Instance().GetMoveTracker().RegisterMove(to, from);
                 }
 
                 return f;
             }
             finally
             {
-                ServiceLocator2.Instance().GetMoveTracker().EndBatch();
+                AppServices.Instance().GetMoveTracker().EndBatch();
             }
         }
 
@@ -463,14 +463,14 @@ namespace EvteVanDrive
 
             try
             {
-                ServiceLocator2.Instance().GetMoveTracker().BeginBatch();
+                AppServices.Instance().GetMoveTracker().BeginBatch();
 
                 string from = GetLocalPath();
                 // The name is taken from the current local path, so the folder keeps its name
                 // under the new parent.
                 string to = System.IO.Path.Combine(a.GetLocalPath(), System.IO.Path.GetFileName(from));
 
-                ServiceLocator2.Instance().GetMoveTracker().RegisterMove(from, to);
+                AppServices.Instance().GetMoveTracker().RegisterMove(from, to);
                 try
                 {
                     if (System.IO.Directory.Exists(from))
@@ -492,7 +492,7 @@ namespace EvteVanDrive
                 }
                 catch
                 {
-                    ServiceLocator2.Instance().GetMoveTracker().RegisterMove(to, from);
+                    AppServices.Instance().GetMoveTracker().RegisterMove(to, from);
                     return false;
                 }
 
@@ -504,7 +504,7 @@ namespace EvteVanDrive
                     {
                         System.IO.Directory.Move(to, from);
                     }
-                    ServiceLocator2.Instance().GetMoveTracker().RegisterMove(to, from);
+                    AppServices.Instance().GetMoveTracker().RegisterMove(to, from);
                 }
                 else
                 {
@@ -519,7 +519,7 @@ namespace EvteVanDrive
             }
             finally
             {
-                ServiceLocator2.Instance().GetMoveTracker().EndBatch();
+                AppServices.Instance().GetMoveTracker().EndBatch();
             }
         }
 

@@ -110,7 +110,7 @@ namespace GalbeTor
                     if(!string.IsNullOrEmpty(p) && LicenseManager.CheckLicense(out licenseFlag, out dt))
                     {
                         AppLog.GetInstance()
-                              .Write(AppLog.LogLevel.Info, ServiceLocator2.Instance().LanguageService().CurrentLanguage);
+                              .Write(AppLog.LogLevel.Info, AppServices.Instance().GetLanguageManager().CurrentLanguage);
                         p = CryptoAndJsonHelper.Decrypt(p);
 
                         string pc = "";

@@ -102,7 +102,7 @@ namespace Helpers
                 letras.Remove(dd[0]);
             }
 
-            foreach (var dd in ServiceLocator2.Instance().MainViewModel().GetMountPoints())
+            foreach (var dd in AppServices.Instance().GetDiskRegistry().GetMountPoints())
             {
                 if (dd.Length > 0)
                     letras.Remove(dd[0]);

@@ -1,7 +1,7 @@
 namespace Messaging
 {
     /// <summary>
-    /// The application-wide message hub that ServiceLocator2 creates; nothing sends through it.
+    /// The application-wide message hub that AppServices creates; nothing sends through it.
     /// </summary>
     internal class MessageHub
     {

@@ -68,11 +68,11 @@ namespace Services
         {
             if (line.StartsWith("pl "))
             {
-                ServiceLocator2.Instance().MainViewModel().OpenFile(line.Substring(3));
+                AppServices.Instance().GetDiskRegistry().OpenFile(line.Substring(3));
             }
             else if (line.StartsWith("sl "))
             {
-                var item = ServiceLocator2.Instance().MainViewModel().GetAccess(line.Substring(3));
+                var item = AppServices.Instance().GetDiskRegistry().GetAccess(line.Substring(3));
                 if (item != null)
                     DispatcherHelper.CheckBeginInvokeOnUI(() => MessageBus.ShowWindowByViewModel(new ShareLinkViewModel(item), null));
             }

@@ -23,7 +23,7 @@ namespace Settings
         {
             get
             {
-                return ServiceLocator2.Instance().LanguageService().ListLanguages(true, null, null);
+                return AppServices.Instance().GetLanguageManager().ListLanguages(true, null, null);
             }
         }
 
@@ -31,11 +31,11 @@ namespace Settings
         {
             get
             {
-                return ServiceLocator2.Instance().LanguageService().GetNativeName();
+                return AppServices.Instance().GetLanguageManager().GetNativeName();
             }
             set
             {
-                ServiceLocator2.Instance().LanguageService().ChangeLanguage(value, false);
+                AppServices.Instance().GetLanguageManager().ChangeLanguage(value, false);
                 AppSettings.GetInstance().SettingsFile.Save();
             }
         }

@@ -12,7 +12,7 @@ namespace Uploads
         {
             get
             {
-                return ServiceLocator2.Instance().DataService().List;
+                return AppServices.Instance().GetUploadQueue().List;
             }
         }
 
@@ -25,7 +25,7 @@ namespace Uploads
             get
             {
             if (_clearCommand == null)
-                _clearCommand = new RelayCommand(() => ServiceLocator2.Instance().DataService().RemoveCompleted());
+                _clearCommand = new RelayCommand(() => AppServices.Instance().GetUploadQueue().RemoveCompleted());
             return _clearCommand;
             }
         }

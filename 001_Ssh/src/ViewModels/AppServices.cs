@@ -16,9 +16,9 @@ namespace ViewModels
     /// Holds one shared instance of each app-wide service. Every accessor returns the object
     /// created in the constructor, or null for the language manager when it was skipped.
     /// </summary>
-    public class ServiceLocator2
+    public class AppServices
     {
-        private static ServiceLocator2 instance;
+        private static AppServices instance;
 
         private readonly DiskRegistry diskRegistry;
         private UpdateChecker updateChecker;
@@ -26,70 +26,70 @@ namespace ViewModels
         private UploadQueueManager uploadQueueManager;
         private BusyStateMonitor busyStateMonitor;
 
-        private MessageHub eventAggregator;
+        private MessageHub messageHub;
         private BackgroundWorkerService backgroundService;
         private LanguageManager languageManager;
         private readonly Providers.ProviderRegistry providerRegistry;
         private readonly EvteVanDrive.MoveTracker moveTracker;
 
-        public static ServiceLocator2 Instance()
+        public static AppServices Instance()
         {
             // Created on the first call; every later call returns that same object.
-            if (ServiceLocator2.instance is ServiceLocator2)
+            if (instance != null)
                 return instance;
 
-            return instance = new ServiceLocator2();
+            return instance = new AppServices();
         }
 
 
-        internal DiskRegistry MainViewModel()
+        internal DiskRegistry GetDiskRegistry()
         {
             return diskRegistry;
         }
 
-        internal UpdateChecker NavigationService()
+        internal UpdateChecker GetUpdateChecker()
         {
             return updateChecker;
         }
 
-        private void SetNavigationService(UpdateChecker a)
+        private void SetUpdateChecker(UpdateChecker value)
         {
-            updateChecker = a;
+            updateChecker = value;
         }
 
-        internal UploadQueueManager DataService()
+        internal UploadQueueManager GetUploadQueue()
         {
             return uploadQueueManager;
         }
 
-        private void SetDataService(UploadQueueManager a)
+        private void SetUploadQueue(UploadQueueManager value)
         {
-            uploadQueueManager = a;
+            uploadQueueManager = value;
         }
 
-        internal BusyStateMonitor DialogService()
+        internal BusyStateMonitor GetBusyStateMonitor()
         {
             return busyStateMonitor;
         }
 
-        private void SetDialogService(BusyStateMonitor a)
+        private void SetBusyStateMonitor(BusyStateMonitor value)
         {
-            busyStateMonitor = a;
+            busyStateMonitor = value;
         }
 
-        public LanguageManager LanguageService()
+        public LanguageManager GetLanguageManager()
         {
             return languageManager;
         }
 
-        private void SetLanguageService(LanguageManager a)
+        private void SetLanguageManager(LanguageManager value)
         {
-            languageManager = a;
+            languageManager = value;
         }
 
-        internal MessageHub EventAggregator()
+        internal MessageHub GetMessageHub()
         {
-            return eventAggregator;
+            return messageHub;
         }
 
         internal Providers.ProviderRegistry GetProviders()
@@ -102,32 +102,32 @@ namespace ViewModels
             return moveTracker;
         }
 
-        private ServiceLocator2()
+        private AppServices()
         {
             providerRegistry = new Providers.ProviderRegistry();
             moveTracker = new EvteVanDrive.MoveTracker();
             diskRegistry = new DiskRegistry();
-            eventAggregator = new MessageHub();
+            messageHub = new MessageHub();
             backgroundService = new BackgroundWorkerService();
 
-            SetNavigationService(new UpdateChecker());
-            SetDataService(new UploadQueueManager());
-            SetDialogService(new BusyStateMonitor());
+            SetUpdateChecker(new UpdateChecker());
+            SetUploadQueue(new UploadQueueManager());
+            SetBusyStateMonitor(new BusyStateMonitor());
             // The language manager is only built when MVVM Light's UI dispatcher has been set.
-            // Otherwise LanguageService() returns null.
+            // Otherwise GetLanguageManager() returns null.
             if (GalaSoft.MvvmLight.Threading.DispatcherHelper.UIDispatcher is System.Windows.Threading.Dispatcher)
             {
-                CreateLanguageService();
+                CreateLanguageManager();
             }
         }
 
         // Kept out of the constructor, which then needs no WPF assembly when there is no UI.
-        private void CreateLanguageService()
+        private void CreateLanguageManager()
         {
-            SetLanguageService(new LanguageManager(System.Windows.Application.Current.Resources, "en-US", null, "Language", "strings"));
+            SetLanguageManager(new LanguageManager(System.Windows.Application.Current.Resources, "en-US", null, "Language", "strings"));
             // The saved "Language" setting is applied straight after creation, so the
             // resources carry the user's language before any view reads them.
-            LanguageService().ChangeLanguage(AppSettings.GetInstance().SettingsFile.GetValue("Language"), true);
+            GetLanguageManager().ChangeLanguage(AppSettings.GetInstance().SettingsFile.GetValue("Language"), true);
         }
 
         public void Initialize()
@@ -140,19 +140,19 @@ namespace ViewModels
             Helpers.ShellHelper.IsShellExtensionRegistered();
             diskRegistry.AutoConnectAll();
 
-            NavigationService().Start();
+            GetUpdateChecker().Start();
         }
 
         public void Shutdown()
         {
-            DataService().StopPolling();
+            GetUploadQueue().StopPolling();
             backgroundService.Shutdown();
             diskRegistry.DisconnectAll();
             // Save runs after DisconnectAll, so the registry is persisted in whatever state
             // disconnecting leaves it.
             diskRegistry.Save();
             DriveIcons.IconCache.ClearIconCache();
-            NavigationService().PromptUpdate();
+            GetUpdateChecker().PromptUpdate();
         }
     }
 }
