@@ -20,7 +20,7 @@ namespace GalbeTor.Tests
     public class FtpTests
     {
         /// <summary>
-        /// An account holding the server's details as FtpPlugin2 stores them after a login.
+        /// An account holding the server's details as FtpProvider stores them after a login.
         /// </summary>
         internal static CloudAccount Account(FtpServer server, bool passive = true)
         {
@@ -35,9 +35,9 @@ namespace GalbeTor.Tests
             return account;
         }
 
-        private static CloudStorage2 Connect(FtpServer server, bool passive = true)
+        private static CloudProvider Connect(FtpServer server, bool passive = true)
         {
-            CloudStorage2 ftp = new ProviderRegistry().GetProvider("FTP");
+            CloudProvider ftp = new ProviderRegistry().GetProvider("FTP");
             Assert.True(ftp.Authenticate(Account(server, passive)));
             Assert.True(ftp.Initialize());
             return ftp;
@@ -134,7 +134,7 @@ namespace GalbeTor.Tests
             using (var server = new FtpServer())
             {
                 File.WriteAllText(Path.Combine(server.Root, "f.txt"), "f");
-                var ftp = (FtpPlugin2)Connect(server, false);
+                var ftp = (FtpProvider)Connect(server, false);
                 Assert.Equal(FtpDataConnectionType.AutoActive, ftp.GetClient().DataConnectionType);
                 Assert.NotNull(ftp.GetRootFolders()[0].FindFile("f.txt"));
             }
@@ -143,7 +143,7 @@ namespace GalbeTor.Tests
         [Fact]
         public void CredentialsFormShowsTheGivenValuesAndReturnsWhatWasTyped()
         {
-            using (var form = new FtpCredentialsForm("old.example", "olduser", "oldpw", 2121, false, true, FtpPlugin2.FtpEncodingMode.LOCALCHARSET))
+            using (var form = new FtpCredentialsForm("old.example", "olduser", "oldpw", 2121, false, true, FtpProvider.FtpEncodingMode.LOCALCHARSET))
             {
                 string shown = null;
                 Exception failure = null;
@@ -174,7 +174,7 @@ namespace GalbeTor.Tests
                 Assert.Null(failure);
                 Assert.Equal(DialogResult.OK, answer);
                 Assert.Equal("old.example|olduser|oldpw|2121|False|True|True", shown);
-                Assert.Equal(new object[] { "ftp.example", "user", "pw", 21, true, false, FtpPlugin2.FtpEncodingMode.FORCEUTF8 },
+                Assert.Equal(new object[] { "ftp.example", "user", "pw", 21, true, false, FtpProvider.FtpEncodingMode.FORCEUTF8 },
                     new object[] { form.Server, form.userName, form.password, form.Port, form.usePassiveMode, form.useSslTls, form.charsetMode });
             }
         }

@@ -12,7 +12,7 @@ namespace GalbeTor.Tests
         {
             var registry = new ProviderRegistry();
             var first = registry.GetProvider("FTP");
-            Assert.IsType<App.FtpPlugin.FtpPlugin2>(first);
+            Assert.IsType<App.FtpPlugin.FtpProvider>(first);
             Assert.NotSame(first, registry.GetProvider("FTP"));
             // A preset derives from the WebDav class but answers only to its own key.
             Assert.IsType<WebDavPlugin.WebDavProviderBase>(registry.GetProvider("WebDav"));

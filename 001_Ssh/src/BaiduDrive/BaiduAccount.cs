@@ -26,7 +26,7 @@ namespace BaiduDrive
     /// </summary>
     [AIntk3GzHXFJHZGI80n.CloudClient("Baidu")]
     [vKUmcBXncWSPbfaZDaA.CloudDescription("Baidu plugin")]
-    class BaiduAccount : CloudStorage2
+    class BaiduAccount : CloudProvider
     {
         string _accessToken, _userName;
 

@@ -1,7 +1,7 @@
 namespace CloudStorage
 {
     /// <summary>
-    /// A metadata field a provider offers (CloudStorage2.GetMetadata).
+    /// A metadata field a provider offers (CloudProvider.GetMetadata).
     /// </summary>
     public class CloudMetadata
     {

@@ -4,7 +4,7 @@ using Model;
 namespace CloudStorage
 {
     /// <summary>
-    /// A running search (CloudStorage2.Search): the term, a cancel flag and where found items go.
+    /// A running search (CloudProvider.Search): the term, a cancel flag and where found items go.
     /// </summary>
     public abstract class SearchRequest
     {

@@ -24,7 +24,7 @@ namespace DriveCache
     /// </summary>
     internal class DriveFileSystem
     {
-        private CloudStorage2 storage;
+        private CloudProvider storage;
         private CacheFolder rootFolder;
         private string driveName;
         public DriveFileSystem(string name)

@@ -32,7 +32,7 @@ namespace FtpListing
 
         public FtpFileItem(
             FtpListItem item,
-            FtpPlugin2 file_list)
+            FtpProvider file_list)
         {
             parentFolder = null;
 
@@ -51,7 +51,7 @@ namespace FtpListing
                 if (parentFolder == null && GetDisplayName() != null)
                     parentFolder =
                         new FtpFolder(GetDisplayName(),
-                            (FtpPlugin2)GetTree());
+                            (FtpProvider)GetTree());
                 if (parentFolder != null)
                     return parentFolder.FullPath + "/" + Name;
                 if (Name == "/")
@@ -87,7 +87,7 @@ namespace FtpListing
                 full_name = full_name.Substring(0, full_name.LastIndexOf("/")) + "/" + name;
 
 
-                ((FtpPlugin2)GetTree()).GetClient().Rename(Id, full_name);
+                ((FtpProvider)GetTree()).GetClient().Rename(Id, full_name);
 
                 // Local state changes only after the server rename succeeds, so a failure leaves
                 // it as it was.
@@ -107,11 +107,11 @@ namespace FtpListing
             DateTime creationTime, DateTime lastWriteTime)
         {
             // Only servers that advertise MFMT are asked; otherwise the result is false.
-            if (((FtpPlugin2)GetTree()).GetClient()
+            if (((FtpProvider)GetTree()).GetClient()
                 .HasFeature(FtpCapability.MFMT))
                 try
                 {
-                    var reply = ((FtpPlugin2)GetTree()).GetClient()
+                    var reply = ((FtpProvider)GetTree()).GetClient()
                         .Execute(string.Format("MFMT {0} {1}", lastWriteTime.ToUniversalTime().ToString("yyyMMddHHmmss"), Id));
 
                     return reply.Success;
@@ -129,7 +129,7 @@ namespace FtpListing
                 return false;
             try
             {
-                ((FtpPlugin2)GetTree()).GetClient().DeleteFile(Id);
+                ((FtpProvider)GetTree()).GetClient().DeleteFile(Id);
                 // The entry leaves the cached listing only after the server delete succeeds.
                 if (parentFolder != null && parentFolder.GetFiles() != null)
                     parentFolder.GetFiles().Remove(this);
@@ -153,7 +153,7 @@ namespace FtpListing
             try
             {
                 var full_name = dir.Id + "/" + Name;
-                ((FtpPlugin2)GetTree()).GetClient().Rename(Id, full_name);
+                ((FtpProvider)GetTree()).GetClient().Rename(Id, full_name);
 
                 Id = full_name;
 

@@ -23,7 +23,7 @@ namespace FtpLoginDialogs
         public int Port;
         public bool usePassiveMode;
         public bool useSslTls;
-        internal FtpPlugin2.FtpEncodingMode charsetMode;
+        internal FtpProvider.FtpEncodingMode charsetMode;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Label labelServer;
@@ -52,7 +52,7 @@ namespace FtpLoginDialogs
             this.InitializeComponent();
         }
 
-        public FtpCredentialsForm(string server, string user, string pass, int port, bool passive, bool sslTls, FtpPlugin2.FtpEncodingMode encodingMode)
+        public FtpCredentialsForm(string server, string user, string pass, int port, bool passive, bool sslTls, FtpProvider.FtpEncodingMode encodingMode)
         {
             this.InitializeComponent();
             this.Server = server;
@@ -85,9 +85,9 @@ namespace FtpLoginDialogs
             this.checkBoxSsl.Checked = this.useSslTls;
             // For a known mode exactly one radio button is checked. For any other value none is
             // checked, and OK then falls back to AUTODETECT.
-            this.radioButtonAutodetect.Checked = (this.charsetMode == FtpPlugin2.FtpEncodingMode.AUTODETECT);
-            this.radioButtonForceUtf8.Checked = (this.charsetMode == FtpPlugin2.FtpEncodingMode.FORCEUTF8);
-            this.radioButtonLocalCharset.Checked = (this.charsetMode == FtpPlugin2.FtpEncodingMode.LOCALCHARSET);
+            this.radioButtonAutodetect.Checked = (this.charsetMode == FtpProvider.FtpEncodingMode.AUTODETECT);
+            this.radioButtonForceUtf8.Checked = (this.charsetMode == FtpProvider.FtpEncodingMode.FORCEUTF8);
+            this.radioButtonLocalCharset.Checked = (this.charsetMode == FtpProvider.FtpEncodingMode.LOCALCHARSET);
         }
 
         /// <summary>
@@ -113,15 +113,15 @@ namespace FtpLoginDialogs
             // selected, the mode becomes AUTODETECT.
             if (this.radioButtonLocalCharset.Checked)
             {
-                this.charsetMode = FtpPlugin2.FtpEncodingMode.LOCALCHARSET;
+                this.charsetMode = FtpProvider.FtpEncodingMode.LOCALCHARSET;
                 return;
             }
             if (this.radioButtonForceUtf8.Checked)
             {
-                this.charsetMode = FtpPlugin2.FtpEncodingMode.FORCEUTF8;
+                this.charsetMode = FtpProvider.FtpEncodingMode.FORCEUTF8;
                 return;
             }
-            this.charsetMode = FtpPlugin2.FtpEncodingMode.AUTODETECT;
+            this.charsetMode = FtpProvider.FtpEncodingMode.AUTODETECT;
         }
 
         protected override void Dispose(bool disposing)

@@ -37,7 +37,7 @@ namespace FtpTransfer
                 startPosition = position;
                 targetStream = dataStream;
                 // The client is passed as the open's async state so OnOpenRead can check it.
-                var control = ((file.GetTree() as App.FtpPlugin.FtpPlugin2)).GetClient();
+                var control = ((file.GetTree() as App.FtpPlugin.FtpProvider)).GetClient();
                 System.Threading.Tasks.Task.Factory.StartNew(state => ((FtpClient)state).OpenRead(file.Id, position), control)
                     .ContinueWith(open => OnOpenRead(open));
                 return true;

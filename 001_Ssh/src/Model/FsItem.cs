@@ -28,7 +28,7 @@ namespace Model
         /// <summary>
         /// The storage the file/folder belongs to
         /// </summary>
-        private CloudStorage2 _tree;
+        private CloudProvider _tree;
 
         /// <summary>
         /// A free-form label; nothing here reads it.
@@ -73,11 +73,11 @@ namespace Model
             return parentFolder;
         }
 
-        public CloudStorage2 GetTree() {
+        public CloudProvider GetTree() {
             return _tree;
         }
 
-        protected void SetTree(CloudStorage2 tree) {
+        protected void SetTree(CloudProvider tree) {
             _tree = tree;
         }
 

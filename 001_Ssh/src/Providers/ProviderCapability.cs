@@ -1,7 +1,7 @@
 namespace Providers
 {
     /// <summary>
-    /// What a provider may be asked whether it supports (CloudStorage2.Login).
+    /// What a provider may be asked whether it supports (CloudProvider.Login).
     /// </summary>
     public enum ProviderCapability
     {

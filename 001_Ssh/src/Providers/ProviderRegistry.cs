@@ -31,7 +31,7 @@ namespace Providers
                 // Only the attribute on the class itself counts, not one of a base class.
                 foreach (CloudClientAttribute attribute in type.GetCustomAttributes(typeof(CloudClientAttribute), false))
                 {
-                    if (!type.IsAbstract && typeof(CloudStorage2).IsAssignableFrom(type))
+                    if (!type.IsAbstract && typeof(CloudProvider).IsAssignableFrom(type))
                         providers[attribute.Key] = type;
                 }
             }
@@ -40,12 +40,12 @@ namespace Providers
         /// <summary>
         /// A new instance of the provider with the given key, or null when there is none.
         /// </summary>
-        public CloudStorage2 GetProvider(string key)
+        public CloudProvider GetProvider(string key)
         {
             Type type;
             if (key == null || !providers.TryGetValue(key, out type))
                 return null;
-            return (CloudStorage2)Activator.CreateInstance(type);
+            return (CloudProvider)Activator.CreateInstance(type);
         }
 
         public List<string> GetProviderNames()

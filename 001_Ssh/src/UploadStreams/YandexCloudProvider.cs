@@ -20,7 +20,7 @@ using Folders;
 /// </summary>
 [CloudDescription("Yandex plugin")]
 [CloudClient("Yandex")]
-public class YandexCloudProvider : CloudStorage2
+public class YandexCloudProvider : CloudProvider
 {
     /// <summary>
     /// Receives each address the sign-in browser navigates to. It trades the authorization code for

@@ -19,7 +19,7 @@ namespace WebDavPlugin
     /// </summary>
     [CloudClient("WebDav")]
     [CloudDescription("WebDav plugin")]
-    public class WebDavProviderBase : CloudStorage2
+    public class WebDavProviderBase : CloudProvider
     {
         protected String userName;
         protected String password;

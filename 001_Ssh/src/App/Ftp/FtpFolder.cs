@@ -25,7 +25,7 @@ namespace App.Ftp
 		/// Constructor used for the tree root. The "/" path gets zeroed metadata and the name
 		/// "ROOT", and no listing is fetched here.
 		/// </summary>
-		public FtpFolder(string id, string info, FtpPlugin2 plugin)
+		public FtpFolder(string id, string info, FtpProvider plugin)
 		{
 			parentFolder = null;
 			SetTree(plugin);
@@ -44,7 +44,7 @@ namespace App.Ftp
 		/// This overload lists the directory at once, so it makes a network call. Failures are
 		/// logged and swallowed by IsReady.
 		/// </summary>
-		public FtpFolder(string id, FtpPlugin2 plugin)
+		public FtpFolder(string id, FtpProvider plugin)
 		{
 			parentFolder = null;
 			SetTree(plugin);
@@ -70,7 +70,7 @@ namespace App.Ftp
 				// known. Each rebuild lists that directory on the server.
 				if (parentFolder == null && GetDisplayName() != null)
 				{
-					parentFolder = new FtpFolder(GetDisplayName(), (FtpPlugin2)GetTree());
+					parentFolder = new FtpFolder(GetDisplayName(), (FtpProvider)GetTree());
 				}
 				if (parentFolder != null)
 				{
@@ -118,7 +118,7 @@ namespace App.Ftp
 				{
 					System.Collections.Generic.List<FileEntry> list = new System.Collections.Generic.List<FileEntry>();
 					System.Collections.Generic.List<FolderEntry> list2 = new System.Collections.Generic.List<FolderEntry>();
-					foreach (FtpListItem current in ((FtpPlugin2)GetTree()).GetClient().GetListing(Id, FtpListOption.AllFiles))
+					foreach (FtpListItem current in ((FtpProvider)GetTree()).GetClient().GetListing(Id, FtpListOption.AllFiles))
 					{
 						if (current.Type == FtpFileSystemObjectType.Directory)
 						{
@@ -185,7 +185,7 @@ namespace App.Ftp
 				// Keeps everything up to the last "/" and swaps in the new name. For example,
 				// "/a/b" with "c" becomes "/a/c".
 				text = text.Substring(0, text.LastIndexOf("/")) + "/" + newName;
-				((FtpPlugin2)GetTree()).GetClient().Rename(Id, text);
+				((FtpProvider)GetTree()).GetClient().Rename(Id, text);
 				Name = newName;
 				Id = text;
 				RebuildPaths();
@@ -210,7 +210,7 @@ namespace App.Ftp
 			try
 			{
 				string text = target.Id + "/" + Name;
-				((FtpPlugin2)GetTree()).GetClient().Rename(Id, text);
+				((FtpProvider)GetTree()).GetClient().Rename(Id, text);
 				Id = text;
 				// The local tree is updated only after the server rename succeeds, so a failed
 				// rename leaves it untouched.
@@ -242,7 +242,7 @@ namespace App.Ftp
 			try
 			{
 				string path = Id + "/" + name;
-				((FtpPlugin2)GetTree()).GetClient().CreateDirectory(path);
+				((FtpProvider)GetTree()).GetClient().CreateDirectory(path);
 				// Relists so the new directory appears among the children.
 				IsReady();
 				return true;
@@ -260,7 +260,7 @@ namespace App.Ftp
 			}
 			try
 			{
-				((FtpPlugin2)GetTree()).GetClient().DeleteDirectory(Id);
+				((FtpProvider)GetTree()).GetClient().DeleteDirectory(Id);
 				if (parentFolder != null && parentFolder.GetChildren() != null)
 				{
 					parentFolder.GetChildren().Remove(this);

@@ -46,7 +46,7 @@ namespace CloudDownloads.Transfers
             {
                 // The remote path is the folder id, a slash, then the target name. MFMT and
                 // deletion build the same path.
-                this.targetStream = (this.folder.GetTree() as FtpPlugin2).GetClient().OpenWrite(this.folder.Id + "/" + this.targetName);
+                this.targetStream = (this.folder.GetTree() as FtpProvider).GetClient().OpenWrite(this.folder.Id + "/" + this.targetName);
                 this.ReadNextChunk();
                 return true;
             }
@@ -62,7 +62,7 @@ namespace CloudDownloads.Transfers
                     {
                         this.targetStream.Close();
                         this.targetStream = null;
-                        (this.folder.GetTree() as FtpPlugin2).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
+                        (this.folder.GetTree() as FtpProvider).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
                     }
                 }
                 catch
@@ -158,11 +158,11 @@ namespace CloudDownloads.Transfers
                 this.targetStream = null;
                 // MFMT is sent only when the server advertises it. Its failure is swallowed, so a
                 // timestamp problem never turns a finished upload into an error.
-                if (((FtpPlugin2)(this.folder.GetTree())).GetClient().HasFeature(FtpCapability.MFMT))
+                if (((FtpProvider)(this.folder.GetTree())).GetClient().HasFeature(FtpCapability.MFMT))
                 {
                     try
                     {
-                        ((FtpPlugin2)(this.folder.GetTree())).GetClient().Execute(string.Format("MFMT {0} {1}", new object[]
+                        ((FtpProvider)(this.folder.GetTree())).GetClient().Execute(string.Format("MFMT {0} {1}", new object[]
                         {
                             this.modifiedTime.ToUniversalTime().ToString("yyyMMddHHmmss"),
                             this.folder.Id + "/" + this.targetName
@@ -229,7 +229,7 @@ namespace CloudDownloads.Transfers
                     this.cancelled = true;
                     this.targetStream.Close();
                     this.targetStream = null;
-                    (this.folder.GetTree() as FtpPlugin2).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
+                    (this.folder.GetTree() as FtpProvider).GetClient().DeleteFile(this.folder.Id + "/" + this.targetName);
                 }
                 this.sourceStream.Close();
             }

@@ -18,7 +18,7 @@ namespace CloudStorage
     /// <summary>
     /// Base class for cloud storage connections
     /// </summary>
-    public abstract class CloudStorage2
+    public abstract class CloudProvider
     {
         /// <summary>
         /// Name of the cloud service

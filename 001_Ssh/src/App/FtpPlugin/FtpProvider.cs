@@ -12,7 +12,7 @@ namespace App.FtpPlugin
 {
     [CloudClient("FTP")]
     [CloudDescription("FTP plugin")]
-    public partial class FtpPlugin2 : CloudStorage2
+    public partial class FtpProvider : CloudProvider
 	{
 		/// <summary>
 		/// The fields below mirror the account settings. GetClient compares them against the
@@ -25,7 +25,7 @@ namespace App.FtpPlugin
 		private bool passiveMode;
 		private bool useSsl;
 		private FtpClient client;
-		private FtpPlugin2.FtpEncodingMode encodingMode;
+		private FtpEncodingMode encodingMode;
 		/// <summary>
 		/// Character encoding of the control connection, stored as its number (default 0).
 		/// </summary>
@@ -35,7 +35,7 @@ namespace App.FtpPlugin
 			FORCEUTF8 = 1,
 			LOCALCHARSET = 2
 		}
-		public FtpPlugin2()
+		public FtpProvider()
 		{
 			Name = "FTP";
 			SetIcon(GarsaLio.Properties.Resources.FtpIcon16x16);
@@ -50,11 +50,11 @@ namespace App.FtpPlugin
 			{
 				client = new FtpClient();
                 // Any other encoding value keeps the client's own default encoding.
-                if (encodingMode == FtpPlugin2.FtpEncodingMode.FORCEUTF8)
+                if (encodingMode == FtpEncodingMode.FORCEUTF8)
                 {
                     client.Encoding = System.Text.Encoding.UTF8;
                 }
-                else if (encodingMode == FtpPlugin2.FtpEncodingMode.LOCALCHARSET)
+                else if (encodingMode == FtpEncodingMode.LOCALCHARSET)
                 {
                     client.Encoding = System.Text.Encoding.Default;
                 }
@@ -84,7 +84,7 @@ namespace App.FtpPlugin
 			port = int.Parse(account.GetSetting(Name + ".Port", "21"));
 			useSsl = bool.Parse(account.GetSetting(Name + ".SSL", "False"));
 			passiveMode = bool.Parse(account.GetSetting(Name + ".Passive", "True"));
-			encodingMode = (FtpPlugin2.FtpEncodingMode)int.Parse(account.GetSetting(Name + ".Encoding", "0"));
+			encodingMode = (FtpEncodingMode)int.Parse(account.GetSetting(Name + ".Encoding", "0"));
 			FtpCredentialsForm form = new FtpCredentialsForm(server, userName, password, port, passiveMode, useSsl, encodingMode);
 			if (form.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
@@ -161,7 +161,7 @@ namespace App.FtpPlugin
 			port = int.Parse(account.GetSetting(Name + ".Port", "21"));
 			useSsl = bool.Parse(account.GetSetting(Name + ".SSL", "False"));
 			passiveMode = bool.Parse(account.GetSetting(Name + ".Passive", "True"));
-			encodingMode = (FtpPlugin2.FtpEncodingMode)int.Parse(account.GetSetting(Name + ".Encoding", "0"));
+			encodingMode = (FtpEncodingMode)int.Parse(account.GetSetting(Name + ".Encoding", "0"));
 			bool flag = false;
 			// A connection is attempted only when user, password and server are all non-empty.
 			// Otherwise the dialog is shown straight away.
