@@ -56,7 +56,7 @@ namespace GalbeTor.Tests
                     Assert.Equal(new[] { server.Url + "/clip.mp4" }, File.ReadAllLines(played));
 
                     // A share-link request makes its page for the same file, as the pipe's "sl" does.
-                    var link = new Sharing.ShareLinkViewModel(registry.GetAccess(disk.MountPoint + ":/clip.mp4"));
+                    var link = new Sharing.ShareLinkViewModel(registry.GetRemoteItem(disk.MountPoint + ":/clip.mp4"));
                     Assert.Equal("clip.mp4", link.FileName);
                     for (int i = 0; i < 50 && link.GettingLink; i++)
                         Thread.Sleep(100);

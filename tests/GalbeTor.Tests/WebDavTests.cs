@@ -79,7 +79,7 @@ namespace GalbeTor.Tests
                     Assert.Equal(NtStatus.Success, ops.FindFiles("/sub dir", out files, new MockDokanFileInfo()));
                     Assert.Equal(new[] { "a#b.txt" }, files.Select(f => f.FileName));
                     Assert.Equal("world", DiskTests.Read(ops, "/sub dir/a#b.txt", 6));
-                    Assert.Equal(server.Url + "/sub%20dir/a%23b.txt", disk.GetCachedPath("X:/sub dir/a#b.txt"));
+                    Assert.Equal(server.Url + "/sub%20dir/a%23b.txt", disk.GetFileUrl("X:/sub dir/a#b.txt"));
 
                     DiskTests.Write(ops, "/new #1 file.txt", FileMode.CreateNew, "abc");
                     Assert.Equal("abc", File.ReadAllText(Path.Combine(server.Root, "new #1 file.txt")));

@@ -330,7 +330,7 @@ namespace CloudFileCache
             // With background uploads, a write waits up to the mount timeout for a running upload,
             // then writes anyway. Without them the upload is cancelled, since it will be restarted
             // when the file is closed.
-            if (this.cacheFolder.GetAccount().BackgroundUploads)
+            if (this.cacheFolder.GetDisk().BackgroundUploads)
             {
                 timeSpan = new TimeSpan(0, 0, 0);
                 while (this.IsUploading())
@@ -434,12 +434,12 @@ namespace CloudFileCache
                     System.IO.File.SetLastAccessTime(this.GetLocalPath(), System.DateTime.Now);
                     if (!downloadStopped)
                     {
-                        this.cacheFolder.GetAccount().CacheManager().AddOrUpdateFile(this.GetLocalPath(), false);
+                        this.cacheFolder.GetDisk().CacheManager().AddOrUpdateFile(this.GetLocalPath(), false);
                     }
                 }
                 else
                 {
-                    this.cacheFolder.GetAccount().CacheManager().RemoveFile(this.GetLocalPath());
+                    this.cacheFolder.GetDisk().CacheManager().RemoveFile(this.GetLocalPath());
                 }
                 if (!this.modified)
                 {
@@ -457,7 +457,7 @@ namespace CloudFileCache
                     // In foreground mode the close blocks until the upload ends, retrying a failed
                     // upload. At most 5 restarts are made before the close reports failure and the
                     // file stays modified.
-                    if (!cacheFolder.GetAccount().BackgroundUploads)
+                    if (!cacheFolder.GetDisk().BackgroundUploads)
                     {
                         int i = 0;
                         bool c = false;
@@ -717,7 +717,7 @@ namespace CloudFileCache
                     // If the parent folder listing is younger than the folder cache time, its
                     // remote timestamp is trusted as is; otherwise the folder is refreshed first
                     // so the comparison uses a fresh value.
-                    if (System.DateTime.Now - this.remoteFile.GetParentFolder().GetLastModified() < this.cacheFolder.GetAccount().GetFolderCacheTime())
+                    if (System.DateTime.Now - this.remoteFile.GetParentFolder().GetLastModified() < this.cacheFolder.GetDisk().GetFolderCacheTime())
                     {
                         dateTime = this.remoteFile.DateModified();
                         // Both times are cut to whole seconds (10,000,000 ticks) before comparing,
@@ -775,7 +775,7 @@ namespace CloudFileCache
                 this.stream = System.IO.Stream.Synchronized(new System.IO.FileStream(this.GetLocalPath(), keepContent ? System.IO.FileMode.OpenOrCreate : System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite));
             }
             // Registers the local file with the cache manager as in use while the stream is open.
-            this.cacheFolder.GetAccount().CacheManager().AddOrUpdateFile(this.GetLocalPath(), true);
+            this.cacheFolder.GetDisk().CacheManager().AddOrUpdateFile(this.GetLocalPath(), true);
         }
 
         private void CloseStream()
@@ -898,7 +898,7 @@ namespace CloudFileCache
                     try
                     {
                         System.IO.File.Delete(this.GetLocalPath());
-                        this.cacheFolder.GetAccount().CacheManager().RemoveFile(this.GetLocalPath());
+                        this.cacheFolder.GetDisk().CacheManager().RemoveFile(this.GetLocalPath());
                     }
                     catch
                     {
@@ -942,7 +942,7 @@ namespace CloudFileCache
 
         private void StartUpload()
         {
-            this.upload = AppServices.Instance().GetUploadQueue().AddUpload(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetAccount().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
+            this.upload = AppServices.Instance().GetUploadQueue().AddUpload(this.GetLocalPath(), this.cacheFolder, this.creationTime, this.lastWriteTime, this.cacheFolder.GetDisk().BackgroundUploads, new System.ComponentModel.AsyncCompletedEventHandler(this.OnUploadCompleted));
         }
 
         private void DeleteLocalFile()
@@ -950,7 +950,7 @@ namespace CloudFileCache
             try
             {
                 System.IO.File.Delete(this.GetLocalPath());
-                this.cacheFolder.GetAccount().CacheManager().RemoveFile(this.GetLocalPath());
+                this.cacheFolder.GetDisk().CacheManager().RemoveFile(this.GetLocalPath());
             }
             catch
             {

@@ -199,17 +199,17 @@ namespace DiskManager {
       foreach (var disk in disks) {
         // The mount point is matched as a case-insensitive prefix, and the first disk in list
         // order wins. Reordering therefore changes which disk a path resolves to. A path with no
-        // cached copy is not opened.
+        // file URL is not opened.
         if (location.ToLower().StartsWith(disk.MountPoint.ToLower())) {
-          string cachedPath = disk.GetCachedPath(location);
-          if (!String.IsNullOrEmpty(cachedPath)) {
-            ShellHelper.OpenInDefaultPlayer(cachedPath, Path.GetFileName(location));
+          string url = disk.GetFileUrl(location);
+          if (!String.IsNullOrEmpty(url)) {
+            ShellHelper.OpenInDefaultPlayer(url, Path.GetFileName(location));
           }
           break;
         }
       }
     }
-    public FsItem GetAccess(string path) {
+    public FsItem GetRemoteItem(string path) {
       foreach (var disk in disks) {
         if (path.ToLower().StartsWith(disk.MountPoint.ToLower())) {
           return disk.GetFileMetadata(path);
@@ -218,7 +218,7 @@ namespace DiskManager {
       // No mount point matched the path.
       return null;
     }
-    public FileSystemItem GetDrive(string path) {
+    public FileSystemItem GetNode(string path) {
       foreach (MountedDisk account in this.disks) {
         if (path.ToLower().StartsWith(account.MountPoint.ToLower())) {
           return account.GetNodeByPath(path);

@@ -335,7 +335,7 @@ namespace DiskMounting
             return result;
         }
 
-        public bool IsEmptyFolder(string name)
+        public bool IsRootFolder(string name)
         {
             FileSystemItem item = this.fileSystem.ResolveNode(name);
             // This is true only for a folder whose source has no parent folder. A missing path or
@@ -374,13 +374,13 @@ namespace DiskMounting
             return file.CreateHandle();
         }
 
-        public bool HasChild(string path)
+        public bool CreateFolder(string path)
         {
             CacheFolder folder = this.fileSystem.GetFolder(Path.GetDirectoryName(path));
             string fileName = Path.GetFileName(path);
             // A true result here means the parent folder has a child folder of that name, made by
-            // DeleteChildByName when missing. It is not just a check for existence.
-            return ((folder != null) && folder.DeleteChildByName(fileName));
+            // CreateSubFolder when missing.
+            return ((folder != null) && folder.CreateSubFolder(fileName));
         }
 
         public string GetDisplayName()
@@ -431,7 +431,7 @@ namespace DiskMounting
             bool success = true;
             OpenFileHandle handle = info.Context as OpenFileHandle;
             // Delete-on-close takes the place of the handle's own cleanup. The handle's
-            // HasDeleteAccess is not called for that file.
+            // ReleaseOnCleanup is not called for that file.
             if (info.DeletePending)
             {
                 // The result of Delete goes both into success and the log. ResolveNode returning
@@ -447,12 +447,12 @@ namespace DiskMounting
             }
             else if (handle != null)
             {
-                success = handle.HasDeleteAccess(info);
+                success = handle.ReleaseOnCleanup(info);
             }
             return success;
         }
 
-        public int GetItemCount()
+        public int GetCapabilities()
         {
             return this.fileSystem.GetCapabilities();
         }
@@ -815,9 +815,9 @@ namespace DiskMounting
             return ShellHelper.ToBitmapImage((Bitmap) AppServices.Instance().GetProviders().GetProvider(this.Account().Provider)?.GetThumbnail());
         }
 
-        internal string GetCachedPath(string path)
+        internal string GetFileUrl(string path)
         {
-            return this.fileSystem.GetItemDescription(path);
+            return this.fileSystem.GetFileUrl(path);
         }
 
         internal FsItem GetFileMetadata(string path)

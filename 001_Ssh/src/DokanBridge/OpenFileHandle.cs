@@ -55,22 +55,22 @@ namespace DokanBridge
 		/// <summary>
 		/// The result is whatever ReleaseHandle returns for this handle.
 		/// </summary>
-		public bool HasAccess(IDokanFileInfo info)
+		public bool Release(IDokanFileInfo info)
 		{
 			return this.cachedFile.ReleaseHandle(info, this);
 		}
 
-		public bool HasDeleteAccess(IDokanFileInfo info)
+		public bool ReleaseOnCleanup(IDokanFileInfo info)
 		{
 			return this.cachedFile.ReleaseHandle(info, this);
 		}
 
-		internal void Cleanup()
+		internal void Truncate()
 		{
 			this.cachedFile.Truncate();
 		}
 
-		internal void Disconnect()
+		internal void Flush()
 		{
 			this.cachedFile.Flush();
 		}
@@ -82,10 +82,10 @@ namespace DokanBridge
 
 		internal bool DeleteFile(IDokanFileInfo info)
 		{
-			// Delete runs on the cached file before HasAccess, so it happens whatever HasAccess
+			// Delete runs on the cached file before Release, so it happens whatever Release
 			// returns.
 			this.cachedFile.Delete();
-			return this.HasAccess(info);
+			return this.Release(info);
 		}
 
 		private CloudFileCache.CachedFile cachedFile;

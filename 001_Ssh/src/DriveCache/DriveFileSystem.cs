@@ -66,9 +66,9 @@ namespace DriveCache
         {
             lock (folder)
             {
-                // The walk only proceeds when the folder reports NeedsReload; otherwise null is
+                // The walk only proceeds when the folder reports EnsureLoaded; otherwise null is
                 // returned even if the item exists.
-                if (!folder.NeedsReload())
+                if (!folder.EnsureLoaded())
                 {
                     return null;
                 }
@@ -228,7 +228,7 @@ namespace DriveCache
             while (queue.Count > 0);
         }
 
-        internal string GetItemDescription(string path)
+        internal string GetFileUrl(string path)
         {
             // Drops the first two characters of the path, such as a drive letter and colon, before
             // asking storage; shorter paths throw.

@@ -24,23 +24,23 @@ namespace EvteVanDrive
     class CacheFolder : FileSystemItem
     {
         private List<CachedFile> cachedFiles;
-        private List<CacheFolder> fileSystemInfos;
+        private List<CacheFolder> subFolders;
         private CacheFolder parent;
         /// <summary>
         /// Used only by the root; children ignore it and build their path through the parent chain.
         /// </summary>
         private string path;
-        private FolderEntry file;
-        private MountedDisk cache;
+        private FolderEntry source;
+        private MountedDisk disk;
 
         public FolderEntry GetSource()
         {
-            return file;
+            return source;
         }
 
-        private void SetSource(FolderEntry a)
+        private void SetSource(FolderEntry value)
         {
-            file = a;
+            source = value;
         }
 
         public override string Name
@@ -95,7 +95,7 @@ namespace EvteVanDrive
 
         public List<CacheFolder> GetSubFolders()
         {
-            return fileSystemInfos;
+            return subFolders;
         }
 
         public List<CachedFile> GetFiles()
@@ -103,27 +103,27 @@ namespace EvteVanDrive
             return cachedFiles;
         }
 
-        public MountedDisk GetAccount()
+        public MountedDisk GetDisk()
         {
-            return cache;
+            return disk;
         }
 
-        private void SetAccount(MountedDisk a)
+        private void SetDisk(MountedDisk value)
         {
-            cache = a;
+            disk = value;
         }
 
-        public CacheFolder(FolderEntry file, MountedDisk cache)
+        public CacheFolder(FolderEntry source, MountedDisk disk)
         {
-            SetAccount(cache);
+            SetDisk(disk);
 
             // Only the root constructor sets the cache path, which is why the child constructor
             // leaves it unset.
-            path = GetAccount().CacheManager().GetRootPath();
-            SetSource(file);
+            path = GetDisk().CacheManager().GetRootPath();
+            SetSource(source);
 
             cachedFiles = new List<CachedFile>();
-            fileSystemInfos = new List<CacheFolder>();
+            subFolders = new List<CacheFolder>();
             parent = null;
 
             // Reload builds subfolders recursively, so constructing the root walks every already
@@ -131,22 +131,22 @@ namespace EvteVanDrive
             Reload();
         }
 
-        public CacheFolder(FolderEntry file, CacheFolder b)
+        public CacheFolder(FolderEntry source, CacheFolder parentFolder)
         {
-            SetAccount(b.GetAccount());
+            SetDisk(parentFolder.GetDisk());
 
-            SetSource(file);
+            SetSource(source);
 
             cachedFiles = new List<CachedFile>();
-            fileSystemInfos = new List<CacheFolder>();
-            parent = b;
+            subFolders = new List<CacheFolder>();
+            parent = parentFolder;
 
             Reload();
         }
 
-        public void UpdateSource(FolderEntry file)
+        public void UpdateSource(FolderEntry source)
         {
-            SetSource(file);
+            SetSource(source);
         }
 
         public CachedFile CreateFile(string a)
@@ -245,9 +245,9 @@ namespace EvteVanDrive
             {
                 dirsCopy = new List<FolderEntry>(GetSource().GetChildren());
             }
-            lock (fileSystemInfos)
+            lock (subFolders)
             {
-                foreach (var folder in fileSystemInfos)
+                foreach (var folder in subFolders)
                 {
                     FolderEntry f = dirsCopy.Find(f1 => f1.Name == folder.Name);
                     if (f == null)
@@ -263,14 +263,14 @@ namespace EvteVanDrive
 
                 foreach (var remove in folderToDeletes)
                 {
-                    fileSystemInfos.Remove(remove);
+                    subFolders.Remove(remove);
                 }
 
                 foreach (var dir in dirsCopy)
                 {
                     // A new child reloads itself in its constructor, so this recursion reaches
                     // newly seen folders.
-                    fileSystemInfos.Add(new CacheFolder(dir, this));
+                    subFolders.Add(new CacheFolder(dir, this));
                 }
             }
         }
@@ -315,13 +315,13 @@ namespace EvteVanDrive
                 }
             }
 
-            lock (fileSystemInfos)
+            lock (subFolders)
             {
                 try
                 {
                     foreach (DirectoryInfo dir in new DirectoryInfo(GetLocalPath()).EnumerateDirectories())
                     {
-                        if (!fileSystemInfos.Any(c => c.Name == dir.Name))
+                        if (!subFolders.Any(c => c.Name == dir.Name))
                         {
                             // Deletes the whole directory tree of any subfolder no longer tracked;
                             // the first failure ends the sweep.
@@ -362,16 +362,16 @@ namespace EvteVanDrive
         /// True when the source is loaded, or when a reload could be done because the source was
         /// ready.
         /// </summary>
-        public bool NeedsReload()
+        public bool EnsureLoaded()
         {
             return !GetSource().IsUnloaded() || TryReload();
         }
 
         public CacheFolder FindSubFolder(string a)
         {
-            lock (fileSystemInfos)
+            lock (subFolders)
             {
-                return fileSystemInfos.FirstOrDefault(subfolder => subfolder.Name == a);
+                return subFolders.FirstOrDefault(subfolder => subfolder.Name == a);
             }
         }
 
@@ -390,9 +390,9 @@ namespace EvteVanDrive
             return GetSource().IsUnloaded() || GetSource().GetLastModified() + a < DateTime.Now;
         }
 
-        internal bool DeleteChildByName(string a)
+        internal bool CreateSubFolder(string name)
         {
-            if (GetSource().GetOrCreateChild(a))
+            if (GetSource().GetOrCreateChild(name))
             {
                 Reload();
                 return true;

@@ -72,7 +72,7 @@ namespace Services
             }
             else if (line.StartsWith("sl "))
             {
-                var item = AppServices.Instance().GetDiskRegistry().GetAccess(line.Substring(3));
+                var item = AppServices.Instance().GetDiskRegistry().GetRemoteItem(line.Substring(3));
                 if (item != null)
                     DispatcherHelper.CheckBeginInvokeOnUI(() => MessageBus.ShowWindowByViewModel(new ShareLinkViewModel(item), null));
             }

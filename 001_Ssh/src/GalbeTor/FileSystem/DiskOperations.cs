@@ -172,9 +172,9 @@ namespace GalbeTor.FileSystem
                     }
                     else
                     {
-                        // CreateNew on a name that does not exist reports Error when disk.HasChild
+                        // CreateNew on a name that does not exist reports Error when disk.CreateFolder
                         // returns false.
-                        if(!this.disk.HasChild(fileName))
+                        if(!this.disk.CreateFolder(fileName))
                         {
                             nResult = DokanNet.NtStatus.Error;
                         }
@@ -335,7 +335,7 @@ namespace GalbeTor.FileSystem
                 // the file is cut to zero length.
                 if(mode == FileMode.Truncate || mode == FileMode.Create)
                 {
-                    fileResultGuid.Cleanup();
+                    fileResultGuid.Truncate();
                 }
             }
 
@@ -359,7 +359,7 @@ namespace GalbeTor.FileSystem
             {
                 if(bIsDir)
                 {
-                    if(this.disk.IsEmptyFolder(fileName))
+                    if(this.disk.IsRootFolder(fileName))
                     {
                         return this.Trace("DeleteDirectory", fileName, info, DokanNet.NtStatus.AccessDenied);
                     }
@@ -437,7 +437,7 @@ namespace GalbeTor.FileSystem
                 // Expects Context to be an OpenFileHandle. Only an IOException from Flush is
                 // mapped, and it is reported as DiskFull.
                 OpenFileHandle fileGuidInfo = (OpenFileHandle)info.Context;
-                fileGuidInfo.Disconnect();
+                fileGuidInfo.Flush();
                 return this.Trace("FlushFileBuffers", fileName, info, DokanNet.NtStatus.Success);
             }
             catch(System.IO.IOException)
@@ -536,7 +536,7 @@ namespace GalbeTor.FileSystem
             features = fsf;
             // The name carries the current item count, so it changes as the cache grows. For
             // example, 42 items gives "<product>-42".
-            fileSystemName = AppInfo.ProductName() + "-" + this.disk.GetItemCount();
+            fileSystemName = AppInfo.ProductName() + "-" + this.disk.GetCapabilities();
             return this.Trace("GetVolumeInformation", null, info,
                 DokanNet.NtStatus.Success, "out " + volumeLabel,
                 string.Format("out {0}", features),
@@ -632,7 +632,7 @@ namespace GalbeTor.FileSystem
                 }
                 finally
                 {
-                    file2RelatedInfo.HasAccess(info);
+                    file2RelatedInfo.Release(info);
                 }
             }
             else
