@@ -350,7 +350,7 @@ namespace GalbeTor.Tests
                 Assert.True(drive.Disk.TryGetItemFolder("/", out isFolder, out root));
 
                 var search = new CancelAtFirstFind();
-                var thread = new System.Threading.Thread(() => root.GetSource().Accept(search)) { IsBackground = true };
+                var thread = new System.Threading.Thread(() => root.GetSource().Search(search)) { IsBackground = true };
                 thread.Start();
                 Assert.True(thread.Join(10000));
                 Assert.True(search.Ended);

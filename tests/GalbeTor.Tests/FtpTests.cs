@@ -60,12 +60,12 @@ namespace GalbeTor.Tests
                 var file = root.FindFile("hello.txt");
                 Assert.Equal(9, file.Size);
                 string error = null;
-                var download = file.Resolve(ref error);
+                var download = file.CreateDownload(ref error);
                 var target = new MemoryStream();
                 var done = new ManualResetEvent(false);
                 AsyncCompletedEventArgs result = null;
                 download.Completed += (s, e) => { result = e; done.Set(); };
-                Assert.True(download.WriteChunk(target, 0));
+                Assert.True(download.Start(target, 0));
                 Assert.True(done.WaitOne(30000));
                 Assert.Null(result.Error);
                 Assert.Equal("hello ftp", Encoding.ASCII.GetString(target.ToArray()));
@@ -95,8 +95,8 @@ namespace GalbeTor.Tests
                 Assert.Equal(new DateTime(2020, 1, 1, 18, 4, 5), File.GetLastWriteTimeUtc(uploaded));
 
                 var sub = root.FindFolder("sub");
-                Assert.True(sub.MoveTo("first"));
-                Assert.True(sub.MoveTo("second"));
+                Assert.True(sub.Rename("first"));
+                Assert.True(sub.Rename("second"));
                 Assert.True(file.Delete());
                 Assert.Equal(new[] { "new.txt", "second" }, Names(server.Root));
             }
@@ -117,7 +117,7 @@ namespace GalbeTor.Tests
                 var m = root.FindFolder("m");
                 var y = m.FindFile("y.txt");
 
-                Assert.True(b.MoveTo("c"));
+                Assert.True(b.Rename("c"));
                 Assert.Equal("/a/c", b.Id);
                 Assert.True(m.MoveInto(b));
                 Assert.Equal("/a/c/m", m.Id);

@@ -42,10 +42,10 @@ namespace GalbeTor.Tests
             Exception last = null;
             var done = new ManualResetEvent(false);
             string path = "";
-            var transfer = file.Resolve(ref path);
+            var transfer = file.CreateDownload(ref path);
             transfer.ProgressChanged += delegate { progresses++; };
             transfer.Completed += (s, e) => { completions++; last = e.Error; done.Set(); };
-            Assert.True(transfer.WriteChunk(target, offset));
+            Assert.True(transfer.Start(target, offset));
             Assert.True(done.WaitOne(20000));
             Thread.Sleep(200);
             error = last;

@@ -80,7 +80,7 @@ namespace BaiduDrive
             SetPreview(CloudBaidu.Properties.Resources.BaiduIcon48());
         }
 
-        public override void Disconnect(CloudAccount settings)
+        public override void EditAccount(CloudAccount settings)
         {
 
         }
@@ -241,7 +241,7 @@ namespace BaiduDrive
                 CheckConnection();
 
                 BaiduFolder root = new BaiduFolder(appRootPath, _userName, this);
-                if (!root.IsReady())
+                if (!root.LoadListing())
                     return false;
 
                 rootFolders.Add(root);
@@ -315,7 +315,7 @@ namespace BaiduDrive
         /// <summary>
         /// True for Client, Link and WebDavServer; false for DokanNetDrive and any other value.
         /// </summary>
-        public override bool Login(ProviderCapability m)
+        public override bool Supports(ProviderCapability m)
         {
             bool ret = false;
 
@@ -339,7 +339,7 @@ namespace BaiduDrive
             return ret;
         }
 
-        public override List<ChecksumKind> GetActions()
+        public override List<ChecksumKind> GetChecksumKinds()
         {
             // MD5 is the only checksum kind offered.
             return new List<ChecksumKind> { ChecksumKind.Md5 };

@@ -79,11 +79,11 @@ namespace BoxChunkedUpload
                     }
                     else if (e.Message.Contains("409") || e.Message.Contains("404"))
                     {
-                        // On 409 or 404 the folder is refreshed through IsReady and the check is
+                        // On 409 or 404 the folder is refreshed through LoadListing and the check is
                         // tried again. These retries share the idx counter with the 429 retries.
                         if (idx < 5)
                         {
-                            apisite.IsReady();
+                            apisite.LoadListing();
 
                             idx++;
                             continue;

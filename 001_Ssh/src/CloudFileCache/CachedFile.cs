@@ -269,7 +269,7 @@ namespace CloudFileCache
                 this.lastWriteTime = lastWriteTime.Value;
                 if (this.remoteFile != null)
                 {
-                    this.remoteFile.IsModifiedBetween(lastWriteTime.Value, lastWriteTime.Value);
+                    this.remoteFile.SetRemoteFileTime(lastWriteTime.Value, lastWriteTime.Value);
                 }
             }
             if (creationTime.HasValue)
@@ -542,7 +542,7 @@ namespace CloudFileCache
             }
             // On remote failure the local file is moved back so local and remote names stay in
             // step.
-            bool c = this.remoteFile.MoveTo(a);
+            bool c = this.remoteFile.Rename(a);
             if (!c)
             {
                 if (System.IO.File.Exists(text2))
@@ -823,7 +823,7 @@ namespace CloudFileCache
             }
             // Providers without partial downloads must finish the whole file before any read, so
             // the wait target becomes long.MaxValue.
-            if (this.remoteFile.GetTree().Login(ProviderCapability.NoPartialDownload))
+            if (this.remoteFile.GetTree().Supports(ProviderCapability.NoPartialDownload))
             {
                 downloadWaiter.position = 9223372036854775807L;
             }

@@ -93,12 +93,12 @@ namespace CloudStorage
 
         public abstract bool CheckConnection();
 
-        public abstract bool Login(ProviderCapability a);
+        public abstract bool Supports(ProviderCapability capability);
 
         /// <summary>
-        /// Interface function that must be implemented to define how the cloud service will log off
+        /// Interface function that must be implemented to let the user edit the account's login details
         /// </summary>
-        public abstract void Disconnect(CloudAccount a);
+        public abstract void EditAccount(CloudAccount account);
 
         /// <summary>
         /// Name of the cloud service
@@ -289,9 +289,9 @@ namespace CloudStorage
                     {
                         if (Try > Retries) break;
 
-                        // IsReady is expected to start or finish loading the folder. It is retried
+                        // LoadListing is expected to start or finish loading the folder. It is retried
                         // until it reports true or the attempts run out.
-                        finished = cloudFolder.IsReady();
+                        finished = cloudFolder.LoadListing();
 
                         if (searchHandler.Cancelled)
                         {
@@ -399,7 +399,7 @@ namespace CloudStorage
             }
         }
 
-        public virtual List<ChecksumKind> GetActions()
+        public virtual List<ChecksumKind> GetChecksumKinds()
         {
             return new List<ChecksumKind>();
         }
@@ -579,7 +579,7 @@ namespace CloudStorage
                     System.Threading.Thread.Sleep(100);
 
                 if (progress.Success())
-                    cloudFolder.IsReady();
+                    cloudFolder.LoadListing();
 
                 return ResolveItem(filePath) as FileEntry;
             }

@@ -180,7 +180,7 @@ namespace SharePointPlugin {
                 roots = new System.Collections.Generic.List<Folders.FolderEntry>();
                 foreach (System.Collections.Generic.KeyValuePair<string, string> drive in GetDrives()) {
                     SharePointDriveItem root = new SharePointDriveItem("root", drive.Value, this, drive.Key);
-                    if (root.IsReady()) {
+                    if (root.LoadListing()) {
                         roots.Add(root);
                     }
                 }

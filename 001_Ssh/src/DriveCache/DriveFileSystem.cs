@@ -168,15 +168,15 @@ namespace DriveCache
         public int GetCapabilities()
         {
             int num = 0;
-            if (storage.Login(ProviderCapability.Read))
+            if (storage.Supports(ProviderCapability.Read))
             {
                 num |= 1;
             }
-            if (storage.Login(ProviderCapability.Write))
+            if (storage.Supports(ProviderCapability.Write))
             {
                 num |= 2;
             }
-            if (storage.Login(ProviderCapability.Delete))
+            if (storage.Supports(ProviderCapability.Delete))
             {
                 num |= 4;
             }

@@ -348,7 +348,7 @@ namespace EvteVanDrive
         {
             lock (this)
             {
-                if (!GetSource().IsReady())
+                if (!GetSource().LoadListing())
                 {
                     return false;
                 }
@@ -437,7 +437,7 @@ namespace EvteVanDrive
                     return false;
                 }
 
-                bool f = GetSource().MoveTo(a);
+                bool f = GetSource().Rename(a);
 
                 // When the remote rename fails, the local directory is moved back so disk and
                 // remote stay consistent.

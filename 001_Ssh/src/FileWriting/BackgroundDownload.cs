@@ -20,9 +20,9 @@ namespace FileWriting
 			// and Position in the progress handler with writes through this stream.
 			this.stream = Stream.Synchronized(new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite));
 			string resolvedPath = path;
-			// Resolve gets a copy of the path, so any change it makes through ref never reaches
+			// CreateDownload gets a copy of the path, so any change it makes through ref never reaches
 			// filePath.
-			this.transfer = entry.Resolve(ref resolvedPath);
+			this.transfer = entry.CreateDownload(ref resolvedPath);
 			this.transfer.Completed += this.OnTransferCompleted;
 			this.transfer.ProgressChanged += this.OnTransferProgress;
 		}
@@ -89,7 +89,7 @@ namespace FileWriting
 		{
 			this.IsRunning = true;
 			// Always writes from offset 0, so each start fills the file from the beginning.
-			return this.transfer.WriteChunk(this.stream, 0L);
+			return this.transfer.Start(this.stream, 0L);
 		}
 
 		internal void Stop()
@@ -100,7 +100,7 @@ namespace FileWriting
 			{
 				if (this.transfer != null)
 				{
-					this.transfer.Finish();
+					this.transfer.Cancel();
 				}
 				Stream stream = this.stream;
 				if (stream != null)

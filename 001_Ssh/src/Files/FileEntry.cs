@@ -23,9 +23,9 @@ namespace Files
             return null;
         }
 
-        public abstract bool IsModifiedBetween(DateTime file, DateTime oldDate);
+        public abstract bool SetRemoteFileTime(DateTime creationTime, DateTime lastWriteTime);
         public abstract byte[] ReadSync();
-        public abstract TransferBase Resolve(ref string nullablePath);
+        public abstract TransferBase CreateDownload(ref string nullablePath);
         public abstract string GetPath();
     }
 }

@@ -23,7 +23,7 @@ namespace FolderKinds
             SetLastModified(DateTime.Now);
         }
 
-        public override bool IsReady()
+        public override bool LoadListing()
         {
             // The roots are the whole listing, so a reload only marks it current.
             SetStale(false);
@@ -42,7 +42,7 @@ namespace FolderKinds
             return null;
         }
 
-        public override OperationResult MoveTo(string name)
+        public override OperationResult Rename(string name)
         {
             return false;
         }

@@ -103,7 +103,7 @@ namespace Folders
         /// <summary>
         /// Gets if the folder is ready or not
         /// </summary>
-        public abstract bool IsReady();
+        public abstract bool LoadListing();
 
         /// <summary>
         /// Creates a sub folder
@@ -368,9 +368,9 @@ namespace Folders
         /// <returns>Is the folder content available or not</returns>
         public bool EnsureLoaded()
         {
-            // IsReady is called only when the cache is unusable, so an already loaded folder makes
+            // LoadListing is called only when the cache is unusable, so an already loaded folder makes
             // no round trip.
-            return !IsUnloaded() || IsReady();
+            return !IsUnloaded() || LoadListing();
         }
 
         /// <summary>
@@ -420,19 +420,19 @@ namespace Folders
         public bool TryReload()
         {
             ForceRefresh();
-            // Because the folder was just marked stale, IsReady is relied on to load its content
+            // Because the folder was just marked stale, LoadListing is relied on to load its content
             // again.
-            return IsReady();
+            return LoadListing();
         }
 
         /// <summary>
         /// Runs a search in this folder
         /// </summary>
-        public void Accept(SearchRequest a)
+        public void Search(SearchRequest request)
         {
             // The search is delegated to the storage tree this item belongs to, with this folder
             // as the scope.
-            GetTree().Search(a, this);
+            GetTree().Search(request, this);
         }
 
         #endregion events

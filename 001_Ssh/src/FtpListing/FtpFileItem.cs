@@ -23,7 +23,7 @@ namespace FtpListing
         {
             parentFolder = f;
 
-            SetDisplayName(f.Id);
+            SetParentId(f.Id);
 
             SetTree(f.GetTree());
 
@@ -48,9 +48,9 @@ namespace FtpListing
         {
             get
             {
-                if (parentFolder == null && GetDisplayName() != null)
+                if (parentFolder == null && GetParentId() != null)
                     parentFolder =
-                        new FtpFolder(GetDisplayName(),
+                        new FtpFolder(GetParentId(),
                             (FtpProvider)GetTree());
                 if (parentFolder != null)
                     return parentFolder.FullPath + "/" + Name;
@@ -74,7 +74,7 @@ namespace FtpListing
             Id = item.FullName;
         }
 
-        public override OperationResult MoveTo(
+        public override OperationResult Rename(
             string name)
         {
             // Entries built without a parent folder cannot be renamed, deleted or moved.
@@ -103,7 +103,7 @@ namespace FtpListing
             }
         }
 
-        public override bool IsModifiedBetween(
+        public override bool SetRemoteFileTime(
             DateTime creationTime, DateTime lastWriteTime)
         {
             // Only servers that advertise MFMT are asked; otherwise the result is false.
@@ -163,7 +163,7 @@ namespace FtpListing
                     parentFolder.GetFiles().Remove(this);
                 parentFolder = dir;
 
-                SetDisplayName(dir.Id);
+                SetParentId(dir.Id);
                 if (dir.GetFiles() != null)
                     dir.GetFiles().Add(this);
 
@@ -181,7 +181,7 @@ namespace FtpListing
             return false;
         }
 
-        public override TransferBase Resolve(
+        public override TransferBase CreateDownload(
             ref string err)
         {
             return new FtpDownloadTask(this);
@@ -206,7 +206,7 @@ namespace FtpListing
 
         internal void RebuildId()
         {
-            SetDisplayName(GetParentFolder().Id);
+            SetParentId(GetParentFolder().Id);
             // One separator is put between, whether or not the parent Id ends with "/".
             Id = GetParentFolder().Id.TrimEnd('/') + "/" + Name;
         }

@@ -30,7 +30,7 @@ namespace FtpTransfer
         /// Returning true only means the open was started; the result arrives later through
         /// RaiseCompleted or RaiseFailed.
         /// </summary>
-        public override bool WriteChunk(Stream dataStream, long position)
+        public override bool Start(Stream dataStream, long position)
         {
             try
             {
@@ -114,7 +114,7 @@ namespace FtpTransfer
         {
             try
             {
-                // A cancel from Finish takes effect only here, between chunks.
+                // A Cancel call takes effect only here, between chunks.
                 if (cancelRequested)
                 {
                     Abort();
@@ -202,7 +202,7 @@ namespace FtpTransfer
             cancelRequested = false;
         }
 
-        public override void Finish()
+        public override void Cancel()
         {
             cancelRequested = true;
         }

@@ -16,9 +16,9 @@ namespace Model
         protected FolderEntry parentFolder;
 
         /// <summary>
-        /// The file/folder display name
+        /// The Id of the parent folder
         /// </summary>
-        private string _displayName;
+        private string _parentId;
 
         /// <summary>
         /// The file/folder Id
@@ -38,17 +38,17 @@ namespace Model
 
         #region properties
         /// <summary>
-        /// Gets the file/folder display name
+        /// Gets the Id of the parent folder
         /// </summary>
-        public string GetDisplayName() {
-            return _displayName;
+        public string GetParentId() {
+            return _parentId;
         }
 
         /// <summary>
-        /// Sets the file/folder display name
+        /// Sets the Id of the parent folder
         /// </summary>
-        protected void SetDisplayName(string path) {
-            _displayName = path;
+        protected void SetParentId(string path) {
+            _parentId = path;
         }
 
         /// <summary>
@@ -101,10 +101,10 @@ namespace Model
         #region methods
         #region abstract methods
         /// <summary>
-        /// Moves the file/folder
+        /// Renames the file/folder
         /// </summary>
-        /// <param name="name">The destination</param>
-        public abstract OperationResult MoveTo(string name);
+        /// <param name="name">The new name</param>
+        public abstract OperationResult Rename(string name);
 
         public abstract OperationResult Delete();
 
@@ -172,7 +172,7 @@ namespace Model
             // The parent reference is copied as well, so the kept entry points at the parent the
             // other item was built with.
             parentFolder = file.GetParentFolder();
-            SetDisplayName(file.GetDisplayName());
+            SetParentId(file.GetParentId());
             // Size, DateCreated and the date setters come from IStorageNode and not from this
             // class.
             Size = file.Size;

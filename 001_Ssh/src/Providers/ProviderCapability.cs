@@ -1,7 +1,7 @@
 namespace Providers
 {
     /// <summary>
-    /// What a provider may be asked whether it supports (CloudProvider.Login).
+    /// What a provider may be asked whether it supports (CloudProvider.Supports).
     /// </summary>
     public enum ProviderCapability
     {

@@ -7,8 +7,8 @@ using Ssh.Handlers;
 namespace Transfers
 {
     /// <summary>
-    /// Base for uploads and downloads. Subclasses write the data in chunks, then call Finish and
-    /// raise Completed.
+    /// Base for uploads and downloads. Start begins the transfer from an offset and Cancel stops it;
+    /// subclasses write the data in chunks and raise Completed.
     /// </summary>
     public abstract class TransferBase
     {
@@ -43,17 +43,17 @@ namespace Transfers
         public event ProgressHandler ProgressChanged;
 
         /// <summary>
-        /// Interface method that must be implemented to define how to write data to the cloud service
+        /// Interface method that must be implemented to define how to start the transfer
         /// </summary>
-        /// <param name="data">Stream containing the data to be written</param>
-        /// <param name="fileSize">Size of the entire file</param>
+        /// <param name="target">Stream the data is written to</param>
+        /// <param name="offset">Position in the file where the transfer starts</param>
         /// <returns>Returns true if stream to the cloud was opened correctly, false otherwise</returns>
-        public abstract bool WriteChunk(Stream data, long fileSize);
+        public abstract bool Start(Stream target, long offset);
 
         /// <summary>
-        /// Interface method that must be implemented to define how to finish the transfer
+        /// Interface method that must be implemented to define how to cancel the transfer
         /// </summary>
-        public abstract void Finish();
+        public abstract void Cancel();
 
         /// <summary>
         /// Raises the «Completed» event.

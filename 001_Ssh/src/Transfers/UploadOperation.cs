@@ -9,7 +9,7 @@ namespace Transfers
 {
     /// <summary>
     /// Upload of one stream into a remote folder (FolderEntry.AddFile). Subclasses do the transfer
-    /// in StartDownload and end it through OnCompleted.
+    /// in StartUpload and end it through OnCompleted.
     /// </summary>
     public class UploadOperation
     {
@@ -42,10 +42,10 @@ namespace Transfers
         /// </summary>
         public bool Start()
         {
-            return StartDownload();
+            return StartUpload();
         }
 
-        protected virtual bool StartDownload()
+        protected virtual bool StartUpload()
         {
             return false;
         }

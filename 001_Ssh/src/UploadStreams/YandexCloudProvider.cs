@@ -151,7 +151,7 @@ public class YandexCloudProvider : CloudProvider
         return list;
     }
 
-    public override void Disconnect(CloudAccount account)
+    public override void EditAccount(CloudAccount account)
     {
     }
 
@@ -291,7 +291,7 @@ public class YandexCloudProvider : CloudProvider
             CheckConnection();
 
             RootFolderItem item = new RootFolderItem("/", username, this);
-            if (!item.IsReady())
+            if (!item.LoadListing())
             {
                 return false;
             }
@@ -356,7 +356,7 @@ public class YandexCloudProvider : CloudProvider
         return null;
     }
 
-    public override List<ChecksumKind> GetActions()
+    public override List<ChecksumKind> GetChecksumKinds()
     {
         return new List<ChecksumKind>() { ChecksumKind.Md5, ChecksumKind.Sha256 };
     }
@@ -365,7 +365,7 @@ public class YandexCloudProvider : CloudProvider
     /// Only trash and search are reported as supported. Every other capability, including unlisted
     /// ones, gives false.
     /// </summary>
-    public override bool Login(ProviderCapability capability)
+    public override bool Supports(ProviderCapability capability)
     {
         switch (capability)
         {
@@ -556,7 +556,7 @@ namespace UploadStreams
                 {
                     // Refreshes the folder listing so the just-uploaded temporary file can be
                     // found.
-                    item.IsReady();
+                    item.LoadListing();
 
                     FileEntry uploadTempFile = item.FindFile(fileName + ".uploadtmp");
                     if (uploadTempFile != null)

@@ -26,7 +26,7 @@ namespace WebDavPlugin
             this.provider = provider;
         }
 
-        public override bool WriteChunk(Stream target, long position)
+        public override bool Start(Stream target, long position)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace WebDavPlugin
             RaiseCompleted(new AsyncCompletedEventArgs(error, cancelRequested, this));
         }
 
-        public override void Finish()
+        public override void Cancel()
         {
             cancelRequested = true;
             try

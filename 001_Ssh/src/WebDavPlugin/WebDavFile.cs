@@ -33,7 +33,7 @@ namespace WebDavPlugin
             Id = GetParentFolder().Id + WebDavFolder.LastSegment(Id);
         }
 
-        public override OperationResult MoveTo(string name)
+        public override OperationResult Rename(string name)
         {
             try
             {
@@ -106,7 +106,7 @@ namespace WebDavPlugin
         /// <summary>
         /// The modification time is a live property the server sets itself, so it is not changed.
         /// </summary>
-        public override bool IsModifiedBetween(DateTime creationTime, DateTime lastWriteTime)
+        public override bool SetRemoteFileTime(DateTime creationTime, DateTime lastWriteTime)
         {
             return false;
         }
@@ -116,7 +116,7 @@ namespace WebDavPlugin
             return null;
         }
 
-        public override TransferBase Resolve(ref string path)
+        public override TransferBase CreateDownload(ref string path)
         {
             return new WebDavDownload(this, GetProvider());
         }

@@ -102,7 +102,7 @@ namespace WebDavPlugin
         /// Lists the folder with a PROPFIND of depth 1 and merges the entries into the cached
         /// lists. The entry for the folder itself is skipped. False when the listing fails.
         /// </summary>
-        public override bool IsReady()
+        public override bool LoadListing()
         {
             try
             {
@@ -184,7 +184,7 @@ namespace WebDavPlugin
             }
         }
 
-        public override OperationResult MoveTo(string newName)
+        public override OperationResult Rename(string newName)
         {
             // The root has no parent and cannot be renamed.
             if (parentFolder == null)

@@ -102,7 +102,7 @@ namespace WebDavPlugin
             SetIsBusy(false);
         }
 
-        public override void Disconnect(CloudAccount account)
+        public override void EditAccount(CloudAccount account)
         {
         }
 
@@ -295,7 +295,7 @@ namespace WebDavPlugin
                 // There is a single root folder, "/". If it is not ready, the method returns false
                 // and leaves an empty list. Any other exception leaves rootFolders null.
                 WebDavFolder o = new WebDavFolder("/", null, this);
-                if (!o.IsReady())
+                if (!o.LoadListing())
                 {
                     return false;
                 }
@@ -334,7 +334,7 @@ namespace WebDavPlugin
             return null;
         }
 
-        public override bool Login(ProviderCapability operation)
+        public override bool Supports(ProviderCapability operation)
         {
             // ViewPublicLink is the only capability reported as available.
             switch (operation)

@@ -46,7 +46,7 @@ namespace WebDavStreams
         /// </summary>
         public abstract bool PrepareUpload();
 
-        protected override bool StartDownload()
+        protected override bool StartUpload()
         {
             return PrepareUpload();
         }

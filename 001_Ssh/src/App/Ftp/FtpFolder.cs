@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using App.FtpPlugin;
-using CloudDownloads.Transfers;
+using FtpTransfer;
 using Files;
 using Folders;
 using FluentFTP;
@@ -13,8 +13,8 @@ using Transfers;
 namespace App.Ftp
 {
 	/// <summary>
-	/// Folder node backed by an FTP directory. Id holds the server path, and the display name holds
-	/// the parent's Id, from which FullPath rebuilds the parent on demand.
+	/// Folder node backed by an FTP directory. Id holds the server path; FullPath rebuilds the
+	/// parent on demand from the parent Id.
 	/// </summary>
 	class FtpFolder : FolderEntry
 	{
@@ -33,7 +33,7 @@ namespace App.Ftp
 			extraInfo = info;
 			if (Id == "/")
 			{
-				SetDisplayName(null);
+				SetParentId(null);
 				Size = 0L;
 				SetDateCreated(System.DateTime.Now);
 				SetDateModified(System.DateTime.Now);
@@ -42,14 +42,14 @@ namespace App.Ftp
 		}
 		/// <summary>
 		/// This overload lists the directory at once, so it makes a network call. Failures are
-		/// logged and swallowed by IsReady.
+		/// logged and swallowed by LoadListing.
 		/// </summary>
 		public FtpFolder(string id, FtpProvider plugin)
 		{
 			parentFolder = null;
 			SetTree(plugin);
 			Id = id;
-			IsReady();
+			LoadListing();
 		}
 		/// <summary>
 		/// The parent must be an FtpFolder, because the cast reuses its plugin as this folder's
@@ -58,7 +58,7 @@ namespace App.Ftp
 		public FtpFolder(FtpListItem entry, FolderEntry parent)
 		{
 			parentFolder = parent;
-			SetDisplayName(parent.Id);
+			SetParentId(parent.Id);
 			SetTree(((FtpFolder)parent).GetTree());
 			ApplyListing(entry);
 		}
@@ -68,9 +68,9 @@ namespace App.Ftp
 			{
 				// The parent is rebuilt lazily from the stored parent Id when only that Id is
 				// known. Each rebuild lists that directory on the server.
-				if (parentFolder == null && GetDisplayName() != null)
+				if (parentFolder == null && GetParentId() != null)
 				{
-					parentFolder = new FtpFolder(GetDisplayName(), (FtpProvider)GetTree());
+					parentFolder = new FtpFolder(GetParentId(), (FtpProvider)GetTree());
 				}
 				if (parentFolder != null)
 				{
@@ -87,7 +87,7 @@ namespace App.Ftp
 		{
 			if (Id == "/")
 			{
-				SetDisplayName(null);
+				SetParentId(null);
 				Size = 0L;
 				SetDateCreated(System.DateTime.Now);
 				SetDateModified(System.DateTime.Now);
@@ -108,7 +108,7 @@ namespace App.Ftp
 			Size = entry.Size;
 			Id = entry.FullName;
 		}
-		public override bool IsReady()
+		public override bool LoadListing()
 		{
 			try
 			{
@@ -155,7 +155,7 @@ namespace App.Ftp
 		/// </summary>
 		internal void RebuildPaths()
 		{
-			SetDisplayName(GetParentFolder().Id);
+			SetParentId(GetParentFolder().Id);
 			Id = GetParentFolder().Id.TrimEnd('/') + "/" + Name;
 			if (GetFiles() != null)
 			{
@@ -172,7 +172,7 @@ namespace App.Ftp
 				}
 			}
 		}
-		public override OperationResult MoveTo(string newName)
+		public override OperationResult Rename(string newName)
 		{
 			try
 			{
@@ -219,7 +219,7 @@ namespace App.Ftp
 					parentFolder.GetChildren().Remove(this);
 				}
 				parentFolder = target;
-				SetDisplayName(target.Id);
+				SetParentId(target.Id);
 				if (target.GetChildren() != null)
 				{
 					target.GetChildren().Add(this);
@@ -244,7 +244,7 @@ namespace App.Ftp
 				string path = Id + "/" + name;
 				((FtpProvider)GetTree()).GetClient().CreateDirectory(path);
 				// Relists so the new directory appears among the children.
-				IsReady();
+				LoadListing();
 				return true;
 			}
 			catch
@@ -289,12 +289,12 @@ namespace App.Ftp
 			{
 				// The first upload into a never-listed folder triggers a listing. If that listing
 				// fails, the upload returns null.
-				if (GetFiles() == null && !IsReady())
+				if (GetFiles() == null && !LoadListing())
 				{
 					return null;
 				}
 			}
-			return new ChunkedDownloadTask(this, stream, fileName, length, created, modified);
+			return new FtpUploadTask(this, stream, fileName, length, created, modified);
 		}
 		public override void Flush()
 		{

@@ -70,10 +70,10 @@ namespace App.FtpPlugin
 			return client;
 		}
 		/// <summary>
-		/// Despite the name, this reloads the saved settings and reopens the credentials dialog.
+		/// Reloads the saved settings and reopens the credentials dialog.
 		/// Details confirmed with OK are saved without a connection test.
 		/// </summary>
-		public override void Disconnect(CloudAccount account)
+		public override void EditAccount(CloudAccount account)
 		{
 			SetAccount(account);
 			userName = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Login", ""));
@@ -219,7 +219,7 @@ namespace App.FtpPlugin
 				// Initialize succeeds only if the root listing works. Otherwise it returns false
 				// and leaves rootFolders empty.
 				FtpFolder ftpFolder = new FtpFolder("/", null, this);
-				if (!ftpFolder.IsReady())
+				if (!ftpFolder.LoadListing())
 				{
 					return false;
 				}
@@ -246,7 +246,7 @@ namespace App.FtpPlugin
 		/// <summary>
 		/// Capability table: only Move and AdavanceDownload report true.
 		/// </summary>
-		public override bool Login(ProviderCapability capability)
+		public override bool Supports(ProviderCapability capability)
         {
             switch (capability)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CloudDownloads.Transfers;
 using App.FtpPlugin;
 using Transfers;
 using FluentFTP;
@@ -8,13 +7,13 @@ using System.Threading;
 using Downloads;
 using Folders;
 using System.ComponentModel;
-namespace CloudDownloads.Transfers
+namespace FtpTransfer
 {
     /// <summary>
     /// Uploads sourceStream to an FTP folder in 40960-byte chunks, one asynchronous write at a
     /// time, each write chained from the previous one's callback.
     /// </summary>
-    public class ChunkedDownloadTask : UploadOperation
+    public class FtpUploadTask : UploadOperation
     {
         protected System.IO.Stream targetStream;
 
@@ -34,13 +33,13 @@ namespace CloudDownloads.Transfers
 
         private FolderEntry folder;
 
-        public ChunkedDownloadTask(FolderEntry folder, System.IO.Stream source, string name, long size, System.DateTime created, System.DateTime modified) : 
+        public FtpUploadTask(FolderEntry folder, System.IO.Stream source, string name, long size, System.DateTime created, System.DateTime modified) : 
                 base(source, name, size, created, modified, "")
         {
             this.folder = folder;
         }
 
-        protected override bool StartDownload()
+        protected override bool StartUpload()
         {
             try
             {
@@ -93,7 +92,7 @@ namespace CloudDownloads.Transfers
             // Each write registers a one-shot wait of 160000 ms on its handle. If the wait times
             // out first, OnWriteTimeout closes the target stream, so a stalled write fails into
             // OnError instead of hanging forever.
-            ThreadPool.RegisterWaitForSingleObject(this.targetStream.BeginWrite(this.buffer, 0, this.bytesRead, new AsyncCallback(this.OnWriteCompleted), null).AsyncWaitHandle, new WaitOrTimerCallback(ChunkedDownloadTask.OnWriteTimeout), this.targetStream, 160000, true);
+            ThreadPool.RegisterWaitForSingleObject(this.targetStream.BeginWrite(this.buffer, 0, this.bytesRead, new AsyncCallback(this.OnWriteCompleted), null).AsyncWaitHandle, new WaitOrTimerCallback(FtpUploadTask.OnWriteTimeout), this.targetStream, 160000, true);
         }
 
         protected virtual int ReadChunk()
@@ -126,13 +125,13 @@ namespace CloudDownloads.Transfers
                     if (count > 0)
                     {
                         this.bytesRead = count;
-                        ThreadPool.RegisterWaitForSingleObject(this.targetStream.BeginWrite(this.buffer, 0, count, new AsyncCallback(this.OnWriteCompleted), null).AsyncWaitHandle, new WaitOrTimerCallback(ChunkedDownloadTask.OnWriteTimeout), this.targetStream, 160000, true);
+                        ThreadPool.RegisterWaitForSingleObject(this.targetStream.BeginWrite(this.buffer, 0, count, new AsyncCallback(this.OnWriteCompleted), null).AsyncWaitHandle, new WaitOrTimerCallback(FtpUploadTask.OnWriteTimeout), this.targetStream, 160000, true);
                     }
                     else
                     {
                         if (!this.cancelled)
                         {
-                            this.FinishDownload();
+                            this.FinishUpload();
                         }
                         else
                         {
@@ -147,7 +146,7 @@ namespace CloudDownloads.Transfers
             }
         }
 
-        protected virtual void FinishDownload()
+        protected virtual void FinishUpload()
         {
             try
             {
