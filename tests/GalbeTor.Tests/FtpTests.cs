@@ -154,14 +154,14 @@ namespace GalbeTor.Tests
                         Func<string, Control> c = name => form.Controls.Find(name, true).Single();
                         shown = string.Join("|", c("textBoxServer").Text, c("textBoxUser").Text, c("textBoxPassword").Text,
                             ((NumericUpDown)c("numericUpDownPort")).Value, ((CheckBox)c("checkBoxPassive")).Checked,
-                            ((CheckBox)c("checkBoxSSL")).Checked, ((RadioButton)c("radioButtonLocalCharset")).Checked);
+                            ((CheckBox)c("checkBoxSsl")).Checked, ((RadioButton)c("radioButtonLocalCharset")).Checked);
                         c("textBoxServer").Text = "ftp.example";
                         c("textBoxUser").Text = "user";
                         c("textBoxPassword").Text = "pw";
                         ((NumericUpDown)c("numericUpDownPort")).Value = 21;
                         ((CheckBox)c("checkBoxPassive")).Checked = true;
-                        ((CheckBox)c("checkBoxSSL")).Checked = false;
-                        ((RadioButton)c("radioButtonForceUTF8")).Checked = true;
+                        ((CheckBox)c("checkBoxSsl")).Checked = false;
+                        ((RadioButton)c("radioButtonForceUtf8")).Checked = true;
                         ((Button)c("buttonOK")).PerformClick();
                     }
                     catch (Exception ex)

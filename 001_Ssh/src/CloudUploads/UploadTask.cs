@@ -30,8 +30,8 @@ namespace CloudUploads
 		private Stream uploadStream;
 		private UploadOperation operation;
 
-		private DateTime createdUtc;
-		private DateTime modifiedUtc;
+		private DateTime created;
+		private DateTime modified;
 
 		private string errorMessage;
 
@@ -148,13 +148,13 @@ namespace CloudUploads
 
 		private string speedPropertyName = "Speed";
 
-		public UploadTask(string sourcePath, CacheFolder destinationFolder, DateTime createdUtc, DateTime modifiedUtc, bool canRetry, AsyncCompletedEventHandler completedHandler)
+		public UploadTask(string sourcePath, CacheFolder destinationFolder, DateTime created, DateTime modified, bool canRetry, AsyncCompletedEventHandler completedHandler)
 		{
 			SetCanRetry(canRetry);
 
 			SetState(UploadState.Queued);
-			this.createdUtc = createdUtc;
-			this.modifiedUtc = modifiedUtc;
+			this.created = created;
+			this.modified = modified;
 			this.destinationFolder = destinationFolder;
 			this.sourcePath = sourcePath;
 
@@ -270,9 +270,9 @@ namespace CloudUploads
 						var elapsed = speedSamples.Keys[speedSamples.Count - 1] - speedSamples.Keys[0];
 						if (elapsed.TotalSeconds >= 1)
 						{
-							Int64 x = speedSamples.Values[speedSamples.Count - 1];
-							Int64 y = speedSamples.Values[0];
-							bytesDiff = x - y;
+							Int64 lastBytes = speedSamples.Values[speedSamples.Count - 1];
+							Int64 firstBytes = speedSamples.Values[0];
+							bytesDiff = lastBytes - firstBytes;
 							speed = ((double) bytesDiff)/elapsed.TotalSeconds/1024;
 						}
 						else
@@ -448,7 +448,7 @@ namespace CloudUploads
 					// exception.
 					uploadStream = Stream.Synchronized(new FileStream(tempFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite));
 
-					operation = destinationFolder.GetSource().AddFile(uploadStream, fileName, uploadStream.Length, createdUtc, modifiedUtc, "");
+					operation = destinationFolder.GetSource().AddFile(uploadStream, fileName, uploadStream.Length, created, modified, "");
 					operation.Completed += OnUploadCompleted;
 					operation.ProgressChanged += OnProgressChanged;
 

@@ -37,8 +37,7 @@ namespace FileWriting
 			// other handles on the cache file.
 			this.stream.Flush();
 			this.BytesWritten = this.stream.Position;
-			bool flag = this.ProgressChanged != null;
-			if (flag)
+			if (this.ProgressChanged != null)
 			{
 				this.ProgressChanged(sender, e);
 			}
@@ -48,16 +47,11 @@ namespace FileWriting
 		{
 			try
 			{
-				Stream stream = this.stream;
-				if (stream != null)
-				{
-					// The file is closed before Completed fires, so subscribers can reopen it. An
-					// IOException while closing is reported through HasError, not thrown.
-					stream.Close();
-				}
+				// The file is closed before Completed fires, so subscribers can reopen it. An
+				// IOException while closing is reported through HasError, not thrown.
+				this.stream?.Close();
 				this.stream = null;
-				bool flag = e.Error != null;
-				if (flag)
+				if (e.Error != null)
 				{
 					this.HasError = true;
 				}
@@ -68,8 +62,7 @@ namespace FileWriting
 			}
 			this.IsRunning = false;
 			this.IsCompleted = true;
-			bool flag2 = this.Completed != null;
-			if (flag2)
+			if (this.Completed != null)
 			{
 				// The transfer's own event args are passed on, so e.Error can be null while
 				// HasError is true.
@@ -95,18 +88,13 @@ namespace FileWriting
 		internal void Stop()
 		{
 			// Does nothing once the transfer has completed, because completion clears IsRunning.
-			bool flag = this.IsRunning;
-			if (flag)
+			if (this.IsRunning)
 			{
 				if (this.transfer != null)
 				{
 					this.transfer.Cancel();
 				}
-				Stream stream = this.stream;
-				if (stream != null)
-				{
-					stream.Close();
-				}
+				this.stream?.Close();
 				this.stream = null;
 			}
 		}

@@ -19,24 +19,24 @@ namespace FtpListing
 
         public FtpFileItem(
             FtpListItem item,
-            FolderEntry f)
+            FolderEntry parent)
         {
-            parentFolder = f;
+            parentFolder = parent;
 
-            SetParentId(f.Id);
+            SetParentId(parent.Id);
 
-            SetTree(f.GetTree());
+            SetTree(parent.GetTree());
 
             SetItem(item);
         }
 
         public FtpFileItem(
             FtpListItem item,
-            FtpProvider file_list)
+            FtpProvider provider)
         {
             parentFolder = null;
 
-            SetTree(file_list);
+            SetTree(provider);
 
             SetItem(item);
         }

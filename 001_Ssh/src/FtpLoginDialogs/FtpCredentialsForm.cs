@@ -201,7 +201,7 @@ namespace FtpLoginDialogs
             this.checkBoxPassive.UseVisualStyleBackColor = true;
             this.checkBoxSsl.AutoSize = true;
             this.checkBoxSsl.Location = new Point(15, 126);
-            this.checkBoxSsl.Name = "checkBoxSSL";
+            this.checkBoxSsl.Name = "checkBoxSsl";
             this.checkBoxSsl.Size = new Size(93, 17);
             this.checkBoxSsl.TabIndex = 9;
             this.checkBoxSsl.Text = "Use SSL/TLS";
@@ -234,7 +234,7 @@ namespace FtpLoginDialogs
             this.groupBoxEncoding.Controls.Add(this.radioButtonForceUtf8);
             this.groupBoxEncoding.Controls.Add(this.radioButtonAutodetect);
             this.groupBoxEncoding.Location = new System.Drawing.Point(13, 150);
-            this.groupBoxEncoding.Name = "groupBox1";
+            this.groupBoxEncoding.Name = "groupBoxEncoding";
             this.groupBoxEncoding.Size = new System.Drawing.Size(278, 92);
             this.groupBoxEncoding.TabIndex = 13;
             this.groupBoxEncoding.TabStop = false;
@@ -249,7 +249,7 @@ namespace FtpLoginDialogs
             this.radioButtonAutodetect.UseVisualStyleBackColor = true;
             this.radioButtonForceUtf8.AutoSize = true;
             this.radioButtonForceUtf8.Location = new System.Drawing.Point(7, 43);
-            this.radioButtonForceUtf8.Name = "radioButtonForceUTF8";
+            this.radioButtonForceUtf8.Name = "radioButtonForceUtf8";
             this.radioButtonForceUtf8.Size = new System.Drawing.Size(85, 17);
             this.radioButtonForceUtf8.TabIndex = 1;
             this.radioButtonForceUtf8.TabStop = true;

@@ -37,8 +37,8 @@ namespace FtpTransfer
                 startPosition = position;
                 targetStream = dataStream;
                 // The client is passed as the open's async state so OnOpenRead can check it.
-                var control = ((file.GetTree() as App.FtpPlugin.FtpProvider)).GetClient();
-                System.Threading.Tasks.Task.Factory.StartNew(state => ((FtpClient)state).OpenRead(file.Id, position), control)
+                var client = (file.GetTree() as App.FtpPlugin.FtpProvider).GetClient();
+                System.Threading.Tasks.Task.Factory.StartNew(state => ((FtpClient)state).OpenRead(file.Id, position), client)
                     .ContinueWith(open => OnOpenRead(open));
                 return true;
             }
@@ -50,10 +50,10 @@ namespace FtpTransfer
 
         private void OnOpenRead(IAsyncResult result)
         {
-            var control = result.AsyncState as FtpClient;
+            var client = result.AsyncState as FtpClient;
             try
             {
-                if (control == null)
+                if (client == null)
                     throw new InvalidOperationException("The FtpControlConnection object is null!");
 
                 // The server stream already begins at startPosition.

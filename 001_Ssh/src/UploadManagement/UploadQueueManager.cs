@@ -69,9 +69,9 @@ namespace UploadManagement
 			}
 		}
 
-		public UploadTask AddUpload(string source_path, CacheFolder destination_folder, DateTime created_utc, DateTime modified_utc, bool can_retry, AsyncCompletedEventHandler done_delegate)
+		public UploadTask AddUpload(string source_path, CacheFolder destination_folder, DateTime created, DateTime modified, bool can_retry, AsyncCompletedEventHandler done_delegate)
 		{
-			var upload = new UploadTask(source_path, destination_folder, created_utc, modified_utc, can_retry, done_delegate);
+			var upload = new UploadTask(source_path, destination_folder, created, modified, can_retry, done_delegate);
 
 			lock (uploads)
 			{
@@ -216,11 +216,11 @@ namespace UploadManagement
 			ProcessQueue();
 		}
 
-		private bool IsRetryable(UploadTask a)
+		private bool IsRetryable(UploadTask task)
 		{
 			// A task never becomes retryable when GetCanRetry() is false, and only Error tasks
 			// qualify.
-			return a.GetState() == UploadTask.UploadState.Error && a.Retries < GetMaxRetries() && a.GetCanRetry();
+			return task.GetState() == UploadTask.UploadState.Error && task.Retries < GetMaxRetries() && task.GetCanRetry();
 		}
 	}
 }

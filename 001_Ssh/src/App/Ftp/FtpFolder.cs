@@ -116,8 +116,8 @@ namespace App.Ftp
 				// consistent file list.
 				lock (this)
 				{
-					System.Collections.Generic.List<FileEntry> list = new System.Collections.Generic.List<FileEntry>();
-					System.Collections.Generic.List<FolderEntry> list2 = new System.Collections.Generic.List<FolderEntry>();
+					List<FileEntry> files = new List<FileEntry>();
+					List<FolderEntry> folders = new List<FolderEntry>();
 					foreach (FtpListItem current in ((FtpProvider)GetTree()).GetClient().GetListing(Id, FtpListOption.AllFiles))
 					{
 						if (current.Type == FtpFileSystemObjectType.Directory)
@@ -127,17 +127,17 @@ namespace App.Ftp
 							if ("ROOT" + current.FullName != FullPath && (!(current.FullName == "/") || !(FullPath == "ROOT")))
 							{
 								FtpFolder ftpFolder = new FtpFolder(current, this);
-								list2.Add(ftpFolder);
+								folders.Add(ftpFolder);
 							}
 						}
 						else
 						{
 							FtpFileItem fileItem = new FtpFileItem(current, this);
-							list.Add(fileItem);
+							files.Add(fileItem);
 						}
 					}
-					MergeFolders(list2);
-					MergeFiles(list);
+					MergeFolders(folders);
+					MergeFiles(files);
 				}
 			}
 			catch
@@ -166,9 +166,9 @@ namespace App.Ftp
 			}
 			if (GetChildren() != null)
 			{
-				foreach (FolderEntry current2 in GetChildren())
+				foreach (FolderEntry child in GetChildren())
 				{
-					((FtpFolder)current2).RebuildPaths();
+					((FtpFolder)child).RebuildPaths();
 				}
 			}
 		}
@@ -181,13 +181,13 @@ namespace App.Ftp
 				{
 					return false;
 				}
-				string text = Id;
+				string newPath = Id;
 				// Keeps everything up to the last "/" and swaps in the new name. For example,
 				// "/a/b" with "c" becomes "/a/c".
-				text = text.Substring(0, text.LastIndexOf("/")) + "/" + newName;
-				((FtpProvider)GetTree()).GetClient().Rename(Id, text);
+				newPath = newPath.Substring(0, newPath.LastIndexOf("/")) + "/" + newName;
+				((FtpProvider)GetTree()).GetClient().Rename(Id, newPath);
 				Name = newName;
-				Id = text;
+				Id = newPath;
 				RebuildPaths();
 				return true;
 			}
@@ -209,9 +209,9 @@ namespace App.Ftp
 			}
 			try
 			{
-				string text = target.Id + "/" + Name;
-				((FtpProvider)GetTree()).GetClient().Rename(Id, text);
-				Id = text;
+				string newPath = target.Id + "/" + Name;
+				((FtpProvider)GetTree()).GetClient().Rename(Id, newPath);
+				Id = newPath;
 				// The local tree is updated only after the server rename succeeds, so a failed
 				// rename leaves it untouched.
 				if (parentFolder != null && parentFolder.GetChildren() != null)

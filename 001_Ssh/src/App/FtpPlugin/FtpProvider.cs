@@ -162,14 +162,14 @@ namespace App.FtpPlugin
 			useSsl = bool.Parse(account.GetSetting(Name + ".SSL", "False"));
 			passiveMode = bool.Parse(account.GetSetting(Name + ".Passive", "True"));
 			encodingMode = (FtpEncodingMode)int.Parse(account.GetSetting(Name + ".Encoding", "0"));
-			bool flag = false;
+			bool connected = false;
 			// A connection is attempted only when user, password and server are all non-empty.
 			// Otherwise the dialog is shown straight away.
 			if (userName.Length > 0 && password.Length > 0 && server.Length > 0)
 			{
-				flag = TryConnect();
+				connected = TryConnect();
 			}
-			if (!flag)
+			if (!connected)
 			{
 				bool res = true;
 				// The dialog must run on the UI thread. The result is captured in res by the
