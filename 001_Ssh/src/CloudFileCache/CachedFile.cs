@@ -125,21 +125,21 @@ namespace CloudFileCache
 
         private UploadTask.UploadState uploadState;
 
-        public CachedFile(FileEntry a, CacheFolder b)
+        public CachedFile(FileEntry file, CacheFolder folder)
         {
             this.handles = new List<OpenFileHandle>();
-            this.cacheFolder = b;
-            this.AttachRemoteFile(a);
+            this.cacheFolder = folder;
+            this.AttachRemoteFile(file);
             this.deleted = false;
             this.modified = false;
             this.truncatePending = false;
         }
 
-        public CachedFile(string a, CacheFolder b)
+        public CachedFile(string name, CacheFolder folder)
         {
             this.handles = new List<OpenFileHandle>();
-            this.cacheFolder = b;
-            this.Name = a;
+            this.cacheFolder = folder;
+            this.Name = name;
             this.creationTime = System.DateTime.Now;
             this.lastWriteTime = System.DateTime.Now;
             this.deleted = false;
@@ -153,9 +153,9 @@ namespace CloudFileCache
             }
         }
 
-        internal void AttachRemoteFile(FileEntry a)
+        internal void AttachRemoteFile(FileEntry file)
         {
-            this.remoteFile = a;
+            this.remoteFile = file;
             this.Name = this.remoteFile.Name;
             this.creationTime = this.remoteFile.DateCreated();
             this.lastWriteTime = this.remoteFile.DateModified();
@@ -230,39 +230,36 @@ namespace CloudFileCache
             }
         }
 
-        internal bool SetFileLength(long a, IDokanFileInfo b)
+        internal bool SetFileLength(long length, IDokanFileInfo info)
         {
-            object obj;
-            obj = this;
-            lock (obj)
+            lock (this)
             {
                 if (this.stream == null)
                 {
                     // Setting the length to zero needs no download, so the open starts from an
                     // empty file and skips the cache check.
-                    if (a == 0L)
+                    if (length == 0L)
                     {
                         this.truncatePending = true;
                     }
                     this.OpenStream();
                 }
             }
-            obj = this;
-            lock (obj)
+            lock (this)
             {
                 // long.MaxValue means the whole file must be present before its length is changed,
                 // so no missing bytes are lost.
-                if (!this.EnsureDownloaded(9223372036854775807L, b))
+                if (!this.EnsureDownloaded(long.MaxValue, info))
                 {
                     return false;
                 }
                 this.modified = true;
-                this.stream.SetLength(a);
+                this.stream.SetLength(length);
                 return true;
             }
         }
 
-        public DokanNet.NtStatus SetFileTime(System.Nullable<System.DateTime> creationTime, System.Nullable<System.DateTime> lastAccessTime, System.Nullable<System.DateTime> lastWriteTime, DokanNet.IDokanFileInfo a)
+        public DokanNet.NtStatus SetFileTime(System.Nullable<System.DateTime> creationTime, System.Nullable<System.DateTime> lastAccessTime, System.Nullable<System.DateTime> lastWriteTime, DokanNet.IDokanFileInfo info)
         {
             if (lastWriteTime.HasValue)
             {
@@ -279,11 +276,9 @@ namespace CloudFileCache
             return NtStatus.Success;
         }
 
-        public bool ReadFile(byte[] a, out int b, long c, IDokanFileInfo d)
+        public bool ReadFile(byte[] buffer, out int bytesRead, long offset, IDokanFileInfo info)
         {
-            object obj;
-            obj = this;
-            lock (obj)
+            lock (this)
             {
                 if (this.stream == null)
                 {
@@ -292,39 +287,36 @@ namespace CloudFileCache
             }
             // Requests bytes up to the end of the caller's buffer; a read past the file end still
             // waits for the download to finish.
-            if (!this.EnsureDownloaded(c + a.Length, d))
+            if (!this.EnsureDownloaded(offset + buffer.Length, info))
             {
-                b = 0;
+                bytesRead = 0;
                 return false;
             }
-            obj = this;
-            lock (obj)
+            lock (this)
             {
-                this.stream.Position = c;
-                b = this.stream.Read(a, 0, a.Length);
+                this.stream.Position = offset;
+                bytesRead = this.stream.Read(buffer, 0, buffer.Length);
                 return true;
             }
         }
 
-        private bool EnsureDownloaded(long a, IDokanFileInfo b)
+        private bool EnsureDownloaded(long position, IDokanFileInfo info)
         {
             var timeoutKeeper = new CachedFile.TimeoutKeeper();
-            timeoutKeeper.dokanFileInfo = b;
-            object obj;
-            obj = this;
-            lock (obj)
+            timeoutKeeper.dokanFileInfo = info;
+            lock (this)
             {
                 // A stream already at least this long covers the requested range, so no download
                 // is needed.
-                if (this.stream != null && stream.Length >= a)
+                if (this.stream != null && stream.Length >= position)
                 {
                     return true;
                 }
-                return this.WaitForDownload(a, new System.Action(timeoutKeeper.ResetTimeout));
+                return this.WaitForDownload(position, new System.Action(timeoutKeeper.ResetTimeout));
             }
         }
 
-        public bool WriteFile(byte[] a, out int b, long c, IDokanFileInfo d)
+        public bool WriteFile(byte[] buffer, out int bytesWritten, long offset, IDokanFileInfo info)
         {
             TimeSpan timeSpan;
             // With background uploads, a write waits up to the mount timeout for a running upload,
@@ -358,30 +350,30 @@ namespace CloudFileCache
                 }
                 // A file already changed locally is not downloaded again, so local edits are never
                 // overwritten by remote content.
-                if (!this.modified && !this.EnsureDownloaded(9223372036854775807L, d))
+                if (!this.modified && !this.EnsureDownloaded(long.MaxValue, info))
                 {
-                    b = 0;
+                    bytesWritten = 0;
                     return false;
                 }
                 lock (this)
                 {
-                    this.stream.Position = c;
-                    this.stream.Write(a, 0, a.Length);
+                    this.stream.Position = offset;
+                    this.stream.Write(buffer, 0, buffer.Length);
                     this.modified = true;
                     // Reports the bytes the stream advanced rather than the buffer length.
-                    b = (int)(this.stream.Position - c);
+                    bytesWritten = (int)(this.stream.Position - offset);
                     this.lastWriteTime = System.DateTime.Now;
                 }
             }
             catch
             {
-                b = 0;
+                bytesWritten = 0;
                 return false;
             }
             return true;
         }
 
-        public void Cleanup(IDokanFileInfo a)
+        public void Cleanup(IDokanFileInfo info)
         {
             lock (this)
             {
@@ -391,7 +383,7 @@ namespace CloudFileCache
                 {
                     return;
                 }
-                this.ReleaseHandle(a, a.Context as OpenFileHandle);
+                this.ReleaseHandle(info, info.Context as OpenFileHandle);
             }
         }
 
@@ -409,13 +401,13 @@ namespace CloudFileCache
             }
         }
 
-        public bool ReleaseHandle(IDokanFileInfo a, OpenFileHandle b)
+        public bool ReleaseHandle(IDokanFileInfo info, OpenFileHandle handle)
         {
             lock (this)
             {
-                if (b != null)
+                if (handle != null)
                 {
-                    this.handles.Remove(b);
+                    this.handles.Remove(handle);
                 }
                 if (this.handles.Count > 0)
                 {
@@ -451,7 +443,7 @@ namespace CloudFileCache
                 }
                 // Only a real Dokan close uploads. Close passes null so cancelled or moved files
                 // are not re-uploaded, and temporary file names are never uploaded.
-                if (!AppInfo.IsTempFile(this.Name) && a != null)
+                if (!AppInfo.IsTempFile(this.Name) && info != null)
                 {
                     this.StartUpload();
                     // In foreground mode the close blocks until the upload ends, retrying a failed
@@ -460,22 +452,22 @@ namespace CloudFileCache
                     if (!cacheFolder.GetDisk().BackgroundUploads)
                     {
                         int i = 0;
-                        bool c = false;
+                        bool uploaded = false;
                         while (true)
                         {
                             while (this.IsUploading())
                             {
                                 Thread.Sleep(300);
-                                if (a != null)
+                                if (info != null)
                                 {
-                                    a.TryResetTimeout(1000);
+                                    info.TryResetTimeout(1000);
                                 }
                             }
                             // A null upload counts as success, because the completion handler
                             // clears it after an error-free finish.
                             if (upload?.GetState() != UploadTask.UploadState.Error)
                             {
-                                c = true;
+                                uploaded = true;
                                 break;
                             }
                             StartUpload();
@@ -485,7 +477,7 @@ namespace CloudFileCache
                                 break;
                             }
                         }
-                        if (!c)
+                        if (!uploaded)
                         {
                             return false;
                         }
@@ -498,7 +490,7 @@ namespace CloudFileCache
             }
         }
 
-        internal override bool Rename(string a)
+        internal override bool Rename(string newName)
         {
             bool wasUploading = this.IsUploading();
             TimeSpan timeSpan = new TimeSpan(0, 0, 0);
@@ -518,11 +510,11 @@ namespace CloudFileCache
             {
                 return false;
             }
-            string text = this.GetLocalPath();
-            string text2 = System.IO.Path.Combine(this.cacheFolder.GetLocalPath(), a);
+            string oldPath = this.GetLocalPath();
+            string newPath = System.IO.Path.Combine(this.cacheFolder.GetLocalPath(), newName);
             try
             {
-                if (System.IO.File.Exists(text) && !FileOperations.MoveFileEx(text, text2, 11))
+                if (System.IO.File.Exists(oldPath) && !FileOperations.MoveFileEx(oldPath, newPath, 11))
                 {
                     throw new Exception("Error moving file");
                 }
@@ -533,7 +525,7 @@ namespace CloudFileCache
             }
             if (this.IsLocalOnly())
             {
-                this.Name = a;
+                this.Name = newName;
                 if (!AppInfo.IsTempFile(this.Name))
                 {
                     this.StartUpload();
@@ -542,28 +534,28 @@ namespace CloudFileCache
             }
             // On remote failure the local file is moved back so local and remote names stay in
             // step.
-            bool c = this.remoteFile.Rename(a);
-            if (!c)
+            bool renamed = this.remoteFile.Rename(newName);
+            if (!renamed)
             {
-                if (System.IO.File.Exists(text2))
+                if (System.IO.File.Exists(newPath))
                 {
-                    FileOperations.MoveFileEx(text2, text, 11);
-                    return c;
+                    FileOperations.MoveFileEx(newPath, oldPath, 11);
+                    return renamed;
                 }
             }
             else
             {
-                this.Name = a;
+                this.Name = newName;
                 this.lastWriteTime = this.remoteFile.DateModified();
-                if (System.IO.File.Exists(text2))
+                if (System.IO.File.Exists(newPath))
                 {
-                    System.IO.File.SetCreationTime(text2, this.lastWriteTime);
+                    System.IO.File.SetCreationTime(newPath, this.lastWriteTime);
                 }
             }
-            return c;
+            return renamed;
         }
 
-        internal override bool MoveTo(CacheFolder a)
+        internal override bool MoveTo(CacheFolder target)
         {
             // As in Rename, a running upload is waited for before Close, which would cancel it,
             // and the move goes on only if that upload completed.
@@ -583,15 +575,15 @@ namespace CloudFileCache
             {
                 return false;
             }
-            string text = this.GetLocalPath();
-            string text2 = System.IO.Path.Combine(a.GetLocalPath(), this.Name);
+            string oldPath = this.GetLocalPath();
+            string newPath = System.IO.Path.Combine(target.GetLocalPath(), this.Name);
             try
             {
-                if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(text2)))
+                if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(newPath)))
                 {
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(text2));
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(newPath));
                 }
-                if (System.IO.File.Exists(text) && !FileOperations.MoveFileEx(text, text2, 11))
+                if (System.IO.File.Exists(oldPath) && !FileOperations.MoveFileEx(oldPath, newPath, 11))
                 {
                     throw new Exception("Error moving file");
                 }
@@ -608,10 +600,10 @@ namespace CloudFileCache
                 {
                     this.cacheFolder.GetFiles().Remove(this);
                 }
-                this.cacheFolder = a;
-                lock (a.GetFiles())
+                this.cacheFolder = target;
+                lock (target.GetFiles())
                 {
-                    a.GetFiles().Add(this);
+                    target.GetFiles().Add(this);
                 }
                 if (!AppInfo.IsTempFile(this.Name))
                 {
@@ -619,12 +611,12 @@ namespace CloudFileCache
                 }
                 return true;
             }
-            bool c = this.remoteFile.MoveInto(a.GetSource());
-            if (!c)
+            bool moved = this.remoteFile.MoveInto(target.GetSource());
+            if (!moved)
             {
-                if (System.IO.File.Exists(text2))
+                if (System.IO.File.Exists(newPath))
                 {
-                    FileOperations.MoveFileEx(text2, text, 11);
+                    FileOperations.MoveFileEx(newPath, oldPath, 11);
                 }
             }
             else
@@ -633,25 +625,24 @@ namespace CloudFileCache
                 {
                     this.cacheFolder.GetFiles().Remove(this);
                 }
-                this.cacheFolder = a;
-                lock (a.GetFiles())
+                this.cacheFolder = target;
+                lock (target.GetFiles())
                 {
-                    a.GetFiles().Add(this);
+                    target.GetFiles().Add(this);
                 }
                 this.lastWriteTime = this.remoteFile.DateModified();
-                if (System.IO.File.Exists(text2))
+                if (System.IO.File.Exists(newPath))
                 {
-                    System.IO.File.SetCreationTime(text2, this.lastWriteTime);
+                    System.IO.File.SetCreationTime(newPath, this.lastWriteTime);
                 }
             }
-            return c;
+            return moved;
         }
 
-        public bool Upload()
+        public bool CreateEmptyRemoteFile()
         {
             var uploadWaiter = new CachedFile.UploadWaiter();
-            // Uploads an empty stream under this name, creating a zero-length remote file, then
-            // waits for it and reloads the folder.
+            // Uploads an empty stream under this name, then waits for it and reloads the folder.
             UploadOperation uploadOperation = this.cacheFolder.GetSource().AddFile(new System.IO.MemoryStream(), this.Name, 0L, System.DateTime.Now, System.DateTime.Now, string.Empty);
             uploadWaiter.uploading = true;
             uploadWaiter.error = false;
@@ -691,29 +682,29 @@ namespace CloudFileCache
         private void OpenStream()
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(this.GetLocalPath()));
-            bool flag = System.IO.File.Exists(this.GetLocalPath());
+            bool localFileExists = System.IO.File.Exists(this.GetLocalPath());
             bool keepContent;
             if (this.IsDownloading())
             {
                 keepContent = true;
             }
-            else if (this.IsUploading() & flag)
+            else if (this.IsUploading() & localFileExists)
             {
                 keepContent = true;
             }
             else if (!this.truncatePending && !this.IsLocalOnly())
             {
-                DateTime minValue = DateTime.MinValue;
-                if (flag)
+                DateTime localStamp = DateTime.MinValue;
+                if (localFileExists)
                 {
-                    minValue = System.IO.File.GetCreationTime(this.GetLocalPath());
+                    localStamp = System.IO.File.GetCreationTime(this.GetLocalPath());
                 }
-                bool cacheUsable = flag && !this.cacheInvalidated;
+                bool cacheUsable = localFileExists && !this.cacheInvalidated;
                 keepContent = cacheUsable;
                 if (cacheUsable)
                 {
                     DateTime dateTime;
-                    DateTime dateTime2;
+                    DateTime remoteStamp;
                     // If the parent folder listing is younger than the folder cache time, its
                     // remote timestamp is trusted as is; otherwise the folder is refreshed first
                     // so the comparison uses a fresh value.
@@ -723,22 +714,22 @@ namespace CloudFileCache
                         // Both times are cut to whole seconds (10,000,000 ticks) before comparing,
                         // so 12:00:05.7 and 12:00:05.2 count as equal. The local file's creation
                         // time holds the remote modified time stamped after a download or upload.
-                        dateTime = dateTime.AddTicks(-this.remoteFile.DateModified().Ticks % 10000000L);
-                        DateTime dateTime3 = dateTime.ToLocalTime();
-                        dateTime = minValue.AddTicks(-minValue.Ticks % 10000000L);
-                        keepContent = (dateTime3 == dateTime.ToLocalTime());
+                        dateTime = dateTime.AddTicks(-this.remoteFile.DateModified().Ticks % TimeSpan.TicksPerSecond);
+                        remoteStamp = dateTime.ToLocalTime();
+                        dateTime = localStamp.AddTicks(-localStamp.Ticks % TimeSpan.TicksPerSecond);
+                        keepContent = (remoteStamp == dateTime.ToLocalTime());
                     }
                     else
                     {
                         this.remoteFile.GetParentFolder().TryReload();
                         dateTime = this.remoteFile.DateModified();
-                        dateTime = dateTime.AddTicks(-this.remoteFile.DateModified().Ticks % 10000000L);
-                        dateTime2 = dateTime.ToLocalTime();
-                        dateTime = minValue.AddTicks(-minValue.Ticks % 10000000L);
-                        keepContent = (dateTime2 == dateTime.ToLocalTime());
+                        dateTime = dateTime.AddTicks(-this.remoteFile.DateModified().Ticks % TimeSpan.TicksPerSecond);
+                        remoteStamp = dateTime.ToLocalTime();
+                        dateTime = localStamp.AddTicks(-localStamp.Ticks % TimeSpan.TicksPerSecond);
+                        keepContent = (remoteStamp == dateTime.ToLocalTime());
                     }
                 }
-                this.fullyCached = (keepContent & flag);
+                this.fullyCached = (keepContent & localFileExists);
                 // A download still running keeps the partial local file and marks it not fully
                 // cached, so reads wait for more data. A finished or stopped download object is
                 // dropped so a new one can start.
@@ -790,14 +781,14 @@ namespace CloudFileCache
             }
         }
 
-        private bool StopDownload(bool a = false)
+        private bool StopDownload(bool force = false)
         {
             if (this.download != null)
             {
                 // A caller-forced stop, or a file with no remote copy, always cancels. Otherwise
                 // the download is kept only when 2 MB or less remains, e.g. 10 MB total with 9 MB
                 // fetched leaves 1 MB and it continues.
-                if (a || this.IsLocalOnly() || remoteFile.Size - download.BytesWritten > 2097152L)
+                if (force || this.IsLocalOnly() || remoteFile.Size - download.BytesWritten > 2097152L)
                 {
                     this.download.Stop();
                     this.download = null;
@@ -807,12 +798,12 @@ namespace CloudFileCache
             return false;
         }
 
-        private bool WaitForDownload(long a, System.Action b)
+        private bool WaitForDownload(long position, System.Action onProgress)
         {
             var downloadWaiter = new CachedFile.DownloadWaiter();
             downloadWaiter.owner = this;
-            downloadWaiter.action = b;
-            downloadWaiter.position = a;
+            downloadWaiter.action = onProgress;
+            downloadWaiter.position = position;
             if (this.fullyCached)
             {
                 return true;
@@ -825,7 +816,7 @@ namespace CloudFileCache
             // the wait target becomes long.MaxValue.
             if (this.remoteFile.GetTree().Supports(ProviderCapability.NoPartialDownload))
             {
-                downloadWaiter.position = 9223372036854775807L;
+                downloadWaiter.position = long.MaxValue;
             }
             if (this.download == null)
             {
@@ -849,7 +840,7 @@ namespace CloudFileCache
             // Blocks this thread until the poll timer signals that the needed position is reached
             // or the download stopped. The action resets the Dokan timeout whenever progress is
             // seen, so long downloads are not timed out while bytes keep arriving.
-            downloadWaiter.antposition = 0L;
+            downloadWaiter.lastPosition = 0L;
             downloadWaiter.readyToStop = new System.Threading.AutoResetEvent(false);
             downloadWaiter.timer = new System.Timers.Timer();
             downloadWaiter.timer.Interval = 300.0;
@@ -871,10 +862,10 @@ namespace CloudFileCache
             return true;
         }
 
-        private void OnDownloadCompleted(object a, AsyncCompletedEventArgs b)
+        private void OnDownloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
             AppServices.Instance().GetBusyStateMonitor().EndLoad();
-            if (b.Error == null && !b.Cancelled)
+            if (e.Error == null && !e.Cancelled)
             {
                 this.fullyCached = true;
                 try
@@ -905,14 +896,14 @@ namespace CloudFileCache
                     }
                 }
             }
-            if (b.Error == null && !b.Cancelled)
+            if (e.Error == null && !e.Cancelled)
             {
                 AppLog.GetInstance().Write(AppLog.LogLevel.Normal, "File downloaded: " + this.remoteFile.Name);
                 return;
             }
-            if (!b.Cancelled)
+            if (!e.Cancelled)
             {
-                AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error downloading: " + this.remoteFile.Name + " " + b.Error.Message);
+                AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Error downloading: " + this.remoteFile.Name + " " + e.Error.Message);
                 return;
             }
             AppLog.GetInstance().Write(AppLog.LogLevel.Debug, "Download cancelled: " + this.remoteFile.Name);
@@ -959,12 +950,12 @@ namespace CloudFileCache
             this.cacheInvalidated = true;
         }
 
-        private void OnUploadCompleted(object a, AsyncCompletedEventArgs b)
+        private void OnUploadCompleted(object sender, AsyncCompletedEventArgs e)
         {
             // A completion with no upload object is recorded as Error, which blocks a later
             // Rename or MoveTo that waits on it.
             this.uploadState = ((this.upload != null) ? this.upload.GetState() : UploadTask.UploadState.Error);
-            if (b.Error == null)
+            if (e.Error == null)
             {
                 this.upload = null;
                 if (System.IO.File.Exists(this.GetLocalPath()) && this.remoteFile != null)
@@ -1007,11 +998,11 @@ namespace CloudFileCache
                     // The timer is disabled while each tick runs so ticks never overlap; it is
                     // re-enabled only while the download is active and short of the target.
                     this.timer.Enabled = false;
-                    if (this.owner.download.BytesWritten != this.antposition)
+                    if (this.owner.download.BytesWritten != this.lastPosition)
                     {
                         this.action();
                     }
-                    this.antposition = this.owner.download.BytesWritten;
+                    this.lastPosition = this.owner.download.BytesWritten;
                     if (this.owner.download.IsRunning && owner.download.BytesWritten < this.position)
                     {
                         this.timer.Enabled = true;
@@ -1031,7 +1022,7 @@ namespace CloudFileCache
 
             public CachedFile owner;
 
-            public long antposition;
+            public long lastPosition;
 
             public System.Action action;
 

@@ -33,12 +33,12 @@ namespace CloudStorage
         /// <summary>
         /// Thumbnail of the cloud service
         /// </summary>
-        System.Drawing.Image logo_big;
+        System.Drawing.Image thumbnail;
 
         /// <summary>
         /// Preview image of the cloud service
         /// </summary>
-        System.Drawing.Image logo_small;
+        System.Drawing.Image preview;
 
         /// <summary>
         /// Root folders of the cloud service
@@ -70,7 +70,7 @@ namespace CloudStorage
         /// <summary>
         /// Login parameters of the current connection
         /// </summary>
-        CloudAccount _storage;
+        CloudAccount connectedAccount;
 
         /// <summary>
         /// Interface function that must be implemented to define the login parameters
@@ -81,9 +81,9 @@ namespace CloudStorage
         /// <summary>
         /// Interface function that must be implemented to define how to connect to the cloud service.
         /// </summary>
-        /// <param name="a">Login parameters</param>
+        /// <param name="account">Login parameters</param>
         /// <returns>Returns true if connection was successfull, false otherwise</returns>
-        public abstract bool Authenticate(CloudAccount a);
+        public abstract bool Authenticate(CloudAccount account);
 
         /// <summary>
         /// Interface function that must be implemented to define how to read the metadata of the cloud service.
@@ -127,12 +127,12 @@ namespace CloudStorage
         /// </summary>
         public System.Drawing.Image GetThumbnail()
         {
-            return logo_big;
+            return thumbnail;
         }
 
         protected void SetThumbnail(System.Drawing.Image value)
         {
-            logo_big = value;
+            thumbnail = value;
         }
 
         /// <summary>
@@ -140,12 +140,12 @@ namespace CloudStorage
         /// </summary>
         public System.Drawing.Image GetPreview()
         {
-            return logo_small;
+            return preview;
         }
 
         protected void SetPreview(System.Drawing.Image value)
         {
-            logo_small = value;
+            preview = value;
         }
 
         /// <summary>
@@ -418,8 +418,8 @@ namespace CloudStorage
         {
             get 
             {
-                if (_storage != null)
-                    return _storage.Id;
+                if (connectedAccount != null)
+                    return connectedAccount.Id;
                 return null;
             }
         }
@@ -427,11 +427,11 @@ namespace CloudStorage
         /// Connects with cloud service
         /// </summary>
         /// <returns></returns>
-        public bool Connect(CloudAccount a = null)
+        public bool Connect(CloudAccount account = null)
         {
             // Passing null reconnects with the account given last time.
-            if (a == null) a = _storage;
-            _storage = a;
+            if (account == null) account = connectedAccount;
+            connectedAccount = account;
             // Locks the instance, so concurrent callers cannot authenticate at the same time.
             lock (this)
             {
@@ -442,7 +442,7 @@ namespace CloudStorage
                     bool result;
                     // Initialize runs only after authentication succeeds. CreateConfig runs after
                     // authentication whether or not Initialize succeeds.
-                    if (result = Authenticate(a))
+                    if (result = Authenticate(account))
                     {
                         result = Initialize();
                         AppServices.Instance().GetDiskRegistry().Save();
@@ -540,9 +540,9 @@ namespace CloudStorage
 
         /// <summary>
         /// Resolves the file and creates it empty when it does not exist. Folders give null.
-        /// Connected is set to true only when the create path is taken.
+        /// created is set to true only when the create path is taken.
         /// </summary>
-        public FileEntry ResolveFileOrUpload(string filePath, ref bool Connected)
+        public FileEntry ResolveFileOrUpload(string filePath, ref bool created)
         {
             bool connected = true;
             if (!HasRootFolders())
@@ -552,8 +552,8 @@ namespace CloudStorage
             FsItem cloudFile = ResolveItem(filePath);
             if (cloudFile == null)
             {
-                UploadState handler = new UploadState();
-                Connected = true;
+                UploadWaiter handler = new UploadWaiter();
+                created = true;
                 string fileName = Path.GetFileName(filePath);
                 FolderEntry cloudFolder = ResolveFolder(Path.GetDirectoryName(filePath));
 
@@ -563,22 +563,22 @@ namespace CloudStorage
                 System.IO.MemoryStream fileContent = new System.IO.MemoryStream();
                 // An empty stream with size 0 creates a zero-byte file with the current time as
                 // both timestamps.
-                UploadOperation progress = cloudFolder.AddFile(fileContent, fileName, 0, DateTime.Now, DateTime.Now, "");
+                UploadOperation upload = cloudFolder.AddFile(fileContent, fileName, 0, DateTime.Now, DateTime.Now, "");
 
                 handler.uploading = true;
                 handler.error = false;
-                // The handler is attached before Upload starts, so a completion raised during
-                // Upload is not missed.
-                progress.Completed += new System.ComponentModel.AsyncCompletedEventHandler(handler.OnUploadCompleted);
+                // The handler is attached before Start, so a completion raised during Start is
+                // not missed.
+                upload.Completed += new System.ComponentModel.AsyncCompletedEventHandler(handler.OnUploadCompleted);
 
-                bool connect = progress.Start();
+                bool started = upload.Start();
 
-                // Blocks until the Completed event fires, polling every 100 ms. When Upload
+                // Blocks until the Completed event fires, polling every 100 ms. When Start
                 // returns false, no wait takes place.
-                while(connect && handler.uploading)
+                while(started && handler.uploading)
                     System.Threading.Thread.Sleep(100);
 
-                if (progress.Success())
+                if (upload.Success())
                     cloudFolder.LoadListing();
 
                 return ResolveItem(filePath) as FileEntry;
@@ -589,7 +589,7 @@ namespace CloudStorage
             return cloudFile as FileEntry;
         }
 
-        private sealed class UploadState
+        private sealed class UploadWaiter
         {
             public bool uploading;
             public bool error;

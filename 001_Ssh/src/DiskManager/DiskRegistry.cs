@@ -54,9 +54,9 @@ namespace DiskManager {
       if (this.DataFolder.Length > 0 && !System.IO.Directory.Exists(this.DataFolder)) {
         System.IO.Directory.CreateDirectory(this.DataFolder);
       }
-      List<MountedDisk> def = ReadDisks(Path.Combine(DataFolder, DataFileName));
+      List<MountedDisk> loaded = ReadDisks(Path.Combine(DataFolder, DataFileName));
 
-      foreach (var account in def) {
+      foreach (var account in loaded) {
         // Passing false keeps loading from rewriting the file once per disk.
         this.Add(account, false);
       }
@@ -69,15 +69,15 @@ namespace DiskManager {
     /// attribute or a missing disks element all end with the backup copy's disks, or else a
     /// partial or empty list, instead of an exception.
     /// </summary>
-    protected List<MountedDisk> ReadDisks(string def) {
-      List<MountedDisk> er = new List<MountedDisk>();
+    protected List<MountedDisk> ReadDisks(string path) {
+      List<MountedDisk> disks = new List<MountedDisk>();
 
       try {
         // Create and load the XML document
         XmlDocument doc = new XmlDocument();
         // With no resolver, loading fetches no external DTDs or entities referenced by the file.
         doc.XmlResolver = null;
-        doc.Load(def);
+        doc.Load(path);
         this.FileVersion = doc.DocumentElement.Attributes["version"].InnerText;
 
         // Get the data XMLElement and iterate through its childNodes
@@ -87,7 +87,7 @@ namespace DiskManager {
             // loads.
             try {
               MountedDisk account = new MountedDisk(serverRoot);
-              er.Add(account);
+              disks.Add(account);
             } catch (Exception) {
             }
           }
@@ -95,10 +95,10 @@ namespace DiskManager {
       } catch {
         // An unreadable file falls back to the backup copy that Save writes first, so the next
         // save does not replace the saved disks with an empty list.
-        if (File.Exists(def + ".backup")) return ReadDisks(def + ".backup");
-        return er;
+        if (File.Exists(path + ".backup")) return ReadDisks(path + ".backup");
+        return disks;
       }
-      return er;
+      return disks;
     }
     public void Save() {
       if (this.DataFolder.Length > 0 && !System.IO.Directory.Exists(this.DataFolder)) {
@@ -122,8 +122,8 @@ namespace DiskManager {
           // exception while writing leaves the last saved list in place.
           doc.Save(Path.Combine(DataFolder, DataFileName + ".backup"));
           File.Copy(Path.Combine(DataFolder, DataFileName + ".backup"), Path.Combine(DataFolder, DataFileName), true);
-        } catch (Exception er) {
-          AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Could not save accounts.xml: " + er.Message);
+        } catch (Exception ex) {
+          AppLog.GetInstance().Write(AppLog.LogLevel.Error, "Could not save accounts.xml: " + ex.Message);
         }
       }
     }
@@ -134,11 +134,11 @@ namespace DiskManager {
       disks.Remove(account);
       this.Save();
     }
-    public void Add(MountedDisk account, bool def = true) {
+    public void Add(MountedDisk account, bool save = true) {
       if (account.Id == null)
         account.Id = GenerateId();
       disks.Add(account);
-      if (def)
+      if (save)
         Save();
     }
     /// <summary>
@@ -168,31 +168,31 @@ namespace DiskManager {
 
       return mountPoints;
     }
-    public MountedDisk Create(CloudAccount def) {
-      MountedDisk account = new MountedDisk(def); ;
+    public MountedDisk Create(CloudAccount cloudAccount) {
+      MountedDisk account = new MountedDisk(cloudAccount);
       Add(account);
       return account;
     }
-    public bool CanMoveDown(MountedDisk def) {
-      if (disks.IndexOf(def) == disks.Count - 1)
+    public bool CanMoveDown(MountedDisk disk) {
+      if (disks.IndexOf(disk) == disks.Count - 1)
         return false;
       return true;
     }
-    public void MoveDown(MountedDisk def) {
-      if (!CanMoveDown(def))
+    public void MoveDown(MountedDisk disk) {
+      if (!CanMoveDown(disk))
         return;
-      AppInfo.MoveItem(disks, def, AppInfo.MoveDirection.Right);
+      AppInfo.MoveItem(disks, disk, AppInfo.MoveDirection.Right);
       Save();
     }
-    public bool CanMoveUp(MountedDisk def) {
-      if (disks.IndexOf(def) == 0)
+    public bool CanMoveUp(MountedDisk disk) {
+      if (disks.IndexOf(disk) == 0)
         return false;
       return true;
     }
-    public void MoveUp(MountedDisk def) {
-      if (!CanMoveUp(def))
+    public void MoveUp(MountedDisk disk) {
+      if (!CanMoveUp(disk))
         return;
-      AppInfo.MoveItem(disks, def, AppInfo.MoveDirection.Left);
+      AppInfo.MoveItem(disks, disk, AppInfo.MoveDirection.Left);
       Save();
     }
     public void OpenFile(string location) {

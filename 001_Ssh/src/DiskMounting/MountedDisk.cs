@@ -393,22 +393,22 @@ namespace DiskMounting
             return this.fileSystem.GetSpace(out totalSpace, out usedSpace, out freeSpace);
         }
 
-        public FileInformation GetFileInformation(string path, OpenFileHandle streamInfo, out bool fileNotFound)
+        public FileInformation GetFileInformation(string path, OpenFileHandle handle, out bool fileNotFound)
         {
             FileSystemItem item;
             fileNotFound = false;
             // An open handle takes priority because its length and times can be newer than the
             // cached node. For a missing path, fileNotFound is set and an empty FileInformation is
             // returned.
-            if (streamInfo != null)
+            if (handle != null)
             {
                 FileInformation information = new FileInformation();
                 information.FileName = path;
-                information.Length = streamInfo.GetSize();
+                information.Length = handle.GetSize();
                 information.Attributes = FileAttributes.NotContentIndexed;
-                information.CreationTime = new DateTime?(streamInfo.GetCreationTime());
-                information.LastWriteTime = new DateTime?(streamInfo.GetLastWriteTime());
-                information.LastAccessTime = new DateTime?(streamInfo.GetLastWriteTime());
+                information.CreationTime = new DateTime?(handle.GetCreationTime());
+                information.LastWriteTime = new DateTime?(handle.GetLastWriteTime());
+                information.LastAccessTime = new DateTime?(handle.GetLastWriteTime());
                 return information;
             }
             if ((item = this.fileSystem.ResolveNode(path)) != null)
@@ -485,7 +485,7 @@ namespace DiskMounting
             // This compares references, so a rename happens only when both paths resolve to the
             // very same cached folder object. A move that also renames gets MoveTo, then Rename.
             string newFileName = Path.GetFileName(newName);
-            if ((object) originFolder == destinationFolder)
+            if (originFolder == destinationFolder)
             {
                 success = item.Rename(newFileName);
             }
@@ -764,37 +764,37 @@ namespace DiskMounting
         internal XmlElement ToXml(XmlElement parent)
         {
             XmlElement diskElement = parent.OwnerDocument.CreateElement("disk");
-            XmlAttribute attribute = parent.OwnerDocument.CreateAttribute("Id");
+            XmlAttribute idAttribute = parent.OwnerDocument.CreateAttribute("Id");
             // Id.Value throws for a disk that has no Id yet, so an id must be set before saving.
-            attribute.Value = this.Id.Value.ToString();
-            diskElement.Attributes.Append(attribute);
-            XmlAttribute attribute2 = parent.OwnerDocument.CreateAttribute("MountPoint");
-            attribute2.Value = this.MountPoint;
-            diskElement.Attributes.Append(attribute2);
-            XmlAttribute attribute3 = parent.OwnerDocument.CreateAttribute("BackgroundUploads");
-            attribute3.Value = this.BackgroundUploads.ToString();
-            diskElement.Attributes.Append(attribute3);
-            XmlAttribute attribute4 = parent.OwnerDocument.CreateAttribute("Autoconnect");
-            attribute4.Value = this.Autoconnect.ToString();
-            diskElement.Attributes.Append(attribute4);
-            XmlAttribute attribute5 = parent.OwnerDocument.CreateAttribute("ReadOnly");
-            attribute5.Value = this.ReadOnly.ToString();
-            diskElement.Attributes.Append(attribute5);
-            XmlAttribute attribute6 = parent.OwnerDocument.CreateAttribute("FolderCacheTimeUnits");
-            attribute6.Value = this.FolderCacheTimeUnits.ToString("D");
-            diskElement.Attributes.Append(attribute6);
-            XmlAttribute attribute7 = parent.OwnerDocument.CreateAttribute("FolderCacheTimeValue");
-            attribute7.Value = this.FolderCacheTimeValue.ToString();
-            diskElement.Attributes.Append(attribute7);
-            XmlAttribute attribute8 = parent.OwnerDocument.CreateAttribute("CacheFolder");
-            attribute8.Value = this.CacheFolder;
-            diskElement.Attributes.Append(attribute8);
-            XmlAttribute attribute9 = parent.OwnerDocument.CreateAttribute("CacheSizeLimit");
-            attribute9.Value = this.CacheSizeLimit.ToString();
-            diskElement.Attributes.Append(attribute9);
-            XmlAttribute attribute10 = parent.OwnerDocument.CreateAttribute("LimitCacheSize");
-            attribute10.Value = this.LimitCacheSize.ToString();
-            diskElement.Attributes.Append(attribute10);
+            idAttribute.Value = this.Id.Value.ToString();
+            diskElement.Attributes.Append(idAttribute);
+            XmlAttribute mountPointAttribute = parent.OwnerDocument.CreateAttribute("MountPoint");
+            mountPointAttribute.Value = this.MountPoint;
+            diskElement.Attributes.Append(mountPointAttribute);
+            XmlAttribute backgroundUploadsAttribute = parent.OwnerDocument.CreateAttribute("BackgroundUploads");
+            backgroundUploadsAttribute.Value = this.BackgroundUploads.ToString();
+            diskElement.Attributes.Append(backgroundUploadsAttribute);
+            XmlAttribute autoconnectAttribute = parent.OwnerDocument.CreateAttribute("Autoconnect");
+            autoconnectAttribute.Value = this.Autoconnect.ToString();
+            diskElement.Attributes.Append(autoconnectAttribute);
+            XmlAttribute readOnlyAttribute = parent.OwnerDocument.CreateAttribute("ReadOnly");
+            readOnlyAttribute.Value = this.ReadOnly.ToString();
+            diskElement.Attributes.Append(readOnlyAttribute);
+            XmlAttribute folderCacheTimeUnitsAttribute = parent.OwnerDocument.CreateAttribute("FolderCacheTimeUnits");
+            folderCacheTimeUnitsAttribute.Value = this.FolderCacheTimeUnits.ToString("D");
+            diskElement.Attributes.Append(folderCacheTimeUnitsAttribute);
+            XmlAttribute folderCacheTimeValueAttribute = parent.OwnerDocument.CreateAttribute("FolderCacheTimeValue");
+            folderCacheTimeValueAttribute.Value = this.FolderCacheTimeValue.ToString();
+            diskElement.Attributes.Append(folderCacheTimeValueAttribute);
+            XmlAttribute cacheFolderAttribute = parent.OwnerDocument.CreateAttribute("CacheFolder");
+            cacheFolderAttribute.Value = this.CacheFolder;
+            diskElement.Attributes.Append(cacheFolderAttribute);
+            XmlAttribute cacheSizeLimitAttribute = parent.OwnerDocument.CreateAttribute("CacheSizeLimit");
+            cacheSizeLimitAttribute.Value = this.CacheSizeLimit.ToString();
+            diskElement.Attributes.Append(cacheSizeLimitAttribute);
+            XmlAttribute limitCacheSizeAttribute = parent.OwnerDocument.CreateAttribute("LimitCacheSize");
+            limitCacheSizeAttribute.Value = this.LimitCacheSize.ToString();
+            diskElement.Attributes.Append(limitCacheSizeAttribute);
             XmlElement accountsElement = parent.OwnerDocument.CreateElement("accounts");
             XmlElement accountElement = this.Account().ToXml(accountsElement);
             if (accountElement != null)
@@ -856,10 +856,10 @@ namespace DiskMounting
                     AppLog.GetInstance().Write(AppLog.LogLevel.Important, string.Concat(new string[] { "Error mounting the drive ", this.Disk.Account().Provider, " to ", this.Disk.MountPoint, " error:", exception.Message }));
                     this.Disk.SetState(DiskState.Disconnected);
                 }
-                catch (DllNotFoundException exception2)
+                catch (DllNotFoundException exception)
                 {
                     this.error = true;
-                    AppLog.GetInstance().Write(AppLog.LogLevel.Important, string.Concat(new string[] { "Error mounting the drive ", this.Disk.Account().Provider, " to ", this.Disk.MountPoint, " error:", exception2.Message }));
+                    AppLog.GetInstance().Write(AppLog.LogLevel.Important, string.Concat(new string[] { "Error mounting the drive ", this.Disk.Account().Provider, " to ", this.Disk.MountPoint, " error:", exception.Message }));
                     ShellHelper.ShowMessage("Dokan library not found, please reinstall " + AppInfo.ProductName(), AppInfo.ProductName(), false, true);
                     if (ShellHelper.ShowMessage("Do you want to download and install the Dokan library now?", AppInfo.ProductName(), true, true))
                     {

@@ -26,10 +26,10 @@ namespace DriveCache
     {
         private CloudProvider storage;
         private CacheFolder rootFolder;
-        private string driveName;
-        public DriveFileSystem(string name)
+        private string cachePath;
+        public DriveFileSystem(string cachePath)
         {
-            driveName = name;
+            this.cachePath = cachePath;
         }
 
         public bool Mount(CloudAccount account, MountedDisk disk)
@@ -73,18 +73,18 @@ namespace DriveCache
                     return null;
                 }
             }
-            string text = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(0, path.IndexOf(Path.DirectorySeparatorChar)) : path;
+            string first = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(0, path.IndexOf(Path.DirectorySeparatorChar)) : path;
             string rest = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(path.IndexOf(Path.DirectorySeparatorChar) + 1) : "";
             if (rest.Length == 0)
             {
-                CachedFile cachedFile = folder.FindFile(text);
+                CachedFile cachedFile = folder.FindFile(first);
                 if (cachedFile != null)
                 {
                     return cachedFile;
                 }
-                return folder.FindSubFolder(text);
+                return folder.FindSubFolder(first);
             }
-            CacheFolder cacheFolder = folder.FindSubFolder(text);
+            CacheFolder cacheFolder = folder.FindSubFolder(first);
             if (cacheFolder != null)
             {
                 return ResolveInFolder(cacheFolder, rest);
@@ -94,19 +94,19 @@ namespace DriveCache
 
         public FileSystemItem ResolveNode(string path)
         {
-            string text = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(0, path.IndexOf(Path.DirectorySeparatorChar)) : path;
-            string text2 = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(path.IndexOf(Path.DirectorySeparatorChar) + 1) : "";
+            string first = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(0, path.IndexOf(Path.DirectorySeparatorChar)) : path;
+            string rest = path.Contains(Path.DirectorySeparatorChar) ? path.Substring(path.IndexOf(Path.DirectorySeparatorChar) + 1) : "";
             // The first segment must match the root folder's name, or be empty so a leading
             // separator counts as the root.
-            if (rootFolder.Name != text && text.Length != 0)
+            if (rootFolder.Name != first && first.Length != 0)
             {
                 return null;
             }
-            if (text2.Length == 0)
+            if (rest.Length == 0)
             {
                 return rootFolder;
             }
-            return ResolveInFolder(rootFolder, text2);
+            return ResolveInFolder(rootFolder, rest);
         }
 
         public CacheFolder GetFolder(string path)
@@ -167,20 +167,20 @@ namespace DriveCache
         /// </summary>
         public int GetCapabilities()
         {
-            int num = 0;
+            int capabilities = 0;
             if (storage.Supports(ProviderCapability.Read))
             {
-                num |= 1;
+                capabilities |= 1;
             }
             if (storage.Supports(ProviderCapability.Write))
             {
-                num |= 2;
+                capabilities |= 2;
             }
             if (storage.Supports(ProviderCapability.Delete))
             {
-                num |= 4;
+                capabilities |= 4;
             }
-            return num;
+            return capabilities;
         }
 
         /// <summary>
@@ -215,11 +215,11 @@ namespace DriveCache
                     // Locks the file list so it is not changed while files are being closed.
                     lock (cacheFolder.GetFiles())
                     {
-                        foreach (CachedFile item2 in cacheFolder.GetFiles())
+                        foreach (CachedFile file in cacheFolder.GetFiles())
                         {
-                            if (item2 != null)
+                            if (file != null)
                             {
-                                item2.Close();
+                                file.Close();
                             }
                         }
                     }

@@ -15,10 +15,10 @@ namespace DriveIcons
         {
             try
             {
-                var text = System.IO.Path.Combine(System.IO.Path.GetTempPath(), AppInfo.ProductName(), "Icons");
-                if (!System.IO.Directory.Exists(text))
+                var iconFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), AppInfo.ProductName(), "Icons");
+                if (!System.IO.Directory.Exists(iconFolder))
                 {
-                    System.IO.Directory.CreateDirectory(text);
+                    System.IO.Directory.CreateDirectory(iconFolder);
                 }
                 // Both providers share one icon file, so the business name is folded onto the
                 // plain one before building file and resource names.
@@ -26,27 +26,27 @@ namespace DriveIcons
                 {
                     providerName = "OneDrive";
                 }
-                var text2 = System.IO.Path.Combine(text, providerName.ToLower() + "_disk.ico");
+                var iconPath = System.IO.Path.Combine(iconFolder, providerName.ToLower() + "_disk.ico");
                 // An icon already in the cache is reused as is; delete the folder through
                 // ClearIconCache to force a rewrite.
-                if (!System.IO.File.Exists(text2))
+                if (!System.IO.File.Exists(iconPath))
                 {
                     // Resource names swap dots for underscores, unlike the cached file name, which
                     // keeps them; Magenta Cloud and Mail.com have the short names magenta and mailcom.
-                    var text3 = providerName.ToLower().Replace(".", "_").Replace("magenta cloud", "magenta").Replace("mail_com", "mailcom") + "_disk";
-                    var sourceIcon = (Icon)EvteVanDrive.Properties.Resources.ResourceManager.GetObject(text3);
+                    var resourceName = providerName.ToLower().Replace(".", "_").Replace("magenta cloud", "magenta").Replace("mail_com", "mailcom") + "_disk";
+                    var sourceIcon = (Icon)EvteVanDrive.Properties.Resources.ResourceManager.GetObject(resourceName);
                     // A file left empty or partial by a missing icon or a failed save is removed,
                     // so the next mount writes it again.
                     try
                     {
-                        using (FileStream fileStream = new FileStream(text2, FileMode.Create))
+                        using (FileStream fileStream = new FileStream(iconPath, FileMode.Create))
                         {
                             sourceIcon.Save(fileStream);
                         }
                     }
                     catch
                     {
-                        System.IO.File.Delete(text2);
+                        System.IO.File.Delete(iconPath);
                         throw;
                     }
                 }
@@ -54,7 +54,7 @@ namespace DriveIcons
                 // before Explorer reads it.
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\Explorer.exe\\Drives\\" + driveLetter + "\\DefaultIcon"))
                 {
-                    key.SetValue("", text2);
+                    key.SetValue("", iconPath);
                 }
             }
             catch

@@ -149,7 +149,7 @@ namespace EvteVanDrive
             SetSource(source);
         }
 
-        public CachedFile CreateFile(string a)
+        public CachedFile CreateFile(string name)
         {
             // Read-only folders refuse new files and the caller receives null.
             if (GetSource() != null && GetSource() is ReadOnlyFolderKind)
@@ -157,14 +157,14 @@ namespace EvteVanDrive
                 return null;
             }
 
-            CachedFile b = new CachedFile(a, this);
+            CachedFile file = new CachedFile(name, this);
 
             lock (cachedFiles)
             {
-                cachedFiles.Add(b);
+                cachedFiles.Add(file);
             }
 
-            return b;
+            return file;
         }
 
         /// <summary>
@@ -194,9 +194,9 @@ namespace EvteVanDrive
             {
                 foreach (CachedFile file in cachedFiles)
                 {
-                    FileEntry f = itemsCopy.Find(f1 => f1?.Name == file?.Name);
+                    FileEntry remote = itemsCopy.Find(f1 => f1?.Name == file?.Name);
 
-                    if (f == null)
+                    if (remote == null)
                     {
                         // A cached file with no remote counterpart survives only while it is
                         // local-only and not deleted, so files not yet uploaded are kept.
@@ -207,11 +207,11 @@ namespace EvteVanDrive
                     }
                     else
                     {
-                        file.AttachRemoteFile(f);
+                        file.AttachRemoteFile(remote);
                     }
                     // Removing each match leaves in the copy only remote files that have no cached
                     // entry yet; removing null when nothing matched changes nothing.
-                    itemsCopy.Remove(f);
+                    itemsCopy.Remove(remote);
                 }
 
                 // Removal happens after the loop because the list cannot change while it is being
@@ -249,16 +249,16 @@ namespace EvteVanDrive
             {
                 foreach (var folder in subFolders)
                 {
-                    FolderEntry f = dirsCopy.Find(f1 => f1.Name == folder.Name);
-                    if (f == null)
+                    FolderEntry remote = dirsCopy.Find(f1 => f1.Name == folder.Name);
+                    if (remote == null)
                     {
                         folderToDeletes.Add(folder);
                     }
                     else
                     {
-                        folder.UpdateSource(f);
+                        folder.UpdateSource(remote);
                     }
-                    dirsCopy.Remove(f);
+                    dirsCopy.Remove(remote);
                 }
 
                 foreach (var remove in folderToDeletes)
@@ -367,27 +367,27 @@ namespace EvteVanDrive
             return !GetSource().IsUnloaded() || TryReload();
         }
 
-        public CacheFolder FindSubFolder(string a)
+        public CacheFolder FindSubFolder(string name)
         {
             lock (subFolders)
             {
-                return subFolders.FirstOrDefault(subfolder => subfolder.Name == a);
+                return subFolders.FirstOrDefault(subfolder => subfolder.Name == name);
             }
         }
 
-        public CachedFile FindFile(string a)
+        public CachedFile FindFile(string name)
         {
             lock (cachedFiles)
             {
-                return cachedFiles.FirstOrDefault(file => file.Name == a);
+                return cachedFiles.FirstOrDefault(file => file.Name == name);
             }
         }
 
-        public bool IsExpired(TimeSpan a)
+        public bool IsExpired(TimeSpan maxAge)
         {
             // Unloaded counts as expired. For example, last modified 10:00 with a 5 minute span
             // expires after 10:05.
-            return GetSource().IsUnloaded() || GetSource().GetLastModified() + a < DateTime.Now;
+            return GetSource().IsUnloaded() || GetSource().GetLastModified() + maxAge < DateTime.Now;
         }
 
         internal bool CreateSubFolder(string name)
@@ -403,14 +403,14 @@ namespace EvteVanDrive
         internal override bool Delete()
         {
             AppServices.Instance().GetMoveTracker().RegisterDeletion(this);
-            bool a = GetSource().Delete();
+            bool deleted = GetSource().Delete();
             // The parent reload drops this folder from the parent's list, provided the remote
             // parent no longer lists it.
             parent.Reload();
-            return a;
+            return deleted;
         }
 
-        internal override bool Rename(string a)
+        internal override bool Rename(string newName)
         {
             try
             {
@@ -419,7 +419,7 @@ namespace EvteVanDrive
                 AppServices.Instance().GetMoveTracker().BeginBatch();
 
                 string from = GetLocalPath();
-                string to = System.IO.Path.Combine(parent.GetLocalPath(), a);
+                string to = System.IO.Path.Combine(parent.GetLocalPath(), newName);
 
                 AppServices.Instance().GetMoveTracker().RegisterMove(from, to);
                 try
@@ -437,11 +437,11 @@ namespace EvteVanDrive
                     return false;
                 }
 
-                bool f = GetSource().Rename(a);
+                bool renamed = GetSource().Rename(newName);
 
                 // When the remote rename fails, the local directory is moved back so disk and
                 // remote stay consistent.
-                if (!f)
+                if (!renamed)
                 {
                     if (System.IO.Directory.Exists(to))
                     {
@@ -450,7 +450,7 @@ namespace EvteVanDrive
                     AppServices.Instance().GetMoveTracker().RegisterMove(to, from);
                 }
 
-                return f;
+                return renamed;
             }
             finally
             {
@@ -458,7 +458,7 @@ namespace EvteVanDrive
             }
         }
 
-        internal override bool MoveTo(CacheFolder a)
+        internal override bool MoveTo(CacheFolder target)
         {
 
             try
@@ -468,7 +468,7 @@ namespace EvteVanDrive
                 string from = GetLocalPath();
                 // The name is taken from the current local path, so the folder keeps its name
                 // under the new parent.
-                string to = System.IO.Path.Combine(a.GetLocalPath(), System.IO.Path.GetFileName(from));
+                string to = System.IO.Path.Combine(target.GetLocalPath(), System.IO.Path.GetFileName(from));
 
                 AppServices.Instance().GetMoveTracker().RegisterMove(from, to);
                 try
@@ -482,9 +482,9 @@ namespace EvteVanDrive
                             System.IO.Directory.Delete(to, true);
                         }
 
-                        if (!System.IO.Directory.Exists(a.GetLocalPath()))
+                        if (!System.IO.Directory.Exists(target.GetLocalPath()))
                         {
-                            System.IO.Directory.CreateDirectory(a.GetLocalPath());
+                            System.IO.Directory.CreateDirectory(target.GetLocalPath());
                         }
 
                         System.IO.Directory.Move(from, to);
@@ -496,9 +496,9 @@ namespace EvteVanDrive
                     return false;
                 }
 
-                bool f = GetSource().MoveInto(a.GetSource());
+                bool moved = GetSource().MoveInto(target.GetSource());
 
-                if (!f)
+                if (!moved)
                 {
                     if (System.IO.Directory.Exists(to))
                     {
@@ -511,11 +511,11 @@ namespace EvteVanDrive
                     // The in-memory tree is updated only after the remote move succeeds, so the
                     // local path follows the new parent.
                     if (parent != null) lock (parent.GetSubFolders()) { parent.GetSubFolders().Remove(this); }
-                    parent = a;
-                    lock (a.GetSubFolders()) { a.GetSubFolders().Add(this); }
+                    parent = target;
+                    lock (target.GetSubFolders()) { target.GetSubFolders().Add(this); }
                 }
 
-                return f;
+                return moved;
             }
             finally
             {

@@ -22,7 +22,7 @@ namespace Folders
         /// When true the cached listing is stale and IsUnloaded reports the folder as needing a
         /// reload.
         /// </summary>
-        private bool _isRefreshing;
+        private bool _isStale;
 
         /// <summary>
         /// Null until the first listing arrives; MergeFolders then takes over the given list as it
@@ -45,12 +45,12 @@ namespace Folders
         internal bool IsStale()
         {
             // Reads the stale flag, which ForceRefresh sets and the merge methods clear.
-            return _isRefreshing;
+            return _isStale;
         }
 
         internal void SetStale(bool stale)
         {
-            _isRefreshing = stale;
+            _isStale = stale;
         }
 
         public List<FolderEntry> GetChildren()
@@ -196,10 +196,9 @@ namespace Folders
             {
                 foreach (var folder in GetChildren())
                 {
-                    var folder1 = folder;
                     // Entries are matched by name, so two new entries with one name merge only the
                     // first; the second is added as another child.
-                    var newFolder = newList.Find(f => f.Name == folder1.Name);
+                    var newFolder = newList.Find(f => f.Name == folder.Name);
                     // An old entry with no match in the new listing is scheduled for removal.
                     if (newFolder == null)
                     {
@@ -250,9 +249,8 @@ namespace Folders
                 // no old match remain, and they are appended.
                 foreach (var file in GetFiles())
                 {
-                    var file1 = file;
                     // For every file in old list, search in newList
-                    var newFile = newList.Find(f => f.Name == file1.Name);
+                    var newFile = newList.Find(f => f.Name == file.Name);
                     if (newFile == null)
                     {
                         // Not needed, was deleted
@@ -328,21 +326,21 @@ namespace Folders
                     folder.GetOrCreateChild(Name);
                 }
                 var parent = folder.FindFolder(Name);
-                bool refreshed;
+                bool success;
                 foreach (var file in GetFiles())
                 {
                     // File copy results are not counted; only subfolder results decide the return
                     // value.
                     file.Copy(parent);
                 }
-                refreshed = true;
+                success = true;
                 foreach (var subFolder in GetChildren())
                 {
                     // Short-circuits, so once one subfolder copy fails, the remaining subfolders
                     // are not copied.
-                    refreshed = refreshed && subFolder.Copy(parent);
+                    success = success && subFolder.Copy(parent);
                 }
-                return refreshed;
+                return success;
             }
             catch
             {

@@ -90,12 +90,12 @@ namespace LocalFileCaching
         }
 
 
-        public FileCache(string _LocalFullPath, long _Size, bool _Enabled)
+        public FileCache(string rootPath, long sizeLimit, bool limitEnabled)
         {            
             FileList = new List<CacheEntry>();
-            LocalFullPath = _LocalFullPath;                        
-            limitSize = _Size;
-            isEnabled = _Enabled;
+            LocalFullPath = rootPath;                        
+            limitSize = sizeLimit;
+            isEnabled = limitEnabled;
             InitializeCache();
         }
 

@@ -144,7 +144,7 @@ namespace Model
         /// <summary>
         /// Does nothing by default, so the kind stays at the value GetItemKind reports.
         /// </summary>
-        protected virtual void SetItemKind(ItemKind a)
+        protected virtual void SetItemKind(ItemKind kind)
         {
         }
 
@@ -155,7 +155,7 @@ namespace Model
             return null;
         }
 
-        protected virtual void SetComment(string a)
+        protected virtual void SetComment(string comment)
         {
         }
 

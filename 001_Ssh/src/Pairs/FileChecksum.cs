@@ -25,23 +25,21 @@ namespace Pairs
         {
             return !(a == b);
         }
-        public FileChecksum(Checksums.Kinds.ChecksumKind a, string b)
+        public FileChecksum(Checksums.Kinds.ChecksumKind kind, string value)
         {
-            Key = a;
-            Value = b;
+            Key = kind;
+            Value = value;
         }
         public static System.Collections.Generic.List<Checksums.Kinds.ChecksumKind> GetKinds()
         {
             // Built fresh per call, so callers may modify it; holds kinds 0 to 3.
-            System.Collections.Generic.List<Checksums.Kinds.ChecksumKind>
-kinds = new System.Collections.Generic.List<Checksums.Kinds.ChecksumKind>
+            return new System.Collections.Generic.List<Checksums.Kinds.ChecksumKind>
             {
-                default,
-                (Checksums.Kinds.ChecksumKind)1,
-                (Checksums.Kinds.ChecksumKind)2,
-                (Checksums.Kinds.ChecksumKind)3
+                Checksums.Kinds.ChecksumKind.Md5,
+                Checksums.Kinds.ChecksumKind.Sha1,
+                Checksums.Kinds.ChecksumKind.Sha256,
+                Checksums.Kinds.ChecksumKind.Sha512
             };
-            return kinds;
         }
     }
 }

@@ -185,10 +185,10 @@ namespace GalbeTor.FileSystem
             }
             else
             {
-                // Mask of every read, write, append and execute right. bTruncate is true when the
+                // Mask of every read, write, append and execute right. bNoDataAccess is true when the
                 // request asks for none of them. For example, ReadAttributes | Synchronize masks
-                // to 0, so bTruncate is true.
-                const uint DENY_ALL =
+                // to 0, so bNoDataAccess is true.
+                const uint DATA_ACCESS_MASK =
                     (uint)(DokanNet.FileAccess.GenericRead |
                     DokanNet.FileAccess.GenericWrite |
                     DokanNet.FileAccess.GenericExecute |
@@ -196,7 +196,7 @@ namespace GalbeTor.FileSystem
                     DokanNet.FileAccess.WriteData |
                     DokanNet.FileAccess.AppendData |
                     DokanNet.FileAccess.Execute);
-                bool bTruncate = ((uint)access & DENY_ALL) == 0;
+                bool bNoDataAccess = ((uint)access & DATA_ACCESS_MASK) == 0;
                 switch(mode)
                 {
                 case FileMode.Open:
@@ -205,7 +205,7 @@ namespace GalbeTor.FileSystem
                         // Opens that ask for no data, and any open of an existing directory, get a
                         // placeholder context. No cache handle is created, so no file data is
                         // fetched.
-                        if(bTruncate ||
+                        if(bNoDataAccess ||
                             bIsDir)
                         {
                             // An existing directory opened with Delete but without Synchronize is
@@ -308,9 +308,9 @@ namespace GalbeTor.FileSystem
                 // Reached by requests that need data, and by every mode other than Open, which
                 // needs no existing file. A null handle ends the open with Unsuccessful and sets
                 // no context.
-                OpenFileHandle fileResultGuid = this.disk.GetFileHandle(
+                OpenFileHandle handle = this.disk.GetFileHandle(
                     fileName);
-                if(fileResultGuid == null)
+                if(handle == null)
                 {
                     return Trace(
                         "CreateFile", fileName, info, DokanNet.NtStatus.Unsuccessful, new
@@ -323,7 +323,7 @@ namespace GalbeTor.FileSystem
                         });
                 }
 
-                info.Context = fileResultGuid;
+                info.Context = handle;
                 // Create and OpenOrCreate return ObjectNameCollision only when the name exists. In
                 // both cases the handle stays in the context.
                 if(bFileExists && (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate || mode == FileMode.Create))
@@ -335,7 +335,7 @@ namespace GalbeTor.FileSystem
                 // the file is cut to zero length.
                 if(mode == FileMode.Truncate || mode == FileMode.Create)
                 {
-                    fileResultGuid.Truncate();
+                    handle.Truncate();
                 }
             }
 
@@ -364,9 +364,9 @@ namespace GalbeTor.FileSystem
                         return this.Trace("DeleteDirectory", fileName, info, DokanNet.NtStatus.AccessDenied);
                     }
 
-                    this.disk.TryGetItemFolder(fileName, out bool bIsDirDummy, out EvteVanDrive.CacheFolder ccccc);
+                    this.disk.TryGetItemFolder(fileName, out bool bIsDirDummy, out EvteVanDrive.CacheFolder folder);
                     // A null cache folder counts as empty, and the result is Success.
-                    if(ccccc != null && !ccccc.IsEmpty())
+                    if(folder != null && !folder.IsEmpty())
                     {
                         return this.Trace("DeleteDirectory", fileName, info, DokanNet.NtStatus.DirectoryNotEmpty);
                     }
@@ -436,8 +436,8 @@ namespace GalbeTor.FileSystem
             {
                 // Expects Context to be an OpenFileHandle. Only an IOException from Flush is
                 // mapped, and it is reported as DiskFull.
-                OpenFileHandle fileGuidInfo = (OpenFileHandle)info.Context;
-                fileGuidInfo.Flush();
+                OpenFileHandle handle = (OpenFileHandle)info.Context;
+                handle.Flush();
                 return this.Trace("FlushFileBuffers", fileName, info, DokanNet.NtStatus.Success);
             }
             catch(System.IO.IOException)
@@ -528,14 +528,13 @@ namespace GalbeTor.FileSystem
 
             // Tells Windows the volume is remote storage with case-sensitive search, preserved
             // case and Unicode names.
-            DokanNet.FileSystemFeatures fsf = (DokanNet.FileSystemFeatures)
-                (DokanNet.FileSystemFeatures.SupportsRemoteStorage |
-                 DokanNet.FileSystemFeatures.CaseSensitiveSearch |
-                 DokanNet.FileSystemFeatures.CasePreservedNames |
-                 DokanNet.FileSystemFeatures.UnicodeOnDisk);
-            features = fsf;
-            // The name carries the current item count, so it changes as the cache grows. For
-            // example, 42 items gives "<product>-42".
+            features =
+                DokanNet.FileSystemFeatures.SupportsRemoteStorage |
+                DokanNet.FileSystemFeatures.CaseSensitiveSearch |
+                DokanNet.FileSystemFeatures.CasePreservedNames |
+                DokanNet.FileSystemFeatures.UnicodeOnDisk;
+            // The name carries the disk's capability flags (1 read, 2 write, 4 delete). For
+            // example, read plus write gives "<product>-3".
             fileSystemName = AppInfo.ProductName() + "-" + this.disk.GetCapabilities();
             return this.Trace("GetVolumeInformation", null, info,
                 DokanNet.NtStatus.Success, "out " + volumeLabel,
@@ -544,14 +543,14 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus LockFile(
-            string fileName, long offset, long offset2, DokanNet.IDokanFileInfo info)
+            string fileName, long offset, long length, DokanNet.IDokanFileInfo info)
         {
             if(info == null)
             {
                 throw new ArgumentNullException("info");
             }
 
-            var ccccc = (OpenFileHandle)info.Context;
+            var handle = (OpenFileHandle)info.Context;
             // No lock is kept. Every range is reported as locked with Success.
             return this.Trace(
                 "LockFile",
@@ -559,7 +558,7 @@ namespace GalbeTor.FileSystem
                 info,
                 DokanNet.NtStatus.Success,
                 offset.ToString(CultureInfo.InvariantCulture),
-                offset2.ToString(CultureInfo.InvariantCulture));
+                length.ToString(CultureInfo.InvariantCulture));
         }
 
         public DokanNet.NtStatus Mounted(string mountPoint, DokanNet.IDokanFileInfo info)
@@ -573,10 +572,10 @@ namespace GalbeTor.FileSystem
             string oldName, string newName, bool replace, DokanNet.IDokanFileInfo info)
         {
             // The disk does the move, and its status is passed through unchanged.
-            DokanNet.NtStatus nv = this.disk.MoveFile(
+            DokanNet.NtStatus status = this.disk.MoveFile(
                 oldName, newName, replace, info);
             return this.Trace(
-                "MoveFile", oldName, info, nv,
+                "MoveFile", oldName, info, status,
                 newName,
                 replace.ToString(CultureInfo.InvariantCulture));
         }
@@ -605,12 +604,12 @@ namespace GalbeTor.FileSystem
             // A placeholder or empty context has no handle. In that case a temporary handle is
             // taken for this one read and released in finally. A handle from the context is left
             // open for CloseFile.
-            OpenFileHandle file2RelatedInfo = info.Context as OpenFileHandle;
+            OpenFileHandle handle = info.Context as OpenFileHandle;
 
-            if(file2RelatedInfo == null)
+            if(handle == null)
             {
-                file2RelatedInfo = this.disk.GetFileHandle(fileName);
-                if(file2RelatedInfo == null)
+                handle = this.disk.GetFileHandle(fileName);
+                if(handle == null)
                 {
                     bytesRead = 0;
                     // With no handle, the result is AccessDenied with zero bytes, and it is not
@@ -620,7 +619,7 @@ namespace GalbeTor.FileSystem
 
                 try
                 {
-                    bRes = file2RelatedInfo.ReadFile(buffer, out bytesRead, offset, info);
+                    bRes = handle.ReadFile(buffer, out bytesRead, offset, info);
                 }
                 catch(Exception ex)
                 {
@@ -632,14 +631,14 @@ namespace GalbeTor.FileSystem
                 }
                 finally
                 {
-                    file2RelatedInfo.Release(info);
+                    handle.Release(info);
                 }
             }
             else
             {
                 try
                 {
-                    bRes = file2RelatedInfo.ReadFile(buffer, out bytesRead, offset, info);
+                    bRes = handle.ReadFile(buffer, out bytesRead, offset, info);
                 }
                 catch(Exception ex)
                 {
@@ -734,9 +733,9 @@ namespace GalbeTor.FileSystem
         }
 
         public DokanNet.NtStatus UnlockFile(
-            string fileName, long offset, long offset2, DokanNet.IDokanFileInfo info)
+            string fileName, long offset, long length, DokanNet.IDokanFileInfo info)
         {
-            var ccccc = (OpenFileHandle)info.Context;
+            var handle = (OpenFileHandle)info.Context;
             // No lock is kept, so unlocking always reports Success.
             return this.Trace(
                 "UnlockFile",
@@ -744,7 +743,7 @@ namespace GalbeTor.FileSystem
                 info,
                 DokanNet.NtStatus.Success,
                 offset.ToString(CultureInfo.InvariantCulture),
-                offset2.ToString(CultureInfo.InvariantCulture));
+                length.ToString(CultureInfo.InvariantCulture));
         }
 
         public DokanNet.NtStatus Unmounted(DokanNet.IDokanFileInfo info)
@@ -758,10 +757,10 @@ namespace GalbeTor.FileSystem
         {
             // Writes need an OpenFileHandle from CreateFile. A placeholder or empty context gives
             // Error with zero bytes written, and it is not traced.
-            OpenFileHandle FileInfoGuid = info.Context as OpenFileHandle;
-            if(FileInfoGuid != null)
+            OpenFileHandle handle = info.Context as OpenFileHandle;
+            if(handle != null)
             {
-                bool bRes = FileInfoGuid.WriteFile(buffer, out bytesWritten, offset, info);
+                bool bRes = handle.WriteFile(buffer, out bytesWritten, offset, info);
                 return this.Trace(
                     "WriteFile", fileName, info, bRes ? DokanNet.NtStatus.Success : DokanNet.NtStatus.Error,
                     offset.ToString(CultureInfo.InvariantCulture),

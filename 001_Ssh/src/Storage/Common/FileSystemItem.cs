@@ -23,7 +23,7 @@ namespace Storage.Common
         /// Each operation returns false when it could not be carried out.
         /// </summary>
         abstract internal bool Delete();
-        abstract internal bool Rename(string p0);
-        abstract internal bool MoveTo(EvteVanDrive.CacheFolder p0);
+        abstract internal bool Rename(string newName);
+        abstract internal bool MoveTo(EvteVanDrive.CacheFolder target);
     }
 }
