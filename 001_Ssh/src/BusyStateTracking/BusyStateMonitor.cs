@@ -21,22 +21,19 @@ namespace BusyStateTracking
 			TaskbarStates.OverlayState previousState = this.currentState;
 			stateUpdate.newstate = TaskbarStates.OverlayState.None;
 			// Precedence: both > saving > loading > none. A count of zero or below counts as idle.
-			bool flag = this.saveCount > 0 && this.loadCount > 0;
-			if (flag)
+			if (this.saveCount > 0 && this.loadCount > 0)
 			{
 				stateUpdate.newstate = TaskbarStates.OverlayState.SavingAndLoading;
 			}
 			else
 			{
-				bool flag2 = this.saveCount > 0;
-				if (flag2)
+				if (this.saveCount > 0)
 				{
 					stateUpdate.newstate = TaskbarStates.OverlayState.Saving;
 				}
 				else
 				{
-					bool flag3 = this.loadCount > 0;
-					if (flag3)
+					if (this.loadCount > 0)
 					{
 						stateUpdate.newstate = TaskbarStates.OverlayState.Loading;
 					}
@@ -45,8 +42,7 @@ namespace BusyStateTracking
 			// The overlay is published only on change and only once the UI dispatcher exists. Each
 			// StateUpdate keeps its own state, so queued calls publish the state from when they
 			// were made.
-			bool flag4 = stateUpdate.newstate != previousState && GalaSoft.MvvmLight.Threading.DispatcherHelper.UIDispatcher != null;
-			if (flag4)
+			if (stateUpdate.newstate != previousState && GalaSoft.MvvmLight.Threading.DispatcherHelper.UIDispatcher != null)
 			{
 				GalaSoft.MvvmLight.Threading.DispatcherHelper.CheckBeginInvokeOnUI(new Action(stateUpdate.PublishState));
 			}

@@ -58,8 +58,7 @@ namespace LanguageManagement
 		{
 			// A second manager for the same dictionary throws. Use GetInstanceForResource to reach
 			// the existing one.
-			bool flag = LanguageManager.instances.ContainsKey(resources);
-			if (flag)
+			if (LanguageManager.instances.ContainsKey(resources))
 			{
 				throw new Exception("EZLocalize Error : this resource has allready an EZLocalize instance attached. Use static method GetInstanceForResource to retrieve an instance.");
 			}
@@ -67,8 +66,7 @@ namespace LanguageManagement
 			this.resources = resources;
 			this.defaultLanguage = defaultLanguage;
 			this.currentLanguage = defaultLanguage;
-			bool flag2 = baseFolder != null;
-			if (flag2)
+			if (baseFolder != null)
 			{
 				this.baseFolder = baseFolder;
 			}
@@ -78,14 +76,12 @@ namespace LanguageManagement
 			}
 			// Both parts get a trailing backslash, so "C:\App" and "Lang" give LanguageFolder
 			// "C:\App\Lang\". languageSubFolder must not be null.
-			bool flag3 = !this.baseFolder.EndsWith("/") && !this.baseFolder.EndsWith("\\");
-			if (flag3)
+			if (!this.baseFolder.EndsWith("/") && !this.baseFolder.EndsWith("\\"))
 			{
 				this.baseFolder += "\\";
 			}
 			this.languageSubFolder = languageSubFolder;
-			bool flag4 = !this.languageSubFolder.EndsWith("/") && !this.languageSubFolder.EndsWith("\\");
-			if (flag4)
+			if (!this.languageSubFolder.EndsWith("/") && !this.languageSubFolder.EndsWith("\\"))
 			{
 				this.languageSubFolder += "\\";
 			}
@@ -95,9 +91,8 @@ namespace LanguageManagement
 
 		public static LanguageManager GetInstanceForResource(ResourceDictionary resource)
 		{
-			bool flag = !LanguageManager.instances.ContainsKey(resource);
 			LanguageManager result;
-			if (flag)
+			if (!LanguageManager.instances.ContainsKey(resource))
 			{
 				result = null;
 			}
@@ -116,29 +111,25 @@ namespace LanguageManagement
 		/// </summary>
 		public string ChangeLanguage(string language, bool isCode = false)
 		{
-			bool flag = language == "Auto";
-			if (flag)
+			if (language == "Auto")
 			{
 				language = CultureInfo.CurrentCulture.Name;
 				isCode = true;
 			}
-			bool flag2 = !isCode;
-			if (flag2)
+			if (!isCode)
 			{
 				// A native name with no matching file yields "", which is then looked up as a file
 				// name.
 				language = this.GetLanguageCode(language);
 			}
-			bool flag3 = language == this.currentLanguage;
 			string result;
-			if (flag3)
+			if (language == this.currentLanguage)
 			{
 				result = this.currentLanguage;
 			}
 			else
 			{
-				bool flag4 = language == this.DefaultLanguage;
-				if (flag4)
+				if (language == this.DefaultLanguage)
 				{
 					// Index 1 exists here because the current language is not the default: equal
 					// languages returned above.
@@ -151,8 +142,7 @@ namespace LanguageManagement
 					string text = this.GetLanguageFilePath(language);
 					bool flag5 = false;
 					string errorMessage = null;
-					bool flag6 = File.Exists(text);
-					if (flag6)
+					if (File.Exists(text))
 					{
 						try
 						{
@@ -163,8 +153,7 @@ namespace LanguageManagement
 							{
 								resourceDictionary = (ResourceDictionary)XamlReader.Load(reader);
 							}
-							bool flag7 = this.CurrentLanguage != this.DefaultLanguage;
-							if (flag7)
+							if (this.CurrentLanguage != this.DefaultLanguage)
 							{
 								this.resources.MergedDictionaries.RemoveAt(1);
 							}
@@ -191,8 +180,7 @@ namespace LanguageManagement
 					}
 					// After any failure, a non-default language falls back to the default and the
 					// message is returned.
-					bool flag8 = flag5 && this.CurrentLanguage != this.DefaultLanguage;
-					if (flag8)
+					if (flag5 && this.CurrentLanguage != this.DefaultLanguage)
 					{
 						this.resources.MergedDictionaries.RemoveAt(1);
 						this.SetCurrentLanguage(this.DefaultLanguage);
@@ -200,8 +188,7 @@ namespace LanguageManagement
 					}
 					else
 					{
-						bool flag9 = errorMessage != null;
-						if (flag9)
+						if (errorMessage != null)
 						{
 							result = errorMessage;
 						}
@@ -221,16 +208,14 @@ namespace LanguageManagement
 		/// </summary>
 		public List<string> GetAvailableLanguages(string folder = null)
 		{
-			bool flag = string.IsNullOrEmpty(folder);
-			if (flag)
+			if (string.IsNullOrEmpty(folder))
 			{
 				folder = this.languageFolder;
 			}
 			List<string> list = Directory.EnumerateFiles(folder, "*.xaml").ToList<string>();
 			List<string> list2 = new List<string>();
-			bool flag2 = list.Count == 0;
 			List<string> result;
-			if (flag2)
+			if (list.Count == 0)
 			{
 				result = list2;
 			}
@@ -239,12 +224,10 @@ namespace LanguageManagement
 				foreach (string path in list)
 				{
 					string text = Path.GetFileNameWithoutExtension(path);
-					bool flag3 = text.LastIndexOf("_") >= 0;
-					if (flag3)
+					if (text.LastIndexOf("_") >= 0)
 					{
 						text = text.Substring(0, text.LastIndexOf("_"));
-						bool flag4 = !list2.Contains(text);
-						if (flag4)
+						if (!list2.Contains(text))
 						{
 							list2.Add(text);
 						}
@@ -265,8 +248,7 @@ namespace LanguageManagement
 			{
 				try
 				{
-					bool flag = new CultureInfo(text).NativeName == nativeName;
-					if (flag)
+					if (new CultureInfo(text).NativeName == nativeName)
 					{
 						return text;
 					}
@@ -285,13 +267,11 @@ namespace LanguageManagement
 		/// </summary>
 		public List<string> ListLanguages(bool nativeNames = true, string folder = null, string prefix = null)
 		{
-			bool flag = string.IsNullOrEmpty(folder);
-			if (flag)
+			if (string.IsNullOrEmpty(folder))
 			{
 				folder = this.languageFolder;
 			}
-			bool flag2 = string.IsNullOrEmpty(prefix);
-			if (flag2)
+			if (string.IsNullOrEmpty(prefix))
 			{
 				prefix = this.filePrefix;
 			}
@@ -301,12 +281,10 @@ namespace LanguageManagement
 			{
 				string text2 = Path.GetFileNameWithoutExtension(path);
 				int num = text2.LastIndexOf("_");
-				bool flag3 = num >= 0;
-				if (flag3)
+				if (num >= 0)
 				{
 					string text = text2.Substring(0, num);
-					bool flag4 = text.ToLower() != prefix.ToLower();
-					if (!flag4)
+					if (text.ToLower() == prefix.ToLower())
 					{
 						string text3 = text2.Substring(num + 1);
 						if (nativeNames)
@@ -314,8 +292,7 @@ namespace LanguageManagement
 							try
 							{
 								string nativeName = new CultureInfo(text3).NativeName;
-								bool flag5 = !result.Contains(nativeName);
-								if (flag5)
+								if (!result.Contains(nativeName))
 								{
 									result.Add(nativeName);
 								}
@@ -326,8 +303,7 @@ namespace LanguageManagement
 								continue;
 							}
 						}
-						bool flag6 = !result.Contains(text3);
-						if (flag6)
+						if (!result.Contains(text3))
 						{
 							result.Add(text3);
 						}
@@ -341,14 +317,12 @@ namespace LanguageManagement
 		private void SetCurrentLanguage(string language)
 		{
 			// The setting is saved and LanguageChanged is raised only on a real change.
-			bool flag = language == this.currentLanguage;
-			if (!flag)
+			if (language != this.currentLanguage)
 			{
 				this.currentLanguage = language;
 
 				FileTransferApp.AppSettings.GetInstance().SettingsFile.SetValue("Language", this.currentLanguage);
-				bool flag2 = this.LanguageChanged != null;
-				if (flag2)
+				if (this.LanguageChanged != null)
 				{
 					this.LanguageChanged(language);
 				}

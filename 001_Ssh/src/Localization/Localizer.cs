@@ -30,9 +30,8 @@ namespace Localization
 			try
 			{
 				object obj = Localizer.FindResource(key);
-				bool flag = obj == null;
 				string result;
-				if (flag)
+				if (obj == null)
 				{
 					result = key;
 				}
