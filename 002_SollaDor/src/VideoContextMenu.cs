@@ -15,7 +15,7 @@ namespace SollaDor
     {
         const string AIRDRIVEFILESYSTEM = "GalbeTor";
 
-        const string GUI = "6EFA1D55-DAEA-4608-A29A-D84DE18CE5E3";
+        const string PipeName = "6EFA1D55-DAEA-4608-A29A-D84DE18CE5E3";
 
         protected override bool CanShowMenu()
         {
@@ -36,7 +36,7 @@ namespace SollaDor
                 string driveFormat = drive.DriveFormat;
                 if (driveFormat.StartsWith(AIRDRIVEFILESYSTEM))
                 {
-                    string flagStr = CloudContextMenu.MatchAndReplace(driveFormat, @"GalbeTor-(\d+)", @"${1}");
+                    string flagStr = RegexHelper.MatchAndReplace(driveFormat, @"GalbeTor-(\d+)", @"${1}");
                     if (!string.IsNullOrEmpty(flagStr))
                     {
                         return (int.Parse(flagStr) & 2) > 0;
@@ -105,7 +105,7 @@ namespace SollaDor
         {
             try
             {
-                NamedPipeClientStream pipeStream = new NamedPipeClientStream(GUI);
+                NamedPipeClientStream pipeStream = new NamedPipeClientStream(PipeName);
                 using (StreamWriter sw = new StreamWriter(pipeStream))
                 {
                     pipeStream.Connect(200);

@@ -76,8 +76,8 @@ namespace GalbeTor.Tests
         [Fact]
         public void MenuShowsOnlyForOneFileOnADriveWhoseFileSystemAllowsIt()
         {
-            Assert.Equal("2", CloudContextMenu.MatchAndReplace("GalbeTor-2", @"GalbeTor-(\d+)", "${1}"));
-            Assert.Equal("", CloudContextMenu.MatchAndReplace("NTFS", @"GalbeTor-(\d+)", "${1}"));
+            Assert.Equal("2", RegexHelper.MatchAndReplace("GalbeTor-2", @"GalbeTor-(\d+)", "${1}"));
+            Assert.Equal("", RegexHelper.MatchAndReplace("NTFS", @"GalbeTor-(\d+)", "${1}"));
             // Two files, or a file outside a lettered drive root, get no menu.
             Assert.Null(new VideoContextMenu().ShowMenu(new[] { "E:\\a.mp4", "E:\\b.mp4" }));
             Assert.Null(new VideoContextMenu().ShowMenu(new[] { "/tmp/a.mp4" }));

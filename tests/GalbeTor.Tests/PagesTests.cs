@@ -305,7 +305,7 @@ namespace GalbeTor.Tests
             Directory.CreateDirectory(diskCache);
             File.WriteAllText(Path.Combine(diskCache, "cached.bin"), "x");
 
-            dialog.OkClearCacheCommand.Execute(null);
+            dialog.ClearCacheCommand.Execute(null);
 
             Assert.False(Directory.Exists(diskCache));
             Assert.True(Directory.Exists(dir));

@@ -10,7 +10,7 @@ namespace AppShell
     public class AppTitleViewModel : ViewModelBase
     {
         private string _Title;
-        private RelayCommand _HomeCommand;
+        private RelayCommand _loadedCommand;
 
         public AppTitleViewModel()
         {
@@ -39,16 +39,16 @@ namespace AppShell
             }
         }
 
-        public RelayCommand Home
+        public RelayCommand LoadedCommand
         {
             get
             {
-                return _HomeCommand
-                    ?? (_HomeCommand = new RelayCommand(
+                return _loadedCommand
+                    ?? (_loadedCommand = new RelayCommand(
                                           () =>
                                           {
                                               // Each execution adds another handler, so repeated
-                                              // Home clicks make OnActivated run several times per
+                                              // executions make OnActivated run several times per
                                               // activation.
                                               LicenseManager.Activated += OnActivated;
                                               AppServices.Instance().Initialize();

@@ -85,7 +85,7 @@ namespace AppShell
         }
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            (this.DataContext as AppTitleViewModel).Home.Execute(null);
+            (this.DataContext as AppTitleViewModel).LoadedCommand.Execute(null);
         }
 
         /// <summary>
@@ -98,12 +98,12 @@ namespace AppShell
             {
                 if (AppSettings.GetInstance().SettingsFile.GetBool("MinimizeToTray"))
                 {
-                    TrayIcon.Instance.Minimize();
+                    TrayIcon.Instance.Show();
                     this.Hide();
                     return;
                 }
             }
-            TrayIcon.Instance.Restore();
+            TrayIcon.Instance.Hide();
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace Bootstrap
             }
         }
 
-        public static void Initialize()
+        public static void Cleanup()
         {
         }
     }

@@ -48,13 +48,13 @@ namespace CloudDriveViewModels
 		/// Adds are appended one at a time. Every other change (remove, move, reset) rebuilds the
 		/// whole list, so it always matches the manager's order.
 		/// </summary>
-		private void OnDisksCollectionChanged(object sender, NotifyCollectionChangedEventArgs b)
+		private void OnDisksCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			if (b.Action == NotifyCollectionChangedAction.Add)
+			if (e.Action == NotifyCollectionChangedAction.Add)
 			{
 				lock (DisksList)
 				{
-					foreach (object obj in b.NewItems)
+					foreach (object obj in e.NewItems)
 					{
 						CloudDriveViewModels.CloudDriveViewModel cloudDriveViewModel = new CloudDriveViewModels.CloudDriveViewModel((DiskMounting.MountedDisk)obj);
 						this.DisksList.Add(cloudDriveViewModel);

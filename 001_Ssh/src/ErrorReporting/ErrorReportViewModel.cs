@@ -14,18 +14,18 @@ namespace ErrorReporting
     /// </summary>
     class ErrorReportViewModel : ViewModelBase
     {
-        private Exception m_message;
+        private Exception capturedException;
         private RelayCommand _SendCommand;
         private RelayCommand _CancelCommand;
 
         public Exception CapturedException { 
             get
             {
-                return m_message;
+                return capturedException;
             }
             set
             {
-                Set(ref m_message, value);
+                Set(ref capturedException, value);
                 RaisePropertyChanged("Message");
             }
         }
@@ -34,19 +34,19 @@ namespace ErrorReporting
         {
             get
             {
-                if (m_message == null)
+                if (capturedException == null)
                 {
                     return "";
                 }
 
                 // Stack-frame prefixes are stripped for English, Spanish, Portuguese and French
                 // runtimes, so frames read the same in any of these languages.
-                string body = m_message.ToString();
+                string body = capturedException.ToString();
                 string innerExtra = "";
 
-                if (m_message.InnerException != null)
+                if (capturedException.InnerException != null)
                 {
-                    innerExtra = m_message.InnerException.ToString();
+                    innerExtra = capturedException.InnerException.ToString();
                     innerExtra = innerExtra.Replace("   at ", "");
                     innerExtra = innerExtra.Replace("   en ", "");
                     innerExtra = innerExtra.Replace("   em ", "");

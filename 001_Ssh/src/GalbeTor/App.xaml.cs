@@ -160,7 +160,7 @@ namespace GalbeTor
         protected override void OnExit(ExitEventArgs e)
         {
             singleInstance.Dispose();
-            ViewModelLocator.Initialize();
+            ViewModelLocator.Cleanup();
             base.OnExit(e);
         }
 

@@ -92,31 +92,31 @@ namespace Helpers
 
         public static List<char> GetAvailableDriveLetters()
         {
-            List<char> letras = new List<char>();
+            List<char> letters = new List<char>();
 
             for (int i = 68; i < 91; i++)
-                letras.Add(Convert.ToChar(i));
+                letters.Add(Convert.ToChar(i));
 
-            foreach (String dd in Directory.GetLogicalDrives())
+            foreach (String drive in Directory.GetLogicalDrives())
             {
-                letras.Remove(dd[0]);
+                letters.Remove(drive[0]);
             }
 
-            foreach (var dd in AppServices.Instance().GetDiskRegistry().GetMountPoints())
+            foreach (var drive in AppServices.Instance().GetDiskRegistry().GetMountPoints())
             {
-                if (dd.Length > 0)
-                    letras.Remove(dd[0]);
+                if (drive.Length > 0)
+                    letters.Remove(drive[0]);
             }
 
-            return letras;
+            return letters;
         }
 
         public static string GetFirstAvailableDriveLetter()
         {
-            List<char> letras = GetAvailableDriveLetters();
-            if (letras.Count > 0)
+            List<char> letters = GetAvailableDriveLetters();
+            if (letters.Count > 0)
             {
-                return letras[0].ToString();
+                return letters[0].ToString();
             }
             else
                 return "";
@@ -179,18 +179,18 @@ namespace Helpers
             }
         }
 
-        internal static string GetExtension(string v)
+        internal static string GetExtension(string path)
         {
             string extension = "";
 
             try
             {
-                extension = System.IO.Path.GetExtension(v);
+                extension = System.IO.Path.GetExtension(path);
             }
             catch
             {
-                if (v.Contains('.'))
-                    extension = v.Substring(v.LastIndexOf('.'));
+                if (path.Contains('.'))
+                    extension = path.Substring(path.LastIndexOf('.'));
             }
             return extension;
         }
@@ -385,12 +385,12 @@ namespace Helpers
             return -1;
         }
 
-        internal static string GetProcessName(int v)
+        internal static string GetProcessName(int processId)
         {
             // A process that has already exited gives null.
             try
             {
-                Process p = Process.GetProcessById(v);
+                Process p = Process.GetProcessById(processId);
                 return p == null ? null : p.ProcessName;
             }
             catch (Exception)
@@ -403,7 +403,7 @@ namespace Helpers
 
         #region TaskbarOverlays
 
-        public static void SetTaskbarOverlay(TaskbarStates.OverlayState ad)
+        public static void SetTaskbarOverlay(TaskbarStates.OverlayState state)
         {
             try
             {
@@ -412,7 +412,7 @@ namespace Helpers
                     string ovlIcon = "";
                     Icon icon = null;
 
-                    switch (ad)
+                    switch (state)
                     {
                         case TaskbarStates.OverlayState.None:
                             ovlIcon = "";
@@ -433,7 +433,7 @@ namespace Helpers
                     {
                         icon = EvteVanDrive.Properties.Resources.ResourceManager.GetObject(ovlIcon) as Icon;
                     }
-                    Microsoft.WindowsAPICodePack.Taskbar.TaskbarManager.Instance.SetOverlayIcon(icon, ad.ToString());
+                    Microsoft.WindowsAPICodePack.Taskbar.TaskbarManager.Instance.SetOverlayIcon(icon, state.ToString());
                 }
             }catch { }
         }

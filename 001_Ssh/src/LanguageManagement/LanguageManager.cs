@@ -140,7 +140,7 @@ namespace LanguageManagement
 				else
 				{
 					string text = this.GetLanguageFilePath(language);
-					bool flag5 = false;
+					bool failed = false;
 					string errorMessage = null;
 					if (File.Exists(text))
 					{
@@ -162,7 +162,7 @@ namespace LanguageManagement
 						}
 						catch (Exception ex)
 						{
-							flag5 = true;
+							failed = true;
 							errorMessage = string.Concat(new string[]
 							{
 								"Error while loading Language File :",
@@ -175,12 +175,12 @@ namespace LanguageManagement
 					}
 					else
 					{
-						flag5 = true;
+						failed = true;
 						errorMessage = "Error : Language file not found :" + text;
 					}
 					// After any failure, a non-default language falls back to the default and the
 					// message is returned.
-					if (flag5 && this.CurrentLanguage != this.DefaultLanguage)
+					if (failed && this.CurrentLanguage != this.DefaultLanguage)
 					{
 						this.resources.MergedDictionaries.RemoveAt(1);
 						this.SetCurrentLanguage(this.DefaultLanguage);

@@ -12,13 +12,13 @@ namespace Sharing
 {
     internal class ShareLinkViewModel : ViewModelBase
     {
-        private FsItem _ad;
+        private FsItem _item;
         private string _link="";
         private bool _gettingLink = true;
 
-        public ShareLinkViewModel(FsItem ad)
+        public ShareLinkViewModel(FsItem item)
         {
-            _ad = ad;
+            _item = item;
             GettingLink = true;
             System.Threading.Tasks.Task.Factory.StartNew(()=>GetLink());
         }
@@ -40,7 +40,7 @@ namespace Sharing
         {
             get
             {
-                return _ad.Name;
+                return _item.Name;
             }
         }
 
@@ -57,13 +57,13 @@ namespace Sharing
             }
         }
 
-        public String BuildStatusText{get{return  "Getting link for "+_ad.Name; }}
+        public String BuildStatusText{get{return  "Getting link for "+_item.Name; }}
 
         public System.Windows.Media.Imaging.BitmapImage CloudAccountIcon
         {
             get
             {
-                return ((System.Drawing.Bitmap)_ad.GetTree()?.GetIcon()).ToBitmapImage();
+                return ((System.Drawing.Bitmap)_item.GetTree()?.GetIcon()).ToBitmapImage();
             }
         }
 
@@ -101,7 +101,7 @@ namespace Sharing
                 {
                     try
                     {
-                        Process.Start("mailto:?subject=" + _ad.Name + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _ad.Name + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
+                        Process.Start("mailto:?subject=" + _item.Name + "&body=" + Localizer.Instance.GetResource("IHAVESHARED") + ":%0D%0A" + _item.Name + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("CLICKONLINK") + ":%0D%0A" + Link + "%0D%0A%0D%0A" + Localizer.Instance.GetResource("SHAREDUSING"));
                     }
                     catch {
 
@@ -115,10 +115,10 @@ namespace Sharing
 
         void GetLink()
         {
-            var l = _ad.GetFullPath();
-            if (!String.IsNullOrEmpty(l))
+            var link = _item.GetFullPath();
+            if (!String.IsNullOrEmpty(link))
             {
-                Link = l;
+                Link = link;
                 GettingLink = false;
             }               
             else

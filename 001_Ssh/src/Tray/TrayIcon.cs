@@ -35,12 +35,12 @@ namespace Tray
             }
         }
 
-        public void Minimize()
+        public void Show()
         {
             this.notifyIcon.Visible = true;
         }
 
-        public void Restore()
+        public void Hide()
         {
             this.notifyIcon.Visible = false;
         }

@@ -15,7 +15,7 @@ namespace ViewModels
     {
         private readonly MountedDisk disk;
 
-        private RelayCommand okClearCacheCommand;
+        private RelayCommand clearCacheCommand;
 
         public CacheViewModel(MountedDisk disk)
         {
@@ -122,13 +122,13 @@ namespace ViewModels
             get { return AppInfo.HelpCacheUrl(); }
         }
 
-        public RelayCommand OkClearCacheCommand
+        public RelayCommand ClearCacheCommand
         {
             get
             {
-                if (okClearCacheCommand == null)
-                    okClearCacheCommand = new RelayCommand(() => disk.ClearCache());
-                return okClearCacheCommand;
+                if (clearCacheCommand == null)
+                    clearCacheCommand = new RelayCommand(() => disk.ClearCache());
+                return clearCacheCommand;
             }
         }
     }

@@ -21,7 +21,7 @@ namespace EvteVanDrive.Views
         /// </summary>
         private void okClearCache_Click(object sender, RoutedEventArgs e)
         {
-            (this.DataContext as CacheViewModel).OkClearCacheCommand.Execute(null);
+            (this.DataContext as CacheViewModel).ClearCacheCommand.Execute(null);
         }
         /// <summary>
         /// Opens the link in the default handler; any failure is swallowed and the event stays

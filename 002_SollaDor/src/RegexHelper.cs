@@ -2,7 +2,7 @@ namespace SollaDor
 {
     using System.Text.RegularExpressions;
 
-    public static class CloudContextMenu
+    public static class RegexHelper
     {
         /// <summary>
         /// Rewrites the first match of the pattern with the replacement ("GalbeTor-3" with
