@@ -22,7 +22,7 @@ namespace AdrivePlugin
             SetPreview(Resources.Favicon48AdriveIcon);
 
             Server = "https://www.adrive.com/webDAV.php";
-            fieldServerOverride = true;
+            fixedServer = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;
             SetTooLowExpectTimeoutForPreAuthenticate(true);

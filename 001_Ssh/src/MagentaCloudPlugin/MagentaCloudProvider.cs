@@ -22,7 +22,7 @@ namespace MagentaCloudPlugin
             SetPreview(Resources.Favicon48MagentaIcon);
 
             Server = "https://webdav.magentacloud.de/";
-            fieldServerOverride = true;
+            fixedServer = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;
             SetCompatibilityMode(true);

@@ -22,7 +22,7 @@ namespace MailComPlugin
             SetPreview(Resources.Favicon48MailIcon);
 
             Server = "https://storage-file-us.mail.com";
-            fieldServerOverride = true;
+            fixedServer = true;
             EnableChunkUpload = true;
             AllowCheckExistenceBeforeUpload = false;
             SetTooLowExpectTimeoutForPreAuthenticate(true);

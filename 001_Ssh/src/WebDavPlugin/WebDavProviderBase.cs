@@ -41,7 +41,7 @@ namespace WebDavPlugin
             get { return server; }
             protected set { server = value; }
         }
-        protected bool fieldServerOverride = false;
+        protected bool fixedServer = false;
         protected bool includeHost;
         private bool isBusy;
         private bool isReadOnly;
@@ -87,7 +87,7 @@ namespace WebDavPlugin
 
         /// <summary>
         /// Host names are included in account names by default. The server address is read from and
-        /// written to the account unless fieldServerOverride is set.
+        /// written to the account unless fixedServer is set.
         /// </summary>
         public WebDavProviderBase()
         {
@@ -96,7 +96,7 @@ namespace WebDavPlugin
             SetThumbnail(global::CloudWebDav.Properties.Resources.WebDav32x32Image);
             SetPreview(global::CloudWebDav.Properties.Resources.Favicon48WebDavIcon);
 
-            fieldServerOverride = false;
+            fixedServer = false;
             SetIsReadOnly(false);
             includeHost = true;
             SetIsBusy(false);
@@ -194,7 +194,7 @@ namespace WebDavPlugin
                     GetAccount().SetSetting(Name + ".Login", CryptoAndJsonHelper.Encrypt(userName), false);
                     GetAccount().SetSetting(Name + ".Password", CryptoAndJsonHelper.Encrypt(password), false);
                     // An overridden server address is not persisted.
-                    if (!fieldServerOverride)
+                    if (!fixedServer)
                     {
                         GetAccount().SetSetting(Name + ".Server", CryptoAndJsonHelper.Encrypt(server), false);
                     }
@@ -212,7 +212,7 @@ namespace WebDavPlugin
             SetAccount(account);
             userName = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Login", ""));
             password = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Password", ""));
-            if (!fieldServerOverride)
+            if (!fixedServer)
             {
                 server = CryptoAndJsonHelper.Decrypt(account.GetSetting(Name + ".Server", ""));
             }
@@ -250,7 +250,7 @@ namespace WebDavPlugin
         {
             // Server, user name and password are taken from the dialog only when it closes with
             // OK. An empty server returns false before any request is made.
-            using (ServerSettingsDialog f = new ServerSettingsDialog(server, userName, password, fieldServerOverride, Name, null))
+            using (ServerSettingsDialog f = new ServerSettingsDialog(server, userName, password, fixedServer, Name, null))
             {
                 if (f.ShowDialog() == DialogResult.OK)
                 {
@@ -294,12 +294,12 @@ namespace WebDavPlugin
                 rootFolders = new List<FolderEntry>();
                 // There is a single root folder, "/". If it is not ready, the method returns false
                 // and leaves an empty list. Any other exception leaves rootFolders null.
-                WebDavFolder o = new WebDavFolder("/", null, this);
-                if (!o.LoadListing())
+                WebDavFolder root = new WebDavFolder("/", null, this);
+                if (!root.LoadListing())
                 {
                     return false;
                 }
-                rootFolders.Add(o);
+                rootFolders.Add(root);
                 return true;
             }
             catch (System.InvalidProgramException )
@@ -364,12 +364,12 @@ namespace WebDavPlugin
         /// <summary>
         /// The default has no ETag. Derived providers may override it.
         /// </summary>
-        internal virtual string GetEtag(FsItem defobj)
+        internal virtual string GetEtag(FsItem item)
         {
             return "";
         }
 
-        internal virtual byte[] GetPublicLinkPreview(FsItem defobj)
+        internal virtual byte[] GetPublicLinkPreview(FsItem item)
         {
             return null;
         }

@@ -14,7 +14,7 @@ namespace WebDavUi
         public string Password;
         public string Server;
 
-        public ServerSettingsDialog(string server, string username, string password, bool isServerChanged, string providerName, string serverText = null)
+        public ServerSettingsDialog(string server, string username, string password, bool isServerFixed, string providerName, string serverText = null)
         {
             InitializeComponent();
 
@@ -51,7 +51,7 @@ namespace WebDavUi
             }
 
             // The server is fixed by the provider's override, so it cannot be edited here.
-            if (isServerChanged)
+            if (isServerFixed)
             {
                 textBoxServer.Enabled = false;
             }
