@@ -24,8 +24,8 @@ namespace BaiduDrive
     /// Provider for the Baidu service, registered under the client key "Baidu". Tokens and expiry
     /// are persisted encrypted in the account's custom properties and cached in these fields.
     /// </summary>
-    [AIntk3GzHXFJHZGI80n.CloudClient("Baidu")]
-    [vKUmcBXncWSPbfaZDaA.CloudDescription("Baidu plugin")]
+    [CloudClient("Baidu")]
+    [CloudDescription("Baidu plugin")]
     class BaiduAccount : CloudProvider
     {
         string _accessToken, _userName;
@@ -208,7 +208,7 @@ namespace BaiduDrive
         /// Sends a mkdir request for dname with an upper-cased encoded path. Returns true whenever
         /// the call completes without an exception, false on any error.
         /// </summary>
-        private bool SearchPath(string dname)
+        private bool CreateFolder(string dname)
         {
             using (WebClient client = new WebClient())
             {

@@ -30,15 +30,15 @@ namespace BoxChunkedUpload
         long part_size = 0;
         string session_id = "";
         int max_connections = 5;
-        bool error_set = false, complete = false;
+        bool error_set = false, paused = false;
 
         List<UploadPart> handlers = new List<UploadPart>();
 
-        public BoxChunkedUploader(FolderEntry a, Stream b, string c, long d, DateTime e, DateTime f, string k) :
-            base(b, c, d, e, f, k)
+        public BoxChunkedUploader(FolderEntry folder, Stream source, string name, long size, DateTime created, DateTime modified, string uploadId) :
+            base(source, name, size, created, modified, uploadId)
         {
-            apisite = a;
-            SetUploadId(k);
+            apisite = folder;
+            SetUploadId(uploadId);
             bplist = new PartTracker();
         }
 
@@ -106,7 +106,7 @@ namespace BoxChunkedUpload
         {
             (apisite.GetTree() as BoxApiClient).PrepareUpload();
 
-            // This local hides the complete field, so the pause flag is not touched here.
+            // This local is not the paused field, so the pause flag is not touched here.
             bool complete = false;
             int retrycnt = 1;
 
@@ -157,10 +157,10 @@ namespace BoxChunkedUpload
             }
         }
 
-        private void parseUploadSessionInfo(string a)
+        private void parseUploadSessionInfo(string json)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
-            Dictionary<string, object> jsonres = (Dictionary<string, object>)serializer.Deserialize(a, typeof(Dictionary<string, object>));
+            Dictionary<string, object> jsonres = (Dictionary<string, object>)serializer.Deserialize(json, typeof(Dictionary<string, object>));
 
             // The service chooses part_size; every part offset is a multiple of it.
             part_size = long.Parse(jsonres["part_size"].ToString());
@@ -232,19 +232,19 @@ namespace BoxChunkedUpload
         }
 
         /// <summary>
-        /// Hashes the inclusive range b..c of SourceStream and returns the SHA-1 as Base64. It
+        /// Hashes the inclusive range start..end of SourceStream and returns the SHA-1 as Base64. It
         /// locks on SourceStream because parts share that stream and move its Position. A stream
         /// that ends early throws instead of returning a short hash.
         /// </summary>
-        private string ComputePartHash(Stream a, long b, long c)
+        private string ComputePartHash(Stream stream, long start, long end)
         {
             lock (SourceStream)
             {
-                SourceStream.Position = b;
+                SourceStream.Position = start;
 
                 byte[] buf = new byte[32768];
 
-                long datasize = c - b + 1;
+                long datasize = end - start + 1;
 
                 using (SHA1 sha = SHA1.Create())
                 {
@@ -273,7 +273,7 @@ namespace BoxChunkedUpload
         public override bool Run()
         {
             error_set = false;
-            complete = false;
+            paused = false;
 
             if ((GetUploadId().Length > 0))
             {
@@ -373,12 +373,12 @@ namespace BoxChunkedUpload
             }
         }
 
-        protected bool FinalizeFile(string a)
+        protected bool FinalizeFile(string json)
         {
             (apisite.GetTree() as BoxApiClient).InvalidateCache();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
-            Dictionary<string, object> jsonres = (Dictionary<string, object>)serializer.Deserialize(a, typeof(Dictionary<string, object>));
+            Dictionary<string, object> jsonres = (Dictionary<string, object>)serializer.Deserialize(json, typeof(Dictionary<string, object>));
 
             ArrayList entries = BoxApiClient.FilterEntries((ArrayList)jsonres["entries"]);
 
@@ -409,7 +409,7 @@ namespace BoxChunkedUpload
         {
             // Set before the parts are paused, so uploadnextsession starts no new part while they
             // wind down.
-            complete = true;
+            paused = true;
             // Pausing runs on the thread pool so the caller is not held up waiting for the lock
             // while part callbacks hold it.
             ThreadPool.QueueUserWorkItem(new WaitCallback((o) =>
@@ -503,9 +503,9 @@ namespace BoxChunkedUpload
                             return handlers.Count > 0;
                     }
 
-                    // Pause sets complete, which stops new parts from starting; the caller then
+                    // Pause sets paused, which stops new parts from starting; the caller then
                     // skips the commit.
-                    if (complete)
+                    if (paused)
                         return true;
 
                     if (pos < FileSize)

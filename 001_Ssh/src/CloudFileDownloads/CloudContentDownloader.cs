@@ -20,7 +20,7 @@ namespace CloudFileDownloads
         {
             try
             {
-                string filePath = (file as eieLN7Zl50qsVw2wHFN.CloudFileInfo).cf0yFcoovaM();
+                string filePath = (file as eieLN7Zl50qsVw2wHFN.CloudFileInfo).GetItemPath();
                 // A non-null version id reads that stored version's content instead of the current
                 // one.
                 if(!string.IsNullOrEmpty(versionId))
@@ -28,16 +28,16 @@ namespace CloudFileDownloads
                     filePath += @"/versions/" + versionId;
                 }
                 string uri = 
-                    (file.GetTree() as MhmFUWZNA0cXeWjfs1T.CloudDriveProvider).PdEygMm0Ufm
+                    (file.GetTree() as MhmFUWZNA0cXeWjfs1T.CloudDriveProvider).ApiEndpoint
                     + filePath
                     + "/content";
 
                 var headers 
                     = new System.Collections.Generic.Dictionary<string, string>()
                         {{ @"Authorization", @"Bearer " + 
-                            (file.GetTree() as MhmFUWZNA0cXeWjfs1T.CloudDriveProvider).jTvyFSujt67()}};
+                            (file.GetTree() as MhmFUWZNA0cXeWjfs1T.CloudDriveProvider).GetAccessToken()}};
 
-                degy5g74EXC(
+                DownloadContent(
                     _outStream, _rangeStart
                     , uri, headers
                     , file.Size

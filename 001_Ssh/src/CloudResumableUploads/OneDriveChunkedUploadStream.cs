@@ -41,7 +41,7 @@ namespace CloudResumableUploads
 
         private readonly long chunkSize;
 
-        public OneDriveChunkedUploadStream(FolderEntry a, Stream b, string c, long d, DateTime e, DateTime f, string k) : base(b, c, d, e, f, k)
+        public OneDriveChunkedUploadStream(FolderEntry folder, Stream source, string name, long size, DateTime created, DateTime modified, string resumeUrl) : base(source, name, size, created, modified, resumeUrl)
         {
             #region
             // Larger files use larger chunks to cut the number of requests. For example, a 600 MB
@@ -58,13 +58,13 @@ namespace CloudResumableUploads
             }
             #endregion
 
-            folder = a;
+            this.folder = folder;
             accountKey = (folder.GetTree() as CloudDriveProvider).aoXyFTtVU3m();
             this.expirationDate = DateTime.MaxValue;
             #region If part was upload
             // A non-empty saved value is the session URL of an earlier attempt, and the code tries
             // to resume from it.
-            Fwuy5vZNdZT(k); // Set last uploaded part
+            Fwuy5vZNdZT(resumeUrl); // Set last uploaded part
             if(!String.IsNullOrEmpty(GyMy5jOgAU4()))
             {
                 try
@@ -287,7 +287,7 @@ namespace CloudResumableUploads
             }
         }
 
-        protected override bool OnUploadCompleted(string response)
+        protected override bool ProcessUploadResponse(string response)
         {
             JavaScriptSerializer json_serializer = new JavaScriptSerializer();
             json_serializer.MaxJsonLength = int.MaxValue;   
@@ -426,7 +426,7 @@ namespace CloudResumableUploads
                 using(WebClient client = new WebClient())
                 {
                     client.Encoding = System.Text.Encoding.UTF8;
-                    client.Headers.Add("Authorization", @"Bearer " + (folder.GetTree() as CloudDriveProvider).jTvyFSujt67());
+                    client.Headers.Add("Authorization", @"Bearer " + (folder.GetTree() as CloudDriveProvider).GetAccessToken());
                     client.UploadString(uploadUrl, @"DELETE", "");
                     #region Clean cache
                     if(uploadUrlCache.ContainsKey(folder.Id + @":/" + mT3y59Khlg4))

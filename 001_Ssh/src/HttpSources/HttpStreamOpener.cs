@@ -21,23 +21,23 @@ namespace HttpSources
       // An empty path fails without sending a request.
       if (str.Length == 0)
         return false;
-      hJAyhUGLlis = offset;
-      OGiyh6OM1CV = target;
+      StartOffset = offset;
+      OutputStream = target;
       // Cleared first so a failed attempt leaves no earlier request or response.
-      ceJy5By7uLi = null;
-      h80y5GP0M9R = null;
+      Request = null;
+      Response = null;
       try
       {
-        ceJy5By7uLi = (HttpWebRequest) WebRequest.Create(str);
-        if (hJAyhUGLlis > 0L)
-          CryptoAndJsonHelper.Kgeydpwkb7r(hJAyhUGLlis, ceJy5By7uLi);
-        ceJy5By7uLi.Method = "GET";
-        ceJy5By7uLi.KeepAlive = true;
+        Request = (HttpWebRequest) WebRequest.Create(str);
+        if (StartOffset > 0L)
+          CryptoAndJsonHelper.AddRangeHeader(StartOffset, Request);
+        Request.Method = "GET";
+        Request.KeepAlive = true;
         // 160000 ms is 160 seconds.
-        ceJy5By7uLi.ReadWriteTimeout = 160000;
-        ceJy5By7uLi.Timeout = 160000;
-        h80y5GP0M9R = (HttpWebResponse) ceJy5By7uLi.GetResponse();
-        dUBy5MNyr84();
+        Request.ReadWriteTimeout = 160000;
+        Request.Timeout = 160000;
+        Response = (HttpWebResponse) Request.GetResponse();
+        ReadResponse();
       }
       catch
       {

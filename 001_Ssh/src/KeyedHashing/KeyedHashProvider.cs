@@ -20,9 +20,9 @@ namespace KeyedHashing
             private set { hashFactory = value; }
         }
 
-        public KeyedHashProvider(int a, Func<byte[], HashAlgorithm> hash)
+        public KeyedHashProvider(int keySize, Func<byte[], HashAlgorithm> hash)
         {
-            KeySize = a;
+            KeySize = keySize;
             // The factory reads KeySize on each call, so the key is resized to the current size.
             HashFactory = key =>
             {

@@ -41,9 +41,9 @@ namespace OAuthListener
                         "</body>\r\n" +
                         "</html>";
 
-        public OAuthCallbackListener(int port2)
+        public OAuthCallbackListener(int port)
         {
-            port = port2;
+            this.port = port;
         }
 
         public void Start()
@@ -171,8 +171,8 @@ namespace OAuthListener
                     if (UrlReceived is Action<object, string>)                    
                         UrlReceived(this, resultUri.ToString());                    
 
-                    string result = responseTemplate.Replace("%AUTHCOMPLETED%", Localizer.get_Instance().GetResource("AUTHCOMPLETED"));
-                    result = result.Replace("%CANCLOSE%", Localizer.get_Instance().GetFormattedResource("CLOSEANDCONTINUE", new object[] { AppInfo.ProductName() }));
+                    string result = responseTemplate.Replace("%AUTHCOMPLETED%", Localizer.Instance.GetResource("AUTHCOMPLETED"));
+                    result = result.Replace("%CANCLOSE%", Localizer.Instance.GetFormattedResource("CLOSEANDCONTINUE", new object[] { AppInfo.ProductName() }));
 
                     // Show a local html success message
                     byte[] bytes = System.Text.Encoding.UTF8.GetBytes(result);

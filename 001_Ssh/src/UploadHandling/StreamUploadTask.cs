@@ -15,10 +15,10 @@ namespace UploadHandling
         Folders.FolderEntry parentFolder;
         string boundary;
 
-        public StreamUploadTask(Folders.FolderEntry pm, System.IO.Stream content, string fileName, long fileSize, DateTime created, DateTime lastMod) 
+        public StreamUploadTask(Folders.FolderEntry folder, System.IO.Stream content, string fileName, long fileSize, DateTime created, DateTime lastMod) 
             : base(content, fileName, fileSize, created, lastMod, "")
         {
-            parentFolder = pm;
+            parentFolder = folder;
         }
 
         //http://developer.baidu.com/wiki/index.php?title=docs/pcs/rest/file_data_apis_list

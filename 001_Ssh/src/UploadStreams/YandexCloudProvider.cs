@@ -133,8 +133,8 @@ public class YandexCloudProvider : CloudProvider
         Name = "Yandex";
 
         SetIcon(Resources.GetYandexIcon());
-        SetThumbnail(Resources.GetYandexLargeIcon());
-        SetPreview(Resources.GetYandexSmallIcon());
+        SetThumbnail(Resources.GetYandexIcon32());
+        SetPreview(Resources.GetYandexIcon48());
     }
 
     static YandexCloudProvider()
@@ -194,7 +194,7 @@ public class YandexCloudProvider : CloudProvider
                 Dictionary<string, object> dict = serializer.Deserialize<Dictionary<string, object>>(data);
 
                 this.accessToken = dict["access_token"].ToString();
-                string refreshToken2 = dict["refresh_token"].ToString();
+                string newRefreshToken = dict["refresh_token"].ToString();
                 // expires_in is in seconds. For example, 31536000 gives an expiry 365 days after
                 // now.
                 int expires_in = int.Parse(dict["expires_in"].ToString());
@@ -203,7 +203,7 @@ public class YandexCloudProvider : CloudProvider
                 GetAccount().SetValue("Yandex.AccessToken", CryptoAndJsonHelper.Protect(GetAccessToken()), false);
                 GetAccount().SetValue("Yandex.ExpireTime", this.TokenExpiry, false);
                 // Only this last write passes true, unlike the two before it.
-                GetAccount().SetValue("Yandex.RefreshToken", CryptoAndJsonHelper.Protect(refreshToken2), true);
+                GetAccount().SetValue("Yandex.RefreshToken", CryptoAndJsonHelper.Protect(newRefreshToken), true);
             }
 
             return true;
@@ -430,7 +430,7 @@ public class YandexCloudProvider : CloudProvider
     /// Polls an operation-status address until the body reports success or failure. The delay grows
     /// by 500 ms per round, from 1000 ms up to a cap of 4000 ms.
     /// </summary>
-    internal bool WaitForAuthResult(string address)
+    internal bool WaitForOperation(string address)
     {
         bool completed = false;
         int wait = 500;
@@ -624,7 +624,7 @@ namespace CloudYandex.Properties
         /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Bitmap.
         /// </summary>
-        internal static System.Drawing.Bitmap GetYandexSmallIcon() {
+        internal static System.Drawing.Bitmap GetYandexIcon48() {
             object obj = Manager.GetObject("favicon_48_yandex", resourceCulture);
             return ((System.Drawing.Bitmap)(obj));
         }
@@ -648,7 +648,7 @@ namespace CloudYandex.Properties
         /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Bitmap.
         /// </summary>
-        internal static System.Drawing.Bitmap GetYandexLargeIcon() {
+        internal static System.Drawing.Bitmap GetYandexIcon32() {
             object obj = Manager.GetObject("yandex32", resourceCulture);
             return ((System.Drawing.Bitmap)(obj));
         }

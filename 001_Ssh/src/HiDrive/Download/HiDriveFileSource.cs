@@ -36,7 +36,7 @@ namespace HiDrive.Download
 
                 // set the position in the file
                 if (Seek > 0)
-                    CryptoAndJsonHelper.SetEntityBodyOffset(Seek, aRequest);
+                    CryptoAndJsonHelper.AddRangeHeader(Seek, aRequest);
 
                 // open the connection
                 aRequest.Method = "GET";

@@ -121,7 +121,7 @@ public partial class EventHub : IDisposable, IEventSource
     /// <summary>
     /// Same lock-free add and remove pattern as Opened, on savedHandlers.
     /// </summary>
-    internal event EventHandler<EventPayload<ItemSavedArgs>> Saved
+    internal event EventHandler<EventPayload<ItemSavedArgs>> ItemSaved
     {
         add
         {
@@ -152,7 +152,7 @@ public partial class EventHub : IDisposable, IEventSource
     /// <summary>
     /// Backed by loadedHandlers; same lock-free pattern as Opened.
     /// </summary>
-    internal event EventHandler<EventPayload<ItemLoadedArgs>> Loaded2
+    internal event EventHandler<EventPayload<ItemLoadedArgs>> ItemLoaded
     {
         add
         {

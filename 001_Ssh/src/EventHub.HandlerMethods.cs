@@ -5,7 +5,7 @@ public partial class EventHub : IDisposable, IEventSource
 {
 	/// <summary>
 	/// The add and remove accessors replace the default event storage with a lock-free loop over
-	/// loadedHandlers2. The field is only ever replaced whole, never changed in place, so a reader
+	/// loadHandlers. The field is only ever replaced whole, never changed in place, so a reader
 	/// that copied it earlier keeps a list that stays the same.
 	/// </summary>
 	internal event EventHandler<EventPayload<LoadArgs>> Loaded
@@ -15,7 +15,7 @@ public partial class EventHub : IDisposable, IEventSource
 			// Take one snapshot of the field. The new list is always built from this snapshot and
 			// never from a fresh read inside the computation, so the compare-and-swap can detect a
 			// change made in between.
-			EventHandler<EventPayload<LoadArgs>> eventHandler = this.loadedHandlers2;
+			EventHandler<EventPayload<LoadArgs>> eventHandler = this.loadHandlers;
 			EventHandler<EventPayload<LoadArgs>> eventHandler2;
 			do
 			{
@@ -31,13 +31,13 @@ public partial class EventHub : IDisposable, IEventSource
 				// or removed a handler after the snapshot, the returned value differs, nothing is
 				// stored, and the loop retries from that newer list. Without the retry, one of two
 				// concurrent adds would be lost.
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<LoadArgs>>>(ref this.loadedHandlers2, value2, eventHandler2);
+				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<LoadArgs>>>(ref this.loadHandlers, value2, eventHandler2);
 			}
 			while (eventHandler != eventHandler2);
 		}
 		remove
 		{
-			EventHandler<EventPayload<LoadArgs>> eventHandler = this.loadedHandlers2;
+			EventHandler<EventPayload<LoadArgs>> eventHandler = this.loadHandlers;
 			EventHandler<EventPayload<LoadArgs>> eventHandler2;
 			do
 			{
@@ -48,39 +48,39 @@ public partial class EventHub : IDisposable, IEventSource
 				EventHandler<EventPayload<LoadArgs>> value2 = (EventHandler<EventPayload<LoadArgs>>)this.RemoveDelegate(eventHandler2, value);
 				// Same retry as in add. A removal racing with an add on another thread either sees
 				// that add's list or retries, so neither change overwrites the other.
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<LoadArgs>>>(ref this.loadedHandlers2, value2, eventHandler2);
+				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<LoadArgs>>>(ref this.loadHandlers, value2, eventHandler2);
 			}
 			while (eventHandler != eventHandler2);
 		}
 	}
 
 	/// <summary>
-	/// Same lock-free pattern as Loaded, over savedHandlers2. Only the field and the argument type
+	/// Same lock-free pattern as Loaded, over saveHandlers. Only the field and the argument type
 	/// differ.
 	/// </summary>
-	internal event EventHandler<EventPayload<SaveArgs>> Saved2
+	internal event EventHandler<EventPayload<SaveArgs>> Saved
 	{
 		add
 		{
-			EventHandler<EventPayload<SaveArgs>> eventHandler = this.savedHandlers2;
+			EventHandler<EventPayload<SaveArgs>> eventHandler = this.saveHandlers;
 			EventHandler<EventPayload<SaveArgs>> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<EventPayload<SaveArgs>> value2 = (EventHandler<EventPayload<SaveArgs>>)this.CombineDelegates(eventHandler2, value);
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<SaveArgs>>>(ref this.savedHandlers2, value2, eventHandler2);
+				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<SaveArgs>>>(ref this.saveHandlers, value2, eventHandler2);
 			}
 			while (eventHandler != eventHandler2);
 		}
 		remove
 		{
-			EventHandler<EventPayload<SaveArgs>> eventHandler = this.savedHandlers2;
+			EventHandler<EventPayload<SaveArgs>> eventHandler = this.saveHandlers;
 			EventHandler<EventPayload<SaveArgs>> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<EventPayload<SaveArgs>> value2 = (EventHandler<EventPayload<SaveArgs>>)this.RemoveDelegate(eventHandler2, value);
-				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<SaveArgs>>>(ref this.savedHandlers2, value2, eventHandler2);
+				eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<SaveArgs>>>(ref this.saveHandlers, value2, eventHandler2);
 			}
 			while (eventHandler != eventHandler2);
 		}
@@ -125,52 +125,52 @@ public partial class EventHub : IDisposable, IEventSource
 
 	public void AddOpenedHandler(EventHandler<EventPayload<OpenArgs>> handler)
 	{
-		EventHandler<EventPayload<OpenArgs>> eventHandler = this.openedHandlers2;
+		EventHandler<EventPayload<OpenArgs>> eventHandler = this.openHandlers;
 		EventHandler<EventPayload<OpenArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<OpenArgs>> value2 = (EventHandler<EventPayload<OpenArgs>>)this.CombineDelegates(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<OpenArgs>>>(ref this.openedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<OpenArgs>>>(ref this.openHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
 	public void RemoveOpenedHandler(EventHandler<EventPayload<OpenArgs>> handler)
 	{
-		EventHandler<EventPayload<OpenArgs>> eventHandler = this.openedHandlers2;
+		EventHandler<EventPayload<OpenArgs>> eventHandler = this.openHandlers;
 		EventHandler<EventPayload<OpenArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<OpenArgs>> value2 = (EventHandler<EventPayload<OpenArgs>>)this.RemoveDelegate(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<OpenArgs>>>(ref this.openedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<OpenArgs>>>(ref this.openHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
 	public void AddResizedHandler(EventHandler<EventPayload<ResizeArgs>> handler)
 	{
-		EventHandler<EventPayload<ResizeArgs>> eventHandler = this.resizedHandlers2;
+		EventHandler<EventPayload<ResizeArgs>> eventHandler = this.resizeHandlers;
 		EventHandler<EventPayload<ResizeArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<ResizeArgs>> value2 = (EventHandler<EventPayload<ResizeArgs>>)this.CombineDelegates(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ResizeArgs>>>(ref this.resizedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ResizeArgs>>>(ref this.resizeHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
 	public void RemoveResizedHandler(EventHandler<EventPayload<ResizeArgs>> handler)
 	{
-		EventHandler<EventPayload<ResizeArgs>> eventHandler = this.resizedHandlers2;
+		EventHandler<EventPayload<ResizeArgs>> eventHandler = this.resizeHandlers;
 		EventHandler<EventPayload<ResizeArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<ResizeArgs>> value2 = (EventHandler<EventPayload<ResizeArgs>>)this.RemoveDelegate(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ResizeArgs>>>(ref this.resizedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ResizeArgs>>>(ref this.resizeHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
@@ -255,26 +255,26 @@ public partial class EventHub : IDisposable, IEventSource
 
 	public void AddChangedHandler(EventHandler<EventPayload<ChangeArgs>> handler)
 	{
-		EventHandler<EventPayload<ChangeArgs>> eventHandler = this.changedHandlers2;
+		EventHandler<EventPayload<ChangeArgs>> eventHandler = this.changeHandlers;
 		EventHandler<EventPayload<ChangeArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<ChangeArgs>> value2 = (EventHandler<EventPayload<ChangeArgs>>)this.CombineDelegates(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ChangeArgs>>>(ref this.changedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ChangeArgs>>>(ref this.changeHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
 
 	public void RemoveChangedHandler(EventHandler<EventPayload<ChangeArgs>> handler)
 	{
-		EventHandler<EventPayload<ChangeArgs>> eventHandler = this.changedHandlers2;
+		EventHandler<EventPayload<ChangeArgs>> eventHandler = this.changeHandlers;
 		EventHandler<EventPayload<ChangeArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<ChangeArgs>> value2 = (EventHandler<EventPayload<ChangeArgs>>)this.RemoveDelegate(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ChangeArgs>>>(ref this.changedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<ChangeArgs>>>(ref this.changeHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
@@ -358,18 +358,18 @@ public partial class EventHub : IDisposable, IEventSource
 	}
 
 	/// <summary>
-	/// The refreshed kind is stored in refreshedHandlers2 and uses the same retry loop as the other
+	/// The refreshed kind is stored in refreshHandlers and uses the same retry loop as the other
 	/// Add methods.
 	/// </summary>
 	public void AddRefreshedHandler(EventHandler<EventPayload<RefreshArgs>> handler)
 	{
-		EventHandler<EventPayload<RefreshArgs>> eventHandler = this.refreshedHandlers2;
+		EventHandler<EventPayload<RefreshArgs>> eventHandler = this.refreshHandlers;
 		EventHandler<EventPayload<RefreshArgs>> eventHandler2;
 		do
 		{
 			eventHandler2 = eventHandler;
 			EventHandler<EventPayload<RefreshArgs>> value2 = (EventHandler<EventPayload<RefreshArgs>>)this.CombineDelegates(eventHandler2, handler);
-			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<RefreshArgs>>>(ref this.refreshedHandlers2, value2, eventHandler2);
+			eventHandler = Interlocked.CompareExchange<EventHandler<EventPayload<RefreshArgs>>>(ref this.refreshHandlers, value2, eventHandler2);
 		}
 		while (eventHandler != eventHandler2);
 	}
