@@ -210,22 +210,22 @@ namespace CloudStorage
 
         public virtual OperationResult ValidateItem(FsItem item)
         {
-            return (OperationResult)true;
+            return true;
         }
 
         public virtual OperationResult ValidateItemOptions(FsItem item, SearchOptions options)
         {
-            return (OperationResult)true;
+            return true;
         }
 
         public virtual OperationResult ValidateItemPath(FsItem item, SearchOptions options, string path)
         {
-            return (OperationResult)true;
+            return true;
         }
 
         public virtual OperationResult RenameItem(FsItem item, string source, string target)
         {
-            return (OperationResult)true;
+            return true;
         }
 
         public virtual void Search(SearchRequest searchHandler)

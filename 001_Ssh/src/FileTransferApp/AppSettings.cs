@@ -17,7 +17,6 @@ namespace FileTransferApp
 
         public bool IsReady;
 
-        [System.Runtime.CompilerServices.SpecialName]
         public static AppSettings GetInstance()
         {
             return instance;
