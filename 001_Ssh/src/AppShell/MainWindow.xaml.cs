@@ -57,7 +57,7 @@ namespace AppShell
             {
                 // Shows the uploads page and restores the window before asking, so the prompt
                 // appears over a visible window rather than from the tray.
-                this.HamburgerMenuControl.Content = this.optionsPage;
+                this.HamburgerMenuControl.Content = this.uploadsPage;
                 this.HamburgerMenuControl.IsPaneOpen = false;
                 ShellHelper.ActivateMainWindow();
                 e.Cancel = !ShellHelper.ShowMessage(Localizer.Instance.GetResource("EXITQUEUE"), AppInfo.ProductName(), true, true);

@@ -19,7 +19,7 @@ namespace EvteVanDrive.Views
         /// <summary>
         /// Assumes the DataContext is a CacheViewModel; any other context throws here.
         /// </summary>
-        private void okClearCache_Click(object sender, RoutedEventArgs e)
+        private void clearCache_Click(object sender, RoutedEventArgs e)
         {
             (this.DataContext as CacheViewModel).ClearCacheCommand.Execute(null);
         }

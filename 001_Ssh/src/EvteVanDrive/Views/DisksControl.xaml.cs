@@ -15,9 +15,9 @@ namespace EvteVanDrive.Views
         #region Event Handler
 
         /// <summary>
-        /// Requires a CloudAccountsViewModel DataContext; despite its name, this button adds an account.
+        /// Requires a CloudAccountsViewModel DataContext.
         /// </summary>
-        private void btnHome_Click(object sender, RoutedEventArgs e)
+        private void btnAddAccount_Click(object sender, RoutedEventArgs e)
         {
             (this.DataContext as CloudAccountsViewModel).AddAccountCommand.Execute(null);
         }
