@@ -139,17 +139,17 @@ namespace LanguageManagement
 				}
 				else
 				{
-					string text = this.GetLanguageFilePath(language);
+					string filePath = this.GetLanguageFilePath(language);
 					bool failed = false;
 					string errorMessage = null;
-					if (File.Exists(text))
+					if (File.Exists(filePath))
 					{
 						try
 						{
 							// The old dictionary is removed only after the new file parses, so a
 							// bad file never leaves index 1 empty.
 							ResourceDictionary resourceDictionary;
-							using (XmlReader reader = XmlReader.Create(text))
+							using (XmlReader reader = XmlReader.Create(filePath))
 							{
 								resourceDictionary = (ResourceDictionary)XamlReader.Load(reader);
 							}
@@ -166,7 +166,7 @@ namespace LanguageManagement
 							errorMessage = string.Concat(new string[]
 							{
 								"Error while loading Language File :",
-								text,
+								filePath,
 								"\n",
 								ex.Message,
 								"\n"
@@ -176,7 +176,7 @@ namespace LanguageManagement
 					else
 					{
 						failed = true;
-						errorMessage = "Error : Language file not found :" + text;
+						errorMessage = "Error : Language file not found :" + filePath;
 					}
 					// After any failure, a non-default language falls back to the default and the
 					// message is returned.
@@ -212,28 +212,28 @@ namespace LanguageManagement
 			{
 				folder = this.languageFolder;
 			}
-			List<string> list = Directory.EnumerateFiles(folder, "*.xaml").ToList<string>();
-			List<string> list2 = new List<string>();
+			List<string> files = Directory.EnumerateFiles(folder, "*.xaml").ToList<string>();
+			List<string> prefixes = new List<string>();
 			List<string> result;
-			if (list.Count == 0)
+			if (files.Count == 0)
 			{
-				result = list2;
+				result = prefixes;
 			}
 			else
 			{
-				foreach (string path in list)
+				foreach (string path in files)
 				{
-					string text = Path.GetFileNameWithoutExtension(path);
-					if (text.LastIndexOf("_") >= 0)
+					string name = Path.GetFileNameWithoutExtension(path);
+					if (name.LastIndexOf("_") >= 0)
 					{
-						text = text.Substring(0, text.LastIndexOf("_"));
-						if (!list2.Contains(text))
+						name = name.Substring(0, name.LastIndexOf("_"));
+						if (!prefixes.Contains(name))
 						{
-							list2.Add(text);
+							prefixes.Add(name);
 						}
 					}
 				}
-				result = list2;
+				result = prefixes;
 			}
 			return result;
 		}
@@ -244,13 +244,13 @@ namespace LanguageManagement
 		/// </summary>
 		public string GetLanguageCode(string nativeName)
 		{
-			foreach (string text in this.ListLanguages(false, null, null))
+			foreach (string code in this.ListLanguages(false, null, null))
 			{
 				try
 				{
-					if (new CultureInfo(text).NativeName == nativeName)
+					if (new CultureInfo(code).NativeName == nativeName)
 					{
-						return text;
+						return code;
 					}
 				}
 				catch
@@ -275,23 +275,23 @@ namespace LanguageManagement
 			{
 				prefix = this.filePrefix;
 			}
-			List<string> allfile = Directory.EnumerateFiles(folder, "*.xaml").ToList<string>();
+			List<string> files = Directory.EnumerateFiles(folder, "*.xaml").ToList<string>();
 			List<string> result = new List<string>();
-			foreach (string path in allfile)
+			foreach (string path in files)
 			{
-				string text2 = Path.GetFileNameWithoutExtension(path);
-				int num = text2.LastIndexOf("_");
-				if (num >= 0)
+				string name = Path.GetFileNameWithoutExtension(path);
+				int underscore = name.LastIndexOf("_");
+				if (underscore >= 0)
 				{
-					string text = text2.Substring(0, num);
-					if (text.ToLower() == prefix.ToLower())
+					string namePrefix = name.Substring(0, underscore);
+					if (namePrefix.ToLower() == prefix.ToLower())
 					{
-						string text3 = text2.Substring(num + 1);
+						string code = name.Substring(underscore + 1);
 						if (nativeNames)
 						{
 							try
 							{
-								string nativeName = new CultureInfo(text3).NativeName;
+								string nativeName = new CultureInfo(code).NativeName;
 								if (!result.Contains(nativeName))
 								{
 									result.Add(nativeName);
@@ -303,9 +303,9 @@ namespace LanguageManagement
 								continue;
 							}
 						}
-						if (!result.Contains(text3))
+						if (!result.Contains(code))
 						{
-							result.Add(text3);
+							result.Add(code);
 						}
 					}
 				}
